@@ -1,0 +1,23 @@
+namespace InterSystems.Data.IRISTypes
+{
+using IExtraJournal = System.Collections.Generic.IList<string>;
+using ICollectionOfListOfLong = System.Collections.Generic.ICollection<System.Collections.Generic.List<long>>;
+using ICollectionOfListOfBool = System.Collections.Generic.ICollection<System.Collections.Generic.List<bool>>;
+using ICollectionOfListOfDecimal = System.Collections.Generic.ICollection<System.Collections.Generic.List<System.Decimal>>;
+using ICollectionOfListOfDateTime = System.Collections.Generic.ICollection<System.Collections.Generic.List<System.DateTime>>;
+using ICollectionOfListOfString = System.Collections.Generic.ICollection<System.Collections.Generic.List<string>>;
+using ILogger = InterSystems.Extensions.Logging.ILogger;
+using NotifyCollectionChangedAction = System.Collections.Specialized.NotifyCollectionChangedAction;
+using NotifyCollectionChangedEventArgs = System.Collections.Specialized.NotifyCollectionChangedEventArgs;
+using NotifyCollectionChangedEventHandler = System.Collections.Specialized.NotifyCollectionChangedEventHandler;
+
+/// <summary>Bind proxy for IRISArrayOfDateTimes collection objects.</summary>
+public class IRISArrayOfDateTimes: IRISArrayOfDT<System.DateTime?>
+{
+  #region Constructors/Destructors
+  // constructors
+  internal IRISArrayOfDateTimes(): base(ClientTypeId.tTimeStamp)
+    {}
+  #endregion
+}
+}
