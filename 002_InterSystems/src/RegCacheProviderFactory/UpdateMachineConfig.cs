@@ -35,32 +35,26 @@ namespace RegCacheProviderFactory
 			System.Configuration.Configuration mappedConfig = System.Configuration.ConfigurationManager.OpenMappedMachineConfiguration(fileMap);
             AppSettingsSection appSettingsSection = (AppSettingsSection)mappedConfig.GetSection("appSettings");
             bool save = false;
+			// Mono's configuration API saves neither a widened allowExeDefinition nor the raw XML of
+			// system.data (its handler is no ConfigurationSection), so the file is edited as XML.
+			System.Xml.XmlDocument xDoc = new System.Xml.XmlDocument();
+			xDoc.Load(config.FilePath);
 			// With MachineOnly, application configuration files cannot define appSettings;
 			// widening it lets them override the machine values.
 			if (appSettingsSection.SectionInformation.AllowExeDefinition == ConfigurationAllowExeDefinition.MachineOnly)
 			{
 				appSettingsSection.SectionInformation.AllowExeDefinition = ConfigurationAllowExeDefinition.MachineToApplication;
+				((XmlElement)xDoc.SelectSingleNode("configuration/configSections/section[@name='appSettings']")).SetAttribute("allowExeDefinition", "MachineToApplication");
 				save = true;
 			}
-			ConfigurationSectionCollection cfgSectionCollection = mappedConfig.Sections;
-			System.Xml.XmlDocument xDoc = new System.Xml.XmlDocument();
-			ConfigurationSection dataSection = null;
-			foreach (ConfigurationSection cs in cfgSectionCollection)
-			{
-				if (cs.SectionInformation.Name=="system.data")
-				{
-					dataSection = cs;
-					break;
-				}
-			}
+			XmlNode dataSection = xDoc.SelectSingleNode("configuration/system.data");
 			if (dataSection == null)
 			{
 				// no data section nothing to change
 				return;
 			}
-			xDoc.LoadXml(dataSection.SectionInformation.GetRawXml());
 			XmlElement dbProviders = null;
-			foreach (XmlElement node in xDoc.FirstChild.ChildNodes)
+			foreach (XmlElement node in dataSection.ChildNodes)
 			{
 				if (node.Name == "DbProviderFactories")
 				{
@@ -83,7 +77,7 @@ namespace RegCacheProviderFactory
 						// Saving here keeps the appSettings change when the newer provider entry
 						// is already present.
 						if (save)
-							mappedConfig.Save();
+							xDoc.Save(config.FilePath);
 						// New config is already set
 						return;
 					}
@@ -102,10 +96,7 @@ namespace RegCacheProviderFactory
 				", Culture=neutral" +
 				", PublicKeyToken=ad350a26c4a4447c";
 			dbProviders.AppendChild(newChild);
-			// Edits to the XmlDocument reach the configuration only through SetRawXml, which must
-			// come before Save.
-			dataSection.SectionInformation.SetRawXml(xDoc.OuterXml);
-			mappedConfig.Save();
+			xDoc.Save(config.FilePath);
 			// Discards the cached section so this process rereads the saved file.
 			ConfigurationManager.RefreshSection("system.data");
 		}
