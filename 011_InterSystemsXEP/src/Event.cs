@@ -276,7 +276,7 @@ namespace InterSystems.XEP
             {
                 clz = objectOrClass.GetType();
             }
-            TypeMap.isEvent(clz, new Stack<System.Type>());
+            Internal.TypeMap.isEvent(clz, new Stack<System.Type>());
         }
 
         /// <summary>

@@ -26,6 +26,9 @@ namespace InterSystems.XEP
 
         internal static readonly string XEP_NULL_OBJECT_CLASS = "Null object or class.";
 
+        // Ends the name of the record item whose inner list holds the stored class name.
+        internal static readonly string XEP_META_JSON_TAG = "%%CLASSNAME";
+
         internal static readonly string XEP_OBJECT_MAPPER_ARRAY_DIMENSIONS = "Only up to five dimensional arrays supported.";
         internal static readonly string XEP_OBJECT_MAPPER_FIELD_TYPE_INVALID = "Unknown type: {0}";
         internal static readonly string XEP_OBJECT_MAPPER_FIELD_TYPE_OBJECT_INVALID = "java.lang.Object is not a valid XEP type.";

@@ -374,7 +374,7 @@ namespace InterSystems.Document
         /// <summary>Clear the entries in this batch, and prepare it for reuse.</summary>
         public void Clear()
         {
-            this.entries.Clear();
+            while (this.entries.TryDequeue(out _)) { }
             // Restores the single-collection state so the batch can be filled and run again.
             this.singleCollection = true;
         }

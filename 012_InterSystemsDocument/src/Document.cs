@@ -91,8 +91,8 @@ public abstract class Document
     public static Document? FromURL(Uri uri)
     {
         var request = new HttpRequestMessage(HttpMethod.Get, uri);
-        var response = client.Send(request);
-        using var reader = new StreamReader(response.Content.ReadAsStream());
+        var response = client.SendAsync(request).GetAwaiter().GetResult();
+        using var reader = new StreamReader(response.Content.ReadAsStreamAsync().GetAwaiter().GetResult());
         return Document.FromJSONString(reader.ReadToEnd());
     }
     

@@ -7,12 +7,14 @@ using System.Text;
 using InterSystems.Data.IRISClient.ObjBind;
 using InterSystems.Data.IRISClient.ObjBind.MetaInfo;
 using InterSystems.Data.IRISClient.ObjBind.IO;
+using InterSystems.Data.IRISClient.List;
 using System.CodeDom.Compiler;
 using System.CodeDom;
 using InterSystems.Data.IRISTypes;
 using System.Collections.Generic;
 using IRISADO = InterSystems.Data.IRISClient.ADO;
 using IRISObject = InterSystems.Data.IRISTypes.IRISObject;
+using PropertyInfo = System.Reflection.PropertyInfo;
 
 namespace InterSystems.Data.IRISClient
 {

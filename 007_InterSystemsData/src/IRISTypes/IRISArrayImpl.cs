@@ -39,8 +39,8 @@ namespace InterSystems.Data.IRISTypes
 			lock (conn) {
 				IRISMethodSignature mtdSig = conn.GetMtdSignature();
 				string methodName = "SetAt";
-				InterSystems.Data.IRISClient.IRISStatusReturnValue returnStatus = null;
-				InterSystems.Data.IRISClient.IRISStatus status = null;
+				IRISStatusReturnValue returnStatus = null;
+				IRISStatus status = null;
 				try {
 					mtdSig.internalCall = true;
 					mtdSig.SetReturnType(conn, ClientTypeId.tStatus) ;
@@ -49,7 +49,7 @@ namespace InterSystems.Data.IRISTypes
 					mtdSig.Add(val, conn, typeArg, typeId, false);
 					mtdSig.Add(key, false);
 					conn.RunMethod(this, methodName, mtdSig);
-					returnStatus = (InterSystems.Data.IRISClient.IRISStatusReturnValue)mtdSig.ReturnValue;
+					returnStatus = (IRISStatusReturnValue)mtdSig.ReturnValue;
 					status = returnStatus.Value;
 					// A failed server status becomes an IRISObjException carrying the server's
 					// message instead of being returned.

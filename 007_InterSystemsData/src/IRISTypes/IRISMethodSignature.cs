@@ -387,15 +387,23 @@ namespace InterSystems.Data.IRISTypes
         ///<summary>
         /// Appends an argument to this method signature.
         ///</summary>
-        public void Add(IIRISObject arg, BindingsConnection conn, Type argType, bool byRef)
+        public void Add(IIRISObject arg, BindingsConnection conn, Type argType = null, bool byRef = false)
         {
             Arguments.Add(new IRISObjArgument(arg, conn, argType, byRef));
+        }
+
+        ///<summary>
+        /// Appends an argument to this method signature.
+        ///</summary>
+        public void Add(IIRISObject arg, BindingsConnection conn, bool byRef)
+        {
+            Add(arg, conn, null, byRef);
         }
         
         ///<summary>
         /// Appends an argument to this method signature.
         ///</summary>
-        public void Add(long? arg, bool byRef)
+        public void Add(long? arg, bool byRef = false)
         {
             Arguments.Add(new IRISIntArgument(arg, byRef));
         }
@@ -403,7 +411,7 @@ namespace InterSystems.Data.IRISTypes
         ///<summary>
         /// Appends an argument to this method signature.
         ///</summary>
-        public void Add(double? arg, bool byRef)
+        public void Add(double? arg, bool byRef = false)
         {
             Arguments.Add(new IRISDoubleArgument(arg, byRef));
         }
@@ -411,7 +419,7 @@ namespace InterSystems.Data.IRISTypes
         ///<summary>
         /// Appends an argument to this method signature.
         ///</summary>
-        public void Add(byte[] arg, bool byRef)
+        public void Add(byte[] arg, bool byRef = false)
         {
             Arguments.Add(new IRISBinaryArgument(arg, byRef));
         }
@@ -419,7 +427,7 @@ namespace InterSystems.Data.IRISTypes
         ///<summary>
         /// Appends an argument to this method signature.
         ///</summary>
-        public void Add(String arg, bool byRef)
+        public void Add(String arg, bool byRef = false)
         {
             Arguments.Add(new IRISStringArgument(arg, byRef));
         }
@@ -435,7 +443,7 @@ namespace InterSystems.Data.IRISTypes
         ///<summary>
         /// Appends an argument to this method signature.
         ///</summary>
-        public void Add(IRISTime arg, bool byRef)
+        public void Add(IRISTime arg, bool byRef = false)
         {
             Arguments.Add(new IRISTimeArgument(arg, byRef));
         }
@@ -451,7 +459,7 @@ namespace InterSystems.Data.IRISTypes
         ///<summary>
         /// Appends an argument to this method signature.
         ///</summary>
-        public void Add(DateTime? arg, bool byRef)
+        public void Add(DateTime? arg, bool byRef = false)
         {
             Arguments.Add(new IRISTimestampArgument(arg, byRef));
         }
@@ -459,7 +467,7 @@ namespace InterSystems.Data.IRISTypes
         ///<summary>
         /// Appends an argument to this method signature.
         ///</summary>
-        public void Add(bool? arg, bool byRef)
+        public void Add(bool? arg, bool byRef = false)
         {
             Arguments.Add(new IRISBooleanArgument(arg, byRef));
         }
@@ -467,7 +475,7 @@ namespace InterSystems.Data.IRISTypes
         ///<summary>
         /// Appends an argument to this method signature.
         ///</summary>
-        public void Add(decimal? arg, bool byRef)
+        public void Add(decimal? arg, bool byRef = false)
         {
             Arguments.Add(new IRISDecimalArgument(arg, byRef));
         }

@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Security;
 
 using InterSystems.Data.IRISClient.ObjBind.IO;
-using InterSystems.Data.CacheClient;
+using InterSystems.Data.IRISClient;
 
 namespace InterSystems.Data.IRISTypes
 {

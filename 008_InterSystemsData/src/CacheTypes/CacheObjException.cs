@@ -70,22 +70,6 @@ class CacheUserMethodExceptionInfo
     }
 }
 
-// This is the user error exception that is thrown when Cach&#233; objects encounter server-side user errors.
-
-/// <summary>
-/// The run-time exception class that supports Cach&#233; object errors.
-/// </summary>
-public class CacheObjException: CacheException
-{
-    /// <summary>
-    /// Initializes a new instance of the <c>CacheObjException</c>.
-    /// </summary>
-    /// <param name="message">The message to display to the user.</param>
-    public CacheObjException(string message): base(message)
-    {
-    }
-}
-
 /// <summary>
 /// The exception that is thrown when user code calls the Cach&#233; error method <c>%Exception.General.$Method</c>.
 /// </summary>
@@ -154,20 +138,6 @@ public class CacheUserMethodException: CacheObjException
         Code = info.Code;
         Location = info.Location;
         data = info.data;
-    }
-}
-
-/// <summary>
-/// The exception that is thrown if the user code declares a user error.
-/// </summary>
-public class CacheUserErrorException: CacheObjException
-{
-    /// <summary>
-    /// Initializes a new instance of the <c>CacheUserErrorException</c>.
-    /// </summary>
-    /// <param name="message">The message to display to the user.</param>
-    public CacheUserErrorException(string message): base(message)
-    {
     }
 }
 

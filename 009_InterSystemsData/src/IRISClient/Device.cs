@@ -102,7 +102,7 @@ namespace InterSystems.Data.IRISClient
 		internal int port = 1972;
 		internal int preparseCacheSize = 500;
 		// by default we use ODBC mode
-		internal InterSystems.Data.IRISTypeReferences.QueryRuntimeMode queryruntimemode = InterSystems.Data.IRISTypeReferences.QueryRuntimeMode.ODBC;
+		internal InterSystems.Data.IRISTypes.QueryRuntimeMode queryruntimemode = InterSystems.Data.IRISTypes.QueryRuntimeMode.ODBC;
     internal System.Security.Authentication.SslProtocols sslProtocols =
 	                        System.Security.Authentication.SslProtocols.Tls11 |
 	                        System.Security.Authentication.SslProtocols.Tls12 |
@@ -230,7 +230,7 @@ namespace InterSystems.Data.IRISClient
 
 			internal bool m_batchInsertErrorFormat;
 
-			internal InterSystems.Data.IRISTypeReferences.QueryRuntimeMode queryruntimemode;
+			internal InterSystems.Data.IRISTypes.QueryRuntimeMode queryruntimemode;
 
 			/// <summary>
 			/// With setOwner false the entry starts free and is counted as unowned when it is added

@@ -33,5 +33,13 @@ namespace InterSystems.Data.IRISClient
         {
         }
         #endregion
+
+        /// <summary>
+        /// Values of ConnectionParams.securityLevel: a principal name (Kerberos) sets 1.
+        /// </summary>
+        internal static class SecurityLevel
+        {
+            internal const int CON_SECURITY_Kerberos = 1;
+        }
     }
 }

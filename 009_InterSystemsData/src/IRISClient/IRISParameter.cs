@@ -772,7 +772,6 @@ namespace InterSystems.Data.IRISClient
     [CategoryAttribute("Data"),
       DescriptionAttribute("Data Type"),
       RefreshProperties(RefreshProperties.All),
-      PropertyTabAttribute("Cache Parameter", PropertyTabScope.Document),
       PropertyTabAttribute("Cache Parameter", PropertyTabScope.Component)]
     public IRISDbType IRISDbType
     {
@@ -802,7 +801,6 @@ namespace InterSystems.Data.IRISClient
     /// <summary>The name of the parameter.</summary>
     [CategoryAttribute("Data"),
       DescriptionAttribute("Parameter Name"),
-      PropertyTabAttribute("Cache Parameter", PropertyTabScope.Document),
       PropertyTabAttribute("Cache Parameter", PropertyTabScope.Component)]
     public override string ParameterName
     {
@@ -857,7 +855,6 @@ namespace InterSystems.Data.IRISClient
     ///<summary>The precision of the parameter.</summary>
     [CategoryAttribute("Data"),
       DescriptionAttribute("Parameter Precision"),
-      PropertyTabAttribute("Cache Parameter", PropertyTabScope.Document),
       PropertyTabAttribute("Cache Parameter", PropertyTabScope.Component)]
     public override byte Precision
     {
@@ -878,7 +875,6 @@ namespace InterSystems.Data.IRISClient
     /// <summary>The scale of the parameter.</summary>
     [CategoryAttribute("Data"),
       DescriptionAttribute("Parameter Scale"),
-      PropertyTabAttribute("Cache Parameter", PropertyTabScope.Document),
       PropertyTabAttribute("Cache Parameter", PropertyTabScope.Component)]
     public override byte Scale
     {
@@ -900,7 +896,6 @@ namespace InterSystems.Data.IRISClient
     /// <summary>The size of the parameter.</summary>
     [CategoryAttribute("Data"),
       DescriptionAttribute("Parameter Size"),
-      PropertyTabAttribute("Cache Paramater", PropertyTabScope.Document),
       PropertyTabAttribute("Cache Parameter", PropertyTabScope.Component)]
     public override int Size
     {
@@ -938,7 +933,6 @@ namespace InterSystems.Data.IRISClient
     /// <summary>The source column of the parameter.</summary>
     [CategoryAttribute("Data"),
       DescriptionAttribute("Source Column"),
-      PropertyTabAttribute("Cache Parameter", PropertyTabScope.Document),
       PropertyTabAttribute("Cache Parameter", PropertyTabScope.Component)]
     public override string SourceColumn
     {
@@ -967,7 +961,6 @@ namespace InterSystems.Data.IRISClient
     [
     CategoryAttribute("Data"),
     DescriptionAttribute("Source Version"),
-    PropertyTabAttribute("Cache Parameter", PropertyTabScope.Document),
     PropertyTabAttribute("Cache Parameter", PropertyTabScope.Component)
     ]
     public override DataRowVersion SourceVersion
@@ -1020,7 +1013,6 @@ namespace InterSystems.Data.IRISClient
     [
     CategoryAttribute("Data"),
     DescriptionAttribute("Value"),
-    PropertyTabAttribute("Cache Parameter", PropertyTabScope.Document),
     PropertyTabAttribute("Cache Parameter", PropertyTabScope.Component),
     DesignerSerializationVisibility(DesignerSerializationVisibility.Visible),
     TypeConverter(typeof(StringConverter)),

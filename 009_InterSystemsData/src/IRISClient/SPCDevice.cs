@@ -34,7 +34,7 @@ namespace InterSystems.Data.IRISClient
             internalStream = theStream;
         }
 
-        internal override void Close()
+        internal override void Close(bool sendDC = true)
         {
             // Close on the extension runs once; clearing the stream makes a second Close skip it
             // and go straight to base.Close.
@@ -43,7 +43,7 @@ namespace InterSystems.Data.IRISClient
                 singleProcessClientClass.InvokeMember("Close", System.Reflection.BindingFlags.InvokeMethod, null, singleProcessClient, null);
                 singleProcessStream = null;
             }
-            base.Close();
+            base.Close(sendDC);
         }
 
         internal Stream GetStream()

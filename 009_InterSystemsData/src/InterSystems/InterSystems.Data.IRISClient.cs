@@ -8,7 +8,7 @@ using System.Security.Principal;
 using System.Windows.Forms;
 using static InterSystems.Data.IRISClient.IRISProtocol;
 
-namespace InterSystems
+namespace InterSystems.Data.IRISClient
 {
     internal class BuildInfo
     {

@@ -3,7 +3,7 @@ using System;
 using InterSystems.Data.IRISClient.ADO;
 using Newtonsoft.Json;
 
-namespace InterSystems
+namespace InterSystems.EnsLib.PEX
 {
   class BuildInfo
   {

@@ -18,6 +18,7 @@ namespace InterSystems.XEP.Attributes
 		bitmap,
 		bitslice,
 		simple,
-		idkey
+		idkey,
+		bitmapskip
 	}
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using InterSystems.XEP.Attributes;
 using InterSystems.XEP.Metadata;
-using InterSystems.XEP.Utils;
 
 namespace InterSystems.XEP.Internal
 {
@@ -216,10 +215,10 @@ namespace InterSystems.XEP.Internal
 		private static List<FOIFieldMetadata> GetAVROFieldMetaDataArray(Type clazz, EventPersister persister, Boolean flatMode, List<Type> embeddedTypes)
 		{
 			List<FOIFieldMetadata> meta = new List<FOIFieldMetadata>();
-			List<FieldInfo> fields = Mapper.getAllFields(clazz, flatMode);
+			List<System.Reflection.FieldInfo> fields = Mapper.getAllFields(clazz, flatMode);
 			for (int i = 0; i < fields.Count; i++)
 			{
-				FieldInfo field = fields[i];
+				System.Reflection.FieldInfo field = fields[i];
 				Type fieldType = field.FieldType;
 				FOIFieldMetadata fld;
 				if (flatMode)
@@ -316,7 +315,7 @@ namespace InterSystems.XEP.Internal
 			type = type.BaseType;
 			while (type != null)
 			{
-				List<FieldInfo> fields = Mapper.getAllFields(type, flatMode);
+				List<System.Reflection.FieldInfo> fields = Mapper.getAllFields(type, flatMode);
 				Id[] id = null;
 				for (int i = 0; i < fields.Count; i++) {
 					id = (Id[])TypeMap.GetAttributes(fields[i], typeof(Id), false);
@@ -335,11 +334,11 @@ namespace InterSystems.XEP.Internal
 			}
 			// Always reads fields in flat form, so inherited fields are seen here whatever the
 			// import mode.
-			List<FieldInfo> fields = Mapper.getAllFields(type, true);
+			List<System.Reflection.FieldInfo> fields = Mapper.getAllFields(type, true);
 			String[] idKeyFields = null;
 			Index[] indices = (Index[])type.GetCustomAttributes(typeof(Index), false);
 			Boolean inheritedIndexIdkeyAnnotation = hasInheritedIndexIdkeyAnnotation(type);
-			FieldInfo idField = null;
+			System.Reflection.FieldInfo idField = null;
 			for (int i = 0; i < fields.Count; i++) {
 				if (((Id[])fields[i].GetCustomAttributes(typeof(Id),false)).Length == 1) {
 					if (idField != null) {
@@ -463,7 +462,7 @@ namespace InterSystems.XEP.Internal
 				throw new XEPException("Invalid index name: " + indexName);
 			}
 		}
-		private static Boolean MatchIndexField(String f, List<FieldInfo> fields)
+		private static Boolean MatchIndexField(String f, List<System.Reflection.FieldInfo> fields)
 		{
 			// Dotted names like "a.b" are split, and each part is matched one level down.
 			return MatchIndexField(System.Text.RegularExpressions.Regex.Split(f, @"\."), fields, 0);
@@ -474,9 +473,9 @@ namespace InterSystems.XEP.Internal
 		/// either as an index on an embedded class or as a reference into an implicitly embedded
 		/// type.
 		/// </summary>
-		private static Boolean MatchIndexField(String[] chain, List<FieldInfo> fields, int idx)
+		private static Boolean MatchIndexField(String[] chain, List<System.Reflection.FieldInfo> fields, int idx)
 		{
-			foreach (FieldInfo field in fields)
+			foreach (System.Reflection.FieldInfo field in fields)
 			{
 				if (field.Name.Equals(chain[idx]))
 				{
@@ -581,7 +580,7 @@ namespace InterSystems.XEP.Internal
 			persister.callApiXEP("CleanUpExtent", className);
 		}
 
-		private static Boolean generatedIdField(FieldInfo field)
+		private static Boolean generatedIdField(System.Reflection.FieldInfo field)
 		{
 			Id[] anns = (Id[])TypeMap.GetAttributes(field, typeof(Id), false);
 			if (anns.Length != 0 && anns[0].generated)
@@ -692,8 +691,8 @@ namespace InterSystems.XEP.Internal
 					depthList[currentClass] = depth;
 			}
 
-			List<FieldInfo> fields = Mapper.getAllFields(currentClass, flatMode);
-			foreach (FieldInfo field in fields) {
+			List<System.Reflection.FieldInfo> fields = Mapper.getAllFields(currentClass, flatMode);
+			foreach (System.Reflection.FieldInfo field in fields) {
 
 				if (TypeMap.GetModule(field.FieldType).ScopeName!= "CommonLanguageRuntimeLibrary"
 				    && !(TypeMap.GetModule(field.FieldType).ScopeName.StartsWith("System"))

@@ -10,14 +10,14 @@ using System.Linq;
 
 namespace InterSystems.XEP.Internal
 {
-	sealed class TypeMap
+	sealed partial class TypeMap
 	{
 		/// <summary>
 		/// Maps a field's .NET type to a schema type name, recursing into arrays, lists and
 		/// dictionaries; any type not matched is appended to embeddedTypes and named by its full
 		/// name.
 		/// </summary>
-		internal static FOIFieldMetadata getAVROFieldMetaData(FieldInfo field, Type dotNetType, InterfaceResolver interfaceResolver, List<Type> embeddedTypes)
+		internal static FOIFieldMetadata getAVROFieldMetaData(System.Reflection.FieldInfo field, Type dotNetType, InterfaceResolver interfaceResolver, List<Type> embeddedTypes)
 		{
 			if (dotNetType.IsGenericType && dotNetType.GetGenericTypeDefinition() == typeof(Nullable<>))
 			{
@@ -205,10 +205,10 @@ namespace InterSystems.XEP.Internal
 			// Pushed only for class types, so the stack holds the current chain of fields and a
 			// type seen again on that chain is a cycle.
 			typeStack.Push(type);
-			List<FieldInfo> fields = Mapper.getAllFields(type, true);
+			List<System.Reflection.FieldInfo> fields = Mapper.getAllFields(type, true);
 			for (int i = 0; i < fields.Count; i++)
 			{
-				FieldInfo field = fields[i];
+				System.Reflection.FieldInfo field = fields[i];
 				Type fieldType = field.FieldType;
 				// Serialized and Transient fields are not walked, so their types may hold cycles
 				// or unsupported members.
@@ -249,7 +249,7 @@ namespace InterSystems.XEP.Internal
 			}
 		}
 
-		internal static Boolean annotatedWith(FieldInfo field, Type annotation)
+		internal static Boolean annotatedWith(System.Reflection.FieldInfo field, Type annotation)
 		{
 			Object[] anns = GetAttributes(field, annotation, true);
 			return !(anns.Length == 0);
@@ -261,7 +261,7 @@ namespace InterSystems.XEP.Internal
 			return !(anns.Length == 0);
 		}
 
-		internal static Object[] GetAttributes(FieldInfo field, Type attributeType, Boolean inherit)
+		internal static Object[] GetAttributes(System.Reflection.FieldInfo field, Type attributeType, Boolean inherit)
 		{
 			// Auto-property backing fields are named "<Name>k__BackingField"; attributes on the
 			// property are read in their place.

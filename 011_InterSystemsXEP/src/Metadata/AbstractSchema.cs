@@ -30,7 +30,9 @@ namespace InterSystems.XEP.Metadata
             DOUBLE,
             BOOLEAN,
             NULL,
-            REFERENCE
+            REFERENCE,
+            INT64,
+            INT64OID
         }
 
         internal SchemaType type;

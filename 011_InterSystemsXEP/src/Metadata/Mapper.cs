@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using InterSystems.XEP.Attributes;
 using InterSystems.XEP.Internal;
-using InterSystems.XEP.Object;
 using FieldInfo = System.Reflection.FieldInfo;
 
 namespace InterSystems.XEP.Metadata

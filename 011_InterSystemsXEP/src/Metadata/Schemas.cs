@@ -81,6 +81,15 @@ namespace InterSystems.XEP.Metadata
 		}
 
 		/// <summary>
+		/// Like GetPersistentSchema, but the server finds the schema by the class name; not cached.
+		/// </summary>
+		private PersistentSchema GetPersistentSchemaForClass(string className)
+		{
+			string json = persister.GetSchemaForClassJSON(className);
+			return Parse(Parser.Parse(json).topNode, AbstractMapper.MAPPER_TYPE_STATIC) as PersistentSchema;
+		}
+
+		/// <summary>
 		/// Primitive names are matched case-insensitively and return a fresh schema each call, so
 		/// they never touch the cache. A name containing '.' is treated as already qualified;
 		/// otherwise the default namespace is applied before the lookup.
@@ -695,7 +704,7 @@ namespace InterSystems.XEP.Metadata
 				}
 			}
 
-			IDictionary<string, AbstractFieldInfo> parsedFields = new Dictionary<string, AbstractFieldInfo>();
+			Dictionary<string, AbstractFieldInfo> parsedFields = new Dictionary<string, AbstractFieldInfo>();
 
 			if (mdi.links.ContainsKey("fields"))
 			{

@@ -13,6 +13,8 @@ using InterSystems.Data.IRISClient;
 using InterSystems.Data.IRISClient.ADO;
 using InterSystems.Data.IRISClient.ObjBind;
 using InterSystems.Data.IRISTypes;
+using IRISObject = InterSystems.Data.IRISTypes.IRISObject;
+using PropertyInfo = InterSystems.Data.IRISClient.ObjBind.MetaInfo.PropertyInfo;
 
 namespace InterSystems.Data.IRISClient.ObjBind
 {

@@ -23,6 +23,8 @@ namespace InterSystems.Data.IRISClient.ObjBind
 
     public bool GeneratedCodeAttribute = false;
 
+    public bool UseCF = false;
+
     internal bool UseRuntimeUpdate = false;
   }
 }

@@ -177,7 +177,7 @@ namespace InterSystems.Data.IRISClient.Gateway
                 className2 = className2.ToUpper();
             }
             xmlClass = this.classGenerator.createEmptyClass( className2 );
-            this.classGenerator.useProcedureBlock( xmlClass, useProcedureBlock: true );
+            this.classGenerator.useProcedureBlock( xmlClass, true );
             this.classGenerator.createParameter( xmlClass, "IMPORTTIMESTAMP", timestamp );
 
             if ( Gateway.systemClassLevel != 0 ) {
@@ -406,10 +406,10 @@ namespace InterSystems.Data.IRISClient.Gateway
                         }
                         else if ( type.Equals( "boolean" ) ) {
                             if ( value.Equals( "true" ) ) {
-                                this.classGenerator.createParameter( xmlClass, paramName, value: true );
+                                this.classGenerator.createParameter( xmlClass, paramName, true );
                             }
                             else {
-                                this.classGenerator.createParameter( xmlClass, paramName, value: false );
+                                this.classGenerator.createParameter( xmlClass, paramName, false );
                             }
                         }
                         else {

@@ -106,6 +106,17 @@ namespace InterSystems.Data.IRISClient.List
 		/// </summary>
 		/// <exclude/>
 		public const byte ITEM_OREF_UNICODE_58 = 252;
+
+		/// <summary>
+		/// Byte arrays and 8-bit strings share the ASCII item type; a lone zero byte in one is $C(0).
+		/// </summary>
+		internal const byte TYPE_BYTES = ITEM_ASCII;
+		internal const byte TYPE_ONE_BYTE = ITEM_ASCII;
+
+		/// <summary>
+		/// The undefined item (a lone byte 1), as opposed to an empty ASCII item.
+		/// </summary>
+		internal const byte TYPE_NULL = ITEM_UNDEF;
 		#endregion
 
 		#region DateTime Constants
@@ -2776,6 +2787,7 @@ namespace InterSystems.Data.IRISClient.List
                 case ITEM_POSNUM:
                 case ITEM_NEGNUM:
                 case ITEM_DOUBLE:
+                case ITEM_COMPACT_DOUBLE:
                     return ("%double");
                 case ITEM_ASCII:
                 case ITEM_UNICODE:

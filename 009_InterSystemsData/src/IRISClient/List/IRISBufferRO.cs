@@ -6,7 +6,7 @@ namespace InterSystems.Data.IRISClient.List
 	using System.IO;
 	using System.Text;
 	using System.Security.Principal;
-	using InterSystems.Data.Common;
+	using InterSystems.Data.IRISClient.Common;
 
 	/// <summary>
 	/// Buffer extension for argument list.

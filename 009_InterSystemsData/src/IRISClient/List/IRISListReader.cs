@@ -53,6 +53,12 @@ namespace InterSystems.Data.IRISClient.List
 			m_locale = List.GetLocale();
 		}
 
+		internal IRISListReader(ADO.IRISList List)
+		{
+			m_item = new ListItem(List.getBuffer(), List.Size());
+			m_locale = List.GetLocale();
+		}
+
         /// <summary>
         /// This constructor is used for inner-list (with memory share)
         /// </summary>

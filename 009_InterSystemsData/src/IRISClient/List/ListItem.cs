@@ -28,6 +28,8 @@ namespace InterSystems.Data.IRISClient.List
 			listBufferEnd = listEnd;
 		}
 
+		internal ListItem() { }
+
 		internal ListItem(byte[] inBuffer)
 		{
 			this.buffer = inBuffer;

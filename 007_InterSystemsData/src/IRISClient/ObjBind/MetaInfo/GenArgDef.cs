@@ -6,6 +6,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 {
 	using System;
 	using InterSystems.Data.IRISTypes;
+	using InterSystems.Data.IRISClient.List;
 
 	/// <summary>
 	/// Describes one method argument from server metadata, in either format.

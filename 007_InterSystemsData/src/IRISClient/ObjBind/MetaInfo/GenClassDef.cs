@@ -5,6 +5,7 @@
 namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 {
 	using System.Collections.Generic;
+	using InterSystems.Data.IRISClient.List;
 		
 	/// <summary>
 	/// Describes a whole class from server metadata, with its properties, methods, queries and

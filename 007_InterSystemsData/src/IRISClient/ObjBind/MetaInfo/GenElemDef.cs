@@ -1,6 +1,7 @@
 using System;
 
 using InterSystems.Data.IRISTypes;
+using InterSystems.Data.IRISClient.List;
 
 namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 {

@@ -7,6 +7,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 	using System;
 	using System.Collections.Generic;
 	using InterSystems.Data.IRISTypes;
+	using InterSystems.Data.IRISClient.List;
 
 	/// <summary>
 	/// Describes one method from server metadata, including its return type and its arguments

@@ -6,6 +6,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 {
 	using System;
 	using InterSystems.Data.IRISTypes;
+	using InterSystems.Data.IRISClient.List;
 	
 	/// <summary>
 	/// Describes one property read from the server's class metadata, in the older fixed-order list

@@ -7,6 +7,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 	using System;
 	using System.Collections.Generic;
 	using InterSystems.Data.IRISTypes;
+	using InterSystems.Data.IRISClient.List;
 
 	/// <summary>
 	/// Runtime layout of one property (slot, disk slot, swizzle state and checksum), used to map

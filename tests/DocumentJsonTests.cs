@@ -1,0 +1,48 @@
+using System.Text.Json;
+using InterSystems.Document;
+using Xunit;
+
+namespace InterSystems.Tests
+{
+    // JSONObject and JSONArray are written and read through their JsonConverter attributes.
+    public class DocumentJsonTests
+    {
+        [Fact]
+        public void JSONObjectRoundTripsThroughItsConverter()
+        {
+            var obj = new JSONObject()
+                .Put("name", "Ann")
+                .Put("age", 42)
+                .Put("ok", true)
+                .Put("inner", new JSONObject().Put("x", 1.5))
+                .Put("tags", new JSONArray().Add("a").Add(2));
+
+            string json = JsonSerializer.Serialize(obj);
+            Assert.Equal("{\"name\":\"Ann\",\"age\":42,\"ok\":true,\"inner\":{\"x\":1.5},\"tags\":[\"a\",2]}", json);
+
+            JSONObject back = JsonSerializer.Deserialize<JSONObject>(json);
+            Assert.Equal(5, back.Size());
+            Assert.Equal(42, back.GetInt32("age"));
+            Assert.Equal(json, JsonSerializer.Serialize(back));
+        }
+
+        [Fact]
+        public void JSONArrayRoundTripsThroughItsConverter()
+        {
+            var array = new JSONArray()
+                .Add("a")
+                .Add(2L)
+                .Add(false)
+                .Add(new JSONObject().Put("k", "v"))
+                .Add(new JSONArray().Add(1.25));
+
+            string json = JsonSerializer.Serialize(array);
+            Assert.Equal("[\"a\",2,false,{\"k\":\"v\"},[1.25]]", json);
+
+            JSONArray back = JsonSerializer.Deserialize<JSONArray>(json);
+            Assert.Equal(5, back.Size());
+            Assert.Equal(2L, back.GetInt64(1));
+            Assert.Equal(json, JsonSerializer.Serialize(back));
+        }
+    }
+}
