@@ -25,12 +25,21 @@ namespace Example
             switch (args[0])
             {
                 // each job's subcommand: one line here, its code in its own file
+                case "dialog": return Dialog.Run(server, port, ns, user, password);
+                case "connect": return Sql.Connect(cs);
+                case "sql": return Sql.Run(cs);
+                case "tx": return Sql.Transactions(cs);
+                case "adapter": return Sql.Adapter(cs);
+                case "schema": return Sql.Schema(cs);
+                case "stream": return Sql.Stream(cs);
+                case "native": return Native.Run(cs);
+                case "bindings": return Bindings.Run(cs);
                 default:
                     Console.WriteLine("unknown subcommand " + args[0]);
                     return 2;
             }
         }
 
-        private static readonly string[] Subcommands = { };
+        private static readonly string[] Subcommands = { "dialog", "connect", "sql", "tx", "adapter", "schema", "stream", "native", "bindings" };
     }
 }

@@ -16,6 +16,8 @@ namespace StandInServer
     {
         private static int Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "--gateway-client")
+                return GatewayClient.Run(args);
             int port;
             if (args.Length < 1 || !int.TryParse(args[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out port))
             {
@@ -23,6 +25,8 @@ namespace StandInServer
                 return 2;
             }
             Session.RegisterSql();
+            Session.RegisterNative();
+            Session.RegisterBindings();
 
             TcpListener listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();

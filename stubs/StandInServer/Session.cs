@@ -169,6 +169,13 @@ namespace StandInServer
             Message.Write(stream, req.Count, req.StatementId, error, body, length);
         }
 
+        /// <summary>Bytes written as they are, a header of their own included (a reply with data after its frame).</summary>
+        internal void WriteRaw(byte[] bytes, int length)
+        {
+            if (trace) Console.Error.WriteLine("[" + Job + "] -> unframed len=" + length + Hex(bytes, length));
+            stream.Write(bytes, 0, length);
+        }
+
         internal void ReplyError(Message req, int code, string message)
         {
             LastError = message ?? "";
@@ -179,6 +186,7 @@ namespace StandInServer
         private void OnClose()
         {
             CloseSql();
+            CloseNative();
         }
     }
 }

@@ -81,6 +81,7 @@ namespace StandInServer
             SqliteConnection c = new SqliteConnection(cs);
             c.Open();
             raw.sqlite3_exec(c.Handle, "PRAGMA read_uncommitted = 1");
+            raw.sqlite3_exec(c.Handle, InformationSchema.Replace("$NS", key.Replace("'", "''")));
             return c;
         }
 
@@ -88,17 +89,32 @@ namespace StandInServer
 
         private static readonly Regex qpar = new Regex(@":%qpar\((\d+)\)", RegexOptions.Compiled);
         private static readonly Regex schemaPrefix = new Regex("(?<![\\w\".])(\"" + DefaultSchema + "\"|" + DefaultSchema + ")\\s*\\.\\s*", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        /// <summary>
+        /// INFORMATION_SCHEMA.TABLES and .COLUMNS (which GetSchema's Columns reads in the native
+        /// metadata format), as views of each connection over SQLite's own catalog.
+        /// </summary>
+        private const string InformationSchema =
+            "CREATE TEMP VIEW IF NOT EXISTS \"INFORMATION_SCHEMA.TABLES\" AS SELECT '$NS' AS TABLE_CATALOG, '" + DefaultSchema + "' AS TABLE_SCHEMA, " +
+            "name AS TABLE_NAME, CASE type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE " +
+            "FROM main.sqlite_master WHERE type IN ('table','view') AND name NOT LIKE 'sqlite_%';" +
+            "CREATE TEMP VIEW IF NOT EXISTS \"INFORMATION_SCHEMA.COLUMNS\" AS SELECT '$NS' AS TABLE_CATALOG, '" + DefaultSchema + "' AS TABLE_SCHEMA, " +
+            "m.name AS TABLE_NAME, p.name AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION, p.dflt_value AS COLUMN_DEFAULT, " +
+            "CASE WHEN p.\"notnull\" = 0 AND p.pk = 0 THEN 'YES' ELSE 'NO' END AS IS_NULLABLE, p.type AS DATA_TYPE " +
+            "FROM main.sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table','view') AND m.name NOT LIKE 'sqlite_%'";
+        private static readonly Regex informationSchema = new Regex(@"(?<![\w"".])INFORMATION_SCHEMA\s*\.\s*(\w+)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
         private static readonly Regex startTx = new Regex(@"^\s*START\s+TRANSACTION\b.*$", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex top = new Regex(@"^(\s*SELECT\s+(?:DISTINCT\s+)?)TOP\s+(\?\d+|\d+|\(\s*\?\d+\s*\)|\(\s*\d+\s*\))\s+", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         /// <summary>
         /// The few rewrites SQLite needs of what the client sends: its parameter markers become
-        /// numbered markers, the default schema name is dropped, and a leading TOP n becomes LIMIT.
+        /// numbered markers, the default schema name is dropped, a leading TOP n becomes LIMIT, and
+        /// INFORMATION_SCHEMA.X names the view "INFORMATION_SCHEMA.X".
         /// </summary>
         internal static string Translate(string sql)
         {
             string s = qpar.Replace(sql, "?$1");
             s = startTx.Replace(s, "BEGIN");
+            s = informationSchema.Replace(s, "\"INFORMATION_SCHEMA.$1\"");
             s = schemaPrefix.Replace(s, "");
             Match m = top.Match(s);
             if (m.Success)

@@ -27,6 +27,7 @@ namespace StandInServer
     {
         internal bool Binary;
         internal List<byte> Bytes = new List<byte>();   // binary content, or UTF-8 of the text
+        internal long Position;                         // where the next read starts (characters for text)
     }
 
     internal sealed partial class Session
@@ -477,22 +478,27 @@ namespace StandInServer
         }
 
         /// <summary>
-        /// READ_STREAM_ODBC: the reply body starts with the total length as a list item, the raw
-        /// data follows; the client reads it as a byte stream.
+        /// READ_STREAM_ODBC: the handle, the length wanted, and (protocol 49 on) 1 when the read
+        /// starts again for a new row. The next part goes back, from where the last read of the
+        /// handle stopped: the reply body starts with the total length as a list item (bytes, or
+        /// characters for text: the client compares it with the length of the string it got),
+        /// the raw data follows; the client reads it as a byte stream.
         /// </summary>
         private void ReadStream(Message m, ListReader b)
         {
             StreamData sd = StreamOf(b.Next());
             int wanted = b.NextInt();
+            bool newRow = !b.AtEnd && b.NextInt() == 1;
             byte[] data = sd == null ? new byte[0] : sd.Bytes.ToArray();
-            int n = data.Length;
-            if (wanted >= 0 && wanted < n)
-            {
-                if (sd.Binary) n = wanted;
-                else n = Encoding.UTF8.GetByteCount(Encoding.UTF8.GetString(data).Substring(0, wanted));
-            }
-            ListWriter w = new ListWriter().Set((long)data.Length);
-            w.Raw(data, 0, n);
+            string text = sd == null || sd.Binary ? null : Encoding.UTF8.GetString(data);
+            long total = text == null ? data.Length : text.Length;
+            if (sd != null && newRow) sd.Position = 0;
+            int from = sd == null ? 0 : (int)Math.Min(sd.Position, total);
+            int count = (int)(wanted >= 0 ? Math.Min(wanted, total - from) : total - from);
+            if (sd != null) sd.Position = from + count;
+            if (text != null) data = Encoding.UTF8.GetBytes(text.Substring(from, count));
+            ListWriter w = new ListWriter().Set(total);
+            w.Raw(data, text != null ? 0 : from, text != null ? data.Length : count);
             ReplyRaw(m, w.Buffer, w.Length);
         }
 

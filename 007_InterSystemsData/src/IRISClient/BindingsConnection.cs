@@ -2675,7 +2675,7 @@ namespace InterSystems.Data.IRISClient
             if (errors.Count > 0)
                 return;
 
-            string separator = "\\";
+            string separator = Path.DirectorySeparatorChar.ToString();
             if (!dirPath.EndsWith(separator))
                 dirPath += separator;
 

@@ -553,26 +553,36 @@ namespace InterSystems.Data.IRISClient
 			{
 				int[] lenOffset = new int[2];
 
+				// A node larger than the buffer: grow it until the whole node fits.
+				if (offset == BUFFER_LEN)
+				{
+					BUFFER_LEN *= 2;
+					Array.Resize(ref nextBytes, BUFFER_LEN);
+					Array.Resize(ref previousBytes, BUFFER_LEN);
+				}
 				Array.Copy(previousBytes, nextBytes, offset);
 				int newOffset = read(nextBytes, offset, BUFFER_LEN - offset);
 				if (logFile != null)
 					logFile.dump(nextBytes, 0, newOffset, 0, null);
 				totalLength += newOffset;
+				// The bytes held: those carried over from the last read and those just read.
+				int end = offset + newOffset;
 				offset = 0;
 				bool partialNodeRead = false;
 				while (!partialNodeRead)
 				{
+					// Too few bytes for the ending sequence or the node's length: carry them to the next read.
+					if (end - offset < 2 || (nextBytes[offset] == 0 && end - offset < 7))
+					{
+						partialNodeRead = true;
+						Array.Copy(nextBytes, offset, previousBytes, 0, end - offset);
+						offset = end - offset;
+						break;
+					}
 					if (isEndingSequenceSYSIO(nextBytes, offset + 2))
 					{
 						// There should be exactly 2 bytes counting the ending sequence.
 						nodesRemaining = false;
-						break;
-					}
-					if (offset + 6 >= BUFFER_LEN)
-					{
-						partialNodeRead = true;
-						Array.Copy(nextBytes, offset, previousBytes, 0, BUFFER_LEN - offset);
-						offset = BUFFER_LEN - offset;
 						break;
 					}
 					DBList.GetDataLengthAndOffset(nextBytes, offset, lenOffset);
@@ -580,27 +590,22 @@ namespace InterSystems.Data.IRISClient
 					int dataLengthBytes = lenOffset[0];
 					int dataOffsetBytes = lenOffset[1];
 
-					if (dataLengthBytes + dataOffsetBytes >= BUFFER_LEN)
+					if (offset + dataLengthBytes + dataOffsetBytes > end)
 					{
+						// The node is not all here yet.
 						partialNodeRead = true;
-						Array.Copy(nextBytes, previousBytes, BUFFER_LEN - offset);
-						offset = BUFFER_LEN - offset - 1;
+						Array.Copy(nextBytes, offset, previousBytes, 0, end - offset);
+						offset = end - offset;
 					}
-					else if (dataLengthBytes + dataOffsetBytes < BUFFER_LEN)
+					else
 					{
 						int newListOffset = offset + dataLengthBytes + dataOffsetBytes; 
 						byte[] newList = new byte[dataLengthBytes + dataOffsetBytes];
 
 						Array.Copy(nextBytes, offset, newList, 0, dataLengthBytes + dataOffsetBytes);
-						IRISListReader lr = new IRISListReader(new ListItem(newList, newListOffset), EncodeUtil.GetSrvEncoding(connection.ConnectionInfo.serverLocaleString));
+						IRISListReader lr = new IRISListReader(new ListItem(newList), EncodeUtil.GetSrvEncoding(connection.ConnectionInfo.serverLocaleString));
 						listReaders.Add(lr);
-						if (offset >= BUFFER_LEN - 1)
-						{
-							partialNodeRead = true;
-							offset = 0;
-						}
-						else
-							offset = newListOffset;
+						offset = newListOffset;
 					}
 				}
 			}

@@ -541,7 +541,7 @@ namespace InterSystems.Data.IRISClient.ObjBind
 
           // For object properties the cached index is one greater than the dictionary key, so the
           // key is ii - 1.
-          if ( propDef.Prop.TypeId == ClientTypeId.tVoid )
+          if ( propDef.Prop.TypeId == ClientTypeId.tObject )
           {
             --ii;
           }
@@ -1888,9 +1888,9 @@ namespace InterSystems.Data.IRISClient.ObjBind
       ClientObjTypeId objTypeId = elem.ObjTypeId;
       ClientTypeId colnTypeId = elem.ColnElemTypeId;
 
-      // Any primitive type id resolves through the table; only tVoid falls through to the object
+      // Any primitive type id resolves through the table; only tObject falls through to the object
       // and collection rules below.
-      if ( typeId != ClientTypeId.tVoid )
+      if ( typeId != ClientTypeId.tObject )
       {
         return TypeGraphTable[ ( int )typeId ];
       }
@@ -2422,7 +2422,7 @@ namespace InterSystems.Data.IRISClient.ObjBind
     {
       // Object values pass the connection and their client type so the runtime can marshal them;
       // when no type is known a null literal is passed.
-      if ( typeId == ClientTypeId.tVoid )
+      if ( typeId == ClientTypeId.tObject )
       {
         CodeExpression ta;
 
@@ -2572,7 +2572,7 @@ namespace InterSystems.Data.IRISClient.ObjBind
 
       // Data-type collections pass their collection kind and element type id instead of a CLR
       // type.
-      if ( elem.TypeId == ClientTypeId.tVoid &&
+      if ( elem.TypeId == ClientTypeId.tObject &&
         ( elem.ObjTypeId == ClientObjTypeId.tListOfDT ||
         elem.ObjTypeId == ClientObjTypeId.tArrayOfDT ) )
       {
@@ -2581,7 +2581,7 @@ namespace InterSystems.Data.IRISClient.ObjBind
         args[ 1 ] = GetClientObjTypeIdExpr( elem.ObjTypeId );
         args[ 2 ] = GetClientTypeIdExpr( elem.ColnElemTypeId );
       }
-      else if ( elem.TypeId == ClientTypeId.tVoid )
+      else if ( elem.TypeId == ClientTypeId.tObject )
       {
         CodeTypeReference ctr = GetTypeGraph( elem );
 
@@ -2652,7 +2652,7 @@ namespace InterSystems.Data.IRISClient.ObjBind
     {
       // Only object values need the cast to the declared proxy type; primitive wrappers already
       // expose the right client type.
-      if ( elemDef.TypeId == ClientTypeId.tVoid )
+      if ( elemDef.TypeId == ClientTypeId.tObject )
       {
         val = new CodeCastExpression( retTypeRef, val );
       }
@@ -2884,7 +2884,7 @@ namespace InterSystems.Data.IRISClient.ObjBind
       ClientObjTypeId objTypeId = elemDef.ObjTypeId;
       ClientTypeId colnId = elemDef.ColnElemTypeId;
 
-      if ( typeId == ClientTypeId.tVoid )
+      if ( typeId == ClientTypeId.tObject )
       {
         switch ( objTypeId )
         {

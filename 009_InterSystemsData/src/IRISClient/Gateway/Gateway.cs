@@ -120,6 +120,7 @@ namespace InterSystems.Data.IRISClient.Gateway
 			}
 			
 			connection.IsGateway = true;
+			connection.ConnectionInfo.protocolVersion = IRISADOConnection.PROTOCOL_VERSION;
 			connection.Open();
 			if(hash!=null)
 			{
@@ -173,6 +174,7 @@ namespace InterSystems.Data.IRISClient.Gateway
 			activeThreadStatus[threadId] = true;
 			try
 			{
+				connection.inConnMessage.wire = inStream.wire;
 				processMessage(((inStream.wire.Header.Error & 0xff00) >> 8) - 48, false);
 			}
 			finally
@@ -249,6 +251,7 @@ namespace InterSystems.Data.IRISClient.Gateway
 				return;
 			}
 			int x;
+			connection.SetGateway(this);
 			lock(this)
 			{
 				try 
@@ -262,7 +265,7 @@ namespace InterSystems.Data.IRISClient.Gateway
 						catch (System.Exception e) 
 						{
 							String eMessage = e.Message;
-							if (eMessage.Equals("Server closed communication device") || eMessage.Equals("Communication error: Server closed communication device") || eMessage.Equals("Connection reset"))
+							if (eMessage.Equals("Server closed communication device") || eMessage.StartsWith("Communication error: Server closed communication device") || eMessage.Equals("Connection reset"))
 								return;
 							throw new GatewayException(e.Message);
 						}
@@ -2101,6 +2104,10 @@ namespace InterSystems.Data.IRISClient.Gateway
 				else if(type.IsEnum)
 				{
 					return type.GetField(oref).GetValue(null);
+				}
+				else if(type == typeof(ADO.IRISObject) && oref != null)
+				{
+					return connection.registry_map_oref_to_object(oref);
 				}
 				else
 				{

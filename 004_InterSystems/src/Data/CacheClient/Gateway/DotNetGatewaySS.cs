@@ -1,4 +1,4 @@
-namespace InterSystems.Data.CacheClient.Gateway
+namespace InterSystems.Data.IRISClient.Gateway
 {
 	using System;
 	using System.Net;

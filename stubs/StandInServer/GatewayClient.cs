@@ -1,0 +1,500 @@
+// Stand-in for the database server, not the project's code.
+// Client mode: the host's part towards the gateway (004 DotNetGatewaySS). The database server
+// connects to the gateway's port and sends it requests coded as the library's Gateway/Gateway.cs
+// reads them: 'Y0' connect, 'YP' add an assembly to the class path, 'Y3' construct, 'Y1' call a
+// method (or get/set a field or property), 'Y4' disconnect. A request the host sends carries an
+// even count (InStream.isHeaderInitiatedFromIRIS). While it waits for an answer, the host serves
+// what the gateway sends back on the same connection: 'Y9' (a .NET object wants a server oref) and
+// the native API's calls (ADO/IRIS.cs, type 0xC240 + opcode, answered with 0xCA00 + code) that PEX
+// hosts make on their server-side host objects; a request the host sends while the gateway waits
+// for native call n carries the even number above n.
+// It also drives PEX hosts as a production does: OnInit, OnProcessInput, OnRequest, OnResponse,
+// OnComplete, OnMessage, the SendRequestSync/Async calls between them, OnTearDown.
+//
+// Start: dotnet StandInServer.dll --gateway-client <port> <script file | command ...>
+// Commands, one a line of the script file or one an argument ("..." quotes a word):
+//   load <assembly>                  add the assembly to the gateway's class path
+//   new <class> [args]               construct; later calls go to this object
+//   call <method> [args]             call an instance method of that object
+//   static <class> <method> [args]   call a static method
+//   get <member> / set <member> <value>   a field or property of that object
+//   service|process|operation <name> <class>   create a PEX host, give it its handles, OnInit;
+//                                    get/set then go to it
+//   input <service> <value>          the service's OnProcessInput, as its inbound adapter would
+//   teardown                         OnTearDown of every PEX host
+// An argument that reads as an integer goes as an integer, "null" as null, anything else as a string.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+
+namespace StandInServer
+{
+    internal sealed class GatewayClient
+    {
+        private const int ProtocolLevel = 69;                  // as the stand-in's handshake offers
+        private const int NativeBase = 0xC240, NativeErrorBase = 0xCA00;
+        private const int ValueClassMethod = 11, VoidClassMethod = 12, ValueMethod = 27, VoidMethod = 28;
+
+        /// <summary>A PEX host: the .NET object in the gateway and the server-side object standing for it.</summary>
+        private sealed class Host
+        {
+            internal string Name, Kind, NetOref, HostOref;
+            internal readonly Dictionary<string, string> Persistent = new Dictionary<string, string>();
+            internal readonly Queue<object[]> Async = new Queue<object[]>();   // target, request, responseRequired, completionKey
+            internal bool Replied;
+            internal object Reply;
+        }
+
+        /// <summary>The gateway's error answer ('Y5').</summary>
+        private sealed class GatewayError : Exception
+        {
+            internal GatewayError(string message) : base(message) { }
+        }
+
+        private static readonly object Undefined = new object();
+
+        private readonly Stream stream;
+        private readonly Stack<int> nativeCalls = new Stack<int>();
+        private readonly Dictionary<string, Host> hosts = new Dictionary<string, Host>();
+        private readonly List<Host> hostOrder = new List<Host>();
+        private int nextOref = 1;
+        private string current;
+        private string indent = "";
+
+        private GatewayClient(Stream s)
+        {
+            stream = s;
+        }
+
+        internal static int Run(string[] args)
+        {
+            int port;
+            if (args.Length < 3 || !int.TryParse(args[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out port))
+            {
+                Console.Error.WriteLine("usage: dotnet StandInServer.dll --gateway-client <port> <script file | command ...>");
+                return 2;
+            }
+            IEnumerable<string> lines = args.Length == 3 && File.Exists(args[2]) ? File.ReadAllLines(args[2]) : args.Skip(2);
+            try
+            {
+                using (TcpClient c = new TcpClient())
+                {
+                    c.NoDelay = true;
+                    c.Connect("127.0.0.1", port);
+                    GatewayClient g = new GatewayClient(c.GetStream());
+                    g.Connect();
+                    foreach (string line in lines)
+                    {
+                        List<string> words = Words(line);
+                        if (words.Count == 0 || words[0].StartsWith("#", StringComparison.Ordinal))
+                            continue;
+                        try
+                        {
+                            g.Execute(words);
+                        }
+                        catch (Exception e) when (e is GatewayError || e is NativeError)
+                        {
+                            Console.WriteLine(line.Trim() + " -> error: " + e.Message);
+                        }
+                    }
+                    g.Disconnect();
+                }
+                return 0;
+            }
+            catch (Exception e) when (e is IOException || e is SocketException || e is InvalidOperationException)
+            {
+                Console.Error.WriteLine("gateway client: " + e.Message);
+                return 1;
+            }
+        }
+
+        private static List<string> Words(string line)
+        {
+            List<string> r = new List<string>();
+            StringBuilder w = null;
+            bool quoted = false;
+            foreach (char ch in line)
+            {
+                if (ch == '"') { quoted = !quoted; if (w == null) w = new StringBuilder(); continue; }
+                if (char.IsWhiteSpace(ch) && !quoted) { if (w != null) r.Add(w.ToString()); w = null; continue; }
+                if (w == null) w = new StringBuilder();
+                w.Append(ch);
+            }
+            if (w != null) r.Add(w.ToString());
+            return r;
+        }
+
+        private void Execute(List<string> w)
+        {
+            string[] rest = w.Skip(1).ToArray();
+            switch (w[0])
+            {
+                case "load":
+                    {
+                        string path = Path.GetFullPath(rest[0]);
+                        Request("YP", new ListWriter().Set(1).Set(path));
+                        Console.WriteLine("load " + rest[0] + " -> ok");
+                        break;
+                    }
+                case "new":
+                    current = Construct(rest[0], rest.Skip(1).ToArray());
+                    Console.WriteLine("new " + string.Join(" ", rest) + " -> " + current);
+                    break;
+                case "call":
+                    Console.WriteLine("call " + string.Join(" ", rest) + " -> " + Show(Call(current, rest[0], Values(rest.Skip(1)))));
+                    break;
+                case "static":
+                    Console.WriteLine("static " + string.Join(" ", rest) + " -> " + Show(Call(rest[0], rest[1], Values(rest.Skip(2)))));
+                    break;
+                case "get":
+                    {
+                        List<object> items = Items(Request("Y1", new ListWriter().Set(0).Set(current).Set("get" + rest[0])));
+                        Console.WriteLine("get " + rest[0] + " -> " + Show(items.Count > 1 ? items[1] : null));
+                        break;
+                    }
+                case "set":
+                    {
+                        ListWriter b = new ListWriter().Set(0).Set(current).Set("set" + rest[0]);
+                        b.SetValue(Value(rest[1]));
+                        Request("Y1", b);
+                        Console.WriteLine("set " + rest[0] + " " + rest[1] + " -> ok");
+                        break;
+                    }
+                case "service":
+                case "process":
+                case "operation":
+                    AddHost(w[0], rest[0], rest[1]);
+                    break;
+                case "input":
+                    {
+                        Host h = HostNamed(rest[0]);
+                        Console.WriteLine("input " + rest[0] + " " + rest[1]);
+                        indent = "  ";
+                        object r;
+                        try
+                        {
+                            r = Call(h.NetOref, "OnProcessInput", rest[1]);
+                            FlushAsync(h);
+                        }
+                        finally
+                        {
+                            indent = "";
+                        }
+                        Console.WriteLine("input " + rest[0] + " -> " + Show(r));
+                        break;
+                    }
+                case "teardown":
+                    foreach (Host h in hostOrder)
+                    {
+                        Call(h.NetOref, "_dispatchOnTearDown", h.HostOref);
+                        Console.WriteLine(h.Kind + " " + h.Name + ": OnTearDown done");
+                    }
+                    break;
+                default:
+                    throw new GatewayError("unknown command " + w[0]);
+            }
+        }
+
+        // ---------------------------------------------------------------- requests to the gateway
+
+        private void Connect()
+        {
+            ListWriter b = new ListWriter()
+                .Set(0)                                   // gateway protocol version
+                .Set(1)                                   // a Unicode server
+                .Set("LATIN1")                            // the server's locale
+                .Set(Environment.ProcessId.ToString(CultureInfo.InvariantCulture))   // the server's job
+                .Set("USER")                              // namespace
+                .Set(0)                                   // no assemblies in the class path yet
+                .Set(false)                               // output redirection stays on
+                .Set(false)
+                .Set(ProtocolLevel);
+            List<object> items = Items(Request("Y0", b));
+            Console.WriteLine("connect -> gateway protocol " + Show(items[0]) + ", protocol " + Show(items[1]));
+        }
+
+        private void Disconnect()
+        {
+            Request("Y4", new ListWriter());
+            Console.WriteLine("disconnect -> ok");
+        }
+
+        private string NewOref(string className)
+        {
+            return (nextOref++).ToString(CultureInfo.InvariantCulture) + "@" + className;
+        }
+
+        /// <summary>'Y3': the constructor's arguments go with their server types, as for an overloaded call.</summary>
+        private string Construct(string className, string[] args)
+        {
+            string oref = NewOref(className);
+            ListWriter b = new ListWriter().Set(0).Set(oref).Set(className).Set(args.Length);
+            foreach (object v in Values(args))
+            {
+                b.Set(v is long ? "%Integer" : "%String");
+                b.SetValue(v);
+            }
+            Request("Y3", b);
+            return oref;
+        }
+
+        /// <summary>'Y1' with the gateway reading each argument by the method's own parameter types (-1).</summary>
+        private object Call(string oref, string method, params object[] args)
+        {
+            ListWriter b = new ListWriter().Set(0).Set(oref).Set(method).Set(-1);
+            foreach (object v in args) b.SetValue(v);
+            List<object> items = Items(Request("Y1", b));
+            // the return value (type, value), one item per argument, then standard output and error
+            int returned = items.Count - args.Length - 2;
+            object output = items.Count >= 2 ? items[items.Count - 2] : Undefined;
+            if (output is string && ((string)output).Length > 0)
+                foreach (string l in ((string)output).TrimEnd('\n', '\r').Split('\n'))
+                    Console.WriteLine(indent + "  (output) " + l.TrimEnd('\r'));
+            return returned >= 2 ? items[1] : Undefined;
+        }
+
+        /// <summary>Sends a request and answers the gateway's own requests until its answer comes.</summary>
+        private Message Request(string type, ListWriter body)
+        {
+            int count = 0;
+            if (nativeCalls.Count > 0)
+                count = nativeCalls.Peek() % 2 == 1 ? nativeCalls.Peek() + 1 : nativeCalls.Peek() + 2;
+            Message.Write(stream, count, 0, type[0] | (type[1] << 8), body.Buffer, body.Length);
+            while (true)
+            {
+                Message m = Message.Read(stream);
+                if (m == null)
+                    throw new IOException("the gateway closed the connection");
+                if (m.Type == "Y9")
+                    ServeObjectCreated(m);
+                else if (m.Type0 != (byte)'Y')
+                    ServeNative(m);
+                else if (m.Type == "Y5")
+                    throw new GatewayError(ErrorText(new ListReader(m.Body).NextString()));
+                else
+                    return m;
+            }
+        }
+
+        private static List<object> Items(Message m)
+        {
+            List<object> r = new List<object>();
+            ListReader lr = new ListReader(m.Body);
+            while (!lr.AtEnd)
+            {
+                Item it = lr.Next();
+                r.Add(it.IsUndefined ? Undefined : it.Value());
+            }
+            return r;
+        }
+
+        // ---------------------------------------------------------------- the gateway's requests
+
+        /// <summary>'Y9': count, class name; answered with that many new orefs.</summary>
+        private void ServeObjectCreated(Message m)
+        {
+            ListReader b = new ListReader(m.Body);
+            int n = b.NextInt();
+            string cls = b.NextString();
+            ListWriter w = new ListWriter();
+            for (int i = 0; i < n; i++) w.Set(NewOref(cls));
+            Message.Write(stream, 0, 0, 'Y' | ('9' << 8), w.Buffer, w.Length);
+        }
+
+        /// <summary>A native API call from a PEX host on its server-side object, or a class method.</summary>
+        private void ServeNative(Message m)
+        {
+            int opcode = (m.Type0 | (m.Type1 << 8)) - NativeBase;
+            ListReader b = new ListReader(m.Body);
+            string target = b.NextString();
+            string method = b.NextString();
+            int argc = b.NextInt();
+            object[] args = new object[argc];
+            for (int i = 0; i < argc; i++)
+            {
+                Item it = b.Next();
+                args[i] = it.IsNull ? null : it.Value();
+            }
+            nativeCalls.Push(m.Count);
+            ListWriter w = new ListWriter();
+            int code = 0;
+            try
+            {
+                object result;
+                if (opcode == ValueMethod || opcode == VoidMethod)
+                    result = HostMethod(target, method, args);
+                else if (opcode == ValueClassMethod || opcode == VoidClassMethod)
+                    result = ClassMethod(target, method, args);
+                else
+                    throw new NativeError(NativeError.Command, "<COMMAND> opcode " + opcode + " is not served to a gateway");
+                if (opcode == ValueMethod || opcode == ValueClassMethod)
+                    w.SetValue(result);
+            }
+            catch (NativeError e)
+            {
+                code = e.Code;
+                w = new ListWriter().Set(e.Message);
+            }
+            catch (GatewayError e)
+            {
+                code = NativeError.General;
+                w = new ListWriter().Set("<ERROR> " + e.Message);
+            }
+            finally
+            {
+                nativeCalls.Pop();
+            }
+            Message.Write(stream, m.Count, m.StatementId, NativeErrorBase + code, w.Buffer, w.Length);
+        }
+
+        private object HostMethod(string oref, string method, object[] args)
+        {
+            Host h = hostOrder.FirstOrDefault(x => x.HostOref == oref);
+            if (h == null)
+                throw new NativeError(NativeError.InvalidOref, "<INVALID OREF> " + oref);
+            switch (method)
+            {
+                case "dispatchSendRequestSync":              // target, request, timeout, description
+                    {
+                        Console.WriteLine(indent + h.Name + ": SendRequestSync " + args[0] + " " + args[1]);
+                        string saved = indent;
+                        indent += "  ";
+                        object r = Deliver(Convert.ToString(args[0], CultureInfo.InvariantCulture), args[1]);
+                        indent = saved;
+                        Console.WriteLine(indent + h.Name + ": <- " + Show(r));
+                        return r;
+                    }
+                case "dispatchSendRequestAsync":             // target, request, [responseRequired, completionKey,] description
+                    {
+                        bool required = h.Kind == "process" && Convert.ToInt64(args[2] ?? 0L, CultureInfo.InvariantCulture) != 0;
+                        string key = h.Kind == "process" ? (string)args[3] : null;
+                        Console.WriteLine(indent + h.Name + ": SendRequestAsync " + args[0] + " " + args[1] + (key != null ? " key " + key : ""));
+                        h.Async.Enqueue(new object[] { Convert.ToString(args[0], CultureInfo.InvariantCulture), args[1], required, key });
+                        return null;
+                    }
+                case "dispatchReply":
+                    Console.WriteLine(indent + h.Name + ": Reply " + Show(args[0]));
+                    h.Replied = true;
+                    h.Reply = args[0];
+                    return null;
+                case "setPersistentProperty":
+                    h.Persistent[(string)args[0]] = Convert.ToString(args[1], CultureInfo.InvariantCulture);
+                    return null;
+                case "getPersistentProperty":
+                    {
+                        string v;
+                        return h.Persistent.TryGetValue((string)args[0], out v) ? v : null;
+                    }
+                default:
+                    throw new NativeError(NativeError.NoMethod, "<METHOD DOES NOT EXIST> " + method + " of " + oref);
+            }
+        }
+
+        private object ClassMethod(string cls, string method, object[] args)
+        {
+            if (cls == "Ens.Util.Log" && method.StartsWith("Log", StringComparison.Ordinal))
+            {
+                Console.WriteLine(indent + "log " + method.Substring(3) + " " + args[0] + "." + args[1] + ": " + args[2]);
+                return null;
+            }
+            if (cls == "%Net.Remote.Gateway" && method == "%ReleaseObjects")
+                return args[0];                      // every oref the gateway lets go is released
+            throw new NativeError(NativeError.NoClass, "<CLASS DOES NOT EXIST> " + cls + "." + method);
+        }
+
+        // ---------------------------------------------------------------- the production
+
+        private void AddHost(string kind, string name, string cls)
+        {
+            Host h = new Host { Name = name, Kind = kind };
+            h.NetOref = Construct(cls, new string[0]);
+            h.HostOref = NewOref("EnsLib.PEX.Business" + char.ToUpperInvariant(kind[0]) + kind.Substring(1));
+            hosts[name] = h;
+            hostOrder.Add(h);
+            Call(h.NetOref, "_setIrisHandles", h.HostOref, null);
+            Call(h.NetOref, "_dispatchOnInit", h.HostOref);
+            current = h.NetOref;
+            Console.WriteLine(kind + " " + name + " (" + cls + "): created " + h.NetOref + ", OnInit done");
+        }
+
+        private Host HostNamed(string name)
+        {
+            Host h;
+            if (!hosts.TryGetValue(name, out h))
+                throw new NativeError(NativeError.General, "<ERROR> no host named " + name + " in the production");
+            return h;
+        }
+
+        /// <summary>Hands a request to the target host and returns its response.</summary>
+        private object Deliver(string target, object request)
+        {
+            Host h = HostNamed(target);
+            if (h.Kind == "operation")
+            {
+                object r = Call(h.NetOref, "_dispatchOnMessage", request);
+                FlushAsync(h);
+                return r == Undefined ? null : r;
+            }
+            if (h.Kind != "process")
+                throw new NativeError(NativeError.General, "<ERROR> " + target + " is a business service, which takes no requests");
+            h.Replied = false;
+            object response = Call(h.NetOref, "_dispatchOnRequest", h.HostOref, request);
+            while (h.Async.Count > 0)
+            {
+                object[] p = h.Async.Dequeue();
+                object callResponse = Deliver((string)p[0], p[1]);
+                if ((bool)p[2])
+                {
+                    object r = Call(h.NetOref, "_dispatchOnResponse", h.HostOref, request, response, p[1], callResponse, p[3]);
+                    if (r != null) response = r;
+                }
+            }
+            object done = Call(h.NetOref, "_dispatchOnComplete", h.HostOref, request, response);
+            if (done != null) response = done;
+            return h.Replied ? h.Reply : response;
+        }
+
+        /// <summary>A service's or operation's SendRequestAsync: delivered once its call is over; no response goes back.</summary>
+        private void FlushAsync(Host h)
+        {
+            while (h.Kind != "process" && h.Async.Count > 0)
+            {
+                object[] p = h.Async.Dequeue();
+                Deliver((string)p[0], p[1]);
+            }
+        }
+
+        // ---------------------------------------------------------------- values
+
+        private static object Value(string s)
+        {
+            long l;
+            if (s == "null") return null;
+            if (long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out l)) return l;
+            return s;
+        }
+
+        private static object[] Values(IEnumerable<string> words)
+        {
+            return words.Select(Value).ToArray();
+        }
+
+        private static string Show(object v)
+        {
+            if (v == Undefined) return "(void)";
+            if (v == null) return "null";
+            return Convert.ToString(v, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>The error's text without its stack traces: the message, then any inner exception's.</summary>
+        private static string ErrorText(string s)
+        {
+            if (s == null) return "";
+            return string.Join(" | ", s.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("at ", StringComparison.Ordinal)));
+        }
+    }
+}

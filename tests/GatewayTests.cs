@@ -1,0 +1,138 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Example;
+using InterSystems.Data.IRISClient.Gateway;
+using InterSystems.EnsLib.PEX;
+using Xunit;
+
+namespace InterSystems.Tests
+{
+    /// <summary>
+    /// 004 and PEX: the gateway (DotNetGatewaySS.exe, from this bin, under mono) on a free port,
+    /// driven by the stand-in server's client mode as the database server would drive it.
+    /// </summary>
+    public class GatewayTests : IDisposable
+    {
+        private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        private readonly Process gateway;
+        private readonly int port;
+
+        public GatewayTests()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            gateway = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "DotNetGatewaySS.exe") + "\" " + port + " 127.0.0.1 \"" + Path.Combine(Path.GetTempPath(), "gateway-test.log") + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            });
+            string line;
+            while ((line = gateway.StandardOutput.ReadLine()) != null && !line.StartsWith("Listening on")) { }
+            Assert.Equal("Listening on IP:Port - 127.0.0.1:" + port, line);
+        }
+
+        public void Dispose()
+        {
+            try { gateway.Kill(); } catch (InvalidOperationException) { }
+            gateway.Dispose();
+        }
+
+        /// <summary>Runs the stand-in server's client mode against the gateway; its output lines.</summary>
+        private string[] Host(params string[] commands)
+        {
+            // tests/bin[.SLOT]/Debug/net48/ -> stubs/StandInServer/bin[.SLOT]/Debug/net10.0/
+            string testDir = Bin.TrimEnd('/');
+            string bin = Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(testDir)));
+            string dll = Path.Combine(Path.GetFullPath(Path.Combine(testDir, "../../../..")), "stubs/StandInServer", bin, "Debug/net10.0/StandInServer.dll");
+            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" --gateway-client " + port + " " + string.Join(" ", commands.Select(c => "\"" + c + "\"")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            };
+            using (Process p = Process.Start(psi))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(60000));
+                Assert.Equal(0, p.ExitCode);
+                return output.Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
+            }
+        }
+
+        [Fact]
+        public void GatewayServesTheHostsRequests()
+        {
+            string[] lines = Host("load " + Path.Combine(Bin, "Example.exe"), "new Example.GatewayCounter", "call Add 2 3",
+                "static Example.GatewayCounter Twice ab", "set Name gw", "get Name", "get Total",
+                "new No.Such.Class", "call Divide 1 0", "call Add 1 1");
+            Assert.Equal(new[]
+            {
+                "connect -> gateway protocol 0, protocol 69",
+                "new Example.GatewayCounter -> 1@Example.GatewayCounter",
+                "  (output) counter: total 5",
+                "call Add 2 3 -> 5",
+                "static Example.GatewayCounter Twice ab -> abab",
+                "set Name gw -> ok",
+                "get Name -> gw",
+                "get Total -> 5",
+                "new No.Such.Class -> error: Class not found: No.Such+Class",
+                "call Divide 1 0 -> error: Error caught by Gateway.executeInstanceMethod | Attempted to divide by zero.",
+                "  (output) gw: total 7",
+                "call Add 1 1 -> 7",
+                "disconnect -> ok",
+            }, lines.Where(l => !l.StartsWith("load ") && l.Length > 0));
+        }
+
+        [Fact]
+        public void PexHostsRunAsTheProductionDrivesThem()
+        {
+            string[] lines = Host("load " + Path.Combine(Bin, "Example.exe"), "operation Operation Example.PexOperation",
+                "process Process Example.PexProcess", "service Service Example.PexService", "input Service hello", "teardown");
+            Assert.Contains("log Info PexService.OnInit: sending to Process", lines);
+            Assert.Contains("  Service: SendRequestSync Process Example.PexRequest:{\"Text\":\"hello\"}", lines);
+            Assert.Contains("    Process: SendRequestAsync Operation Example.PexRequest:{\"Text\":\"hello\"} key request 1", lines);
+            Assert.Contains("      (output) operation: hello", lines);
+            Assert.Contains("    Process: Reply Example.PexResponse:{\"Text\":\"HELLO [request 1]\",\"Length\":5}", lines);
+            Assert.Contains("input Service -> HELLO [request 1] (5)", lines);
+            Assert.Contains("log Info PexProcess.OnTearDown: 1 requests", lines);
+            Assert.Contains("service Service: OnTearDown done", lines);
+        }
+
+        [Fact]
+        public void HostsErrorInACallbackComesBackAndTheGatewayServesOn()
+        {
+            string[] lines = Host("load " + Path.Combine(Bin, "Example.exe"), "operation Operation Example.PexOperation",
+                "process Process Example.PexProcess", "service Service Example.PexService", "set Target Nowhere", "input Service a",
+                "set Target Operation", "input Service b");
+            Assert.Contains(lines, l => l.StartsWith("input Service a -> error: Error caught by Gateway.executeInstanceMethod | Exception thrown on server (code = 1000) : <ERROR> no host named Nowhere"));
+            // straight to the operation, whose response has no process's key
+            Assert.Contains("input Service -> B (1)", lines);
+        }
+
+        [Fact]
+        public void MessagesTravelAsTypeColonJson()
+        {
+            string serial = BusinessHost._serialize(new PexRequest { Text = "a:b" });
+            Assert.Equal("Example.PexRequest:{\"Text\":\"a:b\"}", serial);
+            Assert.Equal("a:b", ((PexRequest)BusinessHost._deserialize(serial)).Text);
+            Assert.Null(BusinessHost._serialize(null));
+            Assert.Equal("Class not found: No+Such", Assert.Throws<Exception>(() => BusinessHost._deserialize("No.Such:{}")).Message);
+        }
+
+        [Fact]
+        public void WithoutAPortTheGatewayPrintsItsSyntax()
+        {
+            TextWriter saved = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try { DotNetGatewaySS.Main(new string[0]); }
+            finally { Console.SetOut(saved); }
+            Assert.StartsWith("Syntax: DotNetGatewaySS [Port] [Host] [Logfile]", output.ToString());
+        }
+    }
+}
