@@ -34,12 +34,14 @@ namespace Example
                 case "stream": return Sql.Stream(cs);
                 case "native": return Native.Run(cs);
                 case "bindings": return Bindings.Run(cs);
+                case "xep": return Xep.Run(server, port, ns, user, password);
+                case "document": return DocumentDemo.Run(cs);
                 default:
                     Console.WriteLine("unknown subcommand " + args[0]);
                     return 2;
             }
         }
 
-        private static readonly string[] Subcommands = { "dialog", "connect", "sql", "tx", "adapter", "schema", "stream", "native", "bindings" };
+        private static readonly string[] Subcommands = { "dialog", "connect", "sql", "tx", "adapter", "schema", "stream", "native", "bindings", "xep", "document" };
     }
 }

@@ -72,8 +72,8 @@ namespace InterSystems.Document
         }
 
         /// <summary>
-        /// Safe to call more than once; only the first call clears parameters and drops the result
-        /// collection.
+        /// Safe to call more than once; only the first call clears parameters, drops the result
+        /// collection and gives back the pooled connection the result collection held.
         /// </summary>
         public void Dispose()
         {
@@ -85,6 +85,7 @@ namespace InterSystems.Document
             if (virtualCollection != null)
             {
                 virtualCollection.Drop();
+                collection.ReleaseConnection(virtualCollection.dedicatedConnection);
             }
             closed = true;
             GC.SuppressFinalize(this);

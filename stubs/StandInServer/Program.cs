@@ -27,6 +27,8 @@ namespace StandInServer
             Session.RegisterSql();
             Session.RegisterNative();
             Session.RegisterBindings();
+            Session.RegisterXep();
+            DocumentService.Register();
 
             TcpListener listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();

@@ -103,12 +103,13 @@ namespace StandInServer
             "FROM main.sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table','view') AND m.name NOT LIKE 'sqlite_%'";
         private static readonly Regex informationSchema = new Regex(@"(?<![\w"".])INFORMATION_SCHEMA\s*\.\s*(\w+)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
         private static readonly Regex startTx = new Regex(@"^\s*START\s+TRANSACTION\b.*$", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        private static readonly Regex rowId = new Regex(@"(?<![\w""])%ID\b", RegexOptions.Compiled | RegexOptions.IgnoreCase);
         private static readonly Regex top = new Regex(@"^(\s*SELECT\s+(?:DISTINCT\s+)?)TOP\s+(\?\d+|\d+|\(\s*\?\d+\s*\)|\(\s*\d+\s*\))\s+", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         /// <summary>
         /// The few rewrites SQLite needs of what the client sends: its parameter markers become
         /// numbered markers, the default schema name is dropped, a leading TOP n becomes LIMIT, and
-        /// INFORMATION_SCHEMA.X names the view "INFORMATION_SCHEMA.X".
+        /// INFORMATION_SCHEMA.X names the view "INFORMATION_SCHEMA.X", and %ID (a row's id) is SQLite's rowid.
         /// </summary>
         internal static string Translate(string sql)
         {
@@ -116,6 +117,7 @@ namespace StandInServer
             s = startTx.Replace(s, "BEGIN");
             s = informationSchema.Replace(s, "\"INFORMATION_SCHEMA.$1\"");
             s = schemaPrefix.Replace(s, "");
+            s = rowId.Replace(s, "rowid");
             Match m = top.Match(s);
             if (m.Success)
             {

@@ -682,7 +682,7 @@ namespace InterSystems.XEP.Internal
 			TypeMap.isEvent(currentClass, new Stack<Type>());
 
 			// Types from the core runtime or System assemblies and primitives are never scored.
-			if (TypeMap.GetModule(currentClass).ScopeName!="CommonLanguageRuntimeLibrary"
+			if (TypeMap.GetModule(currentClass).ScopeName != typeof(object).Module.ScopeName
 				&& !(TypeMap.GetModule(currentClass).ScopeName.StartsWith("System"))
 				&& !(TypeMap.IsPrimitiveType(currentClass))) {
 				// The larger depth wins, so a type reached by several paths is placed after all of
@@ -694,7 +694,7 @@ namespace InterSystems.XEP.Internal
 			List<System.Reflection.FieldInfo> fields = Mapper.getAllFields(currentClass, flatMode);
 			foreach (System.Reflection.FieldInfo field in fields) {
 
-				if (TypeMap.GetModule(field.FieldType).ScopeName!= "CommonLanguageRuntimeLibrary"
+				if (TypeMap.GetModule(field.FieldType).ScopeName != typeof(object).Module.ScopeName
 				    && !(TypeMap.GetModule(field.FieldType).ScopeName.StartsWith("System"))
 					&& !(TypeMap.IsPrimitiveType(field.FieldType))
 					&& !associatedTypes.ContainsKey(field.FieldType)) {
@@ -715,7 +715,7 @@ namespace InterSystems.XEP.Internal
 
 			if (!flatMode
 				&& !TypeMap.IsTopOfHierarchy(currentClass)
-				&& TypeMap.GetModule(TypeMap.GetSuperClass(currentClass)).ScopeName!= "CommonLanguageRuntimeLibrary"
+				&& TypeMap.GetModule(TypeMap.GetSuperClass(currentClass)).ScopeName != typeof(object).Module.ScopeName
 				&& !(TypeMap.GetModule(TypeMap.GetSuperClass(currentClass)).ScopeName.StartsWith("System"))
 				&& !associatedTypes.ContainsKey(TypeMap.GetSuperClass(currentClass))) {
 				associatedTypes[TypeMap.GetSuperClass(currentClass)] = "";
@@ -723,7 +723,7 @@ namespace InterSystems.XEP.Internal
 			}
 			var interfaces = currentClass.GetInterfaces();
 			foreach (Type iFace in interfaces) {
-				if (TypeMap.GetModule(iFace).ScopeName!= "CommonLanguageRuntimeLibrary"
+				if (TypeMap.GetModule(iFace).ScopeName != typeof(object).Module.ScopeName
 				    && !(TypeMap.GetModule(iFace).ScopeName.StartsWith("System"))
 					&& !associatedTypes.ContainsKey(iFace)) {
 					associatedTypes[iFace] = "";

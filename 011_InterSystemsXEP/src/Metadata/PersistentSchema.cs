@@ -167,13 +167,13 @@ namespace InterSystems.XEP.Metadata
         internal object readObject(IRISListReader vList, EventPersister persister, string[] id)
         {
             object obj = this.Read(vList, persister);
-            return idKey.ReadAndSetId(id, persister, obj);
+            return obj == null ? null : idKey.ReadAndSetId(id, persister, obj);
         }
 
         internal object readObject(IRISListReader vList, EventPersister persister, long id)
         {
             object obj = Read(vList, persister);
-            return idKey.ReadAndSetId(id, persister, obj);
+            return obj == null ? null : idKey.ReadAndSetId(id, persister, obj);
         }
 
         internal override void Write(object obj, IRISListBuilder vList, EventPersister persister)
