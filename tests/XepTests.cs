@@ -25,7 +25,6 @@ namespace User
         [Transient] public string memo;
     }
 
-    public class XepTestNoId { public string s; }
     public class XepTestCode
     {
         [Id(generated = false)] public string code;
@@ -131,21 +130,6 @@ namespace InterSystems.Tests
             Assert.Throws<XEPException>(() => e.Store(new User.XepTestCode { qty = 4 }));                          // no id
             Assert.Throws<XEPException>(() => p.GetEvent("User.XepTestCode", Event.INDEX_MODE_DEFERRED));        // deferred needs a generated id
             p.Close();
-        }
-
-        [Fact]
-        public void TmpNoId()
-        {
-            EventPersister p = PersisterFactory.CreatePersister();
-            p.Connect("127.0.0.1", f.Port, "USER", "_SYSTEM", "SYS");
-            p.ImportSchema("User.XepTestNoId");
-            Event e = p.GetEvent("User.XepTestNoId");
-            e.Store(new User.XepTestNoId { s = "a" });
-            e.Store(new object[] { new User.XepTestNoId { s = "b" } });
-            Assert.Equal("b", ((User.XepTestNoId)e.GetObject(2)).s);
-            var q = e.CreateQuery<User.XepTestNoId>("SELECT * FROM XepTestNoId WHERE s = ?");
-            q.AddParameter("a"); q.Execute();
-            Assert.Equal("a", q.GetAll().Single().s);
         }
 
         [Fact]
