@@ -489,8 +489,8 @@ namespace StandInServer
                 {
                     string table = Unquote(ins.Groups[1].Value);
                     string[] names = ins.Groups[2].Value.Split(',');
-                    string[] vals = SplitTop(ins.Groups[3].Value);
-                    for (int k = 0; k < names.Length && k < vals.Length; k++)
+                    List<string> vals = ProcedureStore.SplitTop(ins.Groups[3].Value, ',');
+                    for (int k = 0; k < names.Length && k < vals.Count; k++)
                     {
                         Match pm = Regex.Match(vals[k].Trim(), @"^\?(\d+)$");
                         if (pm.Success) Fill(db, ps, table, Unquote(names[k].Trim()), int.Parse(pm.Groups[1].Value));
@@ -530,24 +530,6 @@ namespace StandInServer
             if (dot >= 0 && !s.EndsWith("\"")) s = s.Substring(dot + 1);
             if (s.Length >= 2 && s[0] == '"' && s[s.Length - 1] == '"') s = s.Substring(1, s.Length - 2);
             return s;
-        }
-
-        private static string[] SplitTop(string s)
-        {
-            List<string> parts = new List<string>();
-            int depth = 0, start = 0;
-            bool quote = false;
-            for (int i = 0; i < s.Length; i++)
-            {
-                char c = s[i];
-                if (c == '\'') quote = !quote;
-                else if (quote) continue;
-                else if (c == '(') depth++;
-                else if (c == ')') depth--;
-                else if (c == ',' && depth == 0) { parts.Add(s.Substring(start, i - start)); start = i + 1; }
-            }
-            parts.Add(s.Substring(start));
-            return parts.ToArray();
         }
 
         // ---------------------------------------------------------------- catalog
