@@ -50,10 +50,7 @@ namespace StandInServer
         /// <summary>A list argument (an IRISList arrives as one item holding the list's bytes).</summary>
         private static ListReader Items(object v)
         {
-            string s = Str(v) ?? "";
-            byte[] b = new byte[s.Length];
-            for (int i = 0; i < s.Length; i++) b[i] = (byte)s[i];
-            return new ListReader(b);
+            return new ListReader(NativeCodec.ToBytes(v));
         }
 
         private static Dictionary<string, DocCollection> Of(Session s)

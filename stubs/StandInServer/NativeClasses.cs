@@ -65,8 +65,6 @@ namespace StandInServer
 
         private static decimal Num(object[] a, int i) { return i < a.Length ? NativeCodec.ToNumber(a[i]) : 0; }
 
-        private static string Str(object v) { return v == null ? "" : Convert.ToString(v, CultureInfo.InvariantCulture); }
-
         internal static void Register()
         {
             // StandIn.Calculator: class methods Add(a,b,...) sum, Concat(a,b,...) text, Greater(a,b)
@@ -76,7 +74,7 @@ namespace StandInServer
             // and Describe().
             ServerClass.Define(Calculator)
                 .ClassMethod("Add", (s, self, a) => { decimal r = 0; for (int i = 0; i < a.Length; i++) r += Num(a, i); return r; })
-                .ClassMethod("Concat", (s, self, a) => string.Concat(Array.ConvertAll(a, Str)))
+                .ClassMethod("Concat", (s, self, a) => string.Concat(Array.ConvertAll(a, NativeCodec.ToText)))
                 .ClassMethod("Greater", (s, self, a) => Num(a, 0) > Num(a, 1))
                 .ClassMethod("ListOf", (s, self, a) =>
                 {
@@ -86,14 +84,14 @@ namespace StandInServer
                 })
                 .ClassMethod("Store", (s, self, a) =>
                 {
-                    string g = Str(a.Length > 0 ? a[0] : null).TrimStart('^');
+                    string g = NativeCodec.ToText(a.Length > 0 ? a[0] : null).TrimStart('^');
                     if (g.Length == 0) throw new NativeError(NativeError.Subscript, "<SUBSCRIPT> no global name");
                     s.SetNode(g, new Sub[0], NativeCodec.Encode(a.Length > 1 ? a[1] : null));
                     return null;
                 })
                 .ClassMethod("Check", (s, self, a) =>
                 {
-                    string x = Str(a.Length > 0 ? a[0] : null);
+                    string x = NativeCodec.ToText(a.Length > 0 ? a[0] : null);
                     decimal d;
                     if (decimal.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) return 1L;
                     return Encoding.UTF8.GetBytes("0 not a number: " + x);
@@ -114,7 +112,7 @@ namespace StandInServer
                     return t;
                 })
                 .Method("Reset", (s, self, a) => { self.Props["Total"] = 0m; return null; })
-                .Method("Describe", (s, self, a) => Str(self.Props["Name"]) + ": " + Sub.Canonical(NativeCodec.ToNumber(self.Props["Total"])));
+                .Method("Describe", (s, self, a) => NativeCodec.ToText(self.Props["Name"]) + ": " + Sub.Canonical(NativeCodec.ToNumber(self.Props["Total"])));
 
             ServerClass.Define("%SYSTEM.Version")
                 .ClassMethod("GetVersion", (s, self, a) => Session.VersionText);
@@ -122,11 +120,11 @@ namespace StandInServer
             ServerClass.Define("%SYSTEM.Status")
                 .ClassMethod("GetErrorText", (s, self, a) =>
                 {
-                    string st = Str(a.Length > 0 ? a[0] : null);
+                    string st = NativeCodec.ToText(a.Length > 0 ? a[0] : null);
                     return st.StartsWith("0 ", StringComparison.Ordinal) ? "ERROR: " + st.Substring(2) : "";
                 });
             ServerClass.Define("%Net.Remote.Gateway")
-                .ClassMethod("%ReleaseObjects", (s, self, a) => s.ReleaseObjects(Str(a.Length > 0 ? a[0] : null)));
+                .ClassMethod("%ReleaseObjects", (s, self, a) => s.ReleaseObjects(NativeCodec.ToText(a.Length > 0 ? a[0] : null)));
         }
     }
 }

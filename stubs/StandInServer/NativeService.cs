@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 
 namespace StandInServer
 {
@@ -90,6 +91,18 @@ namespace StandInServer
         }
 
         /// <summary>A value as a number, the way the server reads one: a string by its leading number, else 0.</summary>
+        /// <summary>A value as invariant text; "" for none.</summary>
+        internal static string ToText(object v)
+        {
+            return v == null ? "" : Convert.ToString(v, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>A byte-string value: it arrives as an 8-bit string, one char a byte.</summary>
+        internal static byte[] ToBytes(object v)
+        {
+            return v as byte[] ?? ToText(v).Select(c => (byte)c).ToArray();
+        }
+
         internal static decimal ToNumber(object v)
         {
             if (v == null) return 0;

@@ -91,7 +91,7 @@ namespace StandInServer
                 .ClassMethod("isRuntimeUpToDate", (s, self, a) => { XepSchema sc = s.XepFind(XStr(a, 0)); return sc != null && sc.Compiled; })
                 .ClassMethod("getSchemaForClass", (s, self, a) => s.XepSchemaJson(XStr(a, 0)));
             ServerClass foi = ServerClass.Define(FoiServer)
-                .ClassMethod("SaveSchema", (s, self, a) => s.XepSave(string.Concat(a.Select(x => XStr(x)))))
+                .ClassMethod("SaveSchema", (s, self, a) => s.XepSave(string.Concat(a.Select(NativeCodec.ToText))))
                 .ClassMethod("CompileSchemas", (s, self, a) => { foreach (string c in XStr(a, 0).Split(',')) s.XepCompile(s.XepNeed(c)); return ""; })
                 .ClassMethod("GetSchema", (s, self, a) => s.XepSchemaJson(XStr(a, 0)))
                 .ClassMethod("GetRecordMetadata", (s, self, a) => s.XepRecordJson(XStr(a, 0)))
@@ -118,20 +118,9 @@ namespace StandInServer
             }, false);
         }
 
-        private static string XStr(object v)
-        {
-            return v == null ? "" : Convert.ToString(v, CultureInfo.InvariantCulture);
-        }
-
         private static string XStr(object[] a, int i)
         {
-            return i < a.Length ? XStr(a[i]) : "";
-        }
-
-        /// <summary>A byte-string argument: it arrives as an 8-bit string, one char a byte.</summary>
-        private static byte[] XBytes(object v)
-        {
-            return v as byte[] ?? XStr(v).Select(c => (byte)c).ToArray();
+            return i < a.Length ? NativeCodec.ToText(a[i]) : "";
         }
 
         private Dictionary<string, XepSchema> XepSpace()
@@ -333,7 +322,7 @@ namespace StandInServer
             bool array = tag.StartsWith("writeArray", StringComparison.Ordinal);
             char id = tag[tag.Length - 4];
             XepSchema sc = XepNeed(XStr(a, 1));
-            byte[] data = XBytes(a[0]);
+            byte[] data = NativeCodec.ToBytes(a[0]);
             if (id == 'S')
             {
                 if (!array) XepStore(sc, null, data);
