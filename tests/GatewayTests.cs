@@ -46,11 +46,7 @@ namespace InterSystems.Tests
         /// <summary>Runs the stand-in server's client mode against the gateway; its output lines.</summary>
         private string[] Host(params string[] commands)
         {
-            // tests/bin[.SLOT]/Debug/net48/ -> stubs/StandInServer/bin[.SLOT]/Debug/net10.0/
-            string testDir = Bin.TrimEnd('/');
-            string bin = Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(testDir)));
-            string dll = Path.Combine(Path.GetFullPath(Path.Combine(testDir, "../../../..")), "stubs/StandInServer", bin, "Debug/net10.0/StandInServer.dll");
-            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" --gateway-client " + port + " " + string.Join(" ", commands.Select(c => "\"" + c + "\"")))
+            var psi = new ProcessStartInfo("dotnet", "\"" + StandInServerFixture.ServerDll + "\" --gateway-client " + port + " " + string.Join(" ", commands.Select(c => "\"" + c + "\"")))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

@@ -16,13 +16,21 @@ namespace InterSystems.Tests
 
         public int Port { get; }
 
+        /// <summary>The stand-in server built beside these tests: tests/bin[.SLOT]/Debug/net48/ -> stubs/StandInServer/bin[.SLOT]/Debug/net10.0/.</summary>
+        public static string ServerDll
+        {
+            get
+            {
+                string testDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
+                string bin = Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(testDir)));
+                string root = Path.GetFullPath(Path.Combine(testDir, "../../../.."));
+                return Path.Combine(root, "stubs/StandInServer", bin, "Debug/net10.0/StandInServer.dll");
+            }
+        }
+
         public StandInServerFixture()
         {
-            // tests/bin[.SLOT]/Debug/net48/ -> stubs/StandInServer/bin[.SLOT]/Debug/net10.0/
-            string testDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
-            string bin = Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(testDir)));
-            string root = Path.GetFullPath(Path.Combine(testDir, "../../../.."));
-            string dll = Path.Combine(root, "stubs/StandInServer", bin, "Debug/net10.0/StandInServer.dll");
+            string dll = ServerDll;
             var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" 0")
             {
                 UseShellExecute = false,
