@@ -6,7 +6,7 @@ using InterSystems.Document;
 
 namespace Example
 {
-    /// <summary>The document API (012): data source, connection, collection, documents, query and cursor, batch.</summary>
+    /// <summary>The document API (012): data source, connection, collection, documents, query and cursor, batch, upsert, update, index, rename.</summary>
     internal static class DocumentDemo
     {
         internal static int Run(IRISConnectionStringBuilder cs)
@@ -64,6 +64,25 @@ namespace Example
             {
                 Console.WriteLine("get \"\": DriverException: " + e.Message);
             }
+
+            // upsert, update by restriction, an index, a grouped query, a rename
+            Console.WriteLine("upsert dee: " + people.Upsert("dee", new JSONObject().Put("name", "Dee").Put("age", 53).Put("city", "Oslo"))
+                + ", upsert gus: " + people.Upsert("gus", new JSONObject().Put("name", "Gus").Put("age", 35).Put("city", "Rome")) + ", size " + people.Size());
+            BulkResponse updated = people.Update("age > 30 AND city IS NULL", "city", "Oslo");
+            Console.WriteLine("update age > 30 and city is null set city = Oslo: [" + string.Join(",", updated.GetIds()) + "], " + people.Get(updated.GetIds()[0]));
+            people.CreateIndex("{\"name\":\"byAge\",\"key\":\"age\"}");
+            Console.WriteLine("indices: [" + string.Join(",", people.GetIndices()) + "], byAge: " + people.GetIndexDefinition("byAge"));
+            using (ShorthandQuery q = people.CreateShorthandQuery("age > ?"))
+            {
+                q.SetParameter(1, 0);
+                q.GroupBy("city");
+                Cursor cursor = q.Execute();
+                Console.WriteLine("query age > 0 group by city: " + cursor.Count() + " groups");
+                while (cursor.MoveNext())
+                    Console.WriteLine("  " + cursor.Current);
+            }
+            people.Rename("persons");
+            Console.WriteLine("renamed to " + people.GetName() + ": collections [" + string.Join(",", Collection.GetCollections(ds)) + "], size " + people.Size());
 
             people.Drop();
             Console.WriteLine("dropped: size " + people.Size() + ", collections: [" + string.Join(",", Collection.GetCollections(ds)) + "]");
