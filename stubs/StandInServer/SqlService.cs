@@ -195,12 +195,14 @@ namespace StandInServer
         private void AutoCommitOn()
         {
             if (InTransaction) SqlEngine.Exec(Db, "COMMIT");
+            XepEndTransaction(true);
             autoCommit = true;
         }
 
         private void EndTransaction(Message m, string sqlText)
         {
             if (InTransaction) SqlEngine.Exec(Db, sqlText);
+            XepEndTransaction(sqlText == "COMMIT");
             Reply(m, null);
         }
 
