@@ -82,18 +82,33 @@ namespace Example
             trades.DeleteObject(id);
             Console.WriteLine("after delete, get " + id + ": " + (trades.GetObject(id) ?? "null"));
 
+            // an update by id; a store inside a transaction, rolled back
+            trades.UpdateObject(1, New("ACME", 120, 12.6, "Boston"));
+            Console.WriteLine("after update, get 1: " + trades.GetObject(1));
+            persister.StartTransaction();
+            trades.Store(New("TEMP", 1, 1, "Lima"));                  // the next id: 6
+            Console.WriteLine("in a transaction, get 6: " + trades.GetObject(6));
+            persister.Rollback();
+            Console.WriteLine("after rollback, get 6: " + (trades.GetObject(6) ?? "null") + "; " + Count(trades) + " events");
+
             // a class method of the event's server class, over the persister's connection
             IRIS iris = IRIS.CreateIRIS((IRISADOConnection)persister.GetAdoNetConnection());
             Console.WriteLine("User.XepTrade %ExistsId: 1 " + iris.ClassMethodBool(Trade, "%ExistsId", 1) + ", " + id + " " + iris.ClassMethodBool(Trade, "%ExistsId", id));
 
             persister.DeleteExtent(Trade);
-            EventQuery<User.XepTrade> all = trades.CreateQuery<User.XepTrade>("SELECT * FROM SQLUser.XepTrade");
-            all.Execute();
-            Console.WriteLine("after DeleteExtent: " + all.GetAll().Count + " events");
-            all.Close();
+            Console.WriteLine("after DeleteExtent: " + Count(trades) + " events");
             persister.Close();
             Console.WriteLine("closed");
             return 0;
+        }
+
+        private static int Count(Event trades)
+        {
+            EventQuery<User.XepTrade> all = trades.CreateQuery<User.XepTrade>("SELECT * FROM SQLUser.XepTrade");
+            all.Execute();
+            int n = all.GetAll().Count;
+            all.Close();
+            return n;
         }
     }
 }

@@ -55,9 +55,11 @@ namespace InterSystems.XEP.Internal
 		internal const int STRING = AbstractFieldInfo.TYPE_STRING;
 		internal const int TIMESTAMP = AbstractFieldInfo.TYPE_DATETIME;
 		internal const int DECIMAL = AbstractFieldInfo.TYPE_DECIMAL;
-		// No field gets these three; they only need to differ from the codes above.
-		internal const int ARRAY = 25;
-		internal const int IREAD = 26;
+		// An array field keeps its items' code (FieldInfo.setInfo): a class's is OBJECT, an interface's
+		// with no resolver INTERFACE. A persistent class's items have OBJECT too, so no field has
+		// PERSISTENT_TYPE's code.
+		internal const int ARRAY = AbstractFieldInfo.TYPE_OBJECT;
+		internal const int IREAD = AbstractFieldInfo.TYPE_INTERFACE;
 		internal const int PERSISTENT_TYPE = 27;
 	}
 }
