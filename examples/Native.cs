@@ -149,6 +149,19 @@ namespace Example
             Console.WriteLine("shared lock by both: " + iris2.Lock("S", 0, "shared"));
             iris.ReleaseAllLocks();
             iris2.ReleaseAllLocks();
+
+            // a pooled connection closed inside a transaction and holding a lock is reset
+            string job = conn.IRISJobID;
+            iris.TStart();
+            iris.Set("uncommitted", "pooled");
+            iris.Lock("", 0, "pooled");
+            conn.Close();
+            conn = new IRISConnection(cs.ConnectionString);
+            conn.Open();
+            iris = IRIS.CreateIRIS(conn);
+            Console.WriteLine("reopened from the pool (" + (conn.IRISJobID == job ? "same job" : "another job") + "): tlevel " + iris.GetTLevel()
+                + ", ^pooled defined " + iris.IsDefined("pooled") + ", second connection locks ^pooled: " + iris2.Lock("", 0, "pooled"));
+            iris2.ReleaseAllLocks();
             other.Close();
             conn.Close();
             return 0;

@@ -56,6 +56,17 @@ namespace Example
             {
                 Console.WriteLine("port " + freePort + " (nothing listens): " + e.GetType().Name + ": " + e.Message);
             }
+            var wrong = new IRISConnectionStringBuilder(cs.ConnectionString) { Password = cs.Password + "-wrong" };
+            try
+            {
+                new IRISConnection(wrong.ConnectionString).Open();
+                Console.WriteLine("wrong password: opened?");
+                return 1;
+            }
+            catch (IRISException e)
+            {
+                Console.WriteLine("wrong password: " + e.GetType().Name + ": " + e.Message);
+            }
             return 0;
         }
 
@@ -93,6 +104,46 @@ namespace Example
                     Console.WriteLine(cols);
                     while (r.Read())
                         Console.WriteLine("  " + r.GetInt32(0) + " | " + r.GetString(1) + " | " + r.GetDecimal(2) + " | " + r.GetDateTime(3).ToString("yyyy-MM-dd") + " | " + (r.IsDBNull(4) ? "NULL" : r.GetString(4)));
+                }
+
+                // a result larger than one fetch: the reader asks the server for each further batch
+                Drop(conn, "Reading");
+                new IRISCommand("CREATE TABLE Reading (ID INT PRIMARY KEY, Val INT)", conn).ExecuteNonQuery();
+                var add = new IRISCommand("INSERT INTO Reading (ID, Val) VALUES (?, ?)", conn);
+                add.Parameters.Add(new IRISParameter("ID", IRISDbType.Int));
+                add.Parameters.Add(new IRISParameter("Val", IRISDbType.Int));
+                for (int i = 1; i <= 2000; i++)
+                {
+                    add.Parameters[0].Value = i;
+                    add.Parameters[1].Value = 3 * i;
+                    add.ExecuteNonQuery();
+                }
+                int read = 0;
+                long sum = 0;
+                using (IRISDataReader r = new IRISCommand("SELECT ID, Val FROM Reading ORDER BY ID", conn).ExecuteReader())
+                    while (r.Read()) { read++; sum += r.GetInt32(1); }
+                Console.WriteLine("large result: " + read + " rows read, sum of Val " + sum);
+
+                // a procedure with two SELECTs gives two result sets
+                try { new IRISCommand("DROP PROCEDURE PersonReport", conn).ExecuteNonQuery(); }
+                catch (IRISException) { }
+                new IRISCommand("CREATE PROCEDURE PersonReport(IN minimum NUMERIC(10,2)) LANGUAGE SQL BEGIN "
+                    + "SELECT Name, Salary FROM Person WHERE Salary >= :minimum ORDER BY Name; "
+                    + "SELECT COUNT(*) AS Persons, MAX(Salary) AS Highest FROM Person; END", conn).ExecuteNonQuery();
+                var call = new IRISCommand("CALL PersonReport(?)", conn);
+                call.Parameters.Add(new IRISParameter("minimum", 1000));
+                using (IRISDataReader r = call.ExecuteReader())
+                {
+                    int set = 0;
+                    do
+                    {
+                        var line = new StringBuilder("result set " + ++set + " (");
+                        for (int i = 0; i < r.FieldCount; i++) line.Append((i > 0 ? ", " : "") + r.GetName(i));
+                        line.Append("):");
+                        while (r.Read())
+                            for (int i = 0; i < r.FieldCount; i++) line.Append((i > 0 ? " | " : " ") + r.GetValue(i));
+                        Console.WriteLine(line);
+                    } while (r.NextResult());
                 }
 
                 var count = new IRISCommand("SELECT COUNT(*) FROM Person WHERE Salary > ?", conn);
@@ -198,6 +249,10 @@ namespace Example
                 Console.WriteLine("Columns of Shelf:");
                 foreach (DataRow r in cols.Rows)
                     Console.WriteLine("  " + r["COLUMN_NAME"] + " " + r["TYPE_NAME"] + "(" + r["PRECISION"] + "," + r["SCALE"] + ") nullable " + r["NULLABLE"]);
+                DataTable types = conn.GetSchema("DataTypes");
+                Console.WriteLine("DataTypes: " + types.Rows.Count + " types, for example:");
+                foreach (DataRow r in types.Select("TypeName IN ('INTEGER', 'NUMERIC', 'VARCHAR', 'LONGVARBINARY')"))
+                    Console.WriteLine("  " + r["TypeName"] + ": " + r["DataType"] + ", size " + r["ColumnSize"] + ", long " + r["IsLong"] + ", create parameters " + r["CreateParameters"]);
             }
             return 0;
         }

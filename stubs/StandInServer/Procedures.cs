@@ -3,7 +3,8 @@
 // namespace (while the server runs), and the client's call messages run it. A procedure is
 //   CREATE PROCEDURE name([IN|OUT|INOUT] p type, ...) [RETURNS type] [LANGUAGE SQL] BEGIN s; s; ... END
 // (or "AS s"), each s being SQL that names the parameters as :p, "SET :p = expr" for an output,
-// or "RETURN expr". The last SELECT gives the procedure's result set.
+// or "RETURN expr". The last SELECT gives the procedure's result set; a body with more than one
+// SELECT gives one result set each, in order, through the client's multiple result set messages.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -27,9 +28,13 @@ namespace StandInServer
         internal string Returns;        // null: no return value
         internal List<string> Body = new List<string>();
         internal bool IsQuery;
+        internal bool MultipleResults;
 
-        /// <summary>The kind number the client reads first: odd when rows come back, above 1 with a return value.</summary>
-        internal int Kind { get { return (IsQuery ? 1 : 0) + (Returns != null ? 2 : 0); } }
+        /// <summary>
+        /// The kind number the client reads first: odd when rows come back, above 1 with a return
+        /// value; for several result sets -1, or -2 with a return value.
+        /// </summary>
+        internal int Kind { get { return MultipleResults ? (Returns != null ? -2 : -1) : (IsQuery ? 1 : 0) + (Returns != null ? 2 : 0); } }
 
         /// <summary>Parameters as the server counts them, the return value first.</summary>
         internal List<ProcParam> ServerParams
@@ -93,6 +98,7 @@ namespace StandInServer
                 foreach (string s in SplitTop(body, ';'))
                     if (s.Trim().Length > 0) p.Body.Add(s.Trim());
                 p.IsQuery = p.Body.Exists(s => SqlEngine.IsQueryText(s));
+                p.MultipleResults = p.Body.FindAll(s => SqlEngine.IsQueryText(s)).Count > 1;
                 lock (byNamespace)
                 {
                     if (!byNamespace.ContainsKey(ns)) byNamespace[ns] = new Dictionary<string, Procedure>();
@@ -155,8 +161,11 @@ namespace StandInServer
         private static readonly Regex setStmt = new Regex(@"^SET\s+:?(\w+)\s*=\s*(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex returnStmt = new Regex(@"^RETURN\s+(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
-        /// <summary>Runs a procedure; vars holds the parameters by upper-case name and gets the outputs.</summary>
-        internal static SqlResult Run(sqlite3 db, Procedure p, Dictionary<string, object> vars, out object returnValue)
+        /// <summary>
+        /// Runs a procedure; vars holds the parameters by upper-case name and gets the outputs.
+        /// Each SELECT's result is added to sets when it is given.
+        /// </summary>
+        internal static SqlResult Run(sqlite3 db, Procedure p, Dictionary<string, object> vars, out object returnValue, List<SqlResult> sets = null)
         {
             returnValue = null;
             SqlResult rows = null;
@@ -177,6 +186,7 @@ namespace StandInServer
                 }
                 SqlResult r = SqlEngine.RunNamed(db, SqlEngine.Translate(s), vars);
                 if (r.HasRows) rows = r;
+                if (r.HasRows && sets != null) sets.Add(r);
                 else changes += r.Changes;
             }
             if (rows == null) rows = new SqlResult();
@@ -194,6 +204,7 @@ namespace StandInServer
     internal sealed partial class Session
     {
         private readonly Dictionary<int, Procedure> procCursors = new Dictionary<int, Procedure>();
+        private readonly Dictionary<int, Queue<SqlResult>> moreResults = new Dictionary<int, Queue<SqlResult>>();   // by statement id
 
         internal static void RegisterProcedures()
         {
@@ -201,14 +212,17 @@ namespace StandInServer
             Dispatcher.Register("DS", (s, m, b) => s.DirectProcedure(m, b));
             Dispatcher.Register("SU", (s, m, b) => s.PreparedProcedure(m, b, false));
             Dispatcher.Register("SQ", (s, m, b) => s.PreparedProcedure(m, b, true));
-            Dispatcher.Register("SF", (s, m, b) => s.Reply(m, null, 100));
+            Dispatcher.Register("SF", (s, m, b) => s.ReplyNextRows(m));
+            Dispatcher.Register("MS", (s, m, b) => s.ExecuteMultipleResults(m, b));
+            Dispatcher.Register("MR", (s, m, b) => s.NextResultSet(m, b));
+            Dispatcher.Register("MD", (s, m, b) => s.ReplyNextRows(m));
         }
 
         /// <summary>What processStoredProcedureMetaData reads: kind, columns when rows come back, the parameters.</summary>
         private void WriteProcMeta(ListWriter w, Procedure p, List<ColumnMeta> cols)
         {
             w.Set(p.Kind);
-            if (p.IsQuery) WriteColumns(w, cols ?? new List<ColumnMeta>());
+            if (p.Kind % 2 == 1) WriteColumns(w, cols ?? new List<ColumnMeta>());
             List<ProcParam> ps = p.ServerParams;
             w.Set(ps.Count);
             foreach (ProcParam pp in ps)
@@ -251,7 +265,7 @@ namespace StandInServer
             Procedure p = ProcedureStore.Find(Namespace, b.NextString() ?? "");
             procCursors[m.StatementId] = p;
             ListWriter w = new ListWriter();
-            WriteProcMeta(w, p, p.IsQuery ? DescribeProcRows(p) : null);
+            WriteProcMeta(w, p, p.Kind % 2 == 1 ? DescribeProcRows(p) : null);
             Reply(m, w);
         }
 
@@ -265,6 +279,15 @@ namespace StandInServer
         private void DirectProcedure(Message m, ListReader b)
         {
             Procedure p = ProcedureStore.Find(Namespace, b.NextString() ?? "");
+            if (p.MultipleResults)
+            {
+                // the client then runs it with EXECUTE_MULTIPLE_RESULT_SETS
+                procCursors[m.StatementId] = p;
+                ListWriter meta = new ListWriter();
+                WriteProcMeta(meta, p, null);
+                Reply(m, meta);
+                return;
+            }
             b.NextInt();                     // static cursor
             b.NextInt();                     // timeout
             int maxRows = b.NextInt();
@@ -299,12 +322,54 @@ namespace StandInServer
             if (query) ReplyProcRows(m, r, maxRows);
         }
 
+        /// <summary>
+        /// EXECUTE_MULTIPLE_RESULT_SETS: static cursor, timeout, the arguments. The reply holds the
+        /// outputs, then -1 and the first result set's columns and rows (executeMultipleResultSets).
+        /// </summary>
+        private void ExecuteMultipleResults(Message m, ListReader b)
+        {
+            Procedure p;
+            if (!procCursors.TryGetValue(m.StatementId, out p)) { Reply(m, null, 404); return; }
+            b.NextInt();
+            b.NextInt();
+            Dictionary<string, object> vars = ReadProcArgs(b, p);
+            BeginIfNeeded();
+            object ret;
+            List<SqlResult> sets = new List<SqlResult>();
+            ProcedureStore.Run(Db, p, vars, out ret, sets);
+            moreResults[m.StatementId] = new Queue<SqlResult>(sets);
+            ListWriter w = new ListWriter();
+            WriteOutputs(w, p, vars, ret);
+            ReplyResultSet(m, w);
+        }
+
+        /// <summary>GET_MORE_RESULTS (the flag 1: close the current one): the next result set, or -2 when none is left.</summary>
+        private void NextResultSet(Message m, ListReader b)
+        {
+            b.NextInt();
+            ReplyResultSet(m, new ListWriter());
+        }
+
+        private void ReplyResultSet(Message m, ListWriter w)
+        {
+            Queue<SqlResult> q;
+            pendingRows.Remove(m.StatementId);
+            if (!moreResults.TryGetValue(m.StatementId, out q) || q.Count == 0)
+            {
+                moreResults.Remove(m.StatementId);
+                Reply(m, w.Set(-2), 100);
+                return;
+            }
+            SqlResult r = q.Dequeue();
+            w.Set(-1);
+            WriteColumns(w, r.Columns);
+            ReplyRows(m, r.Columns, r.Rows, w);
+        }
+
         private void ReplyProcRows(Message m, SqlResult r, int maxRows)
         {
             List<object[]> rows = maxRows > 0 && r.Rows.Count > maxRows ? r.Rows.GetRange(0, maxRows) : r.Rows;
-            ListWriter w = new ListWriter();
-            WriteRows(w, r.Columns, rows);
-            Reply(m, w, 100);
+            ReplyRows(m, r.Columns, rows);
         }
     }
 }

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using Microsoft.Data.Sqlite;
 using SQLitePCL;
@@ -22,6 +23,14 @@ namespace StandInServer
         internal ParamMeta[] Params;
     }
 
+    /// <summary>The rows of a result not yet sent, until the client fetches them.</summary>
+    internal sealed class PendingRows
+    {
+        internal List<ColumnMeta> Columns;
+        internal List<object[]> Rows;
+        internal int Next;              // the first row not yet sent
+    }
+
     /// <summary>Stream data held for a handle the client got from this server.</summary>
     internal sealed class StreamData
     {
@@ -36,6 +45,8 @@ namespace StandInServer
         private const int ProtocolVersion = 69;
         internal const string VersionText = "Stand-in database server (SQLite) Version 2024.1.0.1";
         private const int FlagStatementCached = 1;
+        /// <summary>Rows a reply carries: the client asks for no fetch size.</summary>
+        private const int RowsPerFetch = 500;
 
         internal string Namespace = "USER";
         internal string User = "";
@@ -44,6 +55,7 @@ namespace StandInServer
         private int isolation = 1;
         private int features;               // the connection's feature option (1 fast select, 2 fast insert)
         private readonly Dictionary<int, Cursor> cursors = new Dictionary<int, Cursor>();
+        private readonly Dictionary<int, PendingRows> pendingRows = new Dictionary<int, PendingRows>();   // by statement id
         private readonly Dictionary<string, StreamData> streams = new Dictionary<string, StreamData>();
         private int nextStream = 1;
 
@@ -85,9 +97,9 @@ namespace StandInServer
             Dispatcher.Register("DQ", (s, m, b) => s.DirectQuery(m, b));
             Dispatcher.Register("PU", (s, m, b) => s.PreparedUpdate(m, b));
             Dispatcher.Register("PQ", (s, m, b) => s.PreparedQuery(m, b));
-            Dispatcher.Register("FD", (s, m, b) => s.Reply(m, null, 100));
-            Dispatcher.Register("CC", (s, m, b) => { }, false);
-            Dispatcher.Register("CU", (s, m, b) => s.cursors.Remove(m.StatementId), false);
+            Dispatcher.Register("FD", (s, m, b) => s.ReplyNextRows(m));
+            Dispatcher.Register("CC", (s, m, b) => s.pendingRows.Remove(m.StatementId), false);
+            Dispatcher.Register("CU", (s, m, b) => { s.cursors.Remove(m.StatementId); s.pendingRows.Remove(m.StatementId); s.moreResults.Remove(m.StatementId); }, false);
             Dispatcher.Register("UC", (s, m, b) => s.UpdateCache(b), false);
             // streams
             Dispatcher.Register("SM", (s, m, b) => s.StoreStream(m, b, false));
@@ -99,9 +111,9 @@ namespace StandInServer
             foreach (string k in new[] { "ta", "co", "c3", "pk", "sc", "ca", "tt", "ti", "t3", "pr", "pc", "p3", "st", "ik", "i3", "ek", "e3", "cr", "r3", "cp", "tp", "br", "vc" })
                 Dispatcher.Register(k, (s, m, b) => s.CatalogQuery(m, b));
             RegisterProcedures();
-            // multiple result sets and SQL dialects: not served
-            foreach (string k in new[] { "MS", "MD", "MR", "PD", "DD", "DP" })
-                Dispatcher.Register(k, (s, m, b) => { throw new SqlError(1, "The stand-in server serves no multiple result sets or SQL dialects (message " + m.Type + ")"); });
+            // SQL dialects: not served
+            foreach (string k in new[] { "PD", "DD", "DP" })
+                Dispatcher.Register(k, (s, m, b) => { throw new SqlError(1, "The stand-in server serves no SQL dialects (message " + m.Type + ")"); });
         }
 
         // ---------------------------------------------------------------- connection
@@ -119,8 +131,10 @@ namespace StandInServer
         private void Connect(Message m, ListReader b)
         {
             string ns = b.NextString();
-            b.Next();                        // user, scrambled
-            b.Next();                        // password, scrambled: any is accepted
+            string user = b.NextString() ?? "";       // user and password, as the client scrambles them
+            string password = b.NextString() ?? "";
+            if (!LoginAccepted(user, password))
+                throw new SqlError(402, "Invalid Username/Password");
             User = b.NextString() ?? "";     // the client's OS user
             b.Next();                        // workstation
             b.Next();                        // program
@@ -145,6 +159,43 @@ namespace StandInServer
             Reply(m, w);
         }
 
+        /// <summary>
+        /// The users this server lets in: STANDIN_USERS, "user:password" pairs separated by commas
+        /// (default "_SYSTEM:SYS").
+        /// </summary>
+        private static readonly Dictionary<string, string> users = ReadUsers(Environment.GetEnvironmentVariable("STANDIN_USERS") ?? "_SYSTEM:SYS");
+
+        private static Dictionary<string, string> ReadUsers(string setting)
+        {
+            Dictionary<string, string> d = new Dictionary<string, string>();
+            foreach (string pair in setting.Split(','))
+            {
+                int colon = pair.IndexOf(':');
+                if (colon > 0) d[pair.Substring(0, colon).Trim()] = pair.Substring(colon + 1);
+            }
+            return d;
+        }
+
+        /// <summary>The login's user and password against a known user's, scrambled as the client's encodew does it.</summary>
+        private static bool LoginAccepted(string user, string password)
+        {
+            foreach (KeyValuePair<string, string> u in users)
+                if (Scramble(u.Key) == user && Scramble(u.Value) == password) return true;
+            return false;
+        }
+
+        private static string Scramble(string s)
+        {
+            char[] res = new char[s.Length];
+            for (int i = 0, len = s.Length; len > 0; i++)
+            {
+                len--;
+                int c = (((s[i] ^ 167) & 0xFF) + len) & 0xFF;
+                res[len] = (char)((s[i] & 0xFF00) | (((c << 5) | (c >> 3)) & 0xFF));
+            }
+            return new string(res);
+        }
+
         private void GatewayInit(Message m, ListReader b)
         {
             autoCommit = b.NextInt() != 2;
@@ -164,12 +215,16 @@ namespace StandInServer
             Reply(m, w);
         }
 
+        /// <summary>RESET_CONNECTION of a pooled connection: SQL and native transactions rolled back, its locks released.</summary>
         private void ResetConnection()
         {
             if (InTransaction) SqlEngine.Exec(Db, "ROLLBACK");
+            CloseNative();
             autoCommit = true;
             isolation = 1;
             cursors.Clear();
+            pendingRows.Clear();
+            moreResults.Clear();
             streams.Clear();
         }
 
@@ -315,6 +370,31 @@ namespace StandInServer
                 }
         }
 
+        /// <summary>
+        /// Sends a result's rows from the first batch on (after what w holds already): each reply
+        /// carries RowsPerFetch rows, with 0 in its error field while more follow (the client then
+        /// asks for them with a fetch) and 100 with the last.
+        /// </summary>
+        private void ReplyRows(Message m, List<ColumnMeta> cols, List<object[]> rows, ListWriter w = null)
+        {
+            pendingRows[m.StatementId] = new PendingRows { Columns = cols, Rows = rows };
+            ReplyNextRows(m, w);
+        }
+
+        /// <summary>The next batch of the statement's result (FETCH_DATA and the procedures' fetches).</summary>
+        private void ReplyNextRows(Message m, ListWriter w = null)
+        {
+            PendingRows p;
+            if (w == null) w = new ListWriter();
+            if (!pendingRows.TryGetValue(m.StatementId, out p)) { Reply(m, w, 100); return; }
+            int n = Math.Min(RowsPerFetch, p.Rows.Count - p.Next);
+            WriteRows(w, p.Columns, p.Rows.GetRange(p.Next, n));
+            p.Next += n;
+            bool last = p.Next >= p.Rows.Count;
+            if (last) pendingRows.Remove(m.StatementId);
+            Reply(m, w, last ? 100 : 0);
+        }
+
         private void Prepare(Message m, ListReader b)
         {
             Cursor c = ReadStatement(m, b);
@@ -401,9 +481,7 @@ namespace StandInServer
             WriteColumns(meta, r.Columns);
             WriteParamInfo(meta, c);
             Reply(m, meta);
-            ListWriter rows = new ListWriter();
-            WriteRows(rows, r.Columns, r.Rows);
-            Reply(m, rows, 100);             // every row goes in the first fetch
+            ReplyRows(m, r.Columns, r.Rows);
         }
 
         private void PreparedQuery(Message m, ListReader b)
@@ -415,9 +493,7 @@ namespace StandInServer
             int maxRows = b.NextInt();
             BeginIfNeeded();
             SqlResult r = SqlEngine.Run(Db, c.Sql, sets[0], maxRows);
-            ListWriter rows = new ListWriter();
-            WriteRows(rows, c.Columns ?? r.Columns, r.Rows);
-            Reply(m, rows, 100);
+            ReplyRows(m, c.Columns ?? r.Columns, r.Rows);
         }
 
         private void UpdateCache(ListReader b)
@@ -625,6 +701,31 @@ namespace StandInServer
                     rows.Add(new object[] { null, null, null, "TABLE", null });
                     rows.Add(new object[] { null, null, null, "VIEW", null });
                     break;
+                case "ti":
+                case "t3":
+                    {
+                        // the types this server serves (type name pattern), in the columns of the
+                        // ODBC type catalogue; t3 adds the ODBC 3 columns
+                        string[] names = { "TYPE_NAME", "DATA_TYPE", "COLUMN_SIZE", "LITERAL_PREFIX", "LITERAL_SUFFIX", "CREATE_PARAMS", "NULLABLE", "CASE_SENSITIVE", "SEARCHABLE", "UNSIGNED_ATTRIBUTE", "FIXED_PREC_SCALE", "AUTO_UNIQUE_VALUE", "LOCAL_TYPE_NAME", "MINIMUM_SCALE", "MAXIMUM_SCALE", "SQL_DATA_TYPE", "SQL_DATETIME_SUB", "NUM_PREC_RADIX", "INTERVAL_PRECISION" };
+                        int[] types = { 12, 5, 4, 12, 12, 12, 5, 5, 5, 5, 5, 5, 12, 5, 5, 5, 5, 4, 5 };
+                        int count = m.Type == "t3" ? names.Length : 15;
+                        for (int i = 0; i < count; i++) cols.Add(Col(names[i], types[i]));
+                        foreach (int t in new[] { -11, -7, -6, -5, -4, -3, -1, 2, 4, 5, 8, 9, 10, 11, 12 })
+                        {
+                            string name = TypeName(t);
+                            if (!SqlEngine.Like(name, p[0])) continue;
+                            int size, scale;
+                            SqlEngine.SizeOf(t, -1, -1, out size, out scale);
+                            bool number = t == -7 || t == -6 || t == -5 || t == 2 || t == 4 || t == 5 || t == 8;
+                            bool quoted = t == -11 || t == -1 || t == 9 || t == 10 || t == 11 || t == 12;
+                            object[] row = { name, (long)t, (long)size, quoted ? "'" : null, quoted ? "'" : null,
+                                t == 2 ? "precision,scale" : t == 12 || t == -3 ? "max length" : null,
+                                1L, t == 12 || t == -1 ? 1L : 0L, t == -1 || t == -4 ? 0L : 3L, number ? (object)0L : null, 0L, 0L, name,
+                                t == 2 ? (object)0L : null, t == 2 ? (object)(long)size : null, (long)t, null, number ? (object)10L : null, null };
+                            rows.Add(row.Take(count).ToArray());
+                        }
+                        break;
+                    }
                 default:
                     // the other catalog functions: no rows
                     foreach (string c in new[] { "TABLE_CAT", "TABLE_SCHEM", "TABLE_NAME" }) cols.Add(Col(c, 12));
@@ -633,9 +734,7 @@ namespace StandInServer
             ListWriter meta1 = new ListWriter().Set(1);
             WriteColumns(meta1, cols);
             Reply(m, meta1);
-            ListWriter w = new ListWriter();
-            WriteRows(w, cols, rows);
-            Reply(m, w, 100);
+            ReplyRows(m, cols, rows);
         }
 
         internal static string TypeName(int type)
