@@ -82,7 +82,7 @@ namespace InterSystems.Tests
         {
             CConnectionsInterface.AddConnToRegistry(name, "127.0.0.1", f.Port.ToString());
             CConnectionsInterface.SetServerUsername(name, "_SYSTEM");
-            CConnectionsInterface.SetServerPassword(name, "s3cret");
+            CConnectionsInterface.SetServerPassword(name, "SYS");
             CConnectionsInterface.SetLastNamespace(name, "USER");
             CConnectionsInterface.SetLastConnectionName(name);
             string connName = name, connString = CConnectionsInterface.GetConnectionString(name), ns = "", user = "", password = "";
@@ -94,10 +94,10 @@ namespace InterSystems.Tests
             driver.Dispose();
             Assert.Equal(new[] { "Form1" }, driver.Seen);
             Assert.Equal(DialogResult.OK, result);
-            Assert.Equal("Server = 127.0.0.1; Port = " + f.Port + "; Namespace = USER; User ID = _SYSTEM; Password = s3cret", connString);
-            Assert.Equal("s3cret", password);
+            Assert.Equal("Server = 127.0.0.1; Port = " + f.Port + "; Namespace = USER; User ID = _SYSTEM; Password = SYS", connString);
+            Assert.Equal("SYS", password);
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey(Servers + "\\" + name))
-                Assert.NotEqual("s3cret", k.GetValue("Server Password"));   // kept protected
+                Assert.NotEqual("SYS", k.GetValue("Server Password"));   // kept protected
         }
 
         [Fact]
@@ -105,6 +105,7 @@ namespace InterSystems.Tests
         {
             CConnectionsInterface.AddConnToRegistry(name, "127.0.0.1", f.Port.ToString());
             CConnectionsInterface.SetServerUsername(name, "_SYSTEM");
+            CConnectionsInterface.SetServerPassword(name, "SYS");
             CConnectionsInterface.SetLastConnectionName(name);
             string connName = name, connString = CConnectionsInterface.GetConnectionString(name), ns = "", user = "", password = "";
             string message = null;

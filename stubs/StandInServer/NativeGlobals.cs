@@ -348,7 +348,7 @@ namespace StandInServer
             tlevel = keep;
         }
 
-        /// <summary>When the connection ends: an open transaction is rolled back, its locks released.</summary>
+        /// <summary>When the connection ends or is reset from the pool: an open transaction is rolled back, its locks released.</summary>
         private void CloseNative()
         {
             TRollback(false);
