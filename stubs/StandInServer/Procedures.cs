@@ -185,8 +185,7 @@ namespace StandInServer
                     continue;
                 }
                 SqlResult r = SqlEngine.RunNamed(db, SqlEngine.Translate(s), vars);
-                if (r.HasRows) rows = r;
-                if (r.HasRows && sets != null) sets.Add(r);
+                if (r.HasRows) { rows = r; sets?.Add(r); }
                 else changes += r.Changes;
             }
             if (rows == null) rows = new SqlResult();

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text;
 using Microsoft.Data.Sqlite;
 using SQLitePCL;
@@ -722,7 +721,8 @@ namespace StandInServer
                                 t == 2 ? "precision,scale" : t == 12 || t == -3 ? "max length" : null,
                                 1L, t == 12 || t == -1 ? 1L : 0L, t == -1 || t == -4 ? 0L : 3L, number ? (object)0L : null, 0L, 0L, name,
                                 t == 2 ? (object)0L : null, t == 2 ? (object)(long)size : null, (long)t, null, number ? (object)10L : null, null };
-                            rows.Add(row.Take(count).ToArray());
+                            Array.Resize(ref row, count);
+                            rows.Add(row);
                         }
                         break;
                     }
