@@ -2,10 +2,7 @@ using System.Data.Common;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 
-using SupportClass;
-using intersystems_cache_adonet_wire_protocol;
-
-namespace InterSystems.Data.CacheClient {
+namespace InterSystems.Data.IRISClient {
 	/// <summary>
 	/// Holds a pending column value together with its kind and its length or scale.
 	/// </summary>

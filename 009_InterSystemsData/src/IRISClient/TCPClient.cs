@@ -1,4 +1,4 @@
-namespace InterSystems.Data.CacheClient
+namespace InterSystems.Data.IRISClient
 {
 	using System.Net;
 	using System.Net.Sockets;

@@ -1,4 +1,4 @@
-namespace InterSystems.Data.CacheClient
+namespace InterSystems.Data.IRISClient
 {
 	/// <summary>
 	/// Explicit codes with negatives for CALCULATED and NONCACHEABLE; keep these numbers unchanged.

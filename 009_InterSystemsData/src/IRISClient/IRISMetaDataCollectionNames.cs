@@ -1,10 +1,10 @@
-namespace InterSystems.Data.CacheClient
+namespace InterSystems.Data.IRISClient
 {
 	/// <summary>
 	/// Collection names are matched as strings, so the text of each constant must stay exactly as
 	/// it is.
 	/// </summary>
-	public static class CacheMetaDataCollectionNames
+	public static class IRISMetaDataCollectionNames
 	{
 		public const string Columns = "Columns";
 		public const string Indexes = "Indexes";
