@@ -12,7 +12,7 @@ namespace Example
     /// </summary>
     internal static class Dialog
     {
-        private const string Name = "example";   // Mono's registry gives key names back in lower case
+        private const string Name = "Example";
 
         internal static int Run(string server, int port, string ns, string user, string password)
         {

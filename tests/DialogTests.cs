@@ -18,8 +18,8 @@ namespace InterSystems.Tests
     {
         const string Servers = @"Software\InterSystems\Cache\Servers";
         readonly StandInServerFixture f;
-        // Mono's registry gives key names back in lower case, so the saved names are lower case.
-        readonly string name = "dialogtest" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        // Mono's registry gives key names back in lower case; the dialog finds them by any case.
+        readonly string name = "DialogTest" + Guid.NewGuid().ToString("N").Substring(0, 8);
         readonly string machineCreated = FirstMissing(Registry.LocalMachine), userCreated = FirstMissing(Registry.CurrentUser);
         readonly object lastServer, userName;
 
@@ -39,16 +39,11 @@ namespace InterSystems.Tests
         public void PickServerLoginAndNamespace_GivesConnectionString()
         {
             CConnectionsInterface.AddConnToRegistry(name, "127.0.0.1", f.Port.ToString());
-            string connName = "", connString = "", ns = "", user = "", password = "";
+            string connName = name, connString = "", ns = "", user = "", password = "";
             var driver = new Driver(form =>
             {
                 if (form is ConnectionList)
-                {
-                    ListBox list = Field<ListBox>(form, "listCon");
-                    foreach (object item in list.Items)
-                        if (item.ToString() == name + " (127.0.0.1[" + f.Port + "])") list.SelectedItem = item;
-                    Field<Button>(form, "btnOK").PerformClick();
-                }
+                    Field<Button>(form, "btnOK").PerformClick();   // the connection named is preselected
                 else if (form is Login)
                 {
                     Field<TextBox>(form, "edtUsername").Text = "_SYSTEM";
@@ -67,7 +62,7 @@ namespace InterSystems.Tests
             driver.Dispose();
             Assert.Equal(new[] { "ConnectionList", "Login", "Form1" }, driver.Seen);
             Assert.Equal(DialogResult.OK, result);
-            Assert.Equal(name, connName);
+            Assert.Equal(name, connName, ignoreCase: true);
             Assert.Equal("USER", ns);
             Assert.Equal("Server = 127.0.0.1; Port = " + f.Port + "; Namespace = USER; User ID = _SYSTEM; Password = SYS", connString);
             using (var conn = new IRISConnection(connString))
@@ -146,7 +141,7 @@ namespace InterSystems.Tests
 
             Assert.Equal("cn_iptcp:10.9.8.7[56789]:", CConnectionsInterface.GetConnectionString(name));
             Assert.True(CConnectionsInterface.GetNameOfConnection("CN_IPTCP:10.9.8.7[56789]:USER:_SYSTEM:SYS", ref found));
-            Assert.Equal(name, found);
+            Assert.Equal(name, found, ignoreCase: true);
 
             CConnectionsInterface.DeleteConnFromRegistry(name);
             Assert.Equal("", CConnectionsInterface.GetConnectionString(name));

@@ -211,9 +211,9 @@ namespace InterSystems
 			string [] SubKeysName = rkey.GetSubKeyNames();
 			foreach(string sSubKeyName in SubKeysName)
 			{
-				// CompareTo is culture-sensitive rather than ordinal, and only the first match is
+				// Names match ignoring case, as the registry's own do; only the first match is
 				// deleted.
-				if(sSubKeyName.CompareTo(ConnName) == 0)
+				if(String.Compare(sSubKeyName, ConnName, true) == 0)
 				{
 					rkey.DeleteSubKey(sSubKeyName);
 					return;

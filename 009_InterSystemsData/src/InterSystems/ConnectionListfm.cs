@@ -165,9 +165,9 @@ namespace InterSystems
 						sConnection += "])";
 						string sAuth = CConnectionsInterface.GetAuthenticationMethod( n, "0" );
 						int nTaggedItem = listCon.Items.Add(new TaggedItem( sConnection, sAuth ) );
-						// An ordinal, case-sensitive comparison decides which entry is
-						// preselected, and the last match wins.
-						if( 0 == n.CompareTo( sLastConn ) )
+						// The entry named like the last connection, ignoring case as the
+						// registry does, is preselected, and the last match wins.
+						if( 0 == String.Compare( n, sLastConn, true ) )
 						{
 							nSelItem = nTaggedItem;
 						}

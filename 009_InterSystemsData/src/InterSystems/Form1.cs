@@ -243,9 +243,9 @@ namespace InterSystems
 				{
 					using (Microsoft.Win32.RegistryKey ServerKey = theServerKey.OpenSubKey(sSubKey)) 
 					{
-						// Case-sensitive match against the last connection name; the first match
-						// ends the search.
-						if ( String.Compare(sSubKey, sConnName, false) == 0 ) 
+						// Match against the last connection name ignoring case, as the registry
+						// does; the first match ends the search.
+						if ( String.Compare(sSubKey, sConnName, true) == 0 ) 
 						{
 							sConnDisplayValue = sSubKey;
 							sConnDisplayValue += " (";
