@@ -127,7 +127,6 @@ namespace InterSystems.Tests
             driver.Dispose();
             Assert.False(okEnabled);
             Assert.Equal(new System.Resources.ResourceManager(typeof(ConnectionNet)).GetString("IDS_NAMESPACE_SELECT"), message);
-            Assert.NotNull(message);
             Assert.True(openAfter);
             Assert.Equal(DialogResult.Cancel, result);
             Assert.Equal("", ns);

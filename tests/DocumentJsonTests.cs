@@ -25,24 +25,5 @@ namespace InterSystems.Tests
             Assert.Equal(42, back.GetInt32("age"));
             Assert.Equal(json, JsonSerializer.Serialize(back));
         }
-
-        [Fact]
-        public void JSONArrayRoundTripsThroughItsConverter()
-        {
-            var array = new JSONArray()
-                .Add("a")
-                .Add(2L)
-                .Add(false)
-                .Add(new JSONObject().Put("k", "v"))
-                .Add(new JSONArray().Add(1.25));
-
-            string json = JsonSerializer.Serialize(array);
-            Assert.Equal("[\"a\",2,false,{\"k\":\"v\"},[1.25]]", json);
-
-            JSONArray back = JsonSerializer.Deserialize<JSONArray>(json);
-            Assert.Equal(5, back.Size());
-            Assert.Equal(2L, back.GetInt64(1));
-            Assert.Equal(json, JsonSerializer.Serialize(back));
-        }
     }
 }

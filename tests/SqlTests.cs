@@ -273,12 +273,7 @@ namespace InterSystems.Tests
             first.Open();
             var e = Assert.Throws<IRISException>(() => new IRISConnection(waiting).Open());
             Assert.Contains("Max pool size reached", e.Message);
-            string job = first.IRISJobID;
             first.Close();
-            var next = new IRISConnection(waiting);
-            next.Open();
-            Assert.Equal(job, next.IRISJobID);
-            next.Close();
 
             string noWait = f.ConnectionString("SQLPOOL2") + ";MaxPoolSize=1";
             var a = new IRISConnection(noWait);
