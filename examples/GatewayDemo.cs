@@ -24,6 +24,12 @@ namespace Example
             return a / b;
         }
 
+        /// <summary>Registered as the object's destruct callback: runs when the host releases it.</summary>
+        public void Close()
+        {
+            Console.WriteLine(Name + ": closed at total " + Total);
+        }
+
         public static string Twice(string s)
         {
             return s + s;

@@ -81,7 +81,40 @@ namespace InterSystems.Tests
                 "  (output) gw: total 7",
                 "call Add 1 1 -> 7",
                 "disconnect -> ok",
-            }, lines.Where(l => !l.StartsWith("load ") && l.Length > 0));
+            }, lines.Where(l => !l.StartsWith("load ") && !l.Contains(" described: ") && l.Length > 0));
+        }
+
+        [Fact]
+        public void GatewayServesEveryOtherRequest()
+        {
+            string exe = Path.Combine(Bin, "Example.exe"), dll = Path.Combine(Bin, "InterSystems.Data.IRISClient.dll");
+            string[] lines = Host("load " + exe, "new Example.GatewayCounter", "call Add 2 3", "send Total 40", "fetch",
+                "ondestruct Close", "release", "static Example.GatewayCounter Twice ab", "classes " + exe, "loadclass Example.GatewayCounter",
+                "generate " + dll + " System Microsoft InterSystems.C InterSystems.D InterSystems.X InterSystems.Extensions", "generate Example.PexRequest System",
+                "ping", "servicecall InterSystems.Data.IRISClient.Gateway.Benchmark hello", "shutdown", "ping");
+            Assert.Contains("fetch -> Total=40", lines);
+            Assert.Contains("  (output) counter: closed at total 40", lines);
+            Assert.Contains(lines, l => l.StartsWith("classes " + exe + " -> ") && l.Contains(" Example.GatewayCounter "));
+            Assert.Contains("loadclass Example.GatewayCounter -> ok", lines);
+            Assert.Contains("  class Example.PexRequest extends InterSystems.EnsLib.PEX.Message: %OnNew setText getText", lines);
+            Assert.Contains("generate Example.PexRequest System -> 1 classes described", lines);
+            Assert.Contains(lines, l => l.StartsWith("  class InterSystems.EnsLib.PEX.IRISOutboundAdapter extends %Net.Remote.Proxy: %OnNew invoke"));
+            Assert.Contains(lines, l => l.StartsWith("generate " + dll) && l.EndsWith(" -> 16 classes described"));
+            Assert.Contains("ping -> ok", lines);
+            Assert.Contains("servicecall InterSystems.Data.IRISClient.Gateway.Benchmark hello -> 5 bytes: hello", lines);
+            Assert.Equal("shutdown -> the gateway closed the connection", lines.Where(l => l.Length > 0).Last());
+            Assert.True(gateway.WaitForExit(10000));
+        }
+
+        [Fact]
+        public void OverloadedMethodsGoInTheirTypedForm()
+        {
+            string[] lines = Host("new System.Text.StringBuilder", "call Append ab", "call Append 12", "call ToString",
+                "static System.Math Max 3 7", "static System.String Concat ab cd");
+            Assert.Contains("call Append 12 -> 1@System.Text.StringBuilder", lines);
+            Assert.Contains("call ToString -> ab12", lines);
+            Assert.Contains("static System.Math Max 3 7 -> 7", lines);
+            Assert.Contains("static System.String Concat ab cd -> abcd", lines);
         }
 
         [Fact]

@@ -2,9 +2,12 @@
 // Client mode: the host's part towards the gateway (004 DotNetGatewaySS). The database server
 // connects to the gateway's port and sends it requests coded as the library's Gateway/Gateway.cs
 // reads them: 'Y0' connect, 'YP' add an assembly to the class path, 'Y3' construct, 'Y1' call a
-// method (or get/set a field or property), 'Y4' disconnect. A request the host sends carries an
-// even count (InStream.isHeaderInitiatedFromIRIS). While it waits for an answer, the host serves
-// what the gateway sends back on the same connection: 'Y9' (a .NET object wants a server oref) and
+// method (or get/set a field or property), 'Y2' generate classes, 'YC' available classes, 'YZ' load
+// a class, 'YF'/'YS' fetch/send an object's fields, 'YR' destruct callback, 'YQ' ping, 'YK' service
+// call, 'Y6' shutdown, 'Y4' disconnect. Y1, Y3, YF and YS carry the orefs released since. A
+// request the host sends carries an even count (InStream.isHeaderInitiatedFromIRIS). While it waits for an answer, the host serves
+// what the gateway sends back on the same connection: 'Y9' (a .NET object wants a server oref), 'YT'
+// (a class's import time stamp) and 'YL' (a class definition the Generator describes, kept), and
 // the native API's calls (ADO/IRIS.cs, type 0xC240 + opcode, answered with 0xCA00 + code) that PEX
 // hosts make on their server-side host objects; a request the host sends while the gateway waits
 // for native call n carries the even number above n.
@@ -16,7 +19,14 @@
 //   load <assembly>                  add the assembly to the gateway's class path
 //   new <class> [args]               construct; later calls go to this object
 //   call <method> [args]             call an instance method of that object
-//   static <class> <method> [args]   call a static method
+//   static <class> <method> [args]   call a static method (an overloaded one in its typed form)
+//   generate <class | x.dll> [exclusion ...]   the Generator describes the classes
+//   classes <assembly>               its exported classes
+//   loadclass <class>                have the gateway load a class
+//   fetch / send <field> <value> ...  read / write the object's fields
+//   ondestruct <method>              the method runs when the object is released
+//   release                          let go of the object (told with the next request)
+//   ping / servicecall <class> <text> / shutdown
 //   get <member> / set <member> <value>   a field or property of that object
 //   service|process|operation <name> <class>   create a PEX host, give it its handles, OnInit;
 //                                    get/set then go to it
@@ -30,6 +40,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace StandInServer
 {
@@ -61,9 +72,14 @@ namespace StandInServer
         private readonly Stack<int> nativeCalls = new Stack<int>();
         private readonly Dictionary<string, Host> hosts = new Dictionary<string, Host>();
         private readonly List<Host> hostOrder = new List<Host>();
+        private readonly List<string> released = new List<string>();          // orefs let go, sent with the next request
+        private readonly Dictionary<string, string> timestamps = new Dictionary<string, string>();   // class -> IMPORTTIMESTAMP
+        private readonly Dictionary<string, Dictionary<string, string>> described = new Dictionary<string, Dictionary<string, string>>();   // class -> method -> body
         private int nextOref = 1;
         private string current;
         private string indent = "";
+        private bool closed, quiet;
+        private readonly Dictionary<string, string> supers = new Dictionary<string, string>();   // class -> its base class
 
         private GatewayClient(Stream s)
         {
@@ -89,6 +105,8 @@ namespace StandInServer
                     g.Connect();
                     foreach (string line in lines)
                     {
+                        if (g.closed)
+                            break;
                         List<string> words = Words(line);
                         if (words.Count == 0 || words[0].StartsWith("#", StringComparison.Ordinal))
                             continue;
@@ -101,7 +119,8 @@ namespace StandInServer
                             Console.WriteLine(line.Trim() + " -> error: " + e.Message);
                         }
                     }
-                    g.Disconnect();
+                    if (!g.closed)
+                        g.Disconnect();
                 }
                 return 0;
             }
@@ -145,10 +164,10 @@ namespace StandInServer
                     Console.WriteLine("new " + string.Join(" ", rest) + " -> " + current);
                     break;
                 case "call":
-                    Console.WriteLine("call " + string.Join(" ", rest) + " -> " + Show(Call(current, rest[0], Values(rest.Skip(1)))));
+                    Console.WriteLine("call " + string.Join(" ", rest) + " -> " + Show(Invoke(current.Substring(current.IndexOf('@') + 1), current, rest[0], Values(rest.Skip(1)))));
                     break;
                 case "static":
-                    Console.WriteLine("static " + string.Join(" ", rest) + " -> " + Show(Call(rest[0], rest[1], Values(rest.Skip(2)))));
+                    Console.WriteLine("static " + string.Join(" ", rest) + " -> " + Show(Invoke(rest[0], rest[0], rest[1], Values(rest.Skip(2)))));
                     break;
                 case "get":
                     {
@@ -185,6 +204,80 @@ namespace StandInServer
                             indent = "";
                         }
                         Console.WriteLine("input " + rest[0] + " -> " + Show(r));
+                        break;
+                    }
+                case "generate":                             // GENERATE_CLASSES: a class or a .dll, then exclusions
+                    {
+                        string name = rest[0].EndsWith(".dll", StringComparison.Ordinal) ? Path.GetFullPath(rest[0]) : rest[0];
+                        ListWriter b = new ListWriter().Set(name).Set(0).Set(rest.Length - 1);
+                        foreach (string e in rest.Skip(1)) b.Set(e);
+                        int before = described.Count;
+                        Request("Y2", b);
+                        Console.WriteLine("generate " + string.Join(" ", rest) + " -> " + (described.Count - before) + " classes described");
+                        break;
+                    }
+                case "classes":                              // GET_AVAILABLE_CLASSES of an assembly
+                    {
+                        List<object> items = Items(Request("YC", new ListWriter().Set(Path.GetFullPath(rest[0]))));
+                        Console.WriteLine("classes " + rest[0] + " -> " + items[0] + ": " + string.Join(" ", items.Skip(1)));
+                        break;
+                    }
+                case "loadclass":                            // LOAD_DOTNET_CLASS
+                    Request("YZ", new ListWriter().Set(rest[0]));
+                    Console.WriteLine("loadclass " + rest[0] + " -> ok");
+                    break;
+                case "fetch":                                // FETCH_OBJECT: the object's fields
+                    {
+                        ListReader r = new ListReader(Request("YF", Released(new ListWriter()).Set(current)).Body);
+                        int n = r.NextInt();
+                        List<string> fields = new List<string>();
+                        for (int i = 0; i < n; i++)
+                        {
+                            string field = r.NextString();
+                            long kind = (long)r.NextValue();
+                            object v = r.Next().Value();
+                            if (kind == 2)                   // an array: its type, length, then the elements
+                            {
+                                List<object> a = new List<object>();
+                                for (long j = Convert.ToInt64(r.NextValue(), CultureInfo.InvariantCulture); j > 0; j--) a.Add(r.NextValue());
+                                v = "[" + string.Join(",", a.Select(Show)) + "]";
+                            }
+                            fields.Add(field + "=" + Show(v));
+                        }
+                        Console.WriteLine("fetch -> " + string.Join(" ", fields));
+                        break;
+                    }
+                case "send":                                 // SEND_OBJECT: field value ...
+                    {
+                        ListWriter b = Released(new ListWriter()).Set(current).Set(rest.Length / 2);
+                        for (int i = 0; i + 1 < rest.Length; i += 2) b.Set(rest[i]).SetValue(Value(rest[i + 1]));
+                        Request("YS", b);
+                        Console.WriteLine("send " + string.Join(" ", rest) + " -> ok");
+                        break;
+                    }
+                case "ondestruct":                           // REGISTER_ON_DESTRUCT_CALLBACK
+                    Request("YR", new ListWriter().Set(current).Set(rest[0]));
+                    Console.WriteLine("ondestruct " + rest[0] + " -> ok");
+                    break;
+                case "release":                              // the object is let go; the next request says so
+                    released.Add(current);
+                    Console.WriteLine("release " + current);
+                    break;
+                case "ping":
+                    Request("YQ", new ListWriter());
+                    Console.WriteLine("ping -> ok");
+                    break;
+                case "servicecall":                          // SERVICE_CALL: a service class and the bytes of a text
+                    {
+                        byte[] back = new ListReader(Request("YK", new ListWriter().Set(rest[0]).Set(Encoding.UTF8.GetBytes(rest[1]))).Body).NextBytes();
+                        Console.WriteLine("servicecall " + rest[0] + " " + rest[1] + " -> " + back.Length + " bytes: " + Encoding.UTF8.GetString(back));
+                        break;
+                    }
+                case "shutdown":                             // SHUTDOWN: no answer, the gateway ends
+                    {
+                        Message.Write(stream, 0, 0, 'Y' | ('6' << 8), new byte[0], 0);
+                        closed = Message.Read(stream) == null;
+                        Console.WriteLine("shutdown -> " + (closed ? "the gateway closed the connection" : "still open"));
                         break;
                     }
                 case "teardown":
@@ -232,29 +325,76 @@ namespace StandInServer
         private string Construct(string className, string[] args)
         {
             string oref = NewOref(className);
-            ListWriter b = new ListWriter().Set(0).Set(oref).Set(className).Set(args.Length);
-            foreach (object v in Values(args))
+            Request("Y3", Typed(Released(new ListWriter()).Set(oref).Set(className), Values(args)));
+            return oref;
+        }
+
+        /// <summary>The arguments as an overloaded method's proxy writes them: their count, then each with its server type.</summary>
+        private static ListWriter Typed(ListWriter b, object[] args)
+        {
+            b.Set(args.Length);
+            foreach (object v in args)
             {
                 b.Set(v is long ? "%Integer" : "%String");
                 b.SetValue(v);
             }
-            Request("Y3", b);
-            return oref;
+            return b;
+        }
+
+        /// <summary>
+        /// call/static: in the form the class's proxy takes for the method, as the gateway's Generator
+        /// describes the class (on first use): -1 for a method with one form, typed for an overloaded
+        /// one and for one the Generator leaves out (a generic class such as System.String).
+        /// </summary>
+        private object Invoke(string cls, string oref, string method, object[] args)
+        {
+            cls = cls.Replace("_", "u").Replace("$", "d").Replace("+", ".");
+            if (!described.ContainsKey(cls))
+            {
+                int before = described.Count;
+                try
+                {
+                    quiet = true;
+                    Request("Y2", new ListWriter().Set(cls).Set(0).Set(0));
+                }
+                catch (GatewayError)
+                {
+                }
+                finally
+                {
+                    quiet = false;
+                }
+                Console.WriteLine(indent + "  (" + cls + " described: " + (described.Count - before) + " classes)");
+            }
+            string name = method.Replace("_", "u").Replace("$", "d"), body = null;
+            Dictionary<string, string> methods;
+            for (string c = cls; body == null && c != null && described.TryGetValue(c, out methods); supers.TryGetValue(c, out c))
+                methods.TryGetValue(name, out body);
+            if (body != null && !Regex.IsMatch(body, "%OverloadWrite|%IOL|%SOL"))
+                return Call(oref, method, args);
+            return Reply(Request("Y1", Typed(Released(new ListWriter()).Set(oref).Set(method), args)));
         }
 
         /// <summary>'Y1' with the gateway reading each argument by the method's own parameter types (-1).</summary>
         private object Call(string oref, string method, params object[] args)
         {
-            ListWriter b = new ListWriter().Set(0).Set(oref).Set(method).Set(-1);
+            ListWriter b = Released(new ListWriter()).Set(oref).Set(method).Set(-1);
             foreach (object v in args) b.SetValue(v);
-            List<object> items = Items(Request("Y1", b));
-            // the return value (type, value), one item per argument, then standard output and error
-            int returned = items.Count - args.Length - 2;
+            return Reply(Request("Y1", b));
+        }
+
+        /// <summary>
+        /// 'Y1' answer: a return value comes first as its type and value; a void method starts with
+        /// the items of its arguments (undefined) or, with none, with standard output and error.
+        /// </summary>
+        private object Reply(Message m)
+        {
+            List<object> items = Items(m);
             object output = items.Count >= 2 ? items[items.Count - 2] : Undefined;
             if (output is string && ((string)output).Length > 0)
                 foreach (string l in ((string)output).TrimEnd('\n', '\r').Split('\n'))
                     Console.WriteLine(indent + "  (output) " + l.TrimEnd('\r'));
-            return returned >= 2 ? items[1] : Undefined;
+            return items.Count > 2 && items[0] is string ? items[1] : Undefined;
         }
 
         /// <summary>Sends a request and answers the gateway's own requests until its answer comes.</summary>
@@ -271,6 +411,10 @@ namespace StandInServer
                     throw new IOException("the gateway closed the connection");
                 if (m.Type == "Y9")
                     ServeObjectCreated(m);
+                else if (m.Type == "YT")
+                    ServeTimestamp(m);
+                else if (m.Type == "YL")
+                    LoadClass(m);
                 else if (m.Type0 != (byte)'Y')
                     ServeNative(m);
                 else if (m.Type == "Y5")
@@ -278,6 +422,15 @@ namespace StandInServer
                 else
                     return m;
             }
+        }
+
+        /// <summary>The orefs the host let go since its last request: count, then each.</summary>
+        private ListWriter Released(ListWriter b)
+        {
+            b.Set(released.Count);
+            foreach (string oref in released) b.Set(oref);
+            released.Clear();
+            return b;
         }
 
         private static List<object> Items(Message m)
@@ -303,6 +456,37 @@ namespace StandInServer
             ListWriter w = new ListWriter();
             for (int i = 0; i < n; i++) w.Set(NewOref(cls));
             Message.Write(stream, 0, 0, 'Y' | ('9' << 8), w.Buffer, w.Length);
+        }
+
+        /// <summary>'YT': the class's import time stamp as the server keeps it ("" for a class it has not got).</summary>
+        private void ServeTimestamp(Message m)
+        {
+            string ts;
+            timestamps.TryGetValue(new ListReader(m.Body).NextString(), out ts);
+            ListWriter w = new ListWriter().Set(ts ?? "");
+            Message.Write(stream, 0, 0, 'Y' | ('T' << 8), w.Buffer, w.Length);
+        }
+
+        /// <summary>'YL': a class definition the Generator describes (.NET name, server name, chunks of XML); no answer.</summary>
+        private void LoadClass(Message m)
+        {
+            ListReader r = new ListReader(m.Body);
+            r.NextString();
+            string cls = r.NextString();
+            StringBuilder xml = new StringBuilder();
+            for (int n = r.NextInt(); n > 0; n--) xml.Append(r.NextString());
+            string text = xml.ToString();
+            Match ts = Regex.Match(text, "<Parameter name=\"IMPORTTIMESTAMP\">.*?<!\\[CDATA\\[(.*?)\\]\\]>", RegexOptions.Singleline);
+            timestamps[cls] = ts.Success ? ts.Groups[1].Value : "";
+            Dictionary<string, string> methods = new Dictionary<string, string>();
+            foreach (Match mm in Regex.Matches(text, "<Method name=\"([^\"]*)\">(.*?)</Method>", RegexOptions.Singleline))
+                methods[mm.Groups[1].Value] = mm.Groups[2].Value;
+            described[cls] = methods;
+            Match super = Regex.Match(text, "<Super>(.*?)</Super>");
+            if (super.Success)
+                supers[cls] = super.Groups[1].Value.Split(',')[0];
+            if (!quiet)
+                Console.WriteLine(indent + "  class " + cls + (super.Success ? " extends " + super.Groups[1].Value : "") + ": " + string.Join(" ", methods.Keys));
         }
 
         /// <summary>A native API call from a PEX host on its server-side object, or a class method.</summary>
