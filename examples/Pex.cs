@@ -89,7 +89,52 @@ namespace Example
         {
             string text = ((PexRequest)request).Text;
             Console.WriteLine("operation: " + text);
-            return new PexResponse { Text = text.ToUpperInvariant(), Length = text.Length };
+            // with an outbound adapter, the adapter measures the text
+            int length = Adapter.irisHandle == null ? text.Length : Convert.ToInt32(Adapter.invoke("CountLetters", text));
+            return new PexResponse { Text = text.ToUpperInvariant(), Length = length };
+        }
+    }
+
+    /// <summary>Polled by the production: hands each word of its Text setting to its business service.</summary>
+    public class PexInboundAdapter : InboundAdapter
+    {
+        public string Text = "";
+
+        public override void OnInit()
+        {
+        }
+
+        public override void OnTearDown()
+        {
+        }
+
+        public override void OnTask()
+        {
+            string[] words = Text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            Text = "";
+            foreach (string word in words)
+                Console.WriteLine("inbound adapter: " + word + " -> " + BusinessHost.ProcessInput(word));
+            Console.WriteLine("inbound adapter: " + words.Length + " words");
+        }
+    }
+
+    /// <summary>Its operation calls it through Adapter.invoke.</summary>
+    public class PexOutboundAdapter : OutboundAdapter
+    {
+        public override void OnInit()
+        {
+        }
+
+        public override void OnTearDown()
+        {
+        }
+
+        public int CountLetters(string text)
+        {
+            int n = 0;
+            foreach (char c in text)
+                if (char.IsLetter(c)) n++;
+            return n;
         }
     }
 }

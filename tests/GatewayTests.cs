@@ -46,7 +46,7 @@ namespace InterSystems.Tests
         /// <summary>Runs the stand-in server's client mode against the gateway; its output lines.</summary>
         private string[] Host(params string[] commands)
         {
-            var psi = new ProcessStartInfo("dotnet", "\"" + StandInServerFixture.ServerDll + "\" --gateway-client " + port + " " + string.Join(" ", commands.Select(c => "\"" + c + "\"")))
+            var psi = new ProcessStartInfo("dotnet", "\"" + StandInServerFixture.ServerDll + "\" --gateway-client " + port + " " + string.Join(" ", commands.Select(c => "\"" + c.Replace("\"", "\\\"") + "\"")))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -130,6 +130,19 @@ namespace InterSystems.Tests
             Assert.Contains("input Service -> HELLO [request 1] (5)", lines);
             Assert.Contains("log Info PexProcess.OnTearDown: 1 requests", lines);
             Assert.Contains("service Service: OnTearDown done", lines);
+        }
+
+        [Fact]
+        public void AdaptersRunAsTheProductionCallsThem()
+        {
+            string[] lines = Host("load " + Path.Combine(Bin, "Example.exe"), "operation Operation Example.PexOperation Example.PexOutboundAdapter",
+                "process Process Example.PexProcess", "service Service Example.PexService Example.PexInboundAdapter", "adapter Service",
+                "set Text \"a-b cd\"", "task Service");
+            Assert.Contains("  Service: ProcessInput a-b", lines);
+            Assert.Contains("      Operation.Adapter: CountLetters a-b", lines);
+            Assert.Contains(lines, l => l.EndsWith("(output) inbound adapter: a-b -> A-B [request 1] (2)"));
+            Assert.Contains(lines, l => l.EndsWith("(output) inbound adapter: 2 words"));
+            Assert.Contains("task Service -> done", lines);
         }
 
         [Fact]

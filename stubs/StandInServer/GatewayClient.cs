@@ -12,7 +12,9 @@
 // hosts make on their server-side host objects; a request the host sends while the gateway waits
 // for native call n carries the even number above n.
 // It also drives PEX hosts as a production does: OnInit, OnProcessInput, OnRequest, OnResponse,
-// OnComplete, OnMessage, the SendRequestSync/Async calls between them, OnTearDown.
+// OnComplete, OnMessage, the SendRequestSync/Async calls between them, OnTearDown; an inbound
+// adapter's OnTask, and an outbound adapter's methods, which its operation invokes through the
+// server's adapter object.
 //
 // Start: dotnet StandInServer.dll --gateway-client <port> <script file | command ...>
 // Commands, one a line of the script file or one an argument ("..." quotes a word):
@@ -28,8 +30,12 @@
 //   release                          let go of the object (told with the next request)
 //   ping / servicecall <class> <text> / shutdown
 //   get <member> / set <member> <value>   a field or property of that object
-//   service|process|operation <name> <class>   create a PEX host, give it its handles, OnInit;
-//                                    get/set then go to it
+//   service|process|operation <name> <class> [adapter class]   create a PEX host (a service or an
+//                                    operation with its inbound or outbound adapter), give each its
+//                                    handles, OnInit; get/set then go to the host
+//   adapter <name>                   get/set/call then go to the host's adapter
+//   task <service>                   its inbound adapter's OnTask; the adapter's ProcessInput comes
+//                                    back as EnsLib.PEX.BusinessService.dispatchProcessInput
 //   input <service> <value>          the service's OnProcessInput, as its inbound adapter would
 //   teardown                         OnTearDown of every PEX host
 // An argument that reads as an integer goes as an integer, "null" as null, anything else as a string.
@@ -58,6 +64,7 @@ namespace StandInServer
             internal readonly Queue<object[]> Async = new Queue<object[]>();   // target, request, responseRequired, completionKey
             internal bool Replied;
             internal object Reply;
+            internal Host Adapter;                   // a service's inbound or an operation's outbound adapter
         }
 
         /// <summary>The gateway's error answer ('Y5').</summary>
@@ -186,8 +193,29 @@ namespace StandInServer
                 case "service":
                 case "process":
                 case "operation":
-                    AddHost(w[0], rest[0], rest[1]);
+                    AddHost(w[0], rest[0], rest[1], rest.Length > 2 ? rest[2] : null);
                     break;
+                case "adapter":                              // get/set/call then go to the host's adapter
+                    current = AdapterOf(rest[0]).NetOref;
+                    Console.WriteLine("adapter " + rest[0] + " -> " + current);
+                    break;
+                case "task":                                 // the production calls the inbound adapter's OnTask
+                    {
+                        Host h = HostNamed(rest[0]);
+                        Console.WriteLine("task " + rest[0]);
+                        indent = "  ";
+                        try
+                        {
+                            Call(AdapterOf(rest[0]).NetOref, "OnTask");
+                            FlushAsync(h);
+                        }
+                        finally
+                        {
+                            indent = "";
+                        }
+                        Console.WriteLine("task " + rest[0] + " -> done");
+                        break;
+                    }
                 case "input":
                     {
                         Host h = HostNamed(rest[0]);
@@ -574,6 +602,12 @@ namespace StandInServer
                         return h.Persistent.TryGetValue((string)args[0], out v) ? v : null;
                     }
                 default:
+                    if (h.Kind.EndsWith("adapter", StringComparison.Ordinal))
+                    {                                        // the server's adapter calls that method of the .NET adapter
+                        Console.WriteLine(indent + h.Name + ": " + method + " " + string.Join(" ", args.Select(Show)));
+                        object r = Call(h.NetOref, method, args);
+                        return r == Undefined ? null : r;
+                    }
                     throw new NativeError(NativeError.NoMethod, "<METHOD DOES NOT EXIST> " + method + " of " + oref);
             }
         }
@@ -585,6 +619,8 @@ namespace StandInServer
                 Console.WriteLine(indent + "log " + method.Substring(3) + " " + args[0] + "." + args[1] + ": " + args[2]);
                 return null;
             }
+            if (cls == "EnsLib.PEX.BusinessService" && method == "dispatchProcessInput")
+                return ProcessInput(hostOrder.FirstOrDefault(x => x.Kind == "service" && x.HostOref == (string)args[0]), args[1]);
             if (cls == "%Net.Remote.Gateway" && method == "%ReleaseObjects")
                 return args[0];                      // every oref the gateway lets go is released
             throw new NativeError(NativeError.NoClass, "<CLASS DOES NOT EXIST> " + cls + "." + method);
@@ -592,17 +628,57 @@ namespace StandInServer
 
         // ---------------------------------------------------------------- the production
 
-        private void AddHost(string kind, string name, string cls)
+        /// <summary>A host, with its adapter when one is named: each gets the other's server object as its partner.</summary>
+        private void AddHost(string kind, string name, string cls, string adapterCls)
         {
             Host h = new Host { Name = name, Kind = kind };
             h.NetOref = Construct(cls, new string[0]);
             h.HostOref = NewOref("EnsLib.PEX.Business" + char.ToUpperInvariant(kind[0]) + kind.Substring(1));
             hosts[name] = h;
             hostOrder.Add(h);
-            Call(h.NetOref, "_setIrisHandles", h.HostOref, null);
+            if (adapterCls != null)
+            {
+                string direction = kind == "service" ? "Inbound" : "Outbound";
+                Host a = h.Adapter = new Host { Name = name + ".Adapter", Kind = direction.ToLowerInvariant() + " adapter" };
+                a.NetOref = Construct(adapterCls, new string[0]);
+                a.HostOref = NewOref("EnsLib.PEX." + direction + "Adapter");
+                hostOrder.Add(a);
+                Call(a.NetOref, "_setIrisHandles", a.HostOref, h.HostOref);
+                Call(a.NetOref, "_dispatchOnInit", a.HostOref);
+                Console.WriteLine(a.Kind + " " + adapterCls + ": created " + a.NetOref + ", OnInit done");
+            }
+            Call(h.NetOref, "_setIrisHandles", h.HostOref, h.Adapter == null ? null : h.Adapter.HostOref);
             Call(h.NetOref, "_dispatchOnInit", h.HostOref);
             current = h.NetOref;
             Console.WriteLine(kind + " " + name + " (" + cls + "): created " + h.NetOref + ", OnInit done");
+        }
+
+        private Host AdapterOf(string name)
+        {
+            Host h = HostNamed(name);
+            if (h.Adapter == null)
+                throw new NativeError(NativeError.General, "<ERROR> " + name + " has no adapter");
+            return h.Adapter;
+        }
+
+        /// <summary>EnsLib.PEX.BusinessService.dispatchProcessInput: the service's OnProcessInput and what it sends.</summary>
+        private object ProcessInput(Host h, object input)
+        {
+            if (h == null)
+                throw new NativeError(NativeError.InvalidOref, "<INVALID OREF> not a business service of the production");
+            Console.WriteLine(indent + h.Name + ": ProcessInput " + Show(input));
+            string saved = indent;
+            indent += "  ";
+            try
+            {
+                object r = Call(h.NetOref, "OnProcessInput", input);
+                FlushAsync(h);
+                return r == Undefined ? null : r;
+            }
+            finally
+            {
+                indent = saved;
+            }
         }
 
         private Host HostNamed(string name)
