@@ -36,12 +36,13 @@ namespace Example
                 case "bindings": return Bindings.Run(cs);
                 case "xep": return Xep.Run(server, port, ns, user, password);
                 case "document": return DocumentDemo.Run(cs);
+                case "director": return DirectorDemo.Run(cs);
                 default:
                     Console.WriteLine("unknown subcommand " + args[0]);
                     return 2;
             }
         }
 
-        private static readonly string[] Subcommands = { "dialog", "connect", "sql", "tx", "adapter", "schema", "stream", "native", "bindings", "xep", "document" };
+        private static readonly string[] Subcommands = { "dialog", "connect", "sql", "tx", "adapter", "schema", "stream", "native", "bindings", "xep", "document", "director" };
     }
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Example;
+using InterSystems.Data.IRISClient;
 using InterSystems.Data.IRISClient.Gateway;
 using InterSystems.EnsLib.PEX;
 using Xunit;
@@ -143,6 +144,32 @@ namespace InterSystems.Tests
             Assert.Contains(lines, l => l.EndsWith("(output) inbound adapter: a-b -> A-B [request 1] (2)"));
             Assert.Contains(lines, l => l.EndsWith("(output) inbound adapter: 2 words"));
             Assert.Contains("task Service -> done", lines);
+        }
+
+        [Fact]
+        public void DirectorPassesInputToTheProductionsService()
+        {
+            string production = string.Join(" ", new[] { "load " + Path.Combine(Bin, "Example.exe"), "operation Operation Example.PexOperation Example.PexOutboundAdapter",
+                "process Process Example.PexProcess", "service Service Example.PexService" }.Select(c => "\"" + c + "\""));
+            using (Process server = Process.Start(new ProcessStartInfo("dotnet", "\"" + StandInServerFixture.ServerDll + "\" 0 --production " + port + " " + production)
+                { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                try
+                {
+                    string first = server.StandardOutput.ReadLine();
+                    int serverPort = int.Parse(first.Substring(first.LastIndexOf(':') + 1));
+                    using (var conn = new IRISConnection(new IRISConnectionStringBuilder { Server = "127.0.0.1", Port = serverPort, Namespace = "USER", User = "_SYSTEM", Password = "SYS" }.ConnectionString))
+                    {
+                        conn.Open();
+                        IRISBusinessService service = Director.CreateBusinessService(conn, "Service");
+                        Assert.Equal("HI THERE [request 1] (7)", Convert.ToString(service.ProcessInput("hi there")));
+                    }
+                }
+                finally
+                {
+                    server.Kill();
+                }
+            }
         }
 
         [Fact]

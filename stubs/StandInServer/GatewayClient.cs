@@ -138,6 +138,55 @@ namespace StandInServer
             }
         }
 
+        /// <summary>
+        /// The production the stand-in server runs (StandInServer.dll PORT --production GATEWAYPORT
+        /// COMMAND... or a script file): its hosts are created through the gateway as the client mode's
+        /// commands say; then the server serves EnsLib.PEX.Director.dispatchCreateBusinessService (an
+        /// object standing for the named business service) and EnsLib.PEX.BusinessService.
+        /// dispatchProcessInput (the input passed to that service) to its native API clients.
+        /// </summary>
+        internal static void StartProduction(string[] args)
+        {
+            int port = int.Parse(args[0], CultureInfo.InvariantCulture);
+            IEnumerable<string> lines = args.Length == 2 && File.Exists(args[1]) ? File.ReadAllLines(args[1]) : args.Skip(1);
+            TcpClient c = new TcpClient { NoDelay = true };
+            c.Connect("127.0.0.1", port);
+            GatewayClient g = new GatewayClient(c.GetStream());
+            g.Connect();
+            foreach (string line in lines)
+            {
+                List<string> words = Words(line);
+                if (words.Count > 0 && !words[0].StartsWith("#", StringComparison.Ordinal))
+                    g.Execute(words);
+            }
+            Console.Out.Flush();
+            ServerClass service = ServerClass.Define("EnsLib.PEX.BusinessService");
+            ServerClass.Define("EnsLib.PEX.Director").ClassMethod("dispatchCreateBusinessService", (s, self, a) =>
+            {
+                string target = NativeCodec.ToText(a[0]);
+                lock (g)
+                {
+                    Host h = g.HostNamed(target);
+                    if (h.Kind != "service")
+                        throw new NativeError(NativeError.General, "<ERROR> " + target + " is not a business service");
+                    Console.WriteLine("Director: CreateBusinessService " + target);
+                }
+                ServerObject o = s.NewObject(service);
+                o.Props["Target"] = target;
+                return o;
+            });
+            service.ClassMethod("dispatchProcessInput", (s, self, a) =>
+            {
+                ServerObject o = a[0] as ServerObject;
+                lock (g)
+                {
+                    object r = g.ProcessInput(o != null && o.Class == service ? g.HostNamed((string)o.Props["Target"]) : null, a[1]);
+                    Console.Out.Flush();
+                    return r;
+                }
+            });
+        }
+
         private static List<string> Words(string line)
         {
             List<string> r = new List<string>();

@@ -3,7 +3,8 @@
 // library's examples and tests. Start: dotnet StandInServer.dll <port>
 // It listens on 127.0.0.1:<port> and answers the client's messages, framed and encoded as the
 // client's own code frames and parses them. SQL runs in SQLite, one in-memory database per
-// namespace. Set STANDIN_TRACE=1 to log every message to stderr.
+// namespace. Set STANDIN_TRACE=1 to log every message to stderr. With --production GATEWAYPORT
+// COMMAND... after the port it runs a PEX production through the gateway (GatewayClient.cs).
 using System;
 using System.Globalization;
 using System.Net;
@@ -34,6 +35,8 @@ namespace StandInServer
             listener.Start();
             Console.WriteLine("stand-in server listening on 127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
             Console.Out.Flush();
+            if (args.Length > 2 && args[1] == "--production")
+                GatewayClient.StartProduction(args[2..]);
             while (true)
             {
                 TcpClient c = listener.AcceptTcpClient();
