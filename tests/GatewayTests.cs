@@ -90,11 +90,13 @@ namespace InterSystems.Tests
         {
             string exe = Path.Combine(Bin, "Example.exe"), dll = Path.Combine(Bin, "InterSystems.Data.IRISClient.dll");
             string[] lines = Host("load " + exe, "new Example.GatewayCounter", "call Add 2 3", "send Total 40", "fetch",
-                "ondestruct Close", "release", "static Example.GatewayCounter Twice ab", "classes " + exe, "loadclass Example.GatewayCounter",
+                "ondestruct Close", "new Example.GatewayCounter", "release", "release 1@Example.GatewayCounter", "static Example.GatewayCounter Twice ab", "classes " + exe, "loadclass Example.GatewayCounter",
                 "generate " + dll + " System Microsoft InterSystems.C InterSystems.D InterSystems.X InterSystems.Extensions", "generate Example.PexRequest System",
                 "ping", "servicecall InterSystems.Data.IRISClient.Gateway.Benchmark hello", "shutdown", "ping");
             Assert.Contains("fetch -> Total=40", lines);
+            // both released with the static call: the one without a callback too
             Assert.Contains("  (output) counter: closed at total 40", lines);
+            Assert.Contains("static Example.GatewayCounter Twice ab -> abab", lines);
             Assert.Contains(lines, l => l.StartsWith("classes " + exe + " -> ") && l.Contains(" Example.GatewayCounter "));
             Assert.Contains("loadclass Example.GatewayCounter -> ok", lines);
             Assert.Contains("  class Example.PexRequest extends InterSystems.EnsLib.PEX.Message: %OnNew setText getText", lines);

@@ -27,7 +27,7 @@
 //   loadclass <class>                have the gateway load a class
 //   fetch / send <field> <value> ...  read / write the object's fields
 //   ondestruct <method>              the method runs when the object is released
-//   release                          let go of the object (told with the next request)
+//   release [oref]                   let go of the object (told with the next request)
 //   ping / servicecall <class> <text> / shutdown
 //   get <member> / set <member> <value>   a field or property of that object
 //   service|process|operation <name> <class> [adapter class]   create a PEX host (a service or an
@@ -336,9 +336,9 @@ namespace StandInServer
                     Request("YR", new ListWriter().Set(current).Set(rest[0]));
                     Console.WriteLine("ondestruct " + rest[0] + " -> ok");
                     break;
-                case "release":                              // the object is let go; the next request says so
-                    released.Add(current);
-                    Console.WriteLine("release " + current);
+                case "release":                              // the object (or the oref named) is let go; the next request says so
+                    released.Add(rest.Length > 0 ? rest[0] : current);
+                    Console.WriteLine("release " + released[released.Count - 1]);
                     break;
                 case "ping":
                     Request("YQ", new ListWriter());

@@ -638,7 +638,8 @@ namespace InterSystems.Data.IRISClient.Gateway
 				{
 					Object myObj = orefRegistry[oref];
 					MethodInfo method = (MethodInfo)onDestructRegistry[myObj];
-					method.Invoke(myObj, null);
+					if (method != null)
+						method.Invoke(myObj, null);
 				}
 				orefRegistry.Remove(oref);
 			}
