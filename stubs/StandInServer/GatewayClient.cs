@@ -5,12 +5,13 @@
 // method (or get/set a field or property), 'Y2' generate classes, 'YC' available classes, 'YZ' load
 // a class, 'YF'/'YS' fetch/send an object's fields, 'YR' destruct callback, 'YQ' ping, 'YK' service
 // call, 'Y6' shutdown, 'Y4' disconnect. Y1, Y3, YF and YS carry the orefs released since. A
-// request the host sends carries an even count (InStream.isHeaderInitiatedFromIRIS). While it waits for an answer, the host serves
-// what the gateway sends back on the same connection: 'Y9' (a .NET object wants a server oref), 'YT'
-// (a class's import time stamp) and 'YL' (a class definition the Generator describes, kept), and
-// the native API's calls (ADO/IRIS.cs, type 0xC240 + opcode, answered with 0xCA00 + code) that PEX
-// hosts make on their server-side host objects; a request the host sends while the gateway waits
-// for native call n carries the even number above n.
+// request the host sends carries an even count (InStream.isHeaderInitiatedFromIRIS). While it
+// waits for an answer, the host serves what the gateway sends back on the same connection: 'Y9'
+// (a .NET object wants a server oref), 'YT' (a class's import time stamp), 'YL' (a class
+// definition the Generator describes, kept) and the native API's calls (ADO/IRIS.cs, type
+// 0xC240 + opcode, answered with 0xCA00 + code) that PEX hosts make on their server-side host
+// objects; a request the host sends while the gateway waits for native call n carries the even
+// number above n.
 // It also drives PEX hosts as a production does: OnInit, OnProcessInput, OnRequest, OnResponse,
 // OnComplete, OnMessage, the SendRequestSync/Async calls between them, OnTearDown; an inbound
 // adapter's OnTask, and an outbound adapter's methods, which its operation invokes through the
