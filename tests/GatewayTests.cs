@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Example;
+using InterSystems.Data.IRISClient;
 using InterSystems.Data.IRISClient.Gateway;
 using InterSystems.EnsLib.PEX;
 using Xunit;
@@ -46,7 +47,7 @@ namespace InterSystems.Tests
         /// <summary>Runs the stand-in server's client mode against the gateway; its output lines.</summary>
         private string[] Host(params string[] commands)
         {
-            var psi = new ProcessStartInfo("dotnet", "\"" + StandInServerFixture.ServerDll + "\" --gateway-client " + port + " " + string.Join(" ", commands.Select(c => "\"" + c + "\"")))
+            var psi = new ProcessStartInfo("dotnet", "\"" + StandInServerFixture.ServerDll + "\" --gateway-client " + port + " " + string.Join(" ", commands.Select(c => "\"" + c.Replace("\"", "\\\"") + "\"")))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -81,7 +82,42 @@ namespace InterSystems.Tests
                 "  (output) gw: total 7",
                 "call Add 1 1 -> 7",
                 "disconnect -> ok",
-            }, lines.Where(l => !l.StartsWith("load ") && l.Length > 0));
+            }, lines.Where(l => !l.StartsWith("load ") && !l.Contains(" described: ") && l.Length > 0));
+        }
+
+        [Fact]
+        public void GatewayServesEveryOtherRequest()
+        {
+            string exe = Path.Combine(Bin, "Example.exe"), dll = Path.Combine(Bin, "InterSystems.Data.IRISClient.dll");
+            string[] lines = Host("load " + exe, "new Example.GatewayCounter", "call Add 2 3", "send Total 40", "fetch",
+                "ondestruct Close", "new Example.GatewayCounter", "release", "release 1@Example.GatewayCounter", "static Example.GatewayCounter Twice ab", "classes " + exe, "loadclass Example.GatewayCounter",
+                "generate " + dll + " System Microsoft InterSystems.C InterSystems.D InterSystems.X InterSystems.Extensions", "generate Example.PexRequest System",
+                "ping", "servicecall InterSystems.Data.IRISClient.Gateway.Benchmark hello", "shutdown", "ping");
+            Assert.Contains("fetch -> Total=40", lines);
+            // both released with the static call: the one without a callback too
+            Assert.Contains("  (output) counter: closed at total 40", lines);
+            Assert.Contains("static Example.GatewayCounter Twice ab -> abab", lines);
+            Assert.Contains(lines, l => l.StartsWith("classes " + exe + " -> ") && l.Contains(" Example.GatewayCounter "));
+            Assert.Contains("loadclass Example.GatewayCounter -> ok", lines);
+            Assert.Contains("  class Example.PexRequest extends InterSystems.EnsLib.PEX.Message: %OnNew setText getText", lines);
+            Assert.Contains("generate Example.PexRequest System -> 1 classes described", lines);
+            Assert.Contains(lines, l => l.StartsWith("  class InterSystems.EnsLib.PEX.IRISOutboundAdapter extends %Net.Remote.Proxy: %OnNew invoke"));
+            Assert.Contains(lines, l => l.StartsWith("generate " + dll) && l.EndsWith(" -> 16 classes described"));
+            Assert.Contains("ping -> ok", lines);
+            Assert.Contains("servicecall InterSystems.Data.IRISClient.Gateway.Benchmark hello -> 5 bytes: hello", lines);
+            Assert.Equal("shutdown -> the gateway closed the connection", lines.Where(l => l.Length > 0).Last());
+            Assert.True(gateway.WaitForExit(10000));
+        }
+
+        [Fact]
+        public void OverloadedMethodsGoInTheirTypedForm()
+        {
+            string[] lines = Host("new System.Text.StringBuilder", "call Append ab", "call Append 12", "call ToString",
+                "static System.Math Max 3 7", "static System.String Concat ab cd");
+            Assert.Contains("call Append 12 -> 1@System.Text.StringBuilder", lines);
+            Assert.Contains("call ToString -> ab12", lines);
+            Assert.Contains("static System.Math Max 3 7 -> 7", lines);
+            Assert.Contains("static System.String Concat ab cd -> abcd", lines);
         }
 
         [Fact]
@@ -97,6 +133,45 @@ namespace InterSystems.Tests
             Assert.Contains("input Service -> HELLO [request 1] (5)", lines);
             Assert.Contains("log Info PexProcess.OnTearDown: 1 requests", lines);
             Assert.Contains("service Service: OnTearDown done", lines);
+        }
+
+        [Fact]
+        public void AdaptersRunAsTheProductionCallsThem()
+        {
+            string[] lines = Host("load " + Path.Combine(Bin, "Example.exe"), "operation Operation Example.PexOperation Example.PexOutboundAdapter",
+                "process Process Example.PexProcess", "service Service Example.PexService Example.PexInboundAdapter", "adapter Service",
+                "set Text \"a-b cd\"", "task Service");
+            Assert.Contains("  Service: ProcessInput a-b", lines);
+            Assert.Contains("      Operation.Adapter: CountLetters a-b", lines);
+            Assert.Contains(lines, l => l.EndsWith("(output) inbound adapter: a-b -> A-B [request 1] (2)"));
+            Assert.Contains(lines, l => l.EndsWith("(output) inbound adapter: 2 words"));
+            Assert.Contains("task Service -> done", lines);
+        }
+
+        [Fact]
+        public void DirectorPassesInputToTheProductionsService()
+        {
+            string production = string.Join(" ", new[] { "load " + Path.Combine(Bin, "Example.exe"), "operation Operation Example.PexOperation Example.PexOutboundAdapter",
+                "process Process Example.PexProcess", "service Service Example.PexService" }.Select(c => "\"" + c + "\""));
+            using (Process server = Process.Start(new ProcessStartInfo("dotnet", "\"" + StandInServerFixture.ServerDll + "\" 0 --production " + port + " " + production)
+                { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                try
+                {
+                    string first = server.StandardOutput.ReadLine();
+                    int serverPort = int.Parse(first.Substring(first.LastIndexOf(':') + 1));
+                    using (var conn = new IRISConnection(new IRISConnectionStringBuilder { Server = "127.0.0.1", Port = serverPort, Namespace = "USER", User = "_SYSTEM", Password = "SYS" }.ConnectionString))
+                    {
+                        conn.Open();
+                        IRISBusinessService service = Director.CreateBusinessService(conn, "Service");
+                        Assert.Equal("HI THERE [request 1] (7)", Convert.ToString(service.ProcessInput("hi there")));
+                    }
+                }
+                finally
+                {
+                    server.Kill();
+                }
+            }
         }
 
         [Fact]
