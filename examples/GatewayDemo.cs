@@ -24,10 +24,12 @@ namespace Example
             return a / b;
         }
 
-        /// <summary>Registered as the object's destruct callback: runs when the host releases it.</summary>
+        private static int closes;
+
+        /// <summary>Registered as the object's destruct callback: runs once, when the host releases it.</summary>
         public void Close()
         {
-            Console.WriteLine(Name + ": closed at total " + Total);
+            Console.WriteLine(Name + ": closed at total " + Total + ", close " + ++closes + " in this gateway");
         }
 
         public static string Twice(string s)

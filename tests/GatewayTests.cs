@@ -83,6 +83,11 @@ namespace InterSystems.Tests
                 "call Add 1 1 -> 7",
                 "disconnect -> ok",
             }, lines.Where(l => !l.StartsWith("load ") && !l.Contains(" described: ") && l.Length > 0));
+
+            // a released object's callback ran at its release, and not again when its connection ended
+            for (int close = 1; close <= 2; close++)
+                Assert.Contains("  (output) counter: closed at total 0, close " + close + " in this gateway",
+                    Host("load " + Path.Combine(Bin, "Example.exe"), "new Example.GatewayCounter", "ondestruct Close", "release", "static Example.GatewayCounter Twice ab"));
         }
 
         [Fact]
@@ -95,7 +100,7 @@ namespace InterSystems.Tests
                 "ping", "servicecall InterSystems.Data.IRISClient.Gateway.Benchmark hello", "shutdown", "ping");
             Assert.Contains("fetch -> Total=40", lines);
             // both released with the static call: the one without a callback too
-            Assert.Contains("  (output) counter: closed at total 40", lines);
+            Assert.Contains("  (output) counter: closed at total 40, close 1 in this gateway", lines);
             Assert.Contains("static Example.GatewayCounter Twice ab -> abab", lines);
             Assert.Contains(lines, l => l.StartsWith("classes " + exe + " -> ") && l.Contains(" Example.GatewayCounter "));
             Assert.Contains("loadclass Example.GatewayCounter -> ok", lines);
@@ -112,11 +117,12 @@ namespace InterSystems.Tests
         [Fact]
         public void OverloadedMethodsGoInTheirTypedForm()
         {
-            string[] lines = Host("new System.Text.StringBuilder", "call Append ab", "call Append 12", "call ToString",
-                "static System.Math Max 3 7", "static System.String Concat ab cd");
+            string[] lines = Host("new System.Text.StringBuilder", "call Append ✓b", "call Append 12", "call ToString",
+                "static System.Math Max 3 7", "static System.Math Max 260.5 15.25", "static System.String Concat ab cd");
             Assert.Contains("call Append 12 -> 1@System.Text.StringBuilder", lines);
-            Assert.Contains("call ToString -> ab12", lines);
+            Assert.Contains("call ToString -> ✓b12", lines);
             Assert.Contains("static System.Math Max 3 7 -> 7", lines);
+            Assert.Contains("static System.Math Max 260.5 15.25 -> 260.5", lines);
             Assert.Contains("static System.String Concat ab cd -> abcd", lines);
         }
 

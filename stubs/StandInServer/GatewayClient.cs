@@ -39,7 +39,8 @@
 //                                    back as EnsLib.PEX.BusinessService.dispatchProcessInput
 //   input <service> <value>          the service's OnProcessInput, as its inbound adapter would
 //   teardown                         OnTearDown of every PEX host
-// An argument that reads as an integer goes as an integer, "null" as null, anything else as a string.
+// An argument that reads as an integer goes as an integer, a decimal number as a double, "null" as
+// null, anything else as a string.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -413,7 +414,7 @@ namespace StandInServer
             b.Set(args.Length);
             foreach (object v in args)
             {
-                b.Set(v is long ? "%Integer" : "%String");
+                b.Set(v is long ? "%Integer" : v is double ? "%Double" : "%String");
                 b.SetValue(v);
             }
             return b;
@@ -784,7 +785,9 @@ namespace StandInServer
         {
             long l;
             if (s == "null") return null;
+            double d;
             if (long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out l)) return l;
+            if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) return d;
             return s;
         }
 

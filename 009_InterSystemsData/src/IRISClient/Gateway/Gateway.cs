@@ -388,6 +388,8 @@ namespace InterSystems.Data.IRISClient.Gateway
 				gatewayProtocolVersion = connection.inConnMessage.wire.GetInt();
 				int x = connection.inConnMessage.wire.GetInt();
 				connection.ConnectionInfo.isUnicodeServer = (x == 1);
+				if (connection.ConnectionInfo.isUnicodeServer)
+					connection.outConnMessage.wire.m_locale = DBList.UNICODELOCALE;
 				connection.ConnectionInfo.serverLocale = connection.readServerEncoding();
 				connection.IRISJob = connection.inConnMessage.wire.GetString();
 				connection.ConnectionParams.Namespace = connection.inConnMessage.wire.GetString();
@@ -640,6 +642,7 @@ namespace InterSystems.Data.IRISClient.Gateway
 					MethodInfo method = (MethodInfo)onDestructRegistry[myObj];
 					if (method != null)
 						method.Invoke(myObj, null);
+					onDestructRegistry.Remove(myObj);
 				}
 				orefRegistry.Remove(oref);
 			}
