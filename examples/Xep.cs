@@ -87,7 +87,7 @@ namespace Example
             Console.WriteLine("after update, get 1: " + trades.GetObject(1));
             persister.StartTransaction();
             trades.Store(New("TEMP", 1, 1, "Lima"));                  // the next id: 6
-            Console.WriteLine("in a transaction, get 6: " + trades.GetObject(6));
+            Console.WriteLine("in a transaction, get 6: " + trades.GetObject(6) + "; " + Count(trades) + " events");
             persister.Rollback();
             Console.WriteLine("after rollback, get 6: " + (trades.GetObject(6) ?? "null") + "; " + Count(trades) + " events");
 

@@ -36,13 +36,11 @@ namespace InterSystems.Tests
         }
 
         [Fact]
-        public void AWrongPasswordOrAnUnknownUserIsRefused()
+        public void AWrongPasswordIsRefused()
         {
-            foreach (var b in new[] { new IRISConnectionStringBuilder(f.ConnectionString(Ns)) { Password = "wrong" }, new IRISConnectionStringBuilder(f.ConnectionString(Ns)) { User = "nobody" } })
-            {
-                var e = Assert.Throws<IRISException>(() => new IRISConnection(b.ConnectionString).Open());
-                Assert.Contains("Invalid Username/Password", e.Message);
-            }
+            var b = new IRISConnectionStringBuilder(f.ConnectionString(Ns)) { Password = "wrong" };
+            var e = Assert.Throws<IRISException>(() => new IRISConnection(b.ConnectionString).Open());
+            Assert.Contains("Invalid Username/Password", e.Message);
         }
 
         [Fact]

@@ -237,15 +237,19 @@ namespace InterSystems.Tests
         {
             EventPersister p = Connect();
             Event e = p.GetEvent(Sale);
+            EventQuery<User.XepTestSale> q = e.CreateQuery<User.XepTestSale>("SELECT * FROM SQLUser.XepTestSale");
             p.StartTransaction();
             e.Store(New("pen", 3, "Oslo"));
+            q.Execute();
+            Assert.Equal(new[] { "1 pen" }, q.GetAll().Select(s => s.id + " " + s.item));
             p.Rollback();
             Assert.Null(e.GetObject(1));
+            q.Execute();
+            Assert.Empty(q.GetAll());
             p.StartTransaction();
             e.Store(New("ink", 4, "Rome"));
             p.Commit();
 
-            EventQuery<User.XepTestSale> q = e.CreateQuery<User.XepTestSale>("SELECT * FROM SQLUser.XepTestSale");
             q.Execute();
             Assert.Equal(new[] { "1 ink" }, q.GetAll().Select(s => s.id + " " + s.item));
             q.Close();

@@ -102,6 +102,8 @@ namespace InterSystems.XEP
             // returns a row from this execution.
             currentId = null;
 
+            // The last execution's reader is closed, so that the command can run again.
+            if (resultSet != null) resultSet.Close();
 
             // With an event, all IDs are read up front under the shared buffer lock. GetNext then
             // loads each object by ID, never while the reader is mid-row.
@@ -109,6 +111,7 @@ namespace InterSystems.XEP
             {
                 lock (Util.buffer)
                 {
+                    command.Transaction = xevent.persister.transaction;
                     resultSet = command.ExecuteReader();
                     getAllIds();
                 }
