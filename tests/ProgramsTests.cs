@@ -23,7 +23,12 @@ namespace InterSystems.Tests
         }
     }
 
+    /// <summary>Runs while no other test runs: under Mono, writing the machine configuration fails while another thread reads it.</summary>
+    [CollectionDefinition("machine configuration", DisableParallelization = true)]
+    public class MachineConfigurationCollection { }
+
     /// <summary>002: registers the provider factory in the machine configuration (the runtime's own file, restored after).</summary>
+    [Collection("machine configuration")]
     public class RegCacheProviderFactoryTests
     {
         const string Factories = "configuration/system.data/DbProviderFactories";
