@@ -131,10 +131,10 @@ namespace InterSystems.Tests
             Assert.Equal(1, Generator(out output, "-conn", f.ConnectionString(), "-class-list", ClassList("Sample.Nobody"), "-path", cs));
             Assert.Contains("ERROR #5351: Class 'Sample.Nobody' does not exist", output);
             Assert.False(File.Exists(cs));
-            // options: "Error: ..." and exit 0, as ConsoleRunner does
-            Assert.Equal(0, Generator(out output, "-conn", f.ConnectionString(), "-path", cs));
+            // options: "Error: ..." and exit 1
+            Assert.Equal(1, Generator(out output, "-conn", f.ConnectionString(), "-path", cs));
             Assert.Contains("Error: Missing -class-list.", output);
-            Assert.Equal(0, Generator(out output, "-conn", f.ConnectionString(), "-class-list", ClassList("Sample.Person"), "-path", "proxy.txt"));
+            Assert.Equal(1, Generator(out output, "-conn", f.ConnectionString(), "-class-list", ClassList("Sample.Person"), "-path", "proxy.txt"));
             Assert.Contains("Error: Cannot determine generation type", output);
         }
 

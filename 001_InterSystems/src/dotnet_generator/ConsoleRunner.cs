@@ -27,7 +27,7 @@ namespace dotnet_generator
             if(!DotNetGenerator.SetGeneratorOptions(generator, args, out error, out cls))
             {
                 Console.Out.WriteLine("Error: " + error);
-                return 0;
+                return 1;
             }
 
             List<IRISStatus> sl;
