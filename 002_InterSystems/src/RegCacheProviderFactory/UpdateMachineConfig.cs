@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Security.Permissions;
 using System.Configuration;
+using System.Linq;
 
 namespace RegCacheProviderFactory
 {
@@ -62,7 +63,7 @@ namespace RegCacheProviderFactory
 					break;
 				}
 			}
-			foreach (XmlElement element in dbProviders.ChildNodes)
+			foreach (XmlElement element in dbProviders.ChildNodes.Cast<XmlElement>().ToList())
 			{
 				// Let's see if it REALLY contains the old version?
 				if (element.OuterXml.Contains("ad350a26c4a4447c"))
@@ -71,11 +72,12 @@ namespace RegCacheProviderFactory
 					{
 						// Old version - remove this node.
 						dbProviders.RemoveChild(element);
+						save = true;
 					}
 					else
 					{
-						// Saving here keeps the appSettings change when the newer provider entry
-						// is already present.
+						// Saving here keeps the appSettings change and a removed old entry when the
+						// newer provider entry is already present.
 						if (save)
 							xDoc.Save(config.FilePath);
 						// New config is already set
