@@ -157,6 +157,7 @@ namespace InterSystems.Tests
             Assert.Equal(0, Run("AutoConfigureSA", "SA", @"C:\GW", @"C:\SA"));
             Assert.Equal(new[] { @"C:\SA" }, Values("//application[@path='/SA']/virtualDirectory/@physicalPath"));
             Assert.Equal(4, Values("configuration/location[@path='Default Web Site/SA']/system.webServer/handlers/add").Length);
+            Assert.Equal(new[] { "*.cxw", "*.zen", "*.cls", "*.csp" }, Values("configuration/location[@path='Default Web Site/SA']/system.webServer/handlers/add/@path"));
             Assert.Equal(0, Run("RemoveModulesSA", @"C:\GW"));
             Assert.Equal(0, Run("RemoveInstanceSA", "SA"));
             Assert.Equal(new[] { "/" }, Values("//application/@path"));

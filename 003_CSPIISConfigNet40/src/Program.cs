@@ -642,10 +642,10 @@ namespace CSPIISConfigNet40
 
             // Each extension gets its own handler, named "CSPGateway_" plus the mapping, except
             // "cxw", which takes the fixed management name.
-            AddLocalMapping("csp", "CSPms", "/" + instanceName);
-            AddLocalMapping("cls", "CSPms", "/" + instanceName);
-            AddLocalMapping("zen", "CSPms", "/" + instanceName);
-            AddLocalMapping("cxw", "CSPms", "/" + instanceName);
+            AddLocalMapping("*.csp", "CSPms", "/" + instanceName);
+            AddLocalMapping("*.cls", "CSPms", "/" + instanceName);
+            AddLocalMapping("*.zen", "CSPms", "/" + instanceName);
+            AddLocalMapping("*.cxw", "CSPms", "/" + instanceName);
         }
             
     }
