@@ -128,7 +128,7 @@ namespace InterSystems.Data.IRISClient.Gateway
 						// The client must present a certificate; revocation is not checked.
 						sslStream.AuthenticateAsServer(seriverWinCert, //SSL Certificate
 											true, //client certificate required
-											SslProtocols.Default, false); //Protocol in use
+											SslProtocols.Tls12, false); //Protocol in use
 					}
 					catch (AuthenticationException e){
 						Console.WriteLine("Exception: {0}", e.Message);
@@ -144,15 +144,14 @@ namespace InterSystems.Data.IRISClient.Gateway
 							return;
 					}
 					catch (IOException e){
-						// Only a client hang-up during the handshake is tolerated; other I/O
-						// errors end the accept loop.
-						if(e.Message.Contains("remote party")) {
+						// An I/O error during the handshake, such as a client hang-up, only
+						// drops this client.
+						if(e.Message.Contains("remote party"))
 							Console.WriteLine ("Remote client closed the connection.");
-							s.Close();
-							s = null;
-						}
 						else
-							throw;
+							Console.WriteLine ("I/O error during handshake: {0}", e.Message);
+						s.Close();
+						s = null;
 					}
 				}//-=-= SSL
 
