@@ -477,21 +477,31 @@ namespace InterSystems.Data.CacheClient
 			string password,
 			string logfile)
 		{
-			// Values are joined as they are, with no quoting, so a value holding ';' or '=' will
-			// be split differently when the string is parsed again.
+			// Each value is quoted, so a value holding ';' or '=' stays one value when the string
+			// is parsed again.
 			if(logfile == null)
-				return ("Server = " + host
-					+ "; Port = " + port
-					+ "; Namespace  = " + nsp
-					+ "; User ID = " + username
-					+ "; Password = " + password);
+				return ("Server = " + QuoteConnectionValue(host)
+					+ "; Port = " + QuoteConnectionValue(port)
+					+ "; Namespace  = " + QuoteConnectionValue(nsp)
+					+ "; User ID = " + QuoteConnectionValue(username)
+					+ "; Password = " + QuoteConnectionValue(password));
 			else
-				return ("Server = " + host
-					+ "; Port = " + port
-					+ "; Namespace  = " + nsp
-					+ "; User ID = " + username
-					+ "; Password = " + password
-					+ "; LogFile = " + logfile);
+				return ("Server = " + QuoteConnectionValue(host)
+					+ "; Port = " + QuoteConnectionValue(port)
+					+ "; Namespace  = " + QuoteConnectionValue(nsp)
+					+ "; User ID = " + QuoteConnectionValue(username)
+					+ "; Password = " + QuoteConnectionValue(password)
+					+ "; LogFile = " + QuoteConnectionValue(logfile));
+		}
+
+		private static string QuoteConnectionValue(string value)
+		{
+			if (value == null || value.Length == 0)
+			{
+				return value;
+			}
+			string q = (value[0] == '"') ? "'" : "\"";
+			return q + value.Replace(q, q + q) + q;
 		}
 
 		protected DbProviderFactory DbProviderFactory
@@ -848,11 +858,11 @@ namespace InterSystems.Data.CacheClient
 							// column 1 holds the table key used to remove the entry locally.
 							updateList[updateCount++, 1] = (int) enumer.Current;
 						}
-						if ((updateCount == CacheADOConnection.ITEMS_TO_REMOVE)
-							|| (numToUpdate > 10))
-						{
-							break;
-						}
+					}
+					if ((updateCount == CacheADOConnection.ITEMS_TO_REMOVE)
+						|| (numToUpdate > 10))
+					{
+						break;
 					}
 					if (!enumer.MoveNext())
 					{
@@ -1505,9 +1515,9 @@ namespace InterSystems.Data.CacheClient
 					cmd.serverCursorNumber = ++nextServerCursorNumber;
 					cmd.outCmdMessage.wire.writeHeader(cmd.serverCursorNumber, kind);
 
-					// The argument count is the position of the last non-null parameter. Only a
-					// leading run of non-null values is sent, so a null p1 with a non-null p2
-					// sends a count of 2 but no values.
+					// The argument count is the position of the last non-null parameter. Every
+					// value up to that position is sent, so a null p1 before a non-null p2 is
+					// sent as a null value.
 					cmd.outCmdMessage.wire.SetValue(1); /* streamed */
 					if (p4 != null)
 					{
@@ -1529,13 +1539,13 @@ namespace InterSystems.Data.CacheClient
 					{
 						cmd.outCmdMessage.wire.SetValue(0);
 					}
-					if (p1 != null)
+					if (p1 != null || p2 != null || p3 != null || p4 != null)
 					{
 						cmd.outCmdMessage.wire.SetValue(p1);
-						if (p2 != null)
+						if (p2 != null || p3 != null || p4 != null)
 						{
 							cmd.outCmdMessage.wire.SetValue(p2);
-							if (p3 != null)
+							if (p3 != null || p4 != null)
 							{
 								cmd.outCmdMessage.wire.SetValue(p3);
 								if (p4 != null)
@@ -2000,6 +2010,7 @@ namespace InterSystems.Data.CacheClient
 					return;
 				}
 
+				Device priorDevice = device;
 				try
 				{
 					try
@@ -2025,6 +2036,11 @@ namespace InterSystems.Data.CacheClient
 					{
 						// Any failure closes without sending messages; exceptions other than
 						// CacheException are wrapped as 08S01 with code 461.
+						if (IsClosed && !InPool && device != null && device != priorDevice)
+						{
+							device.Close();
+							device = null;
+						}
 						Close(false);
 						if (e is CacheException)
 						{
@@ -2160,9 +2176,9 @@ namespace InterSystems.Data.CacheClient
 			}
 
 			string keyword = null;
-			// A string with no quote characters is split simply on ';' and '='. A value that holds
-			// '=' is cut at the first '=' within its part, and a later duplicate key overwrites an
-			// earlier one.
+			// A string with no quote characters is split simply on ';' and '='. Only the first '='
+			// within a part ends the key, so a value may hold '=', and a later duplicate key
+			// overwrites an earlier one.
 			if ((connectionString.Split('\'', '"').Length) == 1) // doesnot contain embeded quotes
 			{
 				// Parse string without quotes separatedby ';"
@@ -2171,7 +2187,7 @@ namespace InterSystems.Data.CacheClient
 				{
 					if (parts[i].IndexOf('=') != -1)
 					{
-						string[] keyValues = parts[i].Split('=');
+						string[] keyValues = parts[i].Split(new char[] { '=' }, 2);
 						parameters[keyValues[0].ToUpper().Trim()] = keyValues[1].Trim();
 					}
 				}
