@@ -3285,6 +3285,7 @@ namespace InterSystems.Data.CacheClient
                 // statements. A piece with an odd number of quote-split parts has balanced quotes.
                 // The odd flag tracks a ';' that sits inside an open quote, so that piece is
                 // joined with the next one instead of starting a new statement.
+                multipleCmd = null;
                 if (value.IndexOf(";") != -1)
                 {
                     multipleCmd = null;
@@ -3401,7 +3402,7 @@ namespace InterSystems.Data.CacheClient
 
                     // Dialect 1 handles ';' itself in prepDialect, so the multiple statement
                     // splitter is dropped.
-                    if (multipleCmd != null && value.ConnectionParams.sqlDialect == 1)
+                    if (multipleCmd != null && value != null && value.ConnectionParams.sqlDialect == 1)
                     {
                         multipleCmd = null;
                     }
