@@ -43,6 +43,7 @@ namespace InterSystems.Data.CacheClient
         internal CacheDataReader(CacheCommand command, System.Data.CommandBehavior commandbehavior) : this(command)
         {
             this.commandBehavior = commandbehavior;
+            init();
         }
 
         internal CacheDataReader(CacheCommand command)
@@ -71,6 +72,7 @@ namespace InterSystems.Data.CacheClient
             }
 
             this.cacheResultSetOref = null;
+            this.schemaTable = null;
         }
         #endregion
 
@@ -515,14 +517,13 @@ namespace InterSystems.Data.CacheClient
             if (b == null)
             {
                 // Without SequentialAccess the whole value, up to maxStreamSize, is loaded. With
-                // exactly SequentialAccess only dataIndex + length bytes are loaded, so dataIndex
-                // 100 and length 50 loads 150. Other combinations that include SequentialAccess
-                // load nothing and return 0.
+                // SequentialAccess only dataIndex + length bytes are loaded, so dataIndex
+                // 100 and length 50 loads 150.
                 if ((CommandBehavior.SequentialAccess & commandBehavior) == 0)
                 {
                     b = GetBytesInternal(i, CacheStream.maxStreamSize);
                 }
-                else if (commandBehavior == System.Data.CommandBehavior.SequentialAccess)
+                else
                 {
                     b = GetBytesInternal(i, (int)dataIndex + length);
                 }
@@ -710,7 +711,7 @@ namespace InterSystems.Data.CacheClient
                 {
                     s = GetString(i, CacheStream.maxStreamSize);
                 }
-                else if (commandBehavior == System.Data.CommandBehavior.SequentialAccess)
+                else
                 {
                     // In sequential mode only dataIndex + length characters are fetched, so a
                     // later call that starts earlier may not find that data again.
