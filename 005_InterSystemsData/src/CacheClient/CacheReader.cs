@@ -42,10 +42,9 @@ namespace InterSystems.Data.CacheClient
         /// Creates an un-connected input stream and fill it with given String
         /// </summary>
         internal CacheReader(System.String s)
-            : base(s, System.Text.Encoding.UTF8, true, 1024)
+            : base(new MemoryStream())
         {
-            // The base reader is also given s, but reads here go to the FakeStream copy of its
-            // characters.
+            // Reads here go to the FakeStream copy of the characters of s.
             stream = new FakeStream(s.ToCharArray(), RealStream.READER, -1, 0);
             ready_Renamed_Field = true;
         }
