@@ -436,6 +436,8 @@ namespace InterSystems.Data.CacheClient
 			{
 				// First read a length of data from the stream
 				byte[] b = GetBytes(length, ref newRow);
+				if (b == null)
+					return null;
 
 				// Now convert that data to unicode format, and return that as the string
 				return unicodeLocale.GetString(b, 0, b.Length);
