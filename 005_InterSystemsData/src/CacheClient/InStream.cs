@@ -244,7 +244,7 @@ namespace InterSystems.Data.CacheClient
                                 }
                                 break;
                             }
-                            break;
+                            continue;
                         }
                         // this 'special' purpose read throws raw bytes to the stream
                         messageLength = readStream(qHeader);

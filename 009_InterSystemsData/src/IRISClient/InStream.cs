@@ -278,7 +278,7 @@ namespace InterSystems.Data.IRISClient
 						{
 							if (logFile != null && more == 0)
 								logFile.dump(null, 0, 0, 0, header.hBuffer);
-							break;
+							continue;
 						}
 						len = readStream(header);
 						if (len > 0)
