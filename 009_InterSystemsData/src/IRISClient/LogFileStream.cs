@@ -72,6 +72,7 @@ namespace  InterSystems.Data.IRISClient
 		private int connHandle;
 		private string jobID;
 		private bool writelog;
+		private string logPath;
 
 		internal enum LogFileType {
 			Normal = 1,
@@ -157,14 +158,15 @@ namespace  InterSystems.Data.IRISClient
 					f = FileMode.Append;
 				}
 
-				// A bare file name gives an empty directory, which Directory.Exists reports as
-				// missing.
+				// A bare file name gives an empty directory, which is the current one and is not
+				// created.
 				string dir = Path.GetDirectoryName(path);
-				if(!Directory.Exists(dir)){
+				if(!string.IsNullOrEmpty(dir) && !Directory.Exists(dir)){
 					Directory.CreateDirectory(dir);
 				}
 
 				if ((lft & LogFileType.Normal) == LogFileType.Normal) {
+					logPath = path;
 					// Only the first stream opened for a path uses the append or create mode;
 					// later ones reuse it whatever mode they ask for.
 					if (!logFileNames.Contains(path)) {
@@ -430,7 +432,7 @@ namespace  InterSystems.Data.IRISClient
 				lock(outStreamWriter)  {
 					// The writer is removed from the shared table here, so another connection
 					// sharing the same file loses it too.
-					logFileNames.Remove(Name);
+					logFileNames.Remove(logPath);
 					outStreamWriter.Close();
 					outStreamWriter = null;
 					writelog = false;
