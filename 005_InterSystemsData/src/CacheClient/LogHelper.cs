@@ -84,7 +84,8 @@ namespace  InterSystems.Data.CacheClient
 		/// ends.
 		/// </summary>
 		public void Dispose() {
-			lfs.logApi(exitfunction, function, retText);
+			if (lfs!=null)
+				lfs.logApi(exitfunction, function, retText);
 		}
 	}
 }
