@@ -111,11 +111,11 @@ namespace  InterSystems.Data.CacheClient
 								}
 								else
 								{
-									for (int j = 0; j < paramList.Count; j++) 
+									for (int j = 0; j < cpc.Count; j++) 
 									{
-										if (cpc[i].ParameterName == paramList[j])
+										if (cpc[j].ParameterName == paramList[i])
 										{
-											internalCmdRef.Parameters.Add(cpc[i]);
+											internalCmdRef.Parameters.Add(cpc[j]);
 											break;
 										}
 									}
