@@ -3,6 +3,7 @@ using System.Collections;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Data;
+using System.Globalization;
 
 namespace InterSystems.Data.CacheClient.PreParser
 {
@@ -1189,11 +1190,11 @@ namespace InterSystems.Data.CacheClient.PreParser
                 case TOKEN.CONSTANT:
                 case TOKEN.ID:
                   ITokenEnumerator opchance = tokEnum.Clone();
-                  // A constant or identifier after an operator is replaced using the operator's
-                  // lexeme as its value, not the token's own.
+                  // A constant or identifier after an operator is replaced using its own lexeme,
+                  // negated when the operator is "-".
                   if (opchance.MovePrevious() && opchance.Current.TokenType == TOKEN.OP)
                   {
-                    DynamicVariable(bBoundParameters, new Token(TOKEN.CONSTANT, opchance.Current.Lexeme), ref nOrdinal, p_Parameters);
+                    DynamicVariable(bBoundParameters, new Token(TOKEN.CONSTANT, (opchance.Current.Lexeme == "-" ? "-" : "") + tok.Lexeme), ref nOrdinal, p_Parameters);
                     tok.TokenType = TOKEN.QUESTION_MARK;
                   }
                   else
@@ -1317,8 +1318,8 @@ namespace InterSystems.Data.CacheClient.PreParser
         if ('@' == tok.Lexeme[0])
         {
           bCallHasReturnValue = true;
-          // The two advances are taken to step over the split "@" and name tokens before "=".
-          if (!tokEnum.MoveNext() || !tokEnum.MoveNext())
+          // One advance steps over the "@name" token to the "=".
+          if (!tokEnum.MoveNext())
             return bRet;
 
           tok = tokEnum.Current;
@@ -1380,8 +1381,8 @@ namespace InterSystems.Data.CacheClient.PreParser
               {
                 if (tokEnum.MoveNext())
                 {
-                  szParamName = tokEnum.Current.Lexeme;
-                  if (!tokEnum.MoveNext() || tokEnum.Current.Lexeme != "=")
+                  szParamName = tok.Lexeme.Substring(1);
+                  if (tokEnum.Current.Lexeme != "=")
                   {
                     bFail = true;
                     break;
@@ -1482,8 +1483,8 @@ namespace InterSystems.Data.CacheClient.PreParser
             {
               // A scientific literal is normalized through double. If parsing fails the text is
               // kept as it is.
-              double dblVal = Double.Parse(p_Token.Lexeme.ToLower());
-              str = dblVal.ToString();
+              double dblVal = Double.Parse(p_Token.Lexeme.ToLower(), CultureInfo.InvariantCulture);
+              str = dblVal.ToString(CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
