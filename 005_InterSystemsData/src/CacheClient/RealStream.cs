@@ -205,19 +205,22 @@ namespace InterSystems.Data.CacheClient
                         len = maxStreamSize;
                     }
                 }
-                // Unlike getSize, this request and reply are not taken under the connection
+                // As in getSize, this request and reply are taken under the connection
                 // message lock.
-                outMessage.wire.writeHeader(cursorNumber, CacheADOConnection.READ_STREAM);
-                outMessage.wire.setParameter(streamHandle);
-                outMessage.wire.set_Renamed(len);
-                outMessage.send(connection.messageCount.Count);
-                // If the only answer is an EOS message...
-                if (inMessage.readHeader(cursorNumber, 2, 403) == 403)
+                lock (connection.messageCount)
                 {
-                    s = null;
-                    return(-1);
+                    outMessage.wire.writeHeader(cursorNumber, CacheADOConnection.READ_STREAM);
+                    outMessage.wire.setParameter(streamHandle);
+                    outMessage.wire.set_Renamed(len);
+                    outMessage.send(connection.messageCount.Count);
+                    // If the only answer is an EOS message...
+                    if (inMessage.readHeader(cursorNumber, 2, 403) == 403)
+                    {
+                        s = null;
+                        return(-1);
+                    }
+                    bytes = inMessage.RawBytes;
                 }
-                bytes = inMessage.RawBytes;
                 // The server may send a different count than requested; counters drop by the count
                 // actually decoded.
                 n = ListUtil.readCharacterStream(bytes, out s, off, bytes.Length);
@@ -259,15 +262,18 @@ namespace InterSystems.Data.CacheClient
                         len = maxStreamSize;
                     }
                 }
-                outMessage.wire.writeHeader(cursorNumber, CacheADOConnection.READ_STREAM);
-                outMessage.wire.setParameter(streamHandle);
-                outMessage.wire.set_Renamed(len);
-                outMessage.send(connection.messageCount.Count);
-                if (inMessage.readHeader(cursorNumber, 2, 403) == 403)
+                lock (connection.messageCount)
                 {
-                    return(-1);
+                    outMessage.wire.writeHeader(cursorNumber, CacheADOConnection.READ_STREAM);
+                    outMessage.wire.setParameter(streamHandle);
+                    outMessage.wire.set_Renamed(len);
+                    outMessage.send(connection.messageCount.Count);
+                    if (inMessage.readHeader(cursorNumber, 2, 403) == 403)
+                    {
+                        return(-1);
+                    }
+                    bytes = inMessage.RawBytes;
                 }
-                bytes = inMessage.RawBytes;
                 n = ListUtil.readStream(bytes, b, off, streamType, sqlType);
                 available_Renamed_Field -= n;
                 if (maxStreamSize != 0)
