@@ -65,7 +65,7 @@ namespace  InterSystems.Data.CacheClient
 			{
 				// if we are close to the length fail because we don't have enough data
 				// this means that we haven't rolled over yet!  We need more data!
-				if (off == Length)
+				if (off >= Length)
 				{
 					if (i != 0)
 					{

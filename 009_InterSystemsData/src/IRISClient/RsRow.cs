@@ -161,7 +161,7 @@ namespace InterSystems.Data.IRISClient {
       }
 
       while (p <= colCount) {
-        if (idx == Length) {
+        if (idx >= Length) {
 
           if (p != 0) {
             if (m_fastSelect) {
