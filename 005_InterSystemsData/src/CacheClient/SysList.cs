@@ -31,7 +31,7 @@ namespace InterSystems.Data.CacheClient
 		private static System.Globalization.Calendar m_defaultCalendar = new GregorianCalendar();
 		private static System.Text.Encoding unicodeEncoding = System.Text.Encoding.Unicode;
 
-		private static readonly Encoding latin1Encoding = Encoding.GetEncoding("ASCII");  
+		private static readonly Encoding latin1Encoding = Encoding.GetEncoding("ISO-8859-1");  
 
 		private const int STREAM_BUF_SIZE = 0x8000;   //stream buffer size
 
@@ -250,7 +250,7 @@ namespace InterSystems.Data.CacheClient
 						m_iLastIndex++;
 						m_len = 0;
 						isNull = true;
-						return(false);
+						return(true);
 					}
 					
 					if (m_pos >= m_iLength)
@@ -408,7 +408,7 @@ namespace InterSystems.Data.CacheClient
 		}
 
 		/// <summary>
-		/// Stuffs the list with an ascii string, encoded with ASCII for a Unicode
+		/// Stuffs the list with an ascii string, encoded with Latin-1 for a Unicode
 		/// server and with the server locale otherwise.
 		/// </summary>
 		
@@ -1532,15 +1532,14 @@ namespace InterSystems.Data.CacheClient
 				}
 				case ITEM_UNICODE:
 				{
-					// For Unicode, m_len counts bytes, while Size is passed straight through as a
-					// byte count to grabUnicode.
-					if(!parm._userSpecifiedSize && parm.Size > m_len)
+					// For Unicode, m_len counts bytes, while Size counts chars of 2 bytes each.
+					if(parm._userSpecifiedSize && parm.Size * 2 < m_len)
 					{
-						return grabUnicode();
+						return grabUnicode(m_pos, parm.Size * 2);
 					}
 					else
 					{
-						return grabUnicode(m_pos, parm.Size);
+						return grabUnicode();
 					}
 				}
 				case ITEM_POSINT:
@@ -2801,9 +2800,8 @@ namespace InterSystems.Data.CacheClient
 				{
 					opos += (m_aData[opos] & 255);
 				}
-				// This check also runs after a short item has been skipped, and reads the bytes
-				// after the new offset.
-				if (m_aData[opos+1]==0 && m_aData[opos+2]==0) 
+				// Otherwise the item has a placeholder header, whose length is read here.
+				else if (m_aData[opos+1]==0 && m_aData[opos+2]==0) 
 				{
 					if (opos+6 < m_iLength) 
 						opos += ((m_aData[opos+3] & 255) | ((m_aData[opos+4] & 255) << 8) | ((m_aData[opos+5] & 255) << 16)) + 7;
