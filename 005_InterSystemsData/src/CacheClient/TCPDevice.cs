@@ -36,9 +36,8 @@ namespace InterSystems.Data.CacheClient
             else
                 this.ConnectionInfo.ipEndPoint = ipEndPoint;
                                       
-            // The socket is opened only for security levels 0 and 10; any other level leaves the
-            // socket null here, and reading LocalEndPoint below then fails.
-            if(ConnectionParams.securityLevel == 0 || ConnectionParams.securityLevel == 10)
+            // The socket is opened for every security level.
+            if(socket == null)
             {
                 if(ConnectionInfo.ipEndPoint != null)
                 {
@@ -74,7 +73,7 @@ namespace InterSystems.Data.CacheClient
         /// Wraps a socket that is already connected; the endpoints are read from it rather than
         /// resolved.
         /// </summary>
-        internal TCPDevice( CacheADOConnection conn , TcpClient sock )
+        internal TCPDevice( CacheADOConnection conn , TcpClient sock ) : base( conn )
         {
 
             ConnectionInfo.ipEndPoint = (IPEndPoint)sock.Client.RemoteEndPoint;
