@@ -293,9 +293,9 @@ namespace InterSystems.Data.CacheTypes
                 // Closing the proxy that GetAtImpl returned drops the reference that call added,
                 // before the cached copy is looked up.
                 val.Close();    // this causes the swizzle count for the object to be decremented
-                // The dictionary indexer throws KeyNotFoundException if this oref was never
-                // cached, for example when it was not reached through GetNext or Add.
-                val = clientColn[clientKey];
+                // TryGetValue leaves val null if this oref was never cached, for example when
+                // it was not reached through GetNext or Add.
+                clientColn.TryGetValue(clientKey, out val);
                 if (val != null)
                 {
                     /*
