@@ -641,7 +641,7 @@ namespace InterSystems.Data.IRISClient
         internal IIRISObject AddProxyObj(long oref, string srvClassName, ClientObjTypeId objTypeId, ClientTypeId colnTypeId, Type clientType)
         {
             IRISADO.IRISObject nativeObject = (IRISADO.IRISObject)registry_NetRemoteObject_get_object_from_oref(oref.ToString() + "@" + srvClassName);
-            return CreateProxyObj(oref, srvClassName, objTypeId, colnTypeId, clientType, nativeObject);
+            return AddProxyObj(oref, srvClassName, objTypeId, colnTypeId, clientType, nativeObject);
         }
 
         /// <summary>
@@ -1497,7 +1497,7 @@ namespace InterSystems.Data.IRISClient
                     {
                         Type type = (Type)proxyTypes[cName];
                         Type objType = obj.GetType();
-                        if (!objType.IsSubclassOf(type) && objType != type)
+                        if (type == null || (!objType.IsSubclassOf(type) && objType != type))
                             continue;
 
                         IEnumerable paths = propertyPaths[cName];
