@@ -39,10 +39,9 @@ namespace InterSystems.Data.IRISClient
 				if (m_aData[pos]==1) {
 					return ITEM_UNDEF;
 				}
-				// The type byte follows the length header: three bytes into a medium-form header,
-				// one byte into a short one. Long-form headers also start with 0 but are not told
-				// apart here.
-				pos+=((m_aData[pos]==ITEM_PLACEHOLDER) ? 3 : 1);
+				// The type byte follows the length header: seven bytes into a long-form header,
+				// three into a medium-form one, one byte into a short one.
+				pos+=((m_aData[pos]==ITEM_PLACEHOLDER) ? ((m_aData[pos+1]==ITEM_PLACEHOLDER&&m_aData[pos+2]==ITEM_PLACEHOLDER) ? 7 : 3) : 1);
 				if (pos>=m_iLength) {
 					throw new IRISException(new IRISError("Incorrect list format: "+(pos+1)+" > "+m_iLength,("S1000")));
 				}
@@ -202,7 +201,7 @@ namespace InterSystems.Data.IRISClient
 					if(m_aData[m_pos]==1)
 					{
 						m_iLastOffset++; m_iLastIndex++; m_len=0; isNull=true;
-						return false;
+						return true;
 					}
 					if(m_pos>=m_iLength)
 					{
@@ -1304,13 +1303,13 @@ namespace InterSystems.Data.IRISClient
 					}
 					case(ITEM_UNICODE):
 					{
-						// Unicode text is truncated to Size only when a size was given by the user
-						// or Size is not larger than the item.
-						if(!parm._userSpecifiedSize && parm.Size > m_len)
+						// Unicode text is truncated to Size characters only when a size was given
+						// by the user and it is smaller than the item.
+						if(parm._userSpecifiedSize && parm.Size*2 < m_len)
 						{
-							return grabUnicode();
+							return grabUnicode(m_pos, parm.Size*2);
 						}
-						return grabUnicode(m_pos, parm.Size);
+						return grabUnicode();
 					}
 					case(ITEM_POSINT):
 					{
