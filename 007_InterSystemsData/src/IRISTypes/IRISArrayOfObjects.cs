@@ -508,7 +508,7 @@ public class IRISArrayOfObjects: IRISArrayImpl, IIRISCollection, ICollection, ID
     public void Reset()
     {
       currentKey = null;
-      ColnGetNext();
+      currentEntry = new DictionaryEntry();
     }
 
     private void ColnGetNext()
