@@ -29,8 +29,8 @@ namespace InterSystems.Data.IRISTypes
 		public override object _Value => Value;
 
 		/// <summary>
-		/// The arrays are compared by reference through Equals, not element by element, so two
-		/// arrays with equal contents but different instances do not match.
+		/// The arrays are compared element by element, so two arrays with equal contents
+		/// match even if they are different instances.
 		/// </summary>
 		internal override bool EqualsToArgument(IRISArgument obj)
 		{
@@ -39,14 +39,14 @@ namespace InterSystems.Data.IRISTypes
 			{
 				if (myVal == null)
 					return arg.Value == null;
-				return myVal.Equals(arg.Value);
+				return SameBytes(myVal, arg.Value);
 			}
 			else
 				throw invalidComparisonException;
 		}
 
 		/// <summary>
-		/// Like the argument comparison, non-null arrays match only if they are the same instance.
+		/// Like the argument comparison, non-null arrays match if their contents are equal.
 		/// </summary>
 		internal override bool EqualsToReturnValue(IRISReturnValue val)
 		{
@@ -57,10 +57,21 @@ namespace InterSystems.Data.IRISTypes
 			{
 				if (myVal == null)
 					return temp.myVal == null;
-				return myVal.Equals(temp.myVal);
+				return SameBytes(myVal, temp.myVal);
 			}
 			else
 				throw invalidComparisonException;
+		}
+
+		private static bool SameBytes(byte[] a, object b)
+		{
+			var other = b as byte[];
+			if (other == null || a.Length != other.Length)
+				return false;
+			for (int i = 0; i < a.Length; i++)
+				if (a[i] != other[i])
+					return false;
+			return true;
 		}
 	}
 }
