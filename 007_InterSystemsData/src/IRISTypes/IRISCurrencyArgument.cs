@@ -64,13 +64,13 @@ namespace InterSystems.Data.IRISTypes
 		}
 			
 		/// <summary>
-		/// Only a decimal value is applied. A null or a value of any other type leaves the current
-		/// value as it was, so a by-reference currency is not cleared by a null result.
+		/// A decimal or null value is applied. A value of any other type leaves the current
+		/// value as it was.
 		/// </summary>
 		internal override void SetValue(IRISReference valueHolder)
 		{
 			object value = valueHolder.value;
-			if (value is decimal?)
+			if (value == null || value is decimal?)
 				myVal = (decimal?)value;
 		}
 
