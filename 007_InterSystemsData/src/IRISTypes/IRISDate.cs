@@ -388,7 +388,7 @@ namespace InterSystems.Data.IRISTypes
 				if (!m_defined)
 					throw new InvalidOperationException();
 				else
-					return (m_value.Ticks - m_BaseDate.Ticks) / IRISTicksPerDay;
+					return (m_value.Ticks - m_value.Ticks % IRISTicksPerDay - m_BaseDate.Ticks) / IRISTicksPerDay;
 			}
 		}
 

@@ -129,10 +129,9 @@ namespace InterSystems.Data.IRISTypes
         if (!m_defined)
           throw new InvalidOperationException();
 
-        // Integer division truncates toward zero, so any value before 1900-01-01 that is not on a
-        // midnight boundary rounds up to the later day number; for example 1899-12-31 12:00 gives
-        // 0, not -1.
-        return (m_value.Ticks - m_BaseDate.Ticks) / IRISTicksPerDay;
+        // The time of day is removed before dividing, so the division is exact and any value before
+        // 1900-01-01 keeps its own day number; for example 1899-12-31 12:00 gives -1.
+        return (m_value.Ticks - m_value.Ticks % IRISTicksPerDay - m_BaseDate.Ticks) / IRISTicksPerDay;
       }
     }
 
