@@ -296,9 +296,9 @@ namespace InterSystems.Data.IRISTypes
             }
             else if (myRef is String) {
                 double newVal;
-                // The string is parsed with the current culture; if parsing fails, the previous
+                // The string is parsed with the invariant culture; if parsing fails, the previous
                 // value is kept.
-                if (Double.TryParse((String)myRef, out newVal)) {
+                if (Double.TryParse((String)myRef, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out newVal)) {
                     myVal = newVal;
                 }
             }

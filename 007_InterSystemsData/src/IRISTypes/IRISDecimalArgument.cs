@@ -71,7 +71,7 @@ namespace InterSystems.Data.IRISTypes
 		internal override object ToServerType()
 		{
 			if (myVal.HasValue)
-				return myVal.ToString();
+				return myVal.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 			return myVal;
 		}
 
@@ -103,7 +103,7 @@ namespace InterSystems.Data.IRISTypes
 			}
 			
 			decimal result;
-			if (value is string && decimal.TryParse((string)value, out result))
+			if (value is string && decimal.TryParse((string)value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out result))
 			{
 				myVal = result;
 			}
