@@ -278,11 +278,10 @@ namespace InterSystems.Data.IRISTypes
                 if (argType != null)
                 {
                     // Use argType to determine how to process this argument.
-                    if (argType == typeof(IIRISObject))
+                    if (typeof(IIRISObject).IsAssignableFrom(argType))
                     {
-                        // For a null value, argType must match one of these types exactly. A
-                        // derived object class does not equal typeof(IIRISObject) and ends in the
-                        // exception below.
+                        // For a null value, argType must be an object class or match one of the
+                        // other types exactly. Any class that implements IIRISObject is taken here.
                         Add((IIRISObject)arg, conn, argType, byRef);
                     }
                     else if (argType == typeof(byte[]))
