@@ -50,7 +50,7 @@ public class IRISRelationshipObject: IRISObject, ICollection, INotifyCollectionC
     string nextKey = null;
     do
     {
-      var elem = GetNext(ref nextKey);
+      var elem = GetNextImpl(ref nextKey);
       if(elem != null)
       {
         conn.MsgOpenAllObjectsElem(elem);
@@ -175,7 +175,7 @@ public class IRISRelationshipObject: IRISObject, ICollection, INotifyCollectionC
         return new IRISStatus(conn);
       string localKey = GetClientKey(elem);
       elem.Close();
-      elem = clientColn[localKey];
+      clientColn.TryGetValue(localKey, out elem);
       if(elem != null) // don't do anything for items that are not accessed on client
       {
         elem.RemovePropertyOwner(this, localKey);
