@@ -178,6 +178,10 @@ namespace InterSystems.Tests
                 var p = new Person(conn);
                 using (var w = new StreamWriter(p.Notes, p.Notes.ServerEncoding, 1024, true))
                     w.Write(text);
+                // appended text whose emoji straddles the end of a written chunk
+                string more = new string('y', 15999) + "\U0001F600 end";
+                using (var w = new StreamWriter(p.Notes, p.Notes.ServerEncoding, 1024, true))
+                    w.Write(more);
                 // client positions are 0-based, the server's 1-based
                 p.Colors.Add("b");
                 p.Colors.Insert(0, "a");
@@ -191,7 +195,7 @@ namespace InterSystems.Tests
                 Person q = Person.OpenId(conn, id);
                 Assert.Equal(new[] { "a", "z" }, q.Colors.ToArray());
                 using (var r = new StreamReader(q.Notes, q.Notes.ServerEncoding, false, 1024, true))
-                    Assert.Equal(text, r.ReadToEnd());
+                    Assert.Equal(text + more, r.ReadToEnd());
                 q.Close();
             }
             finally

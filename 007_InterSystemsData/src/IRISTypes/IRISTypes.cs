@@ -271,6 +271,8 @@ namespace InterSystems.Data.IRISTypes
 
   internal class IRISCharacterStreamImpl : IRISStreamImpl
   {
+    Decoder decoder;
+
     internal override long Size()
     {
       this.AssertIsConnected();
@@ -302,9 +304,9 @@ namespace InterSystems.Data.IRISTypes
       {
         IRISMethodSignature msig = this.conn.GetMtdSignature();
         // Size reports twice the character count, so the requested byte count is halved into
-        // characters. For example, 32000 bytes becomes 16000 characters. This throws if byteCount
-        // is null.
-        long? byteCountIn = byteCount.Value / 2;
+        // characters. For example, 32000 bytes becomes 16000 characters. A null byteCount stays
+        // null and goes to the server as a missing count.
+        long? byteCountIn = byteCount / 2;
         try
         {
           msig.SetReturnType(this.conn, ClientTypeId.tString);
@@ -341,9 +343,13 @@ namespace InterSystems.Data.IRISTypes
         try
         {
           msig.SetReturnType(this.conn, ClientTypeId.tStatus);
-          // The whole array is decoded at once. If a chunk boundary splits a multi-byte character,
-          // each chunk is decoded on its own.
-          string strBuf = this.ServerEncoding.GetString(data, 0, data.Length);
+          // A decoder kept across writes holds a multi-byte character split by a chunk boundary
+          // until the rest of it arrives in the next chunk.
+          if (this.decoder == null)
+            this.decoder = this.ServerEncoding.GetDecoder();
+          char[] chars = new char[this.decoder.GetCharCount(data, 0, data.Length)];
+          this.decoder.GetChars(data, 0, data.Length, chars, 0);
+          string strBuf = new string(chars);
           msig.Add(strBuf);
           this.conn.RunMethod(this, "Write", msig);
           return ((IRISStatusReturnValue)msig.ReturnValue).Value;
@@ -697,6 +703,9 @@ namespace InterSystems.Data.IRISTypes
 
     public override void Close()
     {
+      // Buffered write bytes are sent before the proxy is closed.
+      if (this.IsConnected)
+        this.Flush();
       Close(true);
     }
 
@@ -819,7 +828,8 @@ namespace InterSystems.Data.IRISTypes
         }
         else
         {
-          return new IRISStatus(this.stream.Connection);
+          this.WriteBuffer();
+          return this.stream.MoveToEnd();
         }
       }
       else
