@@ -191,6 +191,10 @@ namespace InterSystems.Data.CacheClient
 								conn.AddChangedProperty(obj, propName);
 								nodeInfo.Update(isMD, reader);
 							}
+						} else if (isDiskByref) {
+							diffInfo.diskNodeUpdated = true;
+							nodeInfo.Update(isMD, reader);
+							diffInfo.diskNodeNewValue = MsgStreamElem.GetBinaryValue(conn, nodeInfo.BinaryData);
 						} else if (!isObject) {
 							CacheReturnValue oldPropVal = null;
 							PropertyData propData = conn.GetCachedPropertyData(oref, runtimePropDef.Name);
