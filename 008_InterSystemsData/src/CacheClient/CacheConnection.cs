@@ -892,11 +892,15 @@ public sealed class CacheConnection : CacheADOConnection, ICacheConnection
    private void CloseSrvObj(long oref, bool useCache)
    {
       // With a cache the close is only queued, and travels in the common block of a later message.
-      // With useCache false, MsgSync sends it at once. Without a cache and with useCache true,
-      // nothing is sent to the server here.
+      // With useCache false, MsgSync sends it at once. Without a cache, MsgDecRefCnt sends it at
+      // once.
       if (cache != null)
       {
          cache.EnqueueClose(oref);
+      }
+      else
+      {
+         MsgDecRefCnt(oref);
       }
 
       if (!useCache)
@@ -1891,7 +1895,7 @@ public sealed class CacheConnection : CacheADOConnection, ICacheConnection
                Type objType = tmp.GetType();
                // Paths listed under a class key apply to objects of the registered proxy type for
                // that class, or of a subclass of it.
-               if (objType.IsSubclassOf(t) || objType == t)
+               if (t != null && (objType.IsSubclassOf(t) || objType == t))
                {
                   System.Collections.IEnumerable paths = propertyPaths[clsName];
                   foreach (string path in paths)
