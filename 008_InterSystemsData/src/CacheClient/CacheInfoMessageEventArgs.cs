@@ -68,9 +68,9 @@ namespace InterSystems.Data.CacheClient
 		{
 			get
 			{
-				// Throws NullReferenceException when the args were built from a collection,
+				// Returns null when the args were built from a collection,
 				// because no exception is stored then.
-				return exception.Source;
+				return exception == null ? null : exception.Source;
 			}
 		}
 	}
