@@ -940,7 +940,7 @@ namespace InterSystems.Data.IRISClient
 					// unlike the other collections here.
 					if (restrictions.Length > 1 && restrictions[1] != null) schemaRestriction = restrictions[1];
 					if (restrictions.Length > 2 && restrictions[2] != null) catalogRestriction = restrictions[2];
-					if (restrictions.Length > 3)
+					if (restrictions.Length > 3 && restrictions[3] != null)
 					{ //We need to return only those procedure names matching the type
 						// Type names and numbers compare case-sensitively; any other text throws.
 						if (restrictions[3] == "SQL_PT_UNKNOWN" || restrictions[3] == "0")
@@ -1141,7 +1141,7 @@ namespace InterSystems.Data.IRISClient
 
 				if (restrictions != null)
 				{
-					if (restrictions[0] != null) catalogRestriction = restrictions[0];
+					if (restrictions.Length > 0 && restrictions[0] != null) catalogRestriction = restrictions[0];
 					if (restrictions.Length > 1 && restrictions[1] != null) schemaRestriction = restrictions[1];
 					if (restrictions.Length > 2 && restrictions[2] != null) nameRestriction = restrictions[2];
 				}
