@@ -150,9 +150,8 @@ namespace InterSystems.Data.CacheClient {
 			if (items != null) {
 				for (int i = 0; i < items.Count; i++) {
                     CacheParameter p = (CacheParameter)items[i];
-                    // A mode can't equal all three values at once, so this condition always holds
-                    // and every parameter becomes a user parameter.
-                    if (p.m_mode != PARAM_MODE.REPLACED_LITERAL || p.m_mode != PARAM_MODE.IMPLICITLY_CONVERTED || p.m_mode != PARAM_MODE.NULL) {
+                    // Literals the parser replaced stay parser parameters.
+                    if (p.m_mode != PARAM_MODE.REPLACED_LITERAL && p.m_mode != PARAM_MODE.IMPLICITLY_CONVERTED && p.m_mode != PARAM_MODE.NULL) {
                         p.m_parseradded = false;
                     }
                 }
@@ -492,19 +491,19 @@ namespace InterSystems.Data.CacheClient {
 		}
 		
 		override public bool IsSynchronized {
-			get{ return items.IsSynchronized; }
+			get{ return ArrayList().IsSynchronized; }
 		}
 
 		override public object SyncRoot {
-			get { return items.SyncRoot; }
+			get { return ArrayList().SyncRoot; }
 		}
 
 		override public bool IsFixedSize {
-			get{ return items.IsFixedSize; }
+			get{ return ArrayList().IsFixedSize; }
 		}
 
 		override public bool IsReadOnly {
-			get { return items.IsReadOnly; }
+			get { return ArrayList().IsReadOnly; }
 		}
 
 		/// <summary>
@@ -535,7 +534,7 @@ namespace InterSystems.Data.CacheClient {
 					
 				} while(-1 != IndexOf(paramname));
 				value.ParameterName = paramname;
-			} else if (-1 != IndexOf(value.ParameterName)) {
+			} else if (-1 != IndexOf(value.ParameterName) && userindex != IndexOf(value.ParameterName)) {
 				throw new ArgumentException("The parameter is not unique.");
 			}
 		}
