@@ -65,9 +65,15 @@ namespace InterSystems.Data.CacheClient{
 
 					conn.CacheJob = conn.device.ConnectionInfo.cacheJobID;
 
-                    // With ping off, the device is handed out without a health check and without
-                    // being added to inUsePool or reset.
+                    // With ping off, the device is handed out without a health check.
                     if(!conn.ConnectionParams.ping) {
+                        if (conn.device.NeedsReset) {
+                            conn.ResetPooledConnection ();
+                        }
+                        lock (inUsePool.SyncRoot) {
+                            inUsePool.Add (conn.device);
+                            conn.device.NeedsReset = true;
+                        }
                         return true;
                     }
 
@@ -272,7 +278,7 @@ namespace InterSystems.Data.CacheClient{
             // avoid losing connection settings
             conn.device.ConnectionParams = conn.ConnectionParams.Copy();
             ReleaseConnection (conn.device);
-            conn.device.NeedsReset = false; // now wait for checkout to reset
+            conn.device.NeedsReset = false; // Close reset it before this release
             conn.device=null;
         }
 
@@ -412,8 +418,9 @@ namespace InterSystems.Data.CacheClient{
 				{
 					try 
 					{
-                        ((Device)inUsePool[0]).Close();
+                        Device d = (Device)inUsePool[0];
 						inUsePool.RemoveAt(0);
+                        d.Close();
 					}
 					catch (Exception e) 
 					{
