@@ -278,7 +278,8 @@ namespace InterSystems.Data.CacheClient {
       try {
         // Decodes the bytes as UTF-16 little-endian; an odd byte count leaves its last byte as a
         // replacement character.
-        return unicodeLocale.GetString(GetBytes(length, ref newRow));
+        byte[] b = GetBytes(length, ref newRow);
+        return b == null ? null : unicodeLocale.GetString(b);
       } catch(Exception e) {
         if(e is CacheException) throw;
         throw new CacheException(new CacheError("Error read stream data " + e.Message, "S1000"), null, e);
