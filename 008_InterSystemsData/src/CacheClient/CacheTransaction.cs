@@ -123,11 +123,12 @@ namespace InterSystems.Data.CacheClient {
         this.savepoints = null;
       } catch(Exception e) {
         // Only an exact CacheException is reported as missing savepoint support; other exceptions,
-        // including subclasses, are swallowed.
+        // including subclasses, are rethrown.
         if(e.GetType() == typeof(CacheException))
           throw new CacheException(
             new CacheError("This version of Cache does not support Savepoints",
             "00001"),this.connection, e);
+        throw;
       }
     }
 
@@ -165,6 +166,7 @@ namespace InterSystems.Data.CacheClient {
           throw new CacheException(
             new CacheError("This version of Cache does not support Savepoints",
             "00001"),this.connection);
+        throw;
       }
     }
 

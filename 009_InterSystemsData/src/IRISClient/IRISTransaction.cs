@@ -168,9 +168,10 @@ namespace InterSystems.Data.IRISClient
             catch (System.Exception e)
             {
                 // Only an exact IRISException is rewrapped as unsupported; every other exception
-                // is swallowed here.
+                // is rethrown.
                 if (e.GetType() == typeof(IRISException))
                     throw new IRISException(new IRISError("This version of IRIS does not support Savepoints", "00001"), this.connection, e);
+                throw;
             }
         }
 
@@ -208,9 +209,10 @@ namespace InterSystems.Data.IRISClient
             }
             catch (Exception e)
             {
-                // Any other exception type is swallowed, leaving the savepoint unrecorded.
+                // Any other exception type is rethrown, leaving the savepoint unrecorded.
                 if (e.GetType() == typeof(IRISException))
                     throw new IRISException(new IRISError("This version of IRIS does not support Savepoints", "00001"), this.connection);
+                throw;
             }
         }
 
