@@ -177,8 +177,12 @@ namespace InterSystems.Data.CacheClient{
 			/// <returns>The value of the column as a float.</returns>
 			public override float GetFloat(int i) {
 				lock (this) {
-					// Goes through GetDouble so a staged double is narrowed here. A staged float
-					// is boxed as float, so the unboxing cast to double fails for it.
+					// A staged float is boxed as float and is unboxed as such here. Anything else
+					// goes through GetDouble so a staged double is narrowed here.
+					check(i);
+					if (values[columns[i]] is float) {
+						return (float) values[columns[i]];
+					}
 					return (float) GetDouble(i);
 				}
 			}
@@ -719,8 +723,8 @@ namespace InterSystems.Data.CacheClient{
 			/// <param name="x">The new column value.</param>
 			public void updateFloat(string columnName, float x) {
 				check(columnName);
-				// Boxed as float, so only GetValue or a float unboxing can read it back. GetFloat,
-				// which unboxes as double, cannot.
+				// Boxed as float, so GetValue or GetFloat can read it back. GetDouble, which
+				// unboxes as double, cannot.
 				values[columnName] = (float) x;
 			}
 
@@ -893,8 +897,8 @@ namespace InterSystems.Data.CacheClient{
 					// Parameter positions line up with column indexes 1 and up, so the placeholder
 					// order must match the column order above.
 					for (int i = 1; i < columns.Length; i++) {
-						// Staged keys are matched by exact string, while check(string) accepts any
-						// case. A value staged under a different case is therefore not found here.
+						// Staged keys are matched without regard to case, as check(string) accepts
+						// any case.
 						if (values.ContainsKey(columns[i])) {
 							o = values[columns[i]];
 							if (o is ObjectWrapper) {
@@ -914,8 +918,8 @@ namespace InterSystems.Data.CacheClient{
 					}
 
 					TransactionManager.manager.ExecuteUpdate(update);
-					// Staged values are not cleared here, so they still shadow reads after the
-					// cursor leaves the insert row.
+					// Staged values belong to the insert row, so they are dropped once it is sent.
+					values.Clear();
 					onInsertRow = false; 
 			}
 
@@ -1341,7 +1345,7 @@ namespace InterSystems.Data.CacheClient{
 					}
 					columns[i] = command.getColumnName(i);
 				}
-				values = new Hashtable();
+				values = new Hashtable(StringComparer.OrdinalIgnoreCase);
 				currentColumn = command.columns.Count;
 				// Qualified with the schema only after the comparisons above, which use the bare
 				// table name.
