@@ -34,9 +34,9 @@ class ConnectionParameters
     internal string host = "localhost";
     internal string Namespace = "Samples";
     /// <summary>
-    /// Default allows TLS 1.2, TLS 1.1 and the platform default.
+    /// Default allows TLS 1.2 and TLS 1.1.
     /// </summary>
-    internal SslProtocols sslProtocols = SslProtocols.Tls12 | SslProtocols.Tls11 | SslProtocols.Default;
+    internal SslProtocols sslProtocols = SslProtocols.Tls12 | SslProtocols.Tls11;
     internal int soRcvBuf = 32768;
     internal int soSndBuf = 32768;
     internal bool tcpNoDelay = true;
