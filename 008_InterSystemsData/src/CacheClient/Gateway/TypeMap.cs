@@ -40,7 +40,7 @@ namespace InterSystems.Data.CacheClient.Gateway {
         }
 
         private static void initTypes() {
-            types = new Hashtable();
+            Hashtable types = new Hashtable();
             // The value for void is the literal two-character string "" with its quotes, not an
             // empty string.
             types["void"] = "\"\"";
@@ -73,6 +73,7 @@ namespace InterSystems.Data.CacheClient.Gateway {
             types["System.Double"] = "%Numeric";
             types["System.String"] = "%String";
             types["System.DateTime"] = "%TimeStamp";
+            TypeMap.types = types;
         }
 
         /// <summary>
@@ -257,11 +258,17 @@ namespace InterSystems.Data.CacheClient.Gateway {
                 javaType = javaType.Substring(1, javaType.Length - 1);
             }
 
-            // This assumes an object descriptor "L...;". A primitive descriptor such as "[I" would
-            // have too little left to strip.
+            // Handles the primitive codes "B" and "C" for byte and char arrays; anything else is
+            // taken to be an object descriptor "L...;".
             if (dims > 0) {
-                // remove the L and ; at beginning and end
-                javaType = javaType.Substring(1, javaType.Length - 2);
+                if (javaType.Equals("B")) {
+                    javaType = "System.Byte";
+                } else if (javaType.Equals("C")) {
+                    javaType = "System.Char";
+                } else {
+                    // remove the L and ; at beginning and end
+                    javaType = javaType.Substring(1, javaType.Length - 2);
+                }
             }
 
             string dotNetType;
