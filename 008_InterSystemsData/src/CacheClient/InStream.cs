@@ -410,9 +410,14 @@ sealed class InStream
                 catch
                 {
                     // If processError throws, the most recently queued OOB reply is discarded.
-                    if (messages.Count != 0)
+                    if (type == OOB_FETCH && messages.Count != 0)
                     {
-                        messages.Dequeue();
+                        CacheROList[] pending = messages.ToArray();
+                        messages.Clear();
+                        for (int i = 0; i < pending.Length - 1; i++)
+                        {
+                            messages.Enqueue(pending[i]);
+                        }
                     }
                     throw;
                 }
