@@ -26,6 +26,7 @@ namespace InterSystems.Data.CacheClient {
 
         internal  CacheDataReader(InterSystems.Data.CacheClient.CacheCommand command, System.Data.CommandBehavior commandbehavior) : this(command) {
             commandBehavior = commandbehavior;
+            _noMoreResults = IsBehavior(CommandBehavior.SchemaOnly);
         }
 
         internal  CacheDataReader(InterSystems.Data.CacheClient.CacheCommand command) {
@@ -42,6 +43,7 @@ namespace InterSystems.Data.CacheClient {
             _isRead = false;
             _noMoreResults = IsBehavior(CommandBehavior.SchemaOnly);
             cacheResultSetOref = null;
+            schemaTable = null;
             if (inMsg.messages.Count > 0) {
                 inMsg.messages.Clear();
             }
@@ -200,16 +202,14 @@ namespace InterSystems.Data.CacheClient {
                         }
                         inMsg.messages.Clear();
                     }
-                    // A server result set object is closed with its own request; this path returns
-                    // early and skips the Dispose call below.
+                    // A server result set object is closed with its own request instead of the
+                    // cursor close below.
                     if (cacheResultSetOref != null) {
                         command.outCmdMessage.wire.writeHeader(command.serverCursorNumber, CacheADOConnection.GET_CACHE_RESULT_SET_OBJECT);
                         command.outCmdMessage.wire.SetValue(cacheResultSetOref);
                         command.outCmdMessage.wire.SetValue(GET_RESULT_SET_OBJECT_CLOSE);
                         command.outCmdMessage.send(command.Connection.messageCount.Count);
-                        return;
-                    }
-                    if (command.Connection.isOwner(command.serverCursorNumber, command)) {
+                    } else if (command.Connection.isOwner(command.serverCursorNumber, command)) {
                         // The server cursor is closed explicitly unless this is a forward-only
                         // result set that was read to the end; it is also skipped when no row was
                         // ever read.
@@ -629,8 +629,8 @@ namespace InterSystems.Data.CacheClient {
         }
 
         /// <summary>
-        /// Double and decimal columns are both accepted; the value is cached as a float, so a later
-        /// typed getter on the same column sees the float.
+        /// Double and decimal columns are both accepted; a cached value of either type is converted
+        /// to float, and the float itself is not cached.
         /// </summary>
         public override float GetFloat(int i) {
             ThrowIfClosedOrNotRead();
@@ -640,9 +640,8 @@ namespace InterSystems.Data.CacheClient {
             }
             if (cacheRowValues) {
                 if (rsRow.items[i] != null) {
-                    return (float)rsRow.items[i];
+                    return Convert.ToSingle(rsRow.items[i]);
                 }
-                return (float)(rsRow.items[i] = inMsg.wire.GetFloat(rsRow.rowIndex[i]));
             }
             return inMsg.wire.GetFloat(rsRow.rowIndex[i]);
         }
