@@ -64,7 +64,7 @@ namespace InterSystems.Data.CacheClient.List
 			// pad with the contents of the new buffer
 			ListUtil.copyByteArray(newList.m_item.buffer, newList.m_item.nextOffset, m_item.buffer, currentLength, newLength - currentLength);
 			
-			this.m_item.nextOffset = currentLength;
+			this.m_item.nextOffset = 0;
 			this.m_item.listBufferEnd = newLength;
 		}
 		
