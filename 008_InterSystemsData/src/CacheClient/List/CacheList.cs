@@ -216,7 +216,7 @@ namespace InterSystems.Data.CacheClient.List
                     {
                         if (it.dataLength != 8 || it.buffer[it.dataOffset + 7] <= 0)
                         {
-                            return grabBigInteger(it.buffer, it.dataOffset, it.dataLength, false).ToString();
+                            return grabBigInteger(it.buffer, it.dataOffset, it.dataLength, true).ToString();
                         }
                     }
                     return ListUtil.lngstr(grabNegLong(it.buffer, it.dataOffset, it.dataLength));
@@ -1666,17 +1666,17 @@ namespace InterSystems.Data.CacheClient.List
         /// <seealso cref="ITEM_DOUBLE"/>
         internal static int addListLengthAndType(byte[] buffer, int off, int len, sbyte type)
         {
-            if (len < 255)
+            if (len < 254)
             {
                 len += 2;
                 buffer[off + 0] = (byte)len;
                 buffer[off + 1] = (byte)type;
                 return off + 2;
             }
-            else if (len <= 65535)
+            else if (len < 65535)
             {
                 // Medium form: a 0 byte, then a 16-bit little-endian length, then the type byte.
-                len += 4;
+                len += 1;
                 //followed by 2-byte length value
                 buffer[off + 0] = 0;
                 buffer[off + 1] = (byte)(len);
@@ -1688,14 +1688,14 @@ namespace InterSystems.Data.CacheClient.List
             {
                 // Long form: the header is a zero byte, then a zero 16-bit length, then the length
                 // bytes, then the type byte.
-                len += 8;
+                len += 1;
                 buffer[off + 0] = 0;
                 buffer[off + 1] = 0;
                 buffer[off + 2] = 0;
                 buffer[off + 3] = unchecked((byte)(len));
                 buffer[off + 4] = (byte)(len >> 8);
                 buffer[off + 5] = (byte)(len >> 16);
-                buffer[off + 6] = 0;
+                buffer[off + 6] = unchecked((byte)(len >> 24));
                 buffer[off + 7] = (byte)type;
                 return off + 8;
             }
@@ -1757,7 +1757,7 @@ namespace InterSystems.Data.CacheClient.List
             {
                 locale = LATIN1LOCALE;
             }
-            offset = addListLengthAndType(buffer, offset, s.Length, ITEM_ASCII);
+            offset = addListLengthAndType(buffer, offset, locale.GetByteCount(s), ITEM_ASCII);
             try
             {
                 offset += locale.GetBytes(s, 0, s.Length, buffer, offset);

@@ -382,7 +382,7 @@ namespace InterSystems.Data.IRISClient.List
                 case ITEM_NEGINT:               // 5
 					if (it.dataLength < 8 || (it.dataLength == 8 && it.buffer[it.dataOffset+7] > 0 ))
 						return (ListUtil.lngstr(grabNegLong(it.buffer, it.dataOffset, it.dataLength)));
- 					return (grabBigInteger (it.buffer, it.dataOffset, it.dataLength, false).ToString());
+ 					return (grabBigInteger (it.buffer, it.dataOffset, it.dataLength, true).ToString());
 				case ITEM_POSNUM:				// 6
 					// Numeric items carry one scale byte before the mantissa, so these checks are
 					// one byte longer than the integer ones.
@@ -2003,8 +2003,8 @@ namespace InterSystems.Data.IRISClient.List
                 buffer[off + 2] = (byte)0;
                 buffer[off + 3] = (byte)(len);                  // lo byte
                 buffer[off + 4] = (byte)(len >>= 8);            // intermediate byte
-                buffer[off + 5] = (byte)(len >>= 8);            // hi byte
-                buffer[off + 6] = (byte)0;
+                buffer[off + 5] = (byte)(len >>= 8);            // intermediate byte
+                buffer[off + 6] = (byte)(len >>= 8);            // hi byte
 				buffer[off + 7] = type;
 				return off + 8;
 			}
@@ -2071,14 +2071,13 @@ namespace InterSystems.Data.IRISClient.List
 		} // stuffOREFUnicode
 
 		/// <summary>
-		/// Writes the header with s.Length as the byte count, so the encoding must produce one byte
-		/// per char. A null locale falls back to Latin-1.
+		/// Writes the header with the encoded byte count. A null locale falls back to Latin-1.
 		/// </summary>
 		internal static int stuffAscii (byte[] buffer, int offset, string s, System.Text.Encoding locale)
 		{
 			if (locale == null)
 				locale = LATIN1LOCALE;
-			offset = DBList.addListLengthAndType (buffer, offset, s.Length, ITEM_ASCII);
+			offset = DBList.addListLengthAndType (buffer, offset, locale.GetByteCount(s), ITEM_ASCII);
 			try
 			{
 				offset += locale.GetBytes (s, 0, s.Length, buffer, offset);
