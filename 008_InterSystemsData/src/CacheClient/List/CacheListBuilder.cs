@@ -311,7 +311,7 @@ namespace InterSystems.Data.CacheClient.List
 			{
 				// Nests the other list as one byte-array element; only the first m_iLength bytes
 				// of its array are written.
-				checkBufferSize(list.m_iLength+4); // +4 buffer for wire const
+				checkBufferSize(list.m_iLength + GetBytesForLength(list.m_iLength) + 1); // header sized by length
 				int old = m_iOffSet;
 				m_iOffSet = CacheList.SetByteArray ( m_aData, m_iOffSet,
 					list.m_aData, list.m_iLength);
