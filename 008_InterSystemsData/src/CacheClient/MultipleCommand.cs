@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Text.RegularExpressions;
 using Com.InterSystems.Jdbc;
 
 namespace InterSystems.Data.CacheClient {
@@ -35,11 +36,11 @@ namespace InterSystems.Data.CacheClient {
                     case 1:
                         List<String> parameterList = CreateParamList(whichCmd.Current);
                         if (parameterList.Count != 0) {
-                            for (int i = 0; i < parameterList.Count; i++) {
+                            for (int i = 0; i < cpc.Count; i++) {
                                 // Tries a positional name match first, then searches the
                                 // statement's names; parameters absent from the statement are
                                 // skipped.
-                                if (cpc[i].ParameterName == parameterList[i])
+                                if (i < parameterList.Count && cpc[i].ParameterName == parameterList[i])
                                 {
                                     internalCmdRef.Parameters.Add(cpc[i]);
                                     continue;
@@ -67,11 +68,11 @@ namespace InterSystems.Data.CacheClient {
                         throw new CacheException("Named Parameters and ? parameters are not allowed together in multiple statements!",
                            internalCmdRef.Connection);
                 }
-                if (whichCmd.Current.ToUpper().Contains("SELECT ")) {
+                if (Regex.IsMatch(whichCmd.Current, @"SELECT\s", RegexOptions.IgnoreCase)) {
                     // %ROWCOUNT is replaced with the running total of rows affected by earlier
                     // statements, e.g. 3 + 2 gives 5.
                     if (whichCmd.Current.ToUpper().Contains("%ROWCOUNT"))
-                        internalCmdRef.internalCommandText = whichCmd.Current.ToUpper().Replace("%ROWCOUNT", rowsAffected.ToString());
+                        internalCmdRef.internalCommandText = Regex.Replace(whichCmd.Current, "%ROWCOUNT", rowsAffected.ToString(), RegexOptions.IgnoreCase);
                     else
                         internalCmdRef.internalCommandText = whichCmd.Current;
                     using (LogHelper log = internalCmdRef.Connection.ConnectionParams.logFile == null ? null : new LogHelper(internalCmdRef.Connection.ConnectionParams.logFile, 
@@ -92,7 +93,8 @@ namespace InterSystems.Data.CacheClient {
         /// <param name="paramCnt">Passed by reference.  Will contain the amount of @ and ? parameters (if any)</param>
         /// <returns>0 if no parameters are found.  1 if only @ parameters are found.  2 if ? parameters are found.</returns>
         internal static int ParamsInStmt(String cmdStmt, ref int paramCnt) {
-            // A "?" overrides "@", returning 2 with paramCnt holding both counts added together.
+            // A "?" overrides "@", returning 2 with paramCnt holding the count of "?" alone, since an
+            // "@" then belongs to a literal.
             int symbolsInUse = 0;
             paramCnt = 0;
             if (cmdStmt.Contains("@")) {
@@ -103,6 +105,7 @@ namespace InterSystems.Data.CacheClient {
                 symbolsInUse = 1;
             }
             if (cmdStmt.Contains("?")) {
+                paramCnt = 0;
                 foreach (char c in cmdStmt) {
                    if (c == '?')
                       paramCnt++;
@@ -126,8 +129,9 @@ namespace InterSystems.Data.CacheClient {
             for (int i = 1; i < paramList.Length; i++) {
                 try {
                     // A name running to the end of the string has no terminator; IndexOfAny gives
-                    // -1, Remove throws, and that name is dropped.
-                    parameterList.Add("@" + paramList[i].Remove(paramList[i].IndexOfAny(terminators)));
+                    // -1, and the whole piece is taken as the name.
+                    int end = paramList[i].IndexOfAny(terminators);
+                    parameterList.Add("@" + (end < 0 ? paramList[i] : paramList[i].Remove(end)));
                 }
                 catch {
                 }

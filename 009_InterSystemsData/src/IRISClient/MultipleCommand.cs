@@ -151,14 +151,15 @@ namespace InterSystems.Data.IRISClient
 		/// </summary>
 		/// <param name="cmdStmt">The individual SQL statement to inspected.</param>
 		/// <param name="paramCnt">The number of parameters found.</param>
-		/// <returns>0 = No parameters, 1 = Named Parameters, 2 = Question mark parameters (also when named parameters are present).</returns>
+		/// <returns>0 = No parameters, 1 = Named Parameters, 2 = Question mark parameters (also when an '@' is present; paramCnt then counts the '?' alone).</returns>
 		internal static int ParamsInStmt(string cmdStmt, ref int paramCnt)
 		{
-			// Naive implementation: counts every '@' and '?' character.
+			// Naive implementation: counts '@' or '?' characters.
 			int parmStyleReturn = 0;
 			paramCnt = 0;
 
-			// Every '@' and '?' is counted, including those inside literals.
+			// Every '@', or every '?' once one is present, is counted, including those inside
+			// literals.
 			if (cmdStmt.Contains("@"))
 			{
 				foreach (char c in cmdStmt)
@@ -172,6 +173,7 @@ namespace InterSystems.Data.IRISClient
 			}
 			if (cmdStmt.Contains("?"))
 			{
+				paramCnt = 0;
 				foreach (char c in cmdStmt)
 				{
 					if (c == '?')
