@@ -276,6 +276,11 @@ namespace InterSystems.Data.IRISClient.ObjBind
       // The first loop is to create a dictionary representing the command line arguments:
       for (int i = 0; i < args.Length; i = i + 2)
       {
+        if (i + 1 >= args.Length || options.ContainsKey(args[i]))
+        {
+          error = "Missing value or repeated argument: " + args[i];
+          return false;
+        }
         options.Add(args[i], args[i + 1]);
       }
 
