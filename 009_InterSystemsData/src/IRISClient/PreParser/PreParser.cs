@@ -1257,11 +1257,11 @@ namespace InterSystems.Data.IRISClient.PreParser
 										{
 											Token prev = lookbehind.Current;
 											// A constant or identifier after an operator is bound
-											// using the operator's lexeme, and the operator token
-											// itself stays in the text.
+											// with the operator's lexeme prefixed, and the operator
+											// token itself stays in the text.
 											if (prev.TokenType == TOKEN.OP)
 											{
-												DynamicVariable(bBoundParameters, new Token(TOKEN.CONSTANT, prev.Lexeme), ref parameterCnt, p_Parameters);
+												DynamicVariable(bBoundParameters, new Token(TOKEN.CONSTANT, prev.Lexeme + tok.Lexeme), ref parameterCnt, p_Parameters);
 												tok.TokenType = TOKEN.QUESTION_MARK;
 												last = TOKEN.QUESTION_MARK;
 												break;
@@ -1398,7 +1398,7 @@ namespace InterSystems.Data.IRISClient.PreParser
 						//
 						// skip past name
 						//
-						if (!tokens.MoveNext() || !tokens.MoveNext()) return isaCall;
+						if (!tokens.MoveNext()) return isaCall;
 
 						tok = tokens.Current;
 						//
@@ -1447,7 +1447,8 @@ namespace InterSystems.Data.IRISClient.PreParser
 								tok = tokens.Current;
 					if ((TOKEN.COMMA == tok.TokenType) && !tokens.MoveNext())
 										break;
-								else if (tok.UpperEquals("WITH RECOMPILE"))
+								tok = tokens.Current;
+								if (tok.UpperEquals("WITH RECOMPILE"))
 									break;
 
 								string paramName = "";
@@ -1455,15 +1456,12 @@ namespace InterSystems.Data.IRISClient.PreParser
 								{
 									if (tokens.MoveNext())
 									{
-										paramName = tokens.Current.Lexeme;
-										bool advanced = tokens.MoveNext();
+										paramName = tok.Lexeme.Substring(1);
 										// "@name value" without an "=" is added as a named
 										// parameter whose value is the raw next lexeme, with no
 										// conversion.
-										if (!advanced || tokens.Current.Lexeme != "=")
+										if (tokens.Current.Lexeme != "=")
 										{
-											if (!advanced)
-												lastToken = true;
 											IRISParameter newParam = new IRISParameter();
 											newParam.ParameterName = tok.Lexeme.Substring(1);
 											newParam.m_mode = PARAM_MODE.UNKNOWN;
@@ -1559,7 +1557,7 @@ namespace InterSystems.Data.IRISClient.PreParser
 						{
 							// Exponent forms are normalized through Double.Parse. If parsing
 							// fails, the lexeme is kept unchanged.
-							sVal = (Double.Parse(p_Token.Lexeme.ToLower())).ToString();
+							sVal = (Double.Parse(p_Token.Lexeme.ToLower(), System.Globalization.CultureInfo.InvariantCulture)).ToString(System.Globalization.CultureInfo.InvariantCulture);
 						}
 						catch (Exception)
 						{
