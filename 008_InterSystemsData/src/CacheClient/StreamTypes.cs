@@ -126,15 +126,25 @@ namespace InterSystems.Data.CacheClient {
                     // length after a three-byte header.
                     if (buffer[off] != 0)
                         off += buffer[off] & 0xff;
+                    else if (off + 2 >= Length)
+                        off = Length + 1;
                     else if (buffer[off + 1] == 0 && buffer[off + 2] == 0) {
                         if (off + 6 < Length)
                             off += ( buffer[off + 3] & 0xff 
                                         | (buffer[off + 4] & 0xff) << 8 
                                         | (buffer[off + 5] & 0xff) << 16) + 7;
+                        else
+                            off = Length + 1;
                     }
-                    else if (off + 2 < Length)
+                    else
                         off += ((buffer[off + 1] & 0xff
                                     | (buffer[off + 2] & 0xff) << 8) + 3);
+                    if (off > Length) {
+                        partialIndex = true;
+                        if (newBuffer && rowIndex != null)
+                            rowIndex[colCount] = 0;
+                        return false;
+                    }
                     myRowIndex[col] = off;
                 }
             }
