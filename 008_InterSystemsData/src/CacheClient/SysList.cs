@@ -83,8 +83,7 @@ namespace InterSystems.Data.CacheClient
 
         /// <summary>
         /// Peeks the type byte of the current item without moving the cursor. A lone 0x01 byte is
-        /// reported as ITEM_UNDEF. For a 0x00 marker, only 3 header bytes are skipped, so the peek
-        /// assumes the 16-bit form.
+        /// reported as ITEM_UNDEF. For a 0x00 marker, the 16-bit or 24-bit wide header is skipped.
         /// </summary>
         protected internal virtual int ItemType
         {
@@ -98,7 +97,10 @@ namespace InterSystems.Data.CacheClient
 
                 if (m_aData[iPos] == ITEM_PLACEHOLDER)
                 {
-                    iPos += 3;
+                    if (m_aData[iPos + 1] == 0 && m_aData[iPos + 2] == 0)
+                        iPos += 7;
+                    else
+                        iPos += 3;
                 }
                 else if (m_aData[iPos] == ITEM_ASCII)
                 {
@@ -219,7 +221,7 @@ namespace InterSystems.Data.CacheClient
                     m_iLastIndex++;
                     m_len = 0;
                     isNull = true;
-                    return false;
+                    return true;
                 }
                 else
                 {
@@ -1389,11 +1391,10 @@ namespace InterSystems.Data.CacheClient
 
                     case ITEM_UNICODE:
                         // Without a user-set size, and when Size exceeds the data, the whole
-                        // string is returned. Otherwise Size is passed as a byte count, so a Size
-                        // of n decodes n/2 chars.
-                        if (!parm._userSpecifiedSize && parm.Size > m_len)
+                        // string is returned. Size counts chars of 2 bytes each.
+                        if (!parm._userSpecifiedSize || parm.Size * 2 > m_len)
                             return grabUnicode();
-                        return grabUnicode(m_pos, parm.Size);
+                        return grabUnicode(m_pos, parm.Size * 2);
 
                     // 8 or more bytes may not fit a signed long. With exactly 8, a top byte whose
                     // sign bit is set goes through decimal. m_aData holds bytes, so "<= 0" is true
@@ -2632,7 +2633,7 @@ namespace InterSystems.Data.CacheClient
                     {
                         i += (m_aData[i] & 0xff);
                     }
-                    if (m_aData[i + 1] == '\0' && m_aData[i + 2] == '\0')
+                    else if (m_aData[i + 1] == '\0' && m_aData[i + 2] == '\0')
                     {
                         if (i + 6 < m_iLength)
                         {
