@@ -112,7 +112,7 @@ namespace InterSystems.Data.CacheClient
                     sslStream.AuthenticateAsClient(ConnectionParams.host, certs, ConnectionParams.sslProtocols, false);
 
                     // The store is closed only on success; on an authentication failure the method
-                    // returns before this line.
+                    // throws before this line.
                     store.Close();
                 }
                 catch (AuthenticationException e)
@@ -123,10 +123,10 @@ namespace InterSystems.Data.CacheClient
                         System.Console.WriteLine("Inner exception: {0}", e.InnerException.Message);
                     }
                     System.Console.WriteLine("Authentication failed - closing the connection.");
-                    // After a failed handshake the socket is closed and the constructor returns
-                    // early, leaving internalStream unset and ipLocalEndPoint not recorded.
+                    // After a failed handshake the socket is closed and the exception is rethrown
+                    // to the caller.
                     socket.Close();
-                    return;
+                    throw;
                 }
             }
 
