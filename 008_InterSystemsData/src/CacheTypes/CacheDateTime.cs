@@ -248,8 +248,8 @@ namespace InterSystems.Data.CacheTypes
 			}
 		}
         /// <summary>
-        /// Whole days since 1900-01-01. The division truncates toward zero, so 1899-12-31 12:00
-        /// gives 0, not -1.
+        /// Whole days since 1900-01-01, counted between midnights, so 1899-12-31 12:00
+        /// gives -1.
         /// </summary>
         public long DayTicks 
         {
@@ -259,7 +259,7 @@ namespace InterSystems.Data.CacheTypes
                 {
                     throw new System.InvalidOperationException();
                 }
-                return (m_value.Ticks - m_BaseDate.Ticks) / CacheTicksPerDay;
+                return m_value.Ticks / CacheTicksPerDay - m_BaseDate.Ticks / CacheTicksPerDay;
             }
         }
         /// <summary>
