@@ -238,7 +238,7 @@ namespace InterSystems.Data.CacheTypes {
         // Only reference types are listed here; a nullable value type given as argType falls
         // through to the exception.
         if (argType != null) {
-          if (argType == typeof(ICacheObject)) {
+          if (typeof(ICacheObject).IsAssignableFrom(argType)) {
             Add((ICacheObject)arg, conn, argType, byRef);
             return;
           }
