@@ -263,9 +263,9 @@ namespace InterSystems.Data.CacheTypes
                 string clientKey = GetClientKey(obj);
                 obj.Close(); // the matching AddRef() is called by clientColn.Add()
 
-                // Throws KeyNotFoundException when the Oref is not in the local copy, for example
+                // Yields null when the Oref is not in the local copy, for example
                 // if the object was never enumerated or added through this proxy.
-                obj = clientColn[clientKey];
+                clientColn.TryGetValue(clientKey, out obj);
                 if (obj != null)
                 {
                     obj.RemovePropertyOwner(this, clientKey);
@@ -480,6 +480,8 @@ namespace InterSystems.Data.CacheTypes
                 itr.MoveNext();
                 KeyValuePair<string, ICacheObject> kvp = itr.Current;
                 clientColn.Remove(kvp.Key);
+                if (kvp.Value == null)
+                    continue;
                 // In cached mode the dictionary key is the server key, while the owner was
                 // registered under the Oref, so the Oref is recomputed; otherwise both keys are
                 // the Oref.
