@@ -358,7 +358,8 @@ public abstract class CacheStream: Stream, ICacheObject
 
     public override void Close()
     {
-        // Close without arguments uses Close(true). Buffered write data is not flushed here.
+        // Close without arguments uses Close(true). Buffered write data is flushed first.
+        Flush();
         Close(true);
     }
 
@@ -515,9 +516,9 @@ public abstract class CacheStream: Stream, ICacheObject
                 buf_pos = 0;
                 return stream.MoveToEnd();
             }
-            // While writing, this returns a new status without calling the server, and nothing is
-            // flushed.
-            return new CacheStatus(stream.Connection);
+            // While writing, buffered bytes are flushed before the server moves to the end.
+            WriteBuffer();
+            return stream.MoveToEnd();
         }
         else
             return stream.MoveToEnd();
