@@ -394,8 +394,9 @@ namespace InterSystems.Data.CacheTypes
 
                 CacheMethodSignature sig = conn.GetMtdSignature();
                 // Byte counts become character counts, for example 9 bytes ask for 4 characters,
-                // so odd counts round down; a null byteCount throws here, before the try block.
-                long? charCount = byteCount.Value / 2;
+                // so odd counts round down; a null byteCount stays null and goes to the server as a
+                // missing count.
+                long? charCount = byteCount / 2;
                 try
                 {
                     sig.SetReturnType(conn, ClientTypeId.tString);

@@ -397,9 +397,9 @@ namespace InterSystems.Data.CacheTypes
             {
                 signature = conn.GetMtdSignature();
                 // The byte count is halved to a character count with integer division, so 7 bytes
-                // asks for 3 characters. A null byteCount throws InvalidOperationException here,
-                // before the server is called.
-                long? chrCount = byteCount.Value / 2;
+                // asks for 3 characters. A null byteCount stays null and is passed to the server
+                // as a missing count.
+                long? chrCount = byteCount / 2;
                 try
                 {
                     signature.SetReturnType(conn, ClientTypeId.tString); // approriate return type
