@@ -182,8 +182,8 @@ namespace InterSystems.Data.IRISTypes
       try
       {
         // Year 1, month 1 and day 1 are read in p_calendar, so for a calendar other than Gregorian
-        // the stored date may not fall on 0001-01-01.
-        DateTime x = new DateTime(1, 1, 1, p_hour, p_minute, p_second, p_calendar);
+        // the date may not fall on 0001-01-01; it is dropped by taking ticks mod one day.
+        DateTime x = new DateTime(new DateTime(1, 1, 1, p_hour, p_minute, p_second, p_calendar).Ticks % IRISTicksPerDay);
         if (x.Ticks < m_MinValue.Ticks)
         {
           m_defined = false;
@@ -240,7 +240,7 @@ namespace InterSystems.Data.IRISTypes
     {
       try
       {
-        DateTime x = new DateTime(1, 1, 1, p_hour, p_minute, p_second, p_millisecond, p_calendar);
+        DateTime x = new DateTime(new DateTime(1, 1, 1, p_hour, p_minute, p_second, p_millisecond, p_calendar).Ticks % IRISTicksPerDay);
         if (x.Ticks < m_MinValue.Ticks)
         {
           m_defined = false;

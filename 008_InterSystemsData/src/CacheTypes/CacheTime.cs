@@ -113,7 +113,7 @@ namespace InterSystems.Data.CacheTypes
 		{
 			try
 			{
-				DateTime dt = new DateTime(1, 1, 1, p_hour, p_minute, p_second, p_calendar);
+				DateTime dt = new DateTime(new DateTime(1, 1, 1, p_hour, p_minute, p_second, p_calendar).Ticks % CacheTicksPerDay);
 				if (dt.Ticks < m_MinValue.Ticks)
 				{
                     m_defined = false;
@@ -153,7 +153,7 @@ namespace InterSystems.Data.CacheTypes
 		{
 			try
 			{
-				DateTime dt = new DateTime(1, 1, 1, p_hour, p_minute, p_second, p_millisecond, p_calendar);
+				DateTime dt = new DateTime(new DateTime(1, 1, 1, p_hour, p_minute, p_second, p_millisecond, p_calendar).Ticks % CacheTicksPerDay);
 				if (dt.Ticks < m_MinValue.Ticks)
 				{
                     m_defined = false;
