@@ -68,7 +68,7 @@ namespace InterSystems.Data.IRISTypes
 				// arrays are compared by reference.
 				if (myVal == null || myVal.BinaryData == null)
 					return (arg.Value == null || arg.Value.BinaryData == null);
-				return myVal.BinaryData.Equals(arg.Value.BinaryData);
+				return arg.Value != null && myVal.BinaryData.Equals(arg.Value.BinaryData);
 			}
 			else
 				throw invalidComparisonException;
@@ -83,7 +83,7 @@ namespace InterSystems.Data.IRISTypes
 			{
 				if (myVal == null || myVal.BinaryData == null)
 					return (temp.myVal == null || temp.myVal.BinaryData == null);
-				return myVal.BinaryData.Equals(temp.myVal.BinaryData);
+				return temp.myVal != null && myVal.BinaryData.Equals(temp.myVal.BinaryData);
 			}
 			else
 				throw invalidComparisonException;

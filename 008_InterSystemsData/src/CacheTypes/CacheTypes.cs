@@ -315,6 +315,16 @@ namespace InterSystems.Data.CacheTypes
 			get { return Value; }
 		}
 
+		private static bool SameBytes(Byte[] a, Byte[] b)
+		{
+			if (b == null || a.Length != b.Length)
+				return false;
+			for (int i = 0; i < a.Length; i++)
+				if (a[i] != b[i])
+					return false;
+			return true;
+		}
+
 		internal override bool EqualsToArgument(CacheArgument obj)
 		{
 			if (obj is CacheBinaryArgument)
@@ -322,7 +332,7 @@ namespace InterSystems.Data.CacheTypes
 				CacheBinaryArgument arg = (CacheBinaryArgument) obj;
 				if (myVal == null)
 					return (arg.Value == null);
-				return myVal.Equals(arg.Value);
+				return SameBytes(myVal, arg.Value);
 			}
 			throw invalidComparisonException;
 		}
@@ -336,7 +346,7 @@ namespace InterSystems.Data.CacheTypes
 				CacheBinaryReturnValue rval = (CacheBinaryReturnValue)val;
 				if (myVal == null)
 					return (rval.myVal == null);
-				return myVal.Equals(rval.myVal);
+				return SameBytes(myVal, rval.myVal);
 			}
 			throw invalidComparisonException;
 		}
@@ -428,7 +438,7 @@ namespace InterSystems.Data.CacheTypes
 				CacheStatusArgument arg = (CacheStatusArgument) obj;
 				if (myVal == null || myVal.BinaryData == null)
 					return (arg.Value == null || arg.Value.BinaryData == null);
-				return myVal.BinaryData.Equals(arg.Value.BinaryData);
+				return arg.Value != null && myVal.BinaryData.Equals(arg.Value.BinaryData);
 			}
 			throw invalidComparisonException;
 		}
@@ -442,7 +452,7 @@ namespace InterSystems.Data.CacheTypes
 				CacheStatusReturnValue rval = (CacheStatusReturnValue)val;
 				if (myVal == null || myVal.BinaryData == null)
 					return (rval.myVal == null || rval.myVal.BinaryData == null);
-				return myVal.BinaryData.Equals(rval.myVal.BinaryData);
+				return rval.myVal != null && myVal.BinaryData.Equals(rval.myVal.BinaryData);
 			}
 			throw invalidComparisonException;
 		}
