@@ -752,7 +752,7 @@ namespace InterSystems.Data.CacheTypes
 		{
 			// The result reports whether the key existed before removal.
 			bool contained = ContainsKey(key);
-			base.Remove(key);
+			if (contained) { base.Remove(key); }
 			return contained;
 		}
 
