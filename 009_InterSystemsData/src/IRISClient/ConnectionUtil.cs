@@ -100,18 +100,21 @@ namespace InterSystems.Data.IRISClient
 				return retval;
 
 			// A single piece from Split means there are no quote characters. This path splits on
-			// both ';' and '=', so it relies on key and value pieces strictly alternating. A
-			// trailing odd piece is never read because the loop stops at Length - 1.
+			// ';' and then splits each segment at its first '=', so a value may contain '='. A
+			// segment with no '=' is dropped.
 			if (connectionString.Split('"', '\'').Length == 1) // No quotes
 			{
-				string[] values = connectionString.Split(';', '=');
+				string[] values = connectionString.Split(';');
 				string key = string.Empty;
 				string val = string.Empty;
 
-				for (int i = 0; i < values.Length - 1; i += 2)
+				for (int i = 0; i < values.Length; i++)
 				{
-					key = values[i];
-					val = values[i + 1];
+					int eq = values[i].IndexOf('=');
+					if (eq < 0)
+						continue;
+					key = values[i].Substring(0, eq);
+					val = values[i].Substring(eq + 1);
 					retval[key.ToUpper().Trim()] = val.Trim();
 				}
 			}
