@@ -105,8 +105,7 @@ namespace InterSystems.Data.IRISClient
 		internal InterSystems.Data.IRISTypes.QueryRuntimeMode queryruntimemode = InterSystems.Data.IRISTypes.QueryRuntimeMode.ODBC;
     internal System.Security.Authentication.SslProtocols sslProtocols =
 	                        System.Security.Authentication.SslProtocols.Tls11 |
-	                        System.Security.Authentication.SslProtocols.Tls12 |
-	                        System.Security.Authentication.SslProtocols.Default;
+	                        System.Security.Authentication.SslProtocols.Tls12;
     internal bool tcpNoDelay = true;
     internal string workstationID = "";
 		internal bool SharedMemory = true; // As default
@@ -467,7 +466,7 @@ namespace InterSystems.Data.IRISClient
 				// sqlText must be the same composite text key the indexer builds. An entry owned
 				// by any command, cmd itself included, gives null. A free entry becomes owned by
 				// cmd, leaves the unowned count and gains a reference.
-				rwl.EnterReadLock();
+				rwl.EnterWriteLock();
 				try
 				{
 					object key = sqlToId[sqlText];
@@ -495,7 +494,7 @@ namespace InterSystems.Data.IRISClient
 					return null;
 				}
 				finally{
-					rwl.ExitReadLock();
+					rwl.ExitWriteLock();
 				}
 			}
 
@@ -526,7 +525,7 @@ namespace InterSystems.Data.IRISClient
 			
 			internal void markAsBeingExecuted(int key, IRISCommand cmd)
 			{
-				rwl.EnterReadLock();
+				rwl.EnterWriteLock();
 				try
 				{
 					CachedPrepare cp = (CachedPrepare)base[key];
@@ -544,13 +543,13 @@ namespace InterSystems.Data.IRISClient
 					return;
 				}
 				finally{
-					rwl.ExitReadLock();
+					rwl.ExitWriteLock();
 				}
 			}
 
 			internal void markAsNotBeingExecuted(int key, IRISCommand cmd)
 			{
-				rwl.EnterReadLock();
+				rwl.EnterWriteLock();
 				try
 				{
 					CachedPrepare cp = (CachedPrepare)base[key];
@@ -569,7 +568,7 @@ namespace InterSystems.Data.IRISClient
 					return;
 				}
 				finally{
-					rwl.ExitReadLock();
+					rwl.ExitWriteLock();
 				}
 			}
 
