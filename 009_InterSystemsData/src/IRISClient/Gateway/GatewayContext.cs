@@ -42,7 +42,7 @@ namespace InterSystems.Data.IRISClient.Gateway
 
         public static IRIS GetIRIS()
         {
-            return IRIS.CreateIRIS(connection);
+            return IRIS.CreateIRIS(GetConnection());
         }
     }
 }
