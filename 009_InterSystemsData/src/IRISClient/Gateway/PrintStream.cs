@@ -240,13 +240,16 @@ namespace InterSystems.Data.IRISClient.Gateway
 
         public override void Write(object obj)
         {
-            // obj.ToString() is called directly, so a null argument throws here.
-            _Write(obj.ToString(), false);
+            // A null argument writes nothing.
+            if (obj != null)
+            {
+                _Write(obj.ToString(), false);
+            }
         }
     
         public override void WriteLine(object obj)
         { 
-            _Write(obj.ToString(), true);
+            _Write(obj == null ? "" : obj.ToString(), true);
         }  
 
         public override void WriteLine()
