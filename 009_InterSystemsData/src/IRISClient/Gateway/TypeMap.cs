@@ -94,7 +94,7 @@ namespace InterSystems.Data.IRISClient.Gateway
 
         private static void initTypes()
         {
-            types = new Hashtable();
+            Hashtable types = new Hashtable();
             // void maps to an empty quoted string, meaning no return type.
             types["void"] = "\"\"";
             types["bool"] = "%Boolean";
@@ -128,6 +128,7 @@ namespace InterSystems.Data.IRISClient.Gateway
             types["System.Char"] = "%String";
             types["System.String"] = "%String";
             types["System.DateTime"] = "%TimeStamp";
+            TypeMap.types = types;
         }
 
         static TypeMap()
@@ -264,8 +265,17 @@ namespace InterSystems.Data.IRISClient.Gateway
             }
             if (numBrackets > 0)
             {
-                // Removes the leading "L" and trailing ";"; this assumes an object descriptor, so
-                // primitive codes such as "[I" are cut wrongly.
+                // Byte and char arrays come as the primitive codes "[B" and "[C", which
+                // unmarshalArray reads as "byte" and "char".
+                if (javaType.Equals("B"))
+                {
+                    return "byte";
+                }
+                if (javaType.Equals("C"))
+                {
+                    return "char";
+                }
+                // Removes the leading "L" and trailing ";" of an object descriptor.
                 javaType = javaType.Substring(1, javaType.Length - 2);
             }
             string returnVal;
