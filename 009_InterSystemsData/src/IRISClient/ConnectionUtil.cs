@@ -60,12 +60,13 @@ namespace InterSystems.Data.IRISClient
 				return connStr.ToString();
 			}
 			connStr.Append("; User ID = ");
-			connStr.Append(nativeConnStr.Substring(icnStrParm, iPos - icnStrParm));
+			connStr.Append(IRISADOConnection.QuoteConnectionValue(nativeConnStr.Substring(icnStrParm, iPos - icnStrParm)));
 
 			icnStrParm = iPos + 1;
 			connStr.Append("; Password = ");
 			// The password is everything left after the user's ':', so it may itself contain ':'.
-			connStr.Append(nativeConnStr.Substring(icnStrParm));
+			// A user or password holding ';' or a quote is quoted.
+			connStr.Append(IRISADOConnection.QuoteConnectionValue(nativeConnStr.Substring(icnStrParm)));
 
 			return connStr.ToString();
 		}

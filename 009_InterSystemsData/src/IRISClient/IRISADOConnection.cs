@@ -352,10 +352,24 @@ namespace InterSystems.Data.IRISClient
         {
             if (logfile == null)
             {
-                return "Server = " + host + "; Port = " + port + "; Namespace  = " + nsp + "; User ID = " + username + "; Password = " + password;
+                return "Server = " + QuoteConnectionValue(host) + "; Port = " + QuoteConnectionValue(port) + "; Namespace  = " + QuoteConnectionValue(nsp) + "; User ID = " + QuoteConnectionValue(username) + "; Password = " + QuoteConnectionValue(password);
             }
             else
-                return "Server = " + host + "; Port = " + port + "; Namespace  = " + nsp + "; User ID = " + username + "; Password = " + password + "; LogFile = " + logfile;
+                return "Server = " + QuoteConnectionValue(host) + "; Port = " + QuoteConnectionValue(port) + "; Namespace  = " + QuoteConnectionValue(nsp) + "; User ID = " + QuoteConnectionValue(username) + "; Password = " + QuoteConnectionValue(password) + "; LogFile = " + QuoteConnectionValue(logfile);
+        }
+
+        /// <summary>
+        /// A value holding ';' or a quote character is quoted, so that ParseConnectionString reads
+        /// it back as one value. Other values are returned as they are.
+        /// </summary>
+        internal static string QuoteConnectionValue(string value)
+        {
+            if (value == null || value.IndexOfAny(new char[] { ';', '\'', '"' }) < 0)
+            {
+                return value;
+            }
+            string q = (value[0] == '"') ? "'" : "\"";
+            return q + value.Replace(q, q + q) + q;
         }
 
         //
@@ -1173,10 +1187,18 @@ namespace InterSystems.Data.IRISClient
             }
             catch (System.Exception)
             {
-                CloseInternal();
+                if (device != null)
+                {
+                    device.Close(true);
+                    device = null;
+                }
                 return null;
             }
-            CloseInternal();
+            if (device != null)
+            {
+                device.Close(true);
+                device = null;
+            }
             return namespaces;
         }
 
@@ -1541,9 +1563,10 @@ namespace InterSystems.Data.IRISClient
                     {
                             IRISObject.threadLocalIrisMap.Remove(this);
                     }
-                    // The ThreadLocal is disposed here, yet the constructor creates it only once.
-                    // Any later use of Gateways on a reopened instance touches a disposed object.
+                    // The ThreadLocal is disposed here and replaced with a fresh one, so that a
+                    // reopened instance can use Gateways again.
                     Gateways.Dispose();
+                    Gateways = new ThreadLocal<InterSystems.Data.IRISClient.Gateway.Gateway>();
                     // Proxy registries are tied to server object references from this session.
                     // They cannot outlive it.
                     registry_oref_to_object.Clear();
@@ -1930,6 +1953,7 @@ namespace InterSystems.Data.IRISClient
                     return;
                 }
 
+                Device priorDevice = device;
                 try
                 {
                     OpenInternal();
@@ -1953,7 +1977,13 @@ namespace InterSystems.Data.IRISClient
                 {
                     // On failure, the connection is closed without messaging, because the wire is
                     // in an unknown state. Errors other than IRISException are wrapped as 461
-                    // communication failures.
+                    // communication failures. A device opened here before the state became Open
+                    // is closed too, since Close skips a closed connection.
+                    if (ConnectionState.Closed == state && !InPool && device != null && device != priorDevice)
+                    {
+                        device.Close(false);
+                        device = null;
+                    }
                     Close(false);
                     if (e is IRISException)
                         throw;
@@ -2104,12 +2134,11 @@ namespace InterSystems.Data.IRISClient
                 {
                     if (tokenArr[i].Contains("="))
                     {
-                        string[] parameter = tokenArr[i].Split('=');
-                        // In this path, a key with an '=' in its value keeps only the text before
-                        // the second '='. For example, "A=b=c" stores A -> "b". Keys are
-                        // upper-cased and trimmed so the SetProperties switch can match them
-                        // exactly.
-                        parms[parameter[0].ToUpper().Trim()] = parameter[1].Trim();
+                        string[] parameter = tokenArr[i].Split(new char[] { '=' }, 2);
+                        // In this path, only the first '=' ends the key, so "A=b=c" stores A ->
+                        // "b=c". Keys are upper-cased and trimmed so the SetProperties switch can
+                        // match them exactly.
+                        parms[parameter[0].ToUpperInvariant().Trim()] = parameter[1].Trim();
                     }
                 }
 
@@ -2203,7 +2232,7 @@ namespace InterSystems.Data.IRISClient
                             if (currKey != string.Empty && currKey != null)
                             {
                                 currValue = currStr.ToString();
-                                parms[currKey.ToUpper().Trim()] = currValue.Trim();
+                                parms[currKey.ToUpperInvariant().Trim()] = currValue.Trim();
                             }
                             processingKeyname = true;
                             currKey = string.Empty;
@@ -2560,15 +2589,15 @@ namespace InterSystems.Data.IRISClient
                         {
                             continue;
                         }
-                        key = val.ToUpper();
+                        key = val.ToUpperInvariant();
                         // Isolation names are matched upper-cased against the enum names, so
                         // "readcommitted" works. "READVERIFIED" or "32" map to the custom level
                         // 32. Any other text falls back to ReadCommitted instead of failing.
-                        if (key.Equals(IsolationLevel.ReadUncommitted.ToString().ToUpper()) )
+                        if (key.Equals(IsolationLevel.ReadUncommitted.ToString().ToUpperInvariant()) )
                         {
                             ConnectionParams.isolationLevel = IsolationLevel.ReadUncommitted;
                         }
-                        else if (key.Equals(IsolationLevel.ReadCommitted.ToString().ToUpper()))
+                        else if (key.Equals(IsolationLevel.ReadCommitted.ToString().ToUpperInvariant()))
                         {
                             ConnectionParams.isolationLevel = IsolationLevel.ReadCommitted;
                         }
@@ -2662,7 +2691,7 @@ namespace InterSystems.Data.IRISClient
             {
                 // Only the first value of each key is written back. A key repeated in the original
                 // string keeps the value that NameValueCollection stored first.
-                connectionString.Append(parameters.GetKey(i) + " = " + (parameters.GetValues(i))[0] + ";");
+                connectionString.Append(parameters.GetKey(i) + " = " + QuoteConnectionValue((parameters.GetValues(i))[0]) + ";");
             }
             return connectionString.ToString();
         }
