@@ -74,6 +74,12 @@ namespace InterSystems.Tests
                 Assert.Equal(42, Convert.ToInt32(cmd.ExecuteScalar()));
             }
 
+            // a log file named without a directory goes to the current one
+            var logged = new IRISConnection(cs + ";LogFile=SqlTests.log");
+            logged.Open();
+            logged.Close();
+            Assert.True(System.IO.File.Exists("SqlTests.log"));
+
             var nobody = new IRISConnectionStringBuilder(cs) { Port = FreePort(), ConnectionTimeout = 2 };
             var e = Assert.Throws<IRISException>(() => new IRISConnection(nobody.ConnectionString).Open());
             Assert.Contains("Communication link failure", e.Message);
@@ -94,6 +100,9 @@ namespace InterSystems.Tests
                     for (int i = 0; i < row.Length; i++) ins.Parameters[i].Value = row[i];
                     Assert.Equal(1, ins.ExecuteNonQuery());
                 }
+                // the second run goes through the cached prepare
+                for (int i = 0; i < 2; i++)
+                    Assert.Equal(2, new IRISCommand("UPDATE Person SET Salary = Salary", c).ExecuteNonQuery());
 
                 using (IRISDataReader r = new IRISCommand("SELECT ID, Name, Salary, Born, Note FROM Person ORDER BY ID", c).ExecuteReader())
                 {

@@ -505,9 +505,7 @@ public sealed class IRISCommand : DbCommand, ICloneable
 						_connection.cachedPrepares.markAsNotBeingExecuted(serverCursorNumber, this);
 						if(m_parameterSets <= 1) {
 							m_batchInsertErrorFormat = false;
-							if(ServerParameters.Count > 0) {
-								updateCnt = inCmdMessage.wire.GetInt();
-							}
+							updateCnt = inCmdMessage.wire.GetInt();
 						} else {
 							updateCnt = m_parameterSets;
 							// Per-row error format: each error names a 1-based row number. For
@@ -2143,12 +2141,11 @@ public sealed class IRISCommand : DbCommand, ICloneable
 
 		byte[] byteArray = new byte[4];
 
-		// Only the low 16 bits of the row count go on the wire, and the upper two bytes are always
-		// zero. For example, 70000 rows are sent as 70000 & 0xFFFF = 4464.
+		// The row count goes on the wire as four bytes, lowest byte first.
 		byteArray[0] = (byte) paramSets;
 		byteArray[1] = (byte) (paramSets >> 8);
-		byteArray[2] = (byte) 0;
-		byteArray[3] = (byte) 0;
+		byteArray[2] = (byte) (paramSets >> 16);
+		byteArray[3] = (byte) (paramSets >> 24);
 
 		// The offset is kept so the count can be patched with Stuff later, if rows are dropped
 		// while the parameters are written.
@@ -2178,6 +2175,8 @@ public sealed class IRISCommand : DbCommand, ICloneable
 		if (m_parameterSets != paramSets) {
 			byteArray[0] = (byte) m_parameterSets;
 			byteArray[1] = (byte )(m_parameterSets >> 8);
+			byteArray[2] = (byte )(m_parameterSets >> 16);
+			byteArray[3] = (byte )(m_parameterSets >> 24);
 			wire.Stuff(paramSetOffset, byteArray);
 		}
 
