@@ -599,9 +599,9 @@ namespace InterSystems.Data.IRISClient
 								}
 								return;
 							}
-							// The ToUpper here uses the current culture, so the name comparison
-							// depends on the machine locale.
-							switch (value.ToString().ToUpper())
+							// The ToUpperInvariant here ignores the current culture, so the name
+							// comparison does not depend on the machine locale.
+							switch (value.ToString().ToUpperInvariant())
 							{
 							case "READCOMMITTED":
 								base[index.ToString()] = System.Data.IsolationLevel.ReadCommitted.ToString();
@@ -766,13 +766,14 @@ namespace InterSystems.Data.IRISClient
 			{
 				// Accepts the stored value in any case, as text or as an enum value, and returns
 				// its canonical enum name.
-				switch (GetValue(Keywords.IsolationLevel.ToString()).ToString().ToUpper())
+				switch (GetValue(Keywords.IsolationLevel.ToString()).ToString().ToUpperInvariant())
 				{
 				case "READCOMMITTED":
 					return System.Data.IsolationLevel.ReadCommitted.ToString();
 				case "READUNCOMMITTED":
 					return System.Data.IsolationLevel.ReadUncommitted.ToString();
 				case "READVERIFIED":
+				case "32":
 					// Returns the name for 32 as the enum's ToString gives it, the same text the
 					// indexer stores.
 					return ((System.Data.IsolationLevel)32).ToString();
@@ -783,8 +784,8 @@ namespace InterSystems.Data.IRISClient
 			set
 			{
 				// A null value throws NullReferenceException here, before any range check.
-				string temp = value.ToString().ToUpper();
-				if (temp == "READCOMMITTED" || temp == "READUNCOMMITTED" || temp == "READVERIFIED")
+				string temp = value.ToString().ToUpperInvariant();
+				if (temp == "READCOMMITTED" || temp == "READUNCOMMITTED" || temp == "READVERIFIED" || temp == "32")
 				{
 					// The original casing is stored; the getter normalizes it when the value is
 					// read.
