@@ -68,11 +68,13 @@ namespace InterSystems.Tests
                 call.Parameters.Add(new IRISParameter("low", 100));
                 using (IRISDataReader r = call.ExecuteReader())
                 {
+                    Assert.Equal("ID", r.GetSchemaTable().Rows[0]["ColumnName"]);
                     var ids = new List<int>();
                     while (r.Read()) ids.Add(r.GetInt32(0));
                     Assert.Equal(Enumerable.Range(101, 924), ids);
                     Assert.True(r.NextResult());
                     Assert.Equal("N", r.GetName(0));
+                    Assert.Equal("N", r.GetSchemaTable().Rows[0]["ColumnName"]);
                     Assert.True(r.Read());
                     Assert.Equal(1024, r.GetInt32(0));
                     Assert.False(r.Read());

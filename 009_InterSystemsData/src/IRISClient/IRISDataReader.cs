@@ -31,6 +31,8 @@ namespace InterSystems.Data.IRISClient
                     : this(command)
                 {
                     commandBehavior = commandbehavior;
+                    // init ran before the behavior was known.
+                    _noMoreResults = IsBehavior(CommandBehavior.SchemaOnly);
                 }
 
 
@@ -54,6 +56,7 @@ namespace InterSystems.Data.IRISClient
                         else
                                 _noMoreResults = false;
                         cacheResultSetOref = null;
+                        schemaTable = null;
                         // A fetch left pending by an earlier result set must be consumed before
                         // this one starts, or its reply would be taken as this reader's data.
                         if ((command.outstandingReads > 0)) {
@@ -664,10 +667,10 @@ namespace InterSystems.Data.IRISClient
 			if ((ft != typeof(System.Double)) && (ft != typeof(Decimal))) {
 			    throw new InvalidCastException();
 			}
-			if (cacheRowValues) {
-				if (rsRow.items[i] == null)
-					rsRow.items[i] = inMsg.wire.GetFloat(rsRow.rowIndex[i]);
-				return (float)rsRow.items[i];
+			// A value cached by another getter is converted; the float itself is not cached, so
+			// a later GetDouble or GetDecimal still reads its own type.
+			if (cacheRowValues && rsRow.items[i] != null) {
+				return Convert.ToSingle(rsRow.items[i]);
 			} else {
 				return inMsg.wire.GetFloat(rsRow.rowIndex[i]);
 			}
@@ -772,8 +775,8 @@ namespace InterSystems.Data.IRISClient
 			}
 
 			DataTable Table = new DataTable("SchemaTable");
-			// The table is built once per reader and cached. Dispose clears the cache, so a reader
-			// reused for a later result set rebuilds it.
+			// The table is built once per result set and cached. init clears the cache for the
+			// next result set, and Dispose clears it too.
 			int Count = Table.MinimumCapacity = FieldCount;
 			DataColumnCollection Columns = Table.Columns;
 			Columns.Add( new DataColumn(SchemaTableColumn.ColumnName,         typeof(string)));
