@@ -174,7 +174,7 @@ namespace InterSystems.Data.IRISClient
 				for (int i = 0; i < items.Count; i++)
 				{
 					IRISParameter param = (IRISParameter)items[i];
-					if (param.m_mode != PARAM_MODE.REPLACED_LITERAL || param.m_mode != PARAM_MODE.LITERAL || param.m_mode != PARAM_MODE.NULL)
+					if (param.m_mode != PARAM_MODE.REPLACED_LITERAL && param.m_mode != PARAM_MODE.LITERAL && param.m_mode != PARAM_MODE.NULL)
 						param.m_parseradded = false;
 				}
 			}
@@ -523,22 +523,22 @@ namespace InterSystems.Data.IRISClient
 
 		public override bool IsSynchronized
 		{
-			get { return items.IsSynchronized; }
+			get { return ArrayList().IsSynchronized; }
 		}
 
 		public override Object SyncRoot
 		{
-			get { return items.SyncRoot; }
+			get { return ArrayList().SyncRoot; }
 		}
 
 		public override bool IsFixedSize
 		{
-			get { return items.IsFixedSize; }
+			get { return ArrayList().IsFixedSize; }
 		}
 
 		public override bool IsReadOnly
 		{
-			get { return items.IsReadOnly; }
+			get { return ArrayList().IsReadOnly; }
 		}
 
 		/// <summary>
@@ -583,7 +583,8 @@ namespace InterSystems.Data.IRISClient
 			{
 				value.ParameterName = "@" + value.ParameterName;
 			}
-			if (-1 != IndexOf(value.ParameterName))
+			int existingIndex = IndexOf(value.ParameterName);
+			if (-1 != existingIndex && userindex != existingIndex)
 			{
 				throw new ArgumentException("The parameter is not unique.");
 			}
