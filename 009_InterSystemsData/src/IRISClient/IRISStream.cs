@@ -79,7 +79,10 @@ namespace InterSystems.Data.IRISClient
                         {
                             stringStream = IRISListUtil.GetString(oid, listItem.nextOffset, listItem, connection.ConnectionInfo.serverLocale);
                             if (stringStream == null)
+                            {
+                                IsNull = true;
                                 this.AvailableLength = 0;
+                            }
                             else
                                 this.AvailableLength = stringStream.Length;
                         }
@@ -88,7 +91,10 @@ namespace InterSystems.Data.IRISClient
                             byteStream = IRISListUtil.GetByteArray(oid, listItem.nextOffset, listItem);
 
                             if (byteStream == null)
+                            {
+                                IsNull = true;
                                 this.AvailableLength = 0;
+                            }
                             else
                                 this.AvailableLength = byteStream.Length;
                         }
@@ -338,8 +344,10 @@ namespace InterSystems.Data.IRISClient
         {
             try
             {
-                // Raw bytes are decoded as UTF-16, so an odd byte count loses its last byte.
-                return unicodeLocale.GetString(this.GetBytes(length, ref newRow));
+                // Raw bytes are decoded as UTF-16, so an odd byte count loses its last byte. A null
+                // stream stays null.
+                byte[] b = this.GetBytes(length, ref newRow);
+                return b == null ? null : unicodeLocale.GetString(b);
             }
             catch (Exception e)
             {
