@@ -45,7 +45,7 @@ namespace InterSystems.Data.IRISClient.List
 			m_item = new ListItem( new byte[ newLen ] );
 			ListUtil.copyByteArray( list.m_item.buffer, list.m_item.nextOffset, m_item.buffer, 0, unReadLen );
 			ListUtil.copyByteArray( newList.m_item.buffer, newList.m_item.nextOffset, m_item.buffer, unReadLen, newLen - unReadLen );
-			m_item.nextOffset = unReadLen;
+			m_item.nextOffset = 0;
 			m_item.listBufferEnd = newLen;
 		}
 
@@ -256,7 +256,7 @@ namespace InterSystems.Data.IRISClient.List
 			string rawString = DBList.GetString(m_item, null );
 			if ( rawString.Length > len )
 			{
-				rawString = rawString.Substring( 0, rawString.Length - len );
+				rawString = rawString.Substring( 0, len );
 			}
 			return rawString;
 		}
