@@ -454,7 +454,7 @@ namespace InterSystems.Data.IRISClient.List
             else
               try
               {
-                iLongVal = Convert.ToInt64(Convert.ToDouble(Value));
+                iLongVal = Convert.ToInt64(Value);
               }
               catch (SystemException)
               {
@@ -465,7 +465,7 @@ namespace InterSystems.Data.IRISClient.List
           {
             try
             {
-              iLongVal = Convert.ToInt64(Convert.ToDouble(Value));
+              iLongVal = Convert.ToInt64(Value);
             }
             catch (SystemException)
             {
@@ -546,7 +546,7 @@ namespace InterSystems.Data.IRISClient.List
         case IRISDefs.SQL_LONGVARBINARY:
           byte[] bytesArrayVal;
 
-          if ((Value is byte[]) || (Value is char[]))
+          if (Value is byte[])
           {
             bytesArrayVal = (byte[])Value;
           }
@@ -557,9 +557,9 @@ namespace InterSystems.Data.IRISClient.List
             else
               bytesArrayVal = Encoding.UTF8.GetBytes("0");
           }
-          else if (Value is string)
+          else if ((Value is string) || (Value is char[]))
           {
-            string hello = Value.ToString();
+            string hello = (Value is char[]) ? new string((char[])Value) : Value.ToString();
             ValidateLength(cp, hello.Length);
             Set(hello);
             return;
