@@ -29,6 +29,11 @@ namespace InterSystems.Tests
             b.Set(12345.678m); b.Set(-0.5m);
             b.SetDate(when); b.SetTime(when); b.SetTimestamp(when);
             b.Set(inner);
+            // an array longer than a one-byte header holds, and an item after it
+            var names = new string[40];
+            for (int i = 0; i < names.Length; i++) names[i] = "name " + i;
+            b.Set(names);
+            b.Set("after");
 
             var r = new IRISListReader(b);
             Assert.True(r.isNull());
@@ -47,6 +52,11 @@ namespace InterSystems.Tests
             var ir = new IRISListReader(innerBytes, innerBytes.Length, Encoding.Unicode);
             Assert.Equal(7, ir.GetInt());
             Assert.Equal("in", ir.GetString());
+            byte[] arrayBytes = r.GetByteArray();
+            var ar = new IRISListReader(arrayBytes, arrayBytes.Length, Encoding.Unicode);
+            foreach (string name in names) Assert.Equal(name, ar.GetString());
+            Assert.True(ar.isEnd());
+            Assert.Equal("after", r.GetString());
             Assert.True(r.isEnd());
         }
 

@@ -355,8 +355,8 @@ namespace InterSystems.Data.IRISClient.List {
         return;
       }
 
-      // Four extra bytes cover the length prefix and type byte of the wrapped list.
-      checkBufferSize(list.m_iLength + 4);
+      // The length prefix, sized by the wrapped list's length, and the type byte come on top.
+      checkBufferSize(list.m_iLength + GetBytesForLength(list.m_iLength) + 1);
       int oldOffset = m_iOffSet;      
       
       // The nested list is stored as a single byte-array element holding the inner list's bytes.
@@ -675,22 +675,23 @@ namespace InterSystems.Data.IRISClient.List {
         {
           // The body moves two bytes forward to make room for a zero marker, a two-byte
           // little-endian length and the type byte.
-          checkBufferSize(1);
+          checkBufferSize(2);
           // Array.Copy handles the overlapping source and target correctly, so the body can be
           // shifted in place.
-          Array.Copy(m_aData, originalOffset + 2, m_aData, originalOffset + 4, arrayLength);
+          Array.Copy(m_aData, originalOffset + 2, m_aData, originalOffset + 4, arrayLength - 1);
           m_aData[originalOffset]     = 0;
           m_aData[originalOffset + 1] = (byte)arrayLength;
           m_aData[originalOffset + 2] = (byte)(arrayLength >> 8);
           m_aData[originalOffset + 3] = 1;
           m_iLength += 2;
+          m_iOffSet += 2;
         }
         else
         {
           // The body moves six bytes forward for three zero bytes, a four-byte little-endian
           // length and the type byte.
-          checkBufferSize(5);
-          Array.Copy(m_aData, originalOffset + 2, m_aData, originalOffset + 8, arrayLength);
+          checkBufferSize(6);
+          Array.Copy(m_aData, originalOffset + 2, m_aData, originalOffset + 8, arrayLength - 1);
           m_aData[originalOffset]     = 0;
           m_aData[originalOffset + 1] = 0;
           m_aData[originalOffset + 2] = 0;
@@ -700,6 +701,7 @@ namespace InterSystems.Data.IRISClient.List {
           m_aData[originalOffset + 6] = (byte)(arrayLength >> 24);
           m_aData[originalOffset + 7] = 1;
           m_iLength += 6;
+          m_iOffSet += 6;
         }
       }
     }
