@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Text.RegularExpressions;
 
 namespace InterSystems.Data.IRISClient
 {
@@ -75,7 +76,7 @@ namespace InterSystems.Data.IRISClient
 								// This first tries the parameter at the same position and falls
 								// back to a search by name. A name with no match is skipped, and
 								// nothing is added for it.
-								if (cpc[i].ParameterName == currParamList[i])
+								if (i < cpc.Count && cpc[i].ParameterName == currParamList[i])
 								{
 									internalCmdRef.Parameters.Add(cpc[i]);
 								}
@@ -96,7 +97,7 @@ namespace InterSystems.Data.IRISClient
 
 					// Take the ? parameters in order, removing each one used from the copied collection.
 					case 2:
-						for (int i = 0; i < paramCnt; i++)
+						for (int i = 0; i < paramCnt && cpc.Count > 0; i++)
 						{
 							// Parameters consumed here are gone from cpc for good, so the next
 							// statement's '?' markers take the following ones, even on a later
@@ -112,12 +113,12 @@ namespace InterSystems.Data.IRISClient
 				}
 
 				// Handle the execution of the command.
-				if (whichCmd.Current.ToUpper().Contains("SELECT "))
+				if (Regex.IsMatch(whichCmd.Current, @"SELECT\s", RegexOptions.IgnoreCase))
 				{
 					if (whichCmd.Current.ToUpper().Contains("%ROWCOUNT"))
 					{
 						// Handle the case if the current context cell is a reference to the number of rows affected and not another query, e.g. SELECT 1, %ROWCOUNT or SELECT id FROM table WHERE %ROWCOUNT=5
-						internalCmdRef.internalCommandText = whichCmd.Current.ToUpper().Replace("%ROWCOUNT", rowsAffected.ToString());
+						internalCmdRef.internalCommandText = Regex.Replace(whichCmd.Current, "%ROWCOUNT", rowsAffected.ToString(), RegexOptions.IgnoreCase);
 					}
 					else
 					{
