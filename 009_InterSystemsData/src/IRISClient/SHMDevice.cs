@@ -140,9 +140,9 @@ namespace InterSystems.Data.IRISClient
       if (m_bOpen)
       {
         if (m_bIs64)
-          code = SharedMemory_WriteOffset(m_pSharedMemory, buffer, offset, count, ref err);
+          code = SharedMemory_WriteOffset(m_pSharedMemory, buffer, count, offset, ref err);
         else
-          code = SharedMemory_WriteOffset32(m_pSharedMemory, buffer, offset, count, ref err);
+          code = SharedMemory_WriteOffset32(m_pSharedMemory, buffer, count, offset, ref err);
 
         if (code != 0)
         {
