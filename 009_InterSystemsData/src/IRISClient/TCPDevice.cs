@@ -47,7 +47,7 @@ namespace InterSystems.Data.IRISClient {
       else
         ConnectionInfo.ipEndPoint = ipEndPoint;
 
-      if (ConnectionParams.securityLevel == 0 || ConnectionParams.securityLevel == 10)
+      if (socket == null)
       {
         if (ConnectionInfo.ipEndPoint != null)
         {
