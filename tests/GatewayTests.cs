@@ -139,6 +139,8 @@ namespace InterSystems.Tests
             Assert.Contains("input Service -> HELLO [request 1] (5)", lines);
             Assert.Contains("log Info PexProcess.OnTearDown: 1 requests", lines);
             Assert.Contains("service Service: OnTearDown done", lines);
+            // a [Persistent] byte is restored as the number it was saved as
+            Assert.Contains("log Info BytePersistentProcess.OnTearDown: level 200", Host("load " + Path.Combine(Bin, "InterSystems.Tests.dll"), "process Process InterSystems.Tests.BytePersistentProcess", "teardown"));
         }
 
         [Fact]
@@ -211,5 +213,22 @@ namespace InterSystems.Tests
             finally { Console.SetOut(saved); }
             Assert.StartsWith("Syntax: DotNetGatewaySS [Port] [Host] [Logfile]", output.ToString());
         }
+    }
+
+    /// <summary>A process whose [Persistent] byte the host keeps between dispatches.</summary>
+    public class BytePersistentProcess : BusinessProcess
+    {
+        [Persistent]
+        public byte Level;
+
+        public override void OnInit() { Level = 200; }
+
+        public override void OnTearDown() { LOGINFO("level " + Level); }
+
+        public override object OnRequest(object request) { return null; }
+
+        public override object OnResponse(object request, object response, object callRequest, object callResponse, string completionKey) { return null; }
+
+        public override object OnComplete(object request, object response) { return null; }
     }
 }

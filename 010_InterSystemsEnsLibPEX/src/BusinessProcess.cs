@@ -73,14 +73,12 @@ using InterSystems.Data.IRISClient.ADO;
 						switch (fields[i].FieldType.FullName) {
 							case "byte":
 							case "System.Byte":
-								// Takes only the first ASCII byte of the text. This differs from
-								// the decimal text that save writes: "200" restores as the code of
-								// '2'.
-								fields[i].SetValue(this, System.Text.Encoding.ASCII.GetBytes(val)[0]);
+								// Parses the decimal text that save writes.
+								fields[i].SetValue(this, Byte.Parse(val));
 								break;
 							case "sbyte":
 							case "System.SByte":
-								fields[i].SetValue(this, (sbyte) System.Text.Encoding.ASCII.GetBytes(val)[0]);
+								fields[i].SetValue(this, SByte.Parse(val));
 								break;
 							case "char":
 							case "System.Char":
