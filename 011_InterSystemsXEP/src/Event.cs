@@ -424,6 +424,7 @@ namespace InterSystems.XEP
             }
 
             // wait until all tasks are complete.
+            Task.WaitAll(taskList.ToArray());
             while (taskList.Count > 0)
             {
                 for (int i = 0; i < taskList.Count; i++)
@@ -646,6 +647,7 @@ namespace InterSystems.XEP
             }
 
             // do not return until all tasks are complete!!!
+            Task.WaitAll(taskList.ToArray());
             while (taskList.Count > 0)
             {
                 for (int i = 0; i < taskList.Count; i++)
@@ -662,7 +664,10 @@ namespace InterSystems.XEP
             // Results are indexed 0..size-1 by position in the fetch, and every task has finished
             // by this point, so the map holds exactly size entries, one per fetched object.
             object[] results = (object[])Array.CreateInstance(schema.containerFactory.GetCSClass(),size);
-            parallelFetchResults.Values.CopyTo(results, 0);
+            for (int i = 0; i < size; i++)
+            {
+                results[i] = parallelFetchResults[i];
+            }
             return results;
         }
     }
