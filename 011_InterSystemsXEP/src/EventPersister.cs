@@ -820,7 +820,10 @@ namespace InterSystems.XEP
                 int index = 0;
                 foreach (String sub in id) // Copy ref pointers manually
                     globalAndSubs[++index] = sub;
-                return getList(this.server.FunctionBytes("getObjectUM", globalAndSubs)); 
+                byte[] b_rslt = this.server.FunctionBytes("getObjectUM", globalAndSubs);
+                if (b_rslt != null)
+                    return getList(b_rslt);
+                return null;
             }
 
         }
