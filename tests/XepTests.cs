@@ -128,6 +128,7 @@ namespace InterSystems.Tests
             q.AddParameter("pen");
             q.AddParameter("Rome");
             q.Execute();
+            Assert.Throws<XEPException>(() => q.DeleteCurrent());   // no current object before GetNext
             Assert.Equal(new[] { "6 4", "9 2" }, q.GetAll().Select(s => s.qty + " " + s.id));
             q.Close();
             p.Close();
@@ -168,6 +169,7 @@ namespace InterSystems.Tests
             e.DeleteObject(new object[] { "B2" });
             Assert.Null(e.GetObject("B2"));
             Assert.Throws<XEPException>(() => e.Store(new User.XepTestCode { qty = 4 }));                          // no id
+            Assert.Throws<AggregateException>(() => e.ParallelStore(new object[] { new User.XepTestCode { code = "C1", qty = 5 }, new User.XepTestCode { qty = 6 }, new User.XepTestCode { code = "C3", qty = 7 } }, 3));   // no id, in a parallel store
             Assert.Throws<XEPException>(() => p.GetEvent("User.XepTestCode", Event.INDEX_MODE_DEFERRED));        // deferred needs a generated id
             p.Close();
         }

@@ -399,6 +399,7 @@ namespace InterSystems.XEP
             }
             // Resetting to zero lets each Execute restart delivery from the first ID.
             idCounter = 0;
+            currentId = null;
 
         }
 
