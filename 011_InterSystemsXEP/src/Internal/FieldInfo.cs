@@ -307,7 +307,7 @@ sealed class FieldInfo : AbstractFieldInfo
         {
             String val = vList.GetString();
             char c;
-            if (val.Length == 0)
+            if (val == null || val.Length == 0)
                 c = (char)0;
             else
                 c = val[0];
@@ -410,6 +410,9 @@ sealed class FieldInfo : AbstractFieldInfo
             else if (typeCode == TypeMap.SBYTE)
                 for (int index = 0; index < len; index++)
                     result.SetValue(reader.getSByte(), index);
+            else if (typeCode == TypeMap.TIMESTAMP)
+                for (int index = 0; index < len; index++)
+                    result.SetValue(reader.GetTimestamp(), index);
             else if (typeCode == TypeMap.ENUM) 
             {
                 _type = TypeMap.getArrayType(_type);

@@ -760,6 +760,14 @@ namespace InterSystems.XEP.Metadata
                 vList.Set(tmpList);
                 persister.recycleList(tmpList);
             }
+            else if (typeCode == TYPE_DATETIME)
+            {
+                IRISListBuilder tmpList = persister.getList();
+                foreach (DateTime element in (Array)array)
+                    tmpList.SetTimestamp(element);
+                vList.Set(tmpList);
+                persister.recycleList(tmpList);
+            }
             else if (typeCode == TYPE_ENUM)
             {
                 IRISListBuilder tmpList = persister.getList();
