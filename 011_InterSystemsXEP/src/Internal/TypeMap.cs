@@ -233,7 +233,7 @@ namespace InterSystems.XEP.Internal
 		{
 			return type.IsPrimitive
 				|| type == typeof(String)
-				|| type != typeof(DateTime);
+				|| type == typeof(DateTime);
 		}
 
 		// Finds the outermost declaring type for an inner type
