@@ -497,7 +497,7 @@ namespace InterSystems.XEP
                 // Util.buffer is shared, so writing the parameters, writing the header and making
                 // the call must all happen under one lock. The header goes at index 0 last because
                 // its content needs bufStart, the end of the parameter bytes.
-                lock (Util.buffer)
+                lock (Util.bufferLock)
                 {
                     // get upper bound within buffer for method parameter bytes
                     int bufStart = Util.writeParameters(persister, schema.name.getFull(), parameters);

@@ -109,7 +109,7 @@ namespace InterSystems.XEP
             // loads each object by ID, never while the reader is mid-row.
             if (xevent != null)
             {
-                lock (Util.buffer)
+                lock (Util.bufferLock)
                 {
                     command.Transaction = xevent.persister.transaction;
                     resultSet = command.ExecuteReader();

@@ -11,6 +11,8 @@ namespace InterSystems.XEP.Internal
     {
         internal static byte[] buffer;
         internal static byte[] header;
+        // Callers lock this rather than buffer, which marshalParameters may replace with a larger one.
+        internal static readonly object bufferLock = new object();
 
         internal static void initBuffer(int defaultBufferSize)
         {
@@ -61,6 +63,8 @@ namespace InterSystems.XEP.Internal
                 vList.SetObject(parameters[i]);
 
             int iUsed = vList.GetLength();
+            if (buffer.Length < iUsed + 14)
+                Array.Resize(ref buffer, iUsed + 14);
             vList.copyData(buffer, 14);
             persister.recycleList(vList);
             return iUsed;
