@@ -217,9 +217,9 @@ namespace InterSystems.XEP.Metadata
             IRISListBuilder innerVList = persister.getList();
             if (itemsSchema.IsPrimitive())
             {
-                // Primitive items are written straight into vList, so the pooled innerVList is
-                // still appended, as an empty list, after them.
-                itemsSchema.WriteArray(array, vList, persister);
+                // Primitive items are written into the pooled innerVList, which is then appended
+                // to vList as one inner list.
+                itemsSchema.WriteArray(array, innerVList, persister);
             }
             else if (array.GetType() == typeof(Array))
             {
@@ -326,7 +326,7 @@ namespace InterSystems.XEP.Metadata
 
 
         /// <summary>
-        /// Innermost level takes a fresh pooled list per element and recycles it at once; the three
+        /// Innermost level appends each element's inner list straight into tempList3; the three
         /// outer temp lists are reused and cleared per level as in the 4-dimensional writer.
         /// </summary>
         private void WriteArray5Dim(object array, IRISListBuilder vList, EventPersister persister)
@@ -354,10 +354,7 @@ namespace InterSystems.XEP.Metadata
                         int innerLength3 = ((Array)innerArray3).Length;
                         for (int l = 0; l < innerLength3; l++)
                         {
-                            IRISListBuilder tempList4 = persister.getList();
-                            WriteArray1Dim(((Array)innerArray3).GetValue(l), tempList4, persister);
-                            tempList3.Set(tempList4);
-                            persister.recycleList(tempList4);
+                            WriteArray1Dim(((Array)innerArray3).GetValue(l), tempList3, persister);
                         }
                         tempList2.Set(tempList3);
                     }
