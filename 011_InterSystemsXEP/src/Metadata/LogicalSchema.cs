@@ -49,10 +49,9 @@ namespace InterSystems.XEP.Metadata
                     case LOGICAL_TYPE_DECIMAL:
                         value = vList.GetBigDecimal();
                         break;
-                    // Dates are read as timestamps, so a date field receives a full timestamp
-                    // value.
+                    // Dates are read as dates, like times below.
                     case LOGICAL_TYPE_DATE:
-                        value = vList.GetTimestamp();
+                        value = vList.GetDate();
                         break;
                     case LOGICAL_TYPE_TIME_MILLIS:
                     case LOGICAL_TYPE_TIME_MICROS:
