@@ -65,12 +65,12 @@ namespace InterSystems.XEP.Metadata
                         // unset.
                         case 19: 
                         {
-                            Type type = fieldInfo.GetType();
+                            Type type = TypeMap.getArrayType(fieldInfo.GetType());
                             int size = innerList.count();
                             o = Array.CreateInstance(type, size);
                             for (int i = 0; i < size; i++)
                                 ((Array)o).SetValue(valuesSchema.Read(innerList, persister), i);
-                            fieldInfo.Set(o, obj);
+                            fieldInfo.Set(obj, o);
                             break;
                         }
                     }
