@@ -79,6 +79,9 @@ namespace InterSystems.Tests
             Assert.Equal("ByName", index.info["name"]);
             Assert.Equal("index", index.info["type"]);
             Assert.Equal(new[] { "name" }, index.links["properties"].arrayOfItems);
+
+            // an empty value that ends its object closes it, so the next key is the outer object's
+            Assert.Equal("true", Parser.Parse("{\"fields\":[{\"name\":\"f\",\"default\":\"\"}],\"final\":\"true\"}").GetInfo("final"));
         }
     }
 }

@@ -236,6 +236,7 @@ namespace InterSystems.XEP.Metadata
 							{
 								// Space tokens come back as "", so blanks are skipped; an empty
 								// value before a comma is stored as "".
+								bool closesObject = false;
 								if (token.Equals(""))
 								{
 									while (token.Equals(""))
@@ -244,6 +245,11 @@ namespace InterSystems.XEP.Metadata
 									}
 									if (token.Equals(","))
 									{
+										token = "";
+									}
+									else if (token.Equals("}"))
+									{
+										closesObject = true;
 										token = "";
 									}
 								}
@@ -265,6 +271,14 @@ namespace InterSystems.XEP.Metadata
 								catch (Exception e)
 								{
 									Console.WriteLine(e.StackTrace);
+								}
+								if (closesObject)
+								{
+									objectStack.Pop();
+									if (objectStack.Count > 0)
+									{
+										currentNode = objectStack.Peek();
+									}
 								}
 							}
 						}
