@@ -56,7 +56,8 @@ namespace InterSystems.XEP.Metadata
                             string sid;
                             if (oidFormat)
                             {
-                                sid = (string) vList.getInnerList().GetString();
+                                IRISListReader inner = vList.getInnerList();
+                                sid = (inner != null) ? (string) inner.GetString() : null;
                             } else {
                                 sid = (string) vList.GetString();
                             }
