@@ -123,16 +123,19 @@ namespace InterSystems.XEP.Metadata
 		{
 			if (schema != null)
 			{
-				// The check and the add are separate steps, so two threads that both miss can race
-				// here and the second Add throws on the duplicate key.
-				if (!containerSchemas.ContainsKey(containerType))
+				// The check and the add run under one lock, so two threads that both miss cannot
+				// both add the same key.
+				lock (containerSchemas)
 				{
-					containerSchemas.Add(containerType, new ConcurrentDictionary<string, AbstractSchema>());
-				}
+					if (!containerSchemas.ContainsKey(containerType))
+					{
+						containerSchemas.Add(containerType, new ConcurrentDictionary<string, AbstractSchema>());
+					}
 
-				if (!containerSchemas[containerType].ContainsKey(schemaName))
-				{
-					containerSchemas[containerType].Add(schemaName, schema);
+					if (!containerSchemas[containerType].ContainsKey(schemaName))
+					{
+						containerSchemas[containerType].Add(schemaName, schema);
+					}
 				}
 			}
 		}
@@ -206,7 +209,7 @@ namespace InterSystems.XEP.Metadata
 					catch (Exception e)
 					{
 						Console.WriteLine(e.StackTrace);
-						return null;
+						throw;
 					}
 				}
 			}
@@ -405,6 +408,7 @@ namespace InterSystems.XEP.Metadata
 			catch (Exception e)
 			{
 				Console.WriteLine(e.StackTrace);
+				throw;
 			}
 
 			return null;
@@ -719,7 +723,7 @@ namespace InterSystems.XEP.Metadata
 					AbstractSchema fieldSchema = ParseFieldType(fieldName, schemaField, mapper);
 
 					AbstractFieldInfo fieldInfo = mapper.CreateFieldInfo(persister, fieldName, fieldSchema, Util.getOrDefault(schemaField.info, "origin", ""),
-					  Util.getOrDefault(mdi.info, "generated", "false").Equals("true"),
+					  Util.getOrDefault(schemaField.info, "generated", "false").Equals("true"),
 					  Util.getOrDefault(schemaField.info, "identity", "false").Equals("true"),
 					  null);
 
@@ -911,6 +915,10 @@ namespace InterSystems.XEP.Metadata
 			}
 			else
 			{
+				if (schema.GetFields() == null)
+				{
+					schema.SetFields(new Dictionary<string, AbstractFieldInfo>());
+				}
 				resolvedInfo = addUnmappedField(schema.GetFields(), fieldName, mdi, mapper);
 			}
 
