@@ -272,6 +272,7 @@ namespace InterSystems.Document
             {
                 foreach (Document doc in documents)
                     writeUpsertChunkNoReply(name, doc, list);
+                list.AddEmpty();
                 serverNoReply(MESSAGE_COLLECTION_UPSERT_DOCUMENTS, list);
                 return null;
             }
