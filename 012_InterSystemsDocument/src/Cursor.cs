@@ -144,6 +144,7 @@ public class Cursor : IEnumerator<Document>, IDisposable
             return virtualCollection.Get(first);
         }
         
+        this.Reset();
         if (this.MoveNext()){
             var doc = this.Current;
             this.first = doc?.GetID();
