@@ -138,12 +138,12 @@ public abstract class Document
                 var element = new XElement(key, jsonObject.map.Select(keyValue => this.ToXElement(keyValue.Key, keyValue.Value)));
                 return new []{element};}
             case JSONArray jsonArray:{
-                var xelements = new XElement[jsonArray.list.Count];
+                var xelements = new List<XElement>();
                 for (int i = 0; i < jsonArray.list.Count; i++){
                     var element = this.ToXElement(key, jsonArray.list[i]);
-                    xelements[i] = element[0];
+                    xelements.AddRange(element);
                 }
-                return xelements;}
+                return xelements.ToArray();}
             default: 
                 return new []{new XElement(key, value)};
         }
