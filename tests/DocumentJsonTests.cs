@@ -24,6 +24,7 @@ namespace InterSystems.Tests
             Assert.Equal(5, back.Size());
             Assert.Equal(42, back.GetInt32("age"));
             Assert.Equal(json, JsonSerializer.Serialize(back));
+            Assert.Equal("a", JsonSerializer.Deserialize<JSONArray>("[\"a\",2]").GetString(0));
         }
     }
 }

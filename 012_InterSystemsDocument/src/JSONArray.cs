@@ -205,7 +205,11 @@ public class JSONArray : Document, IEnumerable<object?>
     /// <param name="index">The index of the string value to retrieve.</param>
     /// <returns>The string value at the specified index.</returns>
     public string GetString(int index){
-        // A direct cast, so a non-string element throws InvalidCastException.
+        // A JsonElement string is read as text; any other non-string element throws InvalidCastException.
+        if (this.list[index] is JsonElement element && element.ValueKind == JsonValueKind.String)
+        {
+            return element.GetString()!;
+        }
         return (string) this.list[index];
     }
 

@@ -133,8 +133,12 @@ namespace InterSystems.Document
 
         public string GetString(string key)
         {
-            // A direct cast with no conversion, so a field stored as a number throws
+            // A JsonElement string is read as text; a field stored as a number throws
             // InvalidCastException.
+            if (map[key] is System.Text.Json.JsonElement element && element.ValueKind == System.Text.Json.JsonValueKind.String)
+            {
+                return element.GetString();
+            }
             return (string)map[key];
         }
 
