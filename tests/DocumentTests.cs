@@ -87,6 +87,7 @@ namespace InterSystems.Tests
                 Assert.Equal(2, cursor.Count());
                 while (cursor.MoveNext()) seen.Add(cursor.Current.GetID());
                 Assert.False(cursor.HasNext());
+                Assert.Equal("p41", cursor.First().GetID());
             }
             Assert.Equal(new[] { "p41", "p50" }, seen);
             c.Drop();
@@ -103,6 +104,12 @@ namespace InterSystems.Tests
             using (ShorthandQuery q = c.CreateShorthandQuery("a = 1"))
                 Assert.Equal(1, q.Execute().Count());
             Assert.Equal(1, ds.GetSize());
+            using (ShorthandQuery q = c.CreateShorthandQuery("a = 1"))
+            {
+                Assert.Equal(1, q.Execute().Count());
+                Assert.Equal(1, q.Execute().Count());
+            }
+            Assert.Equal(2, ds.GetSize());      // both connections it opened are back
             c.Drop();
             ds.Close();
         }

@@ -50,6 +50,13 @@ namespace InterSystems.Document
             string responseJSON = collection.serverString(Container.MESSAGE_COLLECTION_QUERY_EXECUTE, args);
             // Set only after the server call returns, so a failed call leaves Limit still usable.
             executed = true;
+            // A new result replaces the previous one, so that one is dropped and its pooled
+            // connection given back here, as Dispose does for the last.
+            if (virtualCollection != null)
+            {
+                virtualCollection.Drop();
+                collection.ReleaseConnection(virtualCollection.dedicatedConnection);
+            }
             // The server replies with a description of a result collection, which the cursor reads
             // from.
             virtualCollection = Collection.GetCollection(collection.GetConnection(), responseJSON);
@@ -180,6 +187,13 @@ namespace InterSystems.Document
             }
             string responseJSON = collection.serverString(Container.MESSAGE_COLLECTION_SHORTHAND_QUERY_EXECUTE, args);
             executed = true;
+            // A new result replaces the previous one, so that one is dropped and its pooled
+            // connection given back here, as Dispose does for the last.
+            if (virtualCollection != null)
+            {
+                virtualCollection.Drop();
+                collection.ReleaseConnection(virtualCollection.dedicatedConnection);
+            }
             virtualCollection = Collection.GetCollection(collection.GetConnection(), responseJSON);
             return new Cursor(this, virtualCollection);
         }
