@@ -131,10 +131,10 @@ namespace InterSystems.Tests
             Assert.Equal(1, Generator(out output, "-conn", f.ConnectionString(), "-class-list", ClassList("Sample.Nobody"), "-path", cs));
             Assert.Contains("ERROR #5351: Class 'Sample.Nobody' does not exist", output);
             Assert.False(File.Exists(cs));
-            // options: "Error: ..." and exit 0, as ConsoleRunner does
-            Assert.Equal(0, Generator(out output, "-conn", f.ConnectionString(), "-path", cs));
+            // options: "Error: ..." and exit 1
+            Assert.Equal(1, Generator(out output, "-conn", f.ConnectionString(), "-path", cs));
             Assert.Contains("Error: Missing -class-list.", output);
-            Assert.Equal(0, Generator(out output, "-conn", f.ConnectionString(), "-class-list", ClassList("Sample.Person"), "-path", "proxy.txt"));
+            Assert.Equal(1, Generator(out output, "-conn", f.ConnectionString(), "-class-list", ClassList("Sample.Person"), "-path", "proxy.txt"));
             Assert.Contains("Error: Cannot determine generation type", output);
         }
 
@@ -178,6 +178,10 @@ namespace InterSystems.Tests
                 var p = new Person(conn);
                 using (var w = new StreamWriter(p.Notes, p.Notes.ServerEncoding, 1024, true))
                     w.Write(text);
+                // appended text whose emoji straddles the end of a written chunk
+                string more = new string('y', 15999) + "\U0001F600 end";
+                using (var w = new StreamWriter(p.Notes, p.Notes.ServerEncoding, 1024, true))
+                    w.Write(more);
                 // client positions are 0-based, the server's 1-based
                 p.Colors.Add("b");
                 p.Colors.Insert(0, "a");
@@ -191,7 +195,7 @@ namespace InterSystems.Tests
                 Person q = Person.OpenId(conn, id);
                 Assert.Equal(new[] { "a", "z" }, q.Colors.ToArray());
                 using (var r = new StreamReader(q.Notes, q.Notes.ServerEncoding, false, 1024, true))
-                    Assert.Equal(text, r.ReadToEnd());
+                    Assert.Equal(text + more, r.ReadToEnd());
                 q.Close();
             }
             finally
