@@ -494,7 +494,7 @@ namespace CSPIISConfigNet40
 
             foreach (ConfigurationElement isapiCgiRestrictionItem in isapiCgiRestrictionCollection)
             {
-                if ((string)isapiCgiRestrictionItem["path"].ToString() == cspModule)
+                if (isapiCgiRestrictionItem["path"].ToString() == cspModule)
                 {
                     index = isapiCgiRestrictionCollection.IndexOf(isapiCgiRestrictionItem);
                 }
@@ -518,7 +518,7 @@ namespace CSPIISConfigNet40
 
             foreach (ConfigurationElement hiddenSegmentItem in hiddenSegmentsCollection)
             {
-                if ((string)hiddenSegmentItem["segment"].ToString().ToLower() == "bin")
+                if (hiddenSegmentItem["segment"].ToString().ToLower() == "bin")
                 {
                     index = hiddenSegmentsCollection.IndexOf(hiddenSegmentItem);
                 }
