@@ -151,14 +151,14 @@ namespace CSPIISConfigNet40
             // name exactly, case included.
             Configuration rootWebConfig = serverManager.GetWebConfiguration("Default Web Site");
 
-            ConfigurationSection handlersSection =
+            ConfigurationSection modulesSection =
                 rootWebConfig.GetSection("system.webServer/globalModules");
 
-            ConfigurationElementCollection productsCollection = handlersSection.GetCollection();
+            ConfigurationElementCollection modulesCollection = modulesSection.GetCollection();
 
-            foreach (ConfigurationElement productSetting in productsCollection)
+            foreach (ConfigurationElement moduleItem in modulesCollection)
             {
-                string name = productSetting.GetAttribute("name").Value.ToString();
+                string name = moduleItem.GetAttribute("name").Value.ToString();
                 if (name == "IsapiModule") return true;
             }
             return false;
@@ -169,15 +169,15 @@ namespace CSPIISConfigNet40
             ServerManager serverManager = new ServerManager();
             Configuration rootWebConfig = serverManager.GetWebConfiguration("Default Web Site");
 
-            ConfigurationSection handlersSection =
+            ConfigurationSection modulesSection =
                 rootWebConfig.GetSection("system.webServer/globalModules");
 
-            ConfigurationElementCollection productsCollection = handlersSection.GetCollection();
+            ConfigurationElementCollection modulesCollection = modulesSection.GetCollection();
 
-            foreach (ConfigurationElement productSetting in productsCollection)
+            foreach (ConfigurationElement moduleItem in modulesCollection)
             {
                 // The image path must match exactly, case included.
-                string image = productSetting.GetAttribute("image").Value.ToString();
+                string image = moduleItem.GetAttribute("image").Value.ToString();
                 if (module == image) return true;
             }
             return false;
@@ -380,15 +380,15 @@ namespace CSPIISConfigNet40
             ServerManager serverManager = new ServerManager();
             Configuration rootWebConfig = serverManager.GetApplicationHostConfiguration();
 
-            ConfigurationSection handlersSection =
+            ConfigurationSection modulesSection =
                 rootWebConfig.GetSection("system.webServer/globalModules");
 
-            ConfigurationElementCollection handlersCollection = handlersSection.GetCollection();
+            ConfigurationElementCollection modulesCollection = modulesSection.GetCollection();
 
-            ConfigurationElement addElement = handlersCollection.CreateElement();
+            ConfigurationElement addElement = modulesCollection.CreateElement();
             addElement["name"] = name;
             addElement["image"] = image;
-            handlersCollection.AddAt(0, addElement);
+            modulesCollection.AddAt(0, addElement);
 
             serverManager.CommitChanges();
         }
@@ -421,14 +421,14 @@ namespace CSPIISConfigNet40
             ServerManager serverManager = new ServerManager();
             Configuration rootWebConfig = serverManager.GetApplicationHostConfiguration();
 
-            ConfigurationSection handlersSection =
+            ConfigurationSection modulesSection =
                 rootWebConfig.GetSection("system.webServer/modules");
 
-            ConfigurationElementCollection handlersCollection = handlersSection.GetCollection();
+            ConfigurationElementCollection modulesCollection = modulesSection.GetCollection();
 
-            ConfigurationElement addElement = handlersCollection.CreateElement();
+            ConfigurationElement addElement = modulesCollection.CreateElement();
             addElement["name"] = name;
-            handlersCollection.AddAt(0, addElement);
+            modulesCollection.AddAt(0, addElement);
 
             serverManager.CommitChanges();
         }
