@@ -98,12 +98,12 @@ namespace StandInServer
         internal static void RegisterBindings()
         {
             BindingsClasses.Load();
-            BindChain(0xC240 + 11, (s, m, more) => s.BindClassMethod(m, true, more));
-            BindChain(0xC240 + 12, (s, m, more) => s.BindClassMethod(m, false, more));
-            BindChain(0xC240 + 27, (s, m, more) => s.BindInstanceMethod(m, true));
-            BindChain(0xC240 + 28, (s, m, more) => s.BindInstanceMethod(m, false));
-            BindChain(0xC240 + 29, (s, m, more) => s.BindProperty(m, false));
-            BindChain(0xC240 + 30, (s, m, more) => s.BindProperty(m, true));
+            BindChain(Base + 11, (s, m, more) => s.BindClassMethod(m, true, more));
+            BindChain(Base + 12, (s, m, more) => s.BindClassMethod(m, false, more));
+            BindChain(Base + 27, (s, m, more) => s.BindInstanceMethod(m, true));
+            BindChain(Base + 28, (s, m, more) => s.BindInstanceMethod(m, false));
+            BindChain(Base + 29, (s, m, more) => s.BindProperty(m, false));
+            BindChain(Base + 30, (s, m, more) => s.BindProperty(m, true));
         }
 
         /// <summary>Registers a handler that answers what it claims and hands the rest to the handler
@@ -134,15 +134,15 @@ namespace StandInServer
                     return;
                 }
                 ListReader r = new ListReader(m.Body);
-                string target = code == 0xC240 + 11 || code == 0xC240 + 12 ? "*" + r.NextString() : "'" + r.NextString() + "'";
-                s.BindReplyError(m, new BindError(BindErrorCode, (code == 0xC240 + 11 || code == 0xC240 + 12 ? "<CLASS DOES NOT EXIST> " : "<INVALID OREF> ") + target));
+                string target = code == Base + 11 || code == Base + 12 ? "*" + r.NextString() : "'" + r.NextString() + "'";
+                s.BindReplyError(m, new BindError(BindErrorCode, (code == Base + 11 || code == Base + 12 ? "<CLASS DOES NOT EXIST> " : "<INVALID OREF> ") + target));
             });
         }
 
         private void BindReplyError(Message m, BindError e)
         {
             LastError = e.Message;
-            Reply(m, new ListWriter().Set(e.Message), 0xCA00 + e.Code);
+            Reply(m, new ListWriter().Set(e.Message), ErrorBase + e.Code);
         }
 
         // ------------------------------------------------------------ the messages
@@ -175,7 +175,7 @@ namespace StandInServer
                     foreach (string oref in orefs.Split(','))
                         bindObjects.Remove(oref);
                 if (more) return false;      // the native API's objects are released there
-                Reply(m, new ListWriter().Null(), 0xCA00);
+                Reply(m, new ListWriter().Null(), ErrorBase);
                 return true;
             }
             List<Item> args = BindArgs(b);
@@ -216,7 +216,7 @@ namespace StandInServer
                     BindSetProperty(o, name, BindValue(b.Next()));
                 else
                     BindPut(w, BindGetProperty(o, name));
-                Reply(m, w, 0xCA00);
+                Reply(m, w, ErrorBase);
             }
             catch (BindError e)
             {
@@ -250,7 +250,7 @@ namespace StandInServer
                 for (int i = 0; i < args.Count; i++)
                     if (args[i].ByRef)
                         BindPut(w, outs[i]);
-                Reply(m, w, 0xCA00);
+                Reply(m, w, ErrorBase);
             }
             catch (BindError e)
             {

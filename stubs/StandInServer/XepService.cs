@@ -142,7 +142,7 @@ namespace StandInServer
                     foi.ClassMethod(tag, (s, self, a) => { s.XepWrite(tag, a); return null; });
                 }
             // xepSSND: global name, index option, then each event's serial list; no answer is read
-            Dispatcher.Register(0xC240 + 448, (s, m, b) =>
+            Dispatcher.Register(Base + 448, (s, m, b) =>
             {
                 XepSchema sc = s.XepNeed(b.NextString());
                 b.NextInt();
