@@ -24,7 +24,7 @@ namespace Example
             var cs = new IRISConnectionStringBuilder { Server = server, Port = port, Namespace = ns, User = user, Password = password };
             switch (args[0])
             {
-                // each job's subcommand: one line here, its code in its own file
+                // each subcommand: one line here, its code in its own file
                 case "dialog": return Dialog.Run(server, port, ns, user, password);
                 case "connect": return Sql.Connect(cs);
                 case "sql": return Sql.Run(cs);
