@@ -317,7 +317,7 @@ namespace InterSystems.XEP.Metadata
 		{
 			SchemaName name = ParseName(mdi);
 
-			bool first = Util.getOrDefault(mdi.info, "final", "false").Equals("true");
+			bool isFinal = Util.getOrDefault(mdi.info, "final", "false").Equals("true");
 			string timestamp = Util.getOrDefault(mdi.info, "importTimestamp", "");
 			string storageClass = Util.getOrDefault(mdi.info, "class", "");
 			string signature = Util.getOrDefault(mdi.info, "signature", "");
@@ -334,7 +334,7 @@ namespace InterSystems.XEP.Metadata
 				symbols = null;
 			}
 
-			return new EnumSchema(name, first, timestamp, storageClass, signature, super_, null, containerType, symbols);
+			return new EnumSchema(name, isFinal, timestamp, storageClass, signature, super_, null, containerType, symbols);
 
 		}
 
@@ -667,7 +667,7 @@ namespace InterSystems.XEP.Metadata
 			RecordSchema result;
 			Parser.MetaDataItem recordMDI = null;
 
-			bool first = Util.getOrDefault(mdi.info, "final", "false").Equals("true");
+			bool isFinal = Util.getOrDefault(mdi.info, "final", "false").Equals("true");
 			string timestamp = Util.getOrDefault(mdi.info, "importTimestamp", "");
 			string storageClass = Util.getOrDefault(mdi.info, "class", "");
 			string signature = Util.getOrDefault(mdi.info, "signature", "");
@@ -689,12 +689,12 @@ namespace InterSystems.XEP.Metadata
 					throw new XEPException(recordMDI.info["error"]);
 				}
 
-				result = new PersistentSchema(name, first, timestamp, storageClass, signature,
+				result = new PersistentSchema(name, isFinal, timestamp, storageClass, signature,
 				  super_, Util.getOrDefault(recordMDI.info, "global", ""), 0, mapper.createContainerFactory(), mapper.containerType, superSchema, Util.getOrDefault(recordMDI.info, "sqltablename", null));
 			}
 			else
 			{
-				result = new RecordSchema(name, first, timestamp, storageClass, signature,
+				result = new RecordSchema(name, isFinal, timestamp, storageClass, signature,
 				  super_, mapper.createContainerFactory(), mapper.containerType, superSchema);
 
 				if (name.GetNamespace() != null)
