@@ -354,8 +354,8 @@ public abstract class Document
         
         try{
             return Convert.ToBoolean(value);
-        } catch (Exception InvalidCastException){
-            throw new DriverException(InvalidCastException, "Invalid Boolean type: " + value.GetType());
+        } catch (Exception e){
+            throw new DriverException(e, "Invalid Boolean type: " + value.GetType());
         }
     }
 
