@@ -192,25 +192,25 @@ namespace InterSystems.XEP.Metadata
             Object result = null;
             for (int i = 0; i < size1; i++)
             {
-                Object twoDimArray = Read3DimArray(oneDList, persister);
+                Object threeDimArray = Read3DimArray(oneDList, persister);
                 if (result == null)
-                    result = Array.CreateInstance(_type, size1, ((Array) twoDimArray).GetLength(0),
-                        ((Array) twoDimArray).GetLength(1), ((Array) twoDimArray).GetLength(2));
-                if (twoDimArray != null)
+                    result = Array.CreateInstance(_type, size1, ((Array) threeDimArray).GetLength(0),
+                        ((Array) threeDimArray).GetLength(1), ((Array) threeDimArray).GetLength(2));
+                if (threeDimArray != null)
                 {
-                    for (int j = ((Array) twoDimArray).GetLowerBound(0);
-                         j <= ((Array) twoDimArray).GetUpperBound(0);
+                    for (int j = ((Array) threeDimArray).GetLowerBound(0);
+                         j <= ((Array) threeDimArray).GetUpperBound(0);
                          j++)
                     {
-                        for (int k = ((Array) twoDimArray).GetLowerBound(1);
-                             k <= ((Array) twoDimArray).GetUpperBound(1);
+                        for (int k = ((Array) threeDimArray).GetLowerBound(1);
+                             k <= ((Array) threeDimArray).GetUpperBound(1);
                              k++)
                         {
-                            for (int l = ((Array) twoDimArray).GetLowerBound(2);
-                                 l <= ((Array) twoDimArray).GetUpperBound(2);
+                            for (int l = ((Array) threeDimArray).GetLowerBound(2);
+                                 l <= ((Array) threeDimArray).GetUpperBound(2);
                                  l++)
                             {
-                                ((Array) result).SetValue(((Array) twoDimArray).GetValue(j, k, l), i, j, k, l);
+                                ((Array) result).SetValue(((Array) threeDimArray).GetValue(j, k, l), i, j, k, l);
                             }
                         }
                     }
@@ -235,30 +235,30 @@ namespace InterSystems.XEP.Metadata
             Object result = null;
             for (int i = 0; i < size1; i++)
             {
-                Object twoDimArray = Read4DimArray(oneDList, persister);
+                Object fourDimArray = Read4DimArray(oneDList, persister);
                 if (result == null)
-                    result = Array.CreateInstance(_type, size1, ((Array) twoDimArray).GetLength(0),
-                        ((Array) twoDimArray).GetLength(1), ((Array) twoDimArray).GetLength(2),
-                        ((Array) twoDimArray).GetLength(3));
-                if (twoDimArray != null)
+                    result = Array.CreateInstance(_type, size1, ((Array) fourDimArray).GetLength(0),
+                        ((Array) fourDimArray).GetLength(1), ((Array) fourDimArray).GetLength(2),
+                        ((Array) fourDimArray).GetLength(3));
+                if (fourDimArray != null)
                 {
-                    for (int j = ((Array) twoDimArray).GetLowerBound(0);
-                         j <= ((Array) twoDimArray).GetUpperBound(0);
+                    for (int j = ((Array) fourDimArray).GetLowerBound(0);
+                         j <= ((Array) fourDimArray).GetUpperBound(0);
                          j++)
                     {
-                        for (int k = ((Array) twoDimArray).GetLowerBound(1);
-                             k <= ((Array) twoDimArray).GetUpperBound(1);
+                        for (int k = ((Array) fourDimArray).GetLowerBound(1);
+                             k <= ((Array) fourDimArray).GetUpperBound(1);
                              k++)
                         {
-                            for (int l = ((Array) twoDimArray).GetLowerBound(2);
-                             l <= ((Array) twoDimArray).GetUpperBound(2);
+                            for (int l = ((Array) fourDimArray).GetLowerBound(2);
+                             l <= ((Array) fourDimArray).GetUpperBound(2);
                              l++)
                             {
-                                for (int m = ((Array) twoDimArray).GetLowerBound(3);
-                                 m <= ((Array) twoDimArray).GetUpperBound(3);
+                                for (int m = ((Array) fourDimArray).GetLowerBound(3);
+                                 m <= ((Array) fourDimArray).GetUpperBound(3);
                                  m++)
                                 {
-                                    ((Array) result).SetValue(((Array) twoDimArray).GetValue(j, k, l, m), i, j, k, l, m);
+                                    ((Array) result).SetValue(((Array) fourDimArray).GetValue(j, k, l, m), i, j, k, l, m);
 
                                 }
                             }
