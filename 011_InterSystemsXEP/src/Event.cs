@@ -507,7 +507,7 @@ namespace InterSystems.XEP
 
                     // initialize a new list of byte[] to be the return value for the iris connection method call.
                     // NOTE: NOT recycling byte arrays to its pool of byte[] here!!!
-                    List<byte[]> result = (List<byte[]>)adoNETConnection.xepCallReturnListByteArrays(Util.buffer, bufStart);
+                    List<byte[]> result = adoNETConnection.xepCallReturnListByteArrays(Util.buffer, bufStart);
 
                     // iterate over the result and process the bytes gathered from the call above.
                     for (int x = 0; x < result.Count; x++)

@@ -935,10 +935,10 @@ namespace InterSystems.XEP.Metadata
         private void WriteObjectOrWrapper(object value, IRISListBuilder tempList, EventPersister persister)
         {
             if (arrayDim > 0)
-                this.WriteArray((Object)value, tempList, persister);
+                this.WriteArray(value, tempList, persister);
             else if (typeCode <= TYPE_MAX_WRAPPER)
             {
-                WriteWrapper((Object)value, tempList);
+                WriteWrapper(value, tempList);
             }
             else if (typeCode == TYPE_DICTIONARY)
             {

@@ -57,9 +57,9 @@ namespace InterSystems.XEP.Metadata
                             if (oidFormat)
                             {
                                 IRISListReader inner = vList.getInnerList();
-                                sid = (inner != null) ? (string) inner.GetString() : null;
+                                sid = (inner != null) ? inner.GetString() : null;
                             } else {
-                                sid = (string) vList.GetString();
+                                sid = vList.GetString();
                             }
                             if ( sid != null ) {
                                 rval = persister.readObject(referencedSchema, sid);
@@ -89,10 +89,10 @@ namespace InterSystems.XEP.Metadata
                     {
                         case SchemaType.INT64:
                         case SchemaType.INT64OID:
-                            rval = (long[]) vList.GetInt64Array();
+                            rval = vList.GetInt64Array();
                             break;
                         default:
-                            rval = (string[]) vList.GetStringArray();
+                            rval = vList.GetStringArray();
                             break;
                     }
                     return rval;
