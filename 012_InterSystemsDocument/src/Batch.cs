@@ -333,7 +333,7 @@ namespace InterSystems.Document
             {
                 if (this.writeAcknowledged)
                 {
-                    response = (IRISList)this.serverIRISList(Container.MESSAGE_EXECUTE_BATCH_SINGLE, new object[] { args });
+                    response = this.serverIRISList(Container.MESSAGE_EXECUTE_BATCH_SINGLE, new object[] { args });
                 }
                 else
                 {

@@ -101,7 +101,7 @@ public class Cursor : IEnumerator<Document>, IDisposable
      */
     public bool? HasNext(){
         checkClosed();
-        return (bool?) iterator.InvokeBool("hasNext");
+        return iterator.InvokeBool("hasNext");
 	}
 
 	/**
