@@ -303,8 +303,8 @@ namespace InterSystems.XEP
         public bool WaitForIndexing(int timeout)
         {
             PersistentSchema schema = getSchema();
-            // 0 is INDEX_MODE_DEFERRED. Any other mode throws.
-            if (indexMode != 0)
+            // Any mode other than INDEX_MODE_DEFERRED throws.
+            if (indexMode != INDEX_MODE_DEFERRED)
             {
                 throw new XEPException(XEPMessage.XEP_DEFERRED_INDEX_BUILD_INVALID_MODE);
             }

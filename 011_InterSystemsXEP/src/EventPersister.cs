@@ -295,7 +295,7 @@ namespace InterSystems.XEP
         {
             // An index mode of -1 is the default for dynamic events. It is any non-zero mode, so
             // classes with indices get index option 2.
-            return GetEvent(className, -1); // specify "is Default" to compiler
+            return GetEvent(className, Event.INDEX_MODE_DEFAULT); // specify "is Default" to compiler
         }
 
         /// <summary>
@@ -915,7 +915,7 @@ namespace InterSystems.XEP
             // Updates always request the persister function with mode 2. A key is sent only for
             // key-based schemas whose function starts with 'U'. Otherwise 0 tells the server the
             // object is addressed by id alone.
-            char[] pFunction = schema.getPersisterFunction(false, 2); // updates are always full
+            char[] pFunction = schema.getPersisterFunction(false, Event.INDEX_MODE_IMMEDIATE); // updates are always full
             int keyType_YN_0_5 = 0;
             if (pFunction[0] == 'U')
             {
@@ -1208,7 +1208,7 @@ namespace InterSystems.XEP
             }
 
             // Mode 0 is the only mode that maps to option 1, provided the class has indices.
-            if (indexMode == 0)
+            if (indexMode == Event.INDEX_MODE_DEFERRED)
             {
                 return 1;
             }

@@ -51,7 +51,7 @@ namespace InterSystems.XEP.Metadata
             if (!idKey.isGenerated) funcExt[0] = 'U';
             if (nodeCount > 1) funcExt[1] = 'M';
             if (returnId) funcExt[2] = 'R';
-            if (indexCount > 0 && indexMode == 2) funcExt[3] = 'I';
+            if (indexCount > 0 && indexMode == Event.INDEX_MODE_IMMEDIATE) funcExt[3] = 'I';
             return funcExt;
         }
 

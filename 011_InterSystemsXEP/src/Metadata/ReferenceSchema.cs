@@ -122,7 +122,7 @@ namespace InterSystems.XEP.Metadata
                     }
                     // The referenced object is written first, so the id stored here always points
                     // to a saved record.
-                    persister.writeObject(value, referencedSchema, 2);
+                    persister.writeObject(value, referencedSchema, Event.INDEX_MODE_IMMEDIATE);
                     if (oidFormat) {
                         IRISListBuilder outerList = persister.getList();
                         outerList.Set(referencedSchema.GetIdKey().keyToString(keys));
