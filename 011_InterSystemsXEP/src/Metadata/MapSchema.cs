@@ -61,9 +61,9 @@ namespace InterSystems.XEP.Metadata
                 if (innerList != null) {
                     switch (fieldInfo.typeCode)
                     {
-                        // Only type code 19 builds a result; any other code leaves the field
-                        // unset.
-                        case 19: 
+                        // Only InternalTypeCode.ARRAY builds a result; any other code leaves the
+                        // field unset.
+                        case InternalTypeCode.ARRAY: 
                         {
                             Type type = TypeMap.getArrayType(fieldInfo.GetType());
                             int size = innerList.count();
