@@ -89,16 +89,14 @@ public abstract class Container
     /// </summary>
     internal int serverInt(int message, params object[] args) // Return value is a single integer
     {
-        string response = serverString(message, args);
-        return int.Parse(response);
+        return int.Parse(serverString(message, args));
     }
     /// <summary>
     /// Any nonzero integer reply counts as true.
     /// </summary>
     internal bool serverBoolean(int message, params object[] args) // Return value is a single boolean
     {
-        int response = serverInt(message, args);
-        return response != 0;
+        return serverInt(message, args) != 0;
     }
     internal IRISList serverIRISList(int message, params object[] args) // Return value is a list of strings
     {

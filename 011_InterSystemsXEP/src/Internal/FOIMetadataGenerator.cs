@@ -275,8 +275,7 @@ namespace InterSystems.XEP.Internal
       writer.Write(" \"namedTypes\":[");
       int count = 0;
       foreach(KeyValuePair<string, string> entry in namedTypes){
-        string entryValue = entry.Value;
-        writer.Write(entryValue);
+        writer.Write(entry.Value);
         if(count < (namedTypes.Count -1)){
           writer.Write(",");
         }

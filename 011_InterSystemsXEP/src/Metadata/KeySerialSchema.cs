@@ -125,8 +125,7 @@ namespace InterSystems.XEP.Metadata
 
         internal string toString(object obj)
         {
-            object[] idValues = getKeyValues(obj);
-            return keyToString(idValues);
+            return keyToString(getKeyValues(obj));
         }
 
         /// <summary>
