@@ -103,7 +103,7 @@ namespace InterSystems.XEP.Internal
 				{
 					return;
 				}
-				// Already covered by the check just above; kept as written.
+				// Already covered by the check just above.
 				if (serial && generatedClasses.Contains(type.FullName))
 				{
 					return;

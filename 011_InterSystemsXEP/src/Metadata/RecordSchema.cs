@@ -64,8 +64,7 @@ namespace InterSystems.XEP.Metadata
             this.serialMaps = serialMaps;
             serialNameIndex = new Dictionary<string, int>();
             for ( int i = 0; i < serialMaps.Length; i++ ) {
-                // The argument order of Util.addOrDefault is not shown here, so how it uses "null"
-                // cannot be told from this code.
+                // A map with no name is indexed under "null".
                 Util.addOrDefault(serialNameIndex, serialMaps[i].name, "null", i);
             }
             hasClassname = IsClassNameStored(serialMaps);
