@@ -217,8 +217,8 @@ namespace InterSystems.Data.IRISClient.List
               // For example, size 3 turns "hello" into "hel".
               if ((cp._userSpecifiedSize) && (cp.size < ((string)cp.Value).Length))
               {
-                string hello = ((string)cp.Value).Substring(0, cp.size);
-                SetParameter(hello);
+                string stringValue = ((string)cp.Value).Substring(0, cp.size);
+                SetParameter(stringValue);
                 return;
               }
               else
@@ -559,9 +559,9 @@ namespace InterSystems.Data.IRISClient.List
           }
           else if ((Value is string) || (Value is char[]))
           {
-            string hello = (Value is char[]) ? new string((char[])Value) : Value.ToString();
-            ValidateLength(cp, hello.Length);
-            Set(hello);
+            string stringValue = (Value is char[]) ? new string((char[])Value) : Value.ToString();
+            ValidateLength(cp, stringValue.Length);
+            Set(stringValue);
             return;
           }
           else
@@ -831,9 +831,9 @@ namespace InterSystems.Data.IRISClient.List
           // Validate next
           if ((cp._userSpecifiedSize) && (cp.size < value.Length))
           {
-            string hello = value.Substring(0, cp.size);
-            ValidateLength(cp, hello.Length);
-            Set(hello);
+            string stringValue = value.Substring(0, cp.size);
+            ValidateLength(cp, stringValue.Length);
+            Set(stringValue);
             return true;
           }
           else if (value.Length > cp.precision)
@@ -842,8 +842,8 @@ namespace InterSystems.Data.IRISClient.List
               throw new IRISException(new IRISError("Field validation failed in INSERT. " + cp.ParameterName));
             else
             {
-              string hello = value.Substring(0, cp.precision);
-              Set(hello);
+              string stringValue = value.Substring(0, cp.precision);
+              Set(stringValue);
               return true;
             }
           }
