@@ -234,12 +234,12 @@ namespace InterSystems.Data.IRISClient.Gateway
                     // Such a method is skipped entirely.
                     for ( int idx = 0; idx < overloads.Count; idx++ ) {
                         MethodInfo overload = (MethodInfo)overloads[idx];
-                        Type[] dx = clazz.GetInterfaces();
-                        foreach ( Type typ in dx ) {
-                            MethodInfo[] aaaa = typ.GetMethods();
-                            for ( int ax = 0; ax < aaaa.Length; ax++ ) {
-                                if ( aaaa[ax].Name.Equals( overload.Name ) ) {
-                                    if ( aaaa[ax].IsStatic != overload.IsStatic || (!aaaa[ax].ReturnType.FullName.Equals( "System.Void" ) && overload.ReturnType.FullName.Equals( "System.Void" )) ) {
+                        Type[] interfaces = clazz.GetInterfaces();
+                        foreach ( Type typ in interfaces ) {
+                            MethodInfo[] interfaceMethods = typ.GetMethods();
+                            for ( int ax = 0; ax < interfaceMethods.Length; ax++ ) {
+                                if ( interfaceMethods[ax].Name.Equals( overload.Name ) ) {
+                                    if ( interfaceMethods[ax].IsStatic != overload.IsStatic || (!interfaceMethods[ax].ReturnType.FullName.Equals( "System.Void" ) && overload.ReturnType.FullName.Equals( "System.Void" )) ) {
                                         if ( this.gateway.connection.ConnectionParams.logFile != null ) {
                                             this.gateway.connection.ConnectionParams.logFile.logApi( " <<>> WARNING: Unable to import method: " + overload.Name + ". Some overloads are static, while others are instance methods." );
                                         }
