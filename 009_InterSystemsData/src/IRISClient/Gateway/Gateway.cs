@@ -1849,12 +1849,12 @@ namespace InterSystems.Data.IRISClient.Gateway
 					baseType = baseType.GetElementType();
 				}
 			}
-			string temp3 = TypeMap.getIRISClassName(baseType.FullName);
+			string irisClassName = TypeMap.getIRISClassName(baseType.FullName);
             if (convertToUpper)
             {
-                temp3 = temp3.ToUpper();
+                irisClassName = irisClassName.ToUpper();
             }
-			connection.outConnMessage.wire.Set(temp3);		
+			connection.outConnMessage.wire.Set(irisClassName);		
 			connection.outConnMessage.send(0);
 			connection.inConnMessage.readHeader();
 			for (int i = 0; i < newObjects.Count; i++) 
@@ -1898,12 +1898,12 @@ namespace InterSystems.Data.IRISClient.Gateway
 			}
 			connection.outConnMessage.wire.writeHeader(MESSAGE_DOTNET_OBJECT_CREATED);
 			connection.outConnMessage.wire.Set(newObjects.Count);
-			string temp3 = TypeMap.getIRISClassName(dotNetType);
+			string irisClassName = TypeMap.getIRISClassName(dotNetType);
             if (convertToUpper)
             {
-                temp3 = temp3.ToUpper();
+                irisClassName = irisClassName.ToUpper();
             }
-			connection.outConnMessage.wire.Set(temp3);
+			connection.outConnMessage.wire.Set(irisClassName);
 			connection.outConnMessage.send(0);
 			connection.inConnMessage.readHeader();
 			for (int i = 0; i < newObjects.Count; i++) 
@@ -1929,12 +1929,12 @@ namespace InterSystems.Data.IRISClient.Gateway
 			}
 			connection.outConnMessage.wire.writeHeader(MESSAGE_DOTNET_OBJECT_CREATED);
 			connection.outConnMessage.wire.Set(1);
-			string temp3 = TypeMap.getIRISClassName(dotNetType);
+			string irisClassName = TypeMap.getIRISClassName(dotNetType);
             if (convertToUpper)
             {
-                temp3 = temp3.ToUpper();
+                irisClassName = irisClassName.ToUpper();
             }
-            connection.outConnMessage.wire.Set(temp3);
+            connection.outConnMessage.wire.Set(irisClassName);
 			connection.outConnMessage.send(0);
 			connection.inConnMessage.readHeader();
 			ret = connection.inConnMessage.wire.GetString();
@@ -1987,12 +1987,12 @@ namespace InterSystems.Data.IRISClient.Gateway
 		{
 			string dotNetTimeStamp = getClassLastCompiled(className);
 			connection.outConnMessage.wire.writeHeader(MESSAGE_GET_TIMESTAMP);
-		    string temp3 = TypeMap.getIRISClassName(className);
+		    string irisClassName = TypeMap.getIRISClassName(className);
             if (convertToUpper)
             {
-                temp3 = temp3.ToUpper();
+                irisClassName = irisClassName.ToUpper();
             }
-            connection.outConnMessage.wire.Set(temp3);
+            connection.outConnMessage.wire.Set(irisClassName);
 			connection.outConnMessage.send(sequenceNumber);
 			if (connection.inConnMessage.readHeader(sequenceNumber) != GET_TIMESTAMP)
 			{
