@@ -559,13 +559,13 @@ namespace InterSystems
 		public static string GetServerPassword( string sConnectionName, string sDefault )
 		{
 			Microsoft.Win32.RegistryKey rkey = openserversubkey( sConnectionName, false, true );
-			string sEnc;
-			string sName = sDefault;
+			string sDecrypted;
+			string sPassword = sDefault;
 			if( null != rkey )
 			{
 				try
 				{
-					sName = rkey.GetValue("Server Password", sDefault ).ToString();
+					sPassword = rkey.GetValue("Server Password", sDefault ).ToString();
 				}
 				catch
 				{
@@ -574,26 +574,26 @@ namespace InterSystems
 
 			// When decryption fails, the raw stored text or sDefault is returned, which also
 			// covers plain-text values.
-			if( true == InterSystems.Security.PwdMgr.Decrypt( sName, out sEnc ) )
-				return sEnc;
-			return sName;
+			if( true == InterSystems.Security.PwdMgr.Decrypt( sPassword, out sDecrypted ) )
+				return sDecrypted;
+			return sPassword;
 		}
 
 		public static string GetLastNamespace( string sConnectionName, string sDefault )
 		{
 			Microsoft.Win32.RegistryKey rkey = openserversubkey( sConnectionName, false, true );
-			string sProject = sDefault;
+			string sNamespace = sDefault;
 			if( null != rkey )
 			{
 				try
 				{
-					sProject = rkey.GetValue("Last Namespace", sDefault ).ToString();
+					sNamespace = rkey.GetValue("Last Namespace", sDefault ).ToString();
 				}
 				catch
 				{
 				}
 			}
-			return sProject;
+			return sNamespace;
 		}
 
 		public static void SetLastNamespace( string sConnectionName, string sVal )
