@@ -30,8 +30,7 @@ namespace InterSystems.Data.IRISClient
                 singleProcessStream = (Stream)singleProcessClientClass.InvokeMember("GetSingleProcessStream", System.Reflection.BindingFlags.InvokeMethod, null, singleProcessClient, null);
             }
             catch (Exception e) { throw new IRISException("Caught exception attempting to construct instance of " + assemblyClassName + ": " + e.Message); }
-            Stream theStream = GetStream();
-            internalStream = theStream;
+            internalStream = GetStream();
         }
 
         internal override void Close(bool sendDC = true)

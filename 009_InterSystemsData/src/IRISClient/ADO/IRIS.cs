@@ -494,8 +494,7 @@ namespace InterSystems.Data.IRISClient.ADO {
     /// Not intended for general use.
     ///</summary>
     public void Set(MemoryStream value, string globalName, params object[] subscripts) {
-      byte[] tempByteArrayValue = value.ToArray();
-      Set(tempByteArrayValue, globalName, subscripts);
+      Set(value.ToArray(), globalName, subscripts);
     }
 
     ///<summary >

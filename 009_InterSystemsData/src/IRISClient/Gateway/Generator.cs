@@ -92,8 +92,7 @@ namespace InterSystems.Data.IRISClient.Gateway
             if ( this.gateway.connection.ConnectionParams.logFile != null ) {
                 this.gateway.connection.ConnectionParams.logFile.logApi( " <<>> Generating: " + className );
             }
-            MemberInfo[] newTgraphConstructors = clazz.GetConstructors( BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public );
-            MemberInfo[] constructors = newTgraphConstructors;
+            MemberInfo[] constructors = clazz.GetConstructors( BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public );
             FieldInfo[] fields = clazz.GetFields( BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public );
             ArrayList classFields = new ArrayList();
             ArrayList classConstructors = new ArrayList();

@@ -2518,9 +2518,7 @@ namespace InterSystems.Data.IRISClient.List
         /// <exclude/>
         static internal String ToString(byte[] buffer, int length, System.Text.Encoding serverLocale)
         {
-            String s1 = "$lb(";
-            
-            string s = s1;
+            string s = "$lb(";
             if (length == 0)
             {
                 s += ")";

@@ -512,8 +512,7 @@ namespace InterSystems.Data.IRISClient.List {
 
       if (value is System.DateTime)
       {
-        System.DateTime dt = (System.DateTime) value;
-        SetTimestamp(dt);
+        SetTimestamp((System.DateTime) value);
         return;
       }
 

@@ -526,9 +526,7 @@ namespace InterSystems.Data.IRISClient.List
 		/// <returns></returns>
 		public override string ToString()
 		{
-			var str = DBList.ToString(m_item.buffer, m_item.listBufferEnd, m_locale);
-
-            return str;
+			return DBList.ToString(m_item.buffer, m_item.listBufferEnd, m_locale);
 		}
 
 

@@ -65,8 +65,7 @@ namespace InterSystems.Data.IRISClient.List
         {
             try
             {
-                var clone = (ListItem) this.MemberwiseClone();
-                return clone;
+                return (ListItem) this.MemberwiseClone();
             } 
             catch (Exception ex)
             {

@@ -819,8 +819,7 @@ namespace InterSystems.Data.IRISClient.PreParser
 					}
 				} while ( !bDone );
 				
-				string strResult = EndLexeme();
-				return strResult;
+				return EndLexeme();
 			}
 			return EndLexeme();
 		}
