@@ -143,7 +143,7 @@ namespace InterSystems.Data.IRISClient.ADO {
     }
 
     public string GetServerVersion() {
-      return (string)this.ClassMethodString("%SYSTEM.Version", "GetVersion");
+      return this.ClassMethodString("%SYSTEM.Version", "GetVersion");
     }
 
     internal void writeToLog(string logMessage) {
@@ -1044,7 +1044,7 @@ namespace InterSystems.Data.IRISClient.ADO {
     }
 
     public IRISList ClassMethodIRISList(string className, string methodName, params object[] args) {
-      byte[] readData = (byte[])ClassMethodBytes(className, methodName, args);
+      byte[] readData = ClassMethodBytes(className, methodName, args);
       if (readData == null) {
         return null;
       }
@@ -1057,11 +1057,11 @@ namespace InterSystems.Data.IRISClient.ADO {
     public void ClassMethodStatusCode(string className, string methodName, params object[] args) {
       // statusArray[0] == 1 marks success. Any other status is turned into its error text by a
       // second server call. A null result throws NullReferenceException.
-      byte[] statusArray = (byte[])ClassMethodBytes(className, methodName, args);
+      byte[] statusArray = ClassMethodBytes(className, methodName, args);
       if (statusArray[0] == 1) {
         return;
       }
-      throw new IRISException((string)ClassMethodString("%SYSTEM.Status", "GetErrorText", statusArray));
+      throw new IRISException(ClassMethodString("%SYSTEM.Status", "GetErrorText", statusArray));
     }
 
     public void ClassMethodVoid(string className, string methodName, params object[] args) {
@@ -1176,7 +1176,7 @@ namespace InterSystems.Data.IRISClient.ADO {
     }
 
     public IRISList FunctionIRISList(string functionName, string routineName, params object[] args) {
-      byte[] readData = (byte[])FunctionBytes(functionName, routineName, args);
+      byte[] readData = FunctionBytes(functionName, routineName, args);
       if (readData == null) {
         return null;
       }
@@ -1463,7 +1463,7 @@ namespace InterSystems.Data.IRISClient.ADO {
     }
 
     internal IRISList InstanceMethodIRISList(IRISObject instance, string methodName, params object[] args) {
-      byte[] readData = (byte[])InstanceMethodBytes(instance, methodName, args);
+      byte[] readData = InstanceMethodBytes(instance, methodName, args);
       if (readData == null) {
         return null;
       }
@@ -1471,11 +1471,11 @@ namespace InterSystems.Data.IRISClient.ADO {
     }
 
     internal void InstanceMethodStatusCode(IRISObject instance, string methodName, params object[] args) {
-      byte[] statusArray = (byte[])InstanceMethodBytes(instance, methodName, args);
+      byte[] statusArray = InstanceMethodBytes(instance, methodName, args);
       if (statusArray[0] == 1) {
         return;
       }
-      throw new IRISException((string)this.ClassMethodString("%SYSTEM.Status", "GetErrorText", statusArray));
+      throw new IRISException(this.ClassMethodString("%SYSTEM.Status", "GetErrorText", statusArray));
     }
 
     internal void InstanceMethodVoid(IRISObject instance, string methodName, params object[] args) {
@@ -1597,7 +1597,7 @@ namespace InterSystems.Data.IRISClient.ADO {
     }
 
     internal IRISList InstancePropertyGetIRISList(IRISObject instance, string propertyName) {
-      byte[] readData = (byte[])InstancePropertyGetBytes(instance, propertyName);
+      byte[] readData = InstancePropertyGetBytes(instance, propertyName);
       if (readData == null) {
         return null;
       }
