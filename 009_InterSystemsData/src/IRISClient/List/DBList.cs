@@ -592,7 +592,7 @@ namespace InterSystems.Data.IRISClient.List
 					lngValue = new long[1];
 					// parsenumb returns the scale and places the mantissa in lngValue[0]. dblint
 					// combines the two.
-					return (ListUtil.dblint((int)ListUtil.parsenumb(it.buffer, it.dataOffset, it.dataLength, lngValue), lngValue[0]));
+					return (ListUtil.dblint(ListUtil.parsenumb(it.buffer, it.dataOffset, it.dataLength, lngValue), lngValue[0]));
 				case ITEM_POSINT:
 					return (ListUtil.dblint(0, grabPosLong(it.buffer, it.dataOffset, it.dataLength)));
 				case ITEM_NEGINT:
@@ -637,7 +637,7 @@ namespace InterSystems.Data.IRISClient.List
 				case ITEM_OREF_ASCII:
 				case ITEM_OREF_ASCII_58:
 					lngValue = new long[1];
-					return (ListUtil.dblshort((int)ListUtil.parsenumb(it.buffer, it.dataOffset, it.dataLength, lngValue), lngValue[0]));
+					return (ListUtil.dblshort(ListUtil.parsenumb(it.buffer, it.dataOffset, it.dataLength, lngValue), lngValue[0]));
 				case ITEM_POSINT:
 					return (ListUtil.dblshort(0, grabPosLong(it.buffer, it.dataOffset, it.dataLength)));
 				case ITEM_NEGINT:
@@ -680,7 +680,7 @@ namespace InterSystems.Data.IRISClient.List
 				case ITEM_OREF_ASCII:
 				case ITEM_OREF_ASCII_58:
 					lngValue = new long[1];
-					return (ListUtil.dbllong((int)ListUtil.parsenumb(it.buffer, it.dataOffset, it.dataLength, lngValue), lngValue[0]));
+					return (ListUtil.dbllong(ListUtil.parsenumb(it.buffer, it.dataOffset, it.dataLength, lngValue), lngValue[0]));
 				case ITEM_POSINT:
 					return (grabPosLong (it.buffer, it.dataOffset, it.dataLength));
 				case ITEM_NEGINT:
@@ -788,7 +788,7 @@ namespace InterSystems.Data.IRISClient.List
 				decResult2 *= 10;                 
 			}
 			// Finally get the new bits and return the appropriate number
-			int[] bits2 = (int[]) decimal.GetBits(decResult2);
+			int[] bits2 = decimal.GetBits(decResult2);
 			// A zero result from this step gets the negative flag, since the test is "greater than
 			// zero".
 			return new Decimal (bits2[0], bits2[1], bits2[2], decResult2 > Decimal.Zero ? false : true, (byte)scale);
@@ -860,7 +860,7 @@ namespace InterSystems.Data.IRISClient.List
 				case ITEM_OREF_ASCII:
 				case ITEM_OREF_ASCII_58:
 					lngValue = new long[1];
-					return (ListUtil.dblbyte((int)ListUtil.parsenumb(it.buffer, it.dataOffset, it.dataLength, lngValue), lngValue[0]));
+					return (ListUtil.dblbyte(ListUtil.parsenumb(it.buffer, it.dataOffset, it.dataLength, lngValue), lngValue[0]));
 				case ITEM_POSINT:
 					return (ListUtil.dblbyte(0, grabPosLong(it.buffer, it.dataOffset, it.dataLength)));
 				case ITEM_NEGINT:
@@ -904,7 +904,7 @@ namespace InterSystems.Data.IRISClient.List
 				case ITEM_OREF_ASCII:
 				case ITEM_OREF_ASCII_58:
 					lngValue = new long[1];
-					return (ListUtil.dblsbyte((int)ListUtil.parsenumb(it.buffer, it.dataOffset, it.dataLength, lngValue), lngValue[0]));
+					return (ListUtil.dblsbyte(ListUtil.parsenumb(it.buffer, it.dataOffset, it.dataLength, lngValue), lngValue[0]));
 				case ITEM_POSINT:
 					return (ListUtil.dblsbyte(0, grabPosLong(it.buffer, it.dataOffset, it.dataLength)));
 				case ITEM_NEGINT:
@@ -1314,7 +1314,7 @@ namespace InterSystems.Data.IRISClient.List
 			else
 				for (int j = 0; j < length; j++)
 					lng32[j / 4] += ((buffer[offset++])) << (8 * (j % 4));
-			return new decimal((int[])lng32);
+			return new decimal(lng32);
 		}
 
 		/// <summary>
@@ -1423,7 +1423,7 @@ namespace InterSystems.Data.IRISClient.List
 					sum |= ((uint)buffer[--i]) << 8;
 					goto case 1;
 				case 1:
-					sum |= (byte)buffer[--i];     // CCHAR
+					sum |= buffer[--i];     // CCHAR
 					break;
 				default:
 					throw new IRISException (new IRISError ("Numeric value out of range", "22003", 22003));
@@ -1785,7 +1785,7 @@ namespace InterSystems.Data.IRISClient.List
 		/// <exclude/>
 		public static int SetNumeric(byte[] buffer, int offset, decimal value)
 		{
-			int[] bits = (int[])decimal.GetBits(value);
+			int[] bits = decimal.GetBits(value);
 			// Bits 16-23 of the flags word hold the scale, which decimal limits to 0-28.
 			int scale = (bits[3] >> 16) & 0x7F;
 			bool sign = (bits[3] & 0x80000000) != 0 ? true : false;
@@ -2168,7 +2168,7 @@ namespace InterSystems.Data.IRISClient.List
 			dblConvert dc;
 			dc.m_long = 0;
 			dc.m_dbl = dbl;
-			long lng = (long)dc.m_long;
+			long lng = dc.m_long;
 			int len = 8;
 
 			offset = DBList.addListLengthAndType (buffer, offset, len, ITEM_DOUBLE);
