@@ -52,7 +52,7 @@ namespace InterSystems.Data.IRISClient
         /// <summary>
         /// Connection state is read live from the extension on every access.
         /// </summary>
-        internal override bool active    { get { return (bool)(Boolean)singleProcessClientClass.InvokeMember("GetIsConnected", System.Reflection.BindingFlags.InvokeMethod, null, singleProcessClient, null); } }
+        internal override bool active    { get { return (bool)singleProcessClientClass.InvokeMember("GetIsConnected", System.Reflection.BindingFlags.InvokeMethod, null, singleProcessClient, null); } }
         internal override int ReceiveTimeout { get { return 0; } set { } }
         internal override string GetLicenseIP { get { return ""; } }
     }

@@ -1244,7 +1244,7 @@ namespace InterSystems.Data.IRISClient.Gateway
 				} 
 				else if (type == typeof(System.String)) 
 				{
-					return (String)arg.ToString();
+					return arg.ToString();
 				} 
 				else if (type == typeof(System.Boolean) || type == System.Type.GetType("System.Boolean"))
 				{

@@ -460,7 +460,7 @@ namespace InterSystems.Data.IRISClient.Gateway
                 else if ( miParamCount == maxCountParam ) {
 
                     if ( (returnType.Equals( "System.Void" ) && miRetType.Equals( "System.Void" )) || (!returnType.Equals( "System.Void" ) && !miRetType.Equals( "System.Void" )) ) {
-                        if ( ((MethodInfo)result).DeclaringType != currentClass || mi.DeclaringType != currentClass ) {
+                        if ( result.DeclaringType != currentClass || mi.DeclaringType != currentClass ) {
                             return null; // There are ambiguities.
                         }
                     }
@@ -567,7 +567,7 @@ namespace InterSystems.Data.IRISClient.Gateway
                 }
             }
 
-            ParameterInfo[] types = ((ConstructorInfo)tomapTo).GetParameters();
+            ParameterInfo[] types = tomapTo.GetParameters();
             this.generateParameters( method, types.Length + 1 );
             this.classGenerator.defineBody( method, this.generateConstructorBody( className, bestMatch ) );
         }

@@ -1342,7 +1342,7 @@ namespace InterSystems.Data.IRISClient.PreParser
 							// A user parameter that was already matched is cloned under a new,
 							// numbered name, so that one name can be used at several marker
 							// positions.
-							newIRISParam.ParameterName = oldParam.ParameterName + "_parser" + ((Int32)numParam).ToString();
+							newIRISParam.ParameterName = oldParam.ParameterName + "_parser" + numParam.ToString();
 							newIRISParam.Mode = PARAM_MODE.UNKNOWN;
 					newIRISParam.m_parseradded = true;		// parser added this parameter
 							if (oldParam.matchedParamaterList == null)
