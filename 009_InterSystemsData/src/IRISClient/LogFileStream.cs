@@ -287,7 +287,7 @@ namespace  InterSystems.Data.IRISClient
 
 							buffer.Append(" " + sideText + " Header:" + ls);
 							formatOffset(0);
-							for (int i=0; i<14; i++) {
+							for (int i=0; i<MsgHeader.HEADER_SIZE; i++) {
 								appendCurrentHex(header[i]);
 							}
 							formatLine(0, false);

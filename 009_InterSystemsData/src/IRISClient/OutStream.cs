@@ -35,15 +35,15 @@ namespace InterSystems.Data.IRISClient {
         }
 
         internal void dumpDataSingleMessage(IRISBufferWrite slist, int count, LogFileStream logFile) {
-            int headOffset = 14;
+            int headOffset = MsgHeader.HEADER_SIZE;
             int Length = slist.GetLength();
             MsgHeader mh = slist.m_Header;
             mh.Count = count;
             int iStatementId = mh.StatementID;
-            mh.MessageLength = Length - 14;
+            mh.MessageLength = Length - MsgHeader.HEADER_SIZE;
             mh.StatementID = iStatementId;
-            Array.Copy(mh.hBuffer, 0, slist.m_aData, 0, 14);
-            connection.device.outputStream.Write(slist.GetBuffer(), headOffset - 14, Length);
+            Array.Copy(mh.hBuffer, 0, slist.m_aData, 0, MsgHeader.HEADER_SIZE);
+            connection.device.outputStream.Write(slist.GetBuffer(), headOffset - MsgHeader.HEADER_SIZE, Length);
             if (logFile != null) {
                 logFile.dump(slist.GetBuffer(), headOffset, mh.MessageLength, 1, mh.hBuffer);
             }
@@ -51,16 +51,16 @@ namespace InterSystems.Data.IRISClient {
         }
 
         internal void dumpData(IRISBufferWrite slist, int count, LogFileStream logFile) {
-            int headOffset = 14;
-            int Length = slist.GetLength() - 14;
+            int headOffset = MsgHeader.HEADER_SIZE;
+            int Length = slist.GetLength() - MsgHeader.HEADER_SIZE;
             MsgHeader mh = slist.m_Header;
             mh.Count = count;
             int iStatementId = mh.StatementID;
             iStatementId &= Int32.MaxValue;
             mh.MessageLength = Length;
             mh.StatementID = iStatementId;
-            Array.Copy(mh.hBuffer, 0, slist.m_aData, headOffset - 14, 14);
-            connection.device.outputStream.Write(slist.GetBuffer(), headOffset - 14, Length + 14);
+            Array.Copy(mh.hBuffer, 0, slist.m_aData, headOffset - MsgHeader.HEADER_SIZE, MsgHeader.HEADER_SIZE);
+            connection.device.outputStream.Write(slist.GetBuffer(), headOffset - MsgHeader.HEADER_SIZE, Length + MsgHeader.HEADER_SIZE);
             if (logFile != null) {
                 logFile.dump(slist.GetBuffer(), headOffset, Length, 1, mh.hBuffer);
             }

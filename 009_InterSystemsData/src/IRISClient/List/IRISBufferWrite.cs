@@ -83,7 +83,7 @@ namespace InterSystems.Data.IRISClient.List
       m_Header.MsgType = type;
       // The first 14 bytes of the buffer are reserved for the message header, so the payload
       // offset and the length both start after them.
-      m_iLength = m_iOffSet = 14;
+      m_iLength = m_iOffSet = MsgHeader.HEADER_SIZE;
     }
 
     internal void writeHeader(byte[] type)
