@@ -45,7 +45,7 @@ namespace InterSystems.Data.IRISClient {
             Array.Copy(mh.hBuffer, 0, slist.m_aData, 0, MsgHeader.HEADER_SIZE);
             connection.device.outputStream.Write(slist.GetBuffer(), headOffset - MsgHeader.HEADER_SIZE, Length);
             if (logFile != null) {
-                logFile.dump(slist.GetBuffer(), headOffset, mh.MessageLength, 1, mh.hBuffer);
+                logFile.dump(slist.GetBuffer(), headOffset, mh.MessageLength, LogFileStream.LOG_SENT, mh.hBuffer);
             }
 
         }
@@ -62,7 +62,7 @@ namespace InterSystems.Data.IRISClient {
             Array.Copy(mh.hBuffer, 0, slist.m_aData, headOffset - MsgHeader.HEADER_SIZE, MsgHeader.HEADER_SIZE);
             connection.device.outputStream.Write(slist.GetBuffer(), headOffset - MsgHeader.HEADER_SIZE, Length + MsgHeader.HEADER_SIZE);
             if (logFile != null) {
-                logFile.dump(slist.GetBuffer(), headOffset, Length, 1, mh.hBuffer);
+                logFile.dump(slist.GetBuffer(), headOffset, Length, LogFileStream.LOG_SENT, mh.hBuffer);
             }
 
         }
