@@ -764,15 +764,15 @@ namespace InterSystems.Data.IRISClient.Gateway
 				Object ret;
 				if (className.Equals("System.Object") && obj != null && !obj.GetType().FullName.Equals("System.Object")) 
 				{
-					ret = findMember(obj.GetType().FullName, methodName, 0);
+					ret = findMember(obj.GetType().FullName, methodName, FIND_ANY);
 				} 
 				else if (obj == null || className.Equals(obj.GetType().FullName) || obj.GetType().IsAssignableFrom(loadClass(className))) 
 				{
-					ret = findMember(className, methodName, 0);
+					ret = findMember(className, methodName, FIND_ANY);
 				} 
 				else 
 				{
-					ret = findMember(obj.GetType().FullName, methodName, 0);
+					ret = findMember(obj.GetType().FullName, methodName, FIND_ANY);
 				}
 				if (ret is MethodInfo) 
 				{
