@@ -1946,7 +1946,7 @@ namespace InterSystems.Data.IRISClient.List
 		{
 			long nValue = (date.Ticks - POSIX_ZERO) / 10;
             if (nValue < 0)
-               return nValue & unchecked((long)0x9FFFFFFFFFFFFFFF);
+               return nValue & unchecked((long)TWO_SIXTY_NEG_REV);
             return nValue | TWO_SIXTY;
 		} // PosixFromDate
 
