@@ -273,7 +273,6 @@ namespace InterSystems.Data.IRISClient.List
 				int tmpIdx = m_item.nextOffset;
 				int tmpLen = Array.IndexOf( m_item.buffer, (byte)0, tmpIdx ) - tmpIdx;		
 				
-				// IRIS-7442.
 				// Skip the ending Null byte by increase the nextOffset relatively.
 				// There is ONE byte we have to skip from server due to incoming message format.
 				m_item.nextOffset = tmpIdx + tmpLen + 1;
