@@ -231,7 +231,7 @@ namespace InterSystems
 			string sConnAddress = "";
 			// Local flag, copied into the field only when a matching server key is found, so
 			// otherwise the field keeps its earlier value.
-			bool m_bCacheSec = true;	// Assume CacheSec authentication.
+			bool bCacheSec = true;	// Assume CacheSec authentication.
 
 			Microsoft.Win32.RegistryKey theServerKey = CConnectionsInterface.openserverkey(false, false);
 			if ( theServerKey != null )
@@ -270,12 +270,12 @@ namespace InterSystems
 							// default when none is stored.
 							if (sAuthM.CompareTo("0") != 0)
 							{
-								m_bCacheSec = false;
+								bCacheSec = false;
 							}
 
 							m_sConnName = sSubKey;
 							m_sConnStr = sConnAddress;
-							this.m_bCacheSec = m_bCacheSec;
+							this.m_bCacheSec = bCacheSec;
 							break;
 						}
 					}
