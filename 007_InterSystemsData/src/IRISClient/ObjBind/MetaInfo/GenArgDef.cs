@@ -49,7 +49,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 				}
 			} else {
 				int metaType = -1;
-				int justANumber = -1;
+				int colnElemType = -1;
 				int colnType = -1;
 
 				Arg = new GenElemDef ();
@@ -78,7 +78,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 							Arg.ColnElemType = Meta_info_parser.GetStringValue(reader);
 							break;
 						case 55:
-							reader.GetNextNotNull (out justANumber);
+							reader.GetNextNotNull (out colnElemType);
 							break;
 						case 56:
 							reader.GetNextNotNull (out Idx);
@@ -111,7 +111,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 				Arg.InitTypeInfo (
 					(SrvTypeId) metaType,
 					(meta_coln_type_id) colnType,
-					(SrvTypeId) justANumber);
+					(SrvTypeId) colnElemType);
 			}
 		}
 	}

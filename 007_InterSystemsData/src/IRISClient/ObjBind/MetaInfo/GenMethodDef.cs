@@ -51,7 +51,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 				Description = "Projection of method " + MethodName;
 			} else {
 				int metaType = 0;
-				int justANumber = 0;
+				int colnElemType = 0;
 				int colnType = 0;
 
 				ReturnValue = new GenElemDef ();
@@ -95,7 +95,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 							ReturnValue.ColnElemType = Meta_info_parser.GetStringValue(reader);
 							break;
 						case 45:
-							reader.GetNextNotNull (out justANumber);
+							reader.GetNextNotNull (out colnElemType);
 							break;
 						case 46:
 							reader.GetNextNotNull (out IsClassMethod);
@@ -146,7 +146,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 				ReturnValue.InitTypeInfo (
 					(SrvTypeId) metaType,
 					(meta_coln_type_id) colnType,
-					(SrvTypeId) justANumber);
+					(SrvTypeId) colnElemType);
 			}
 		}
 	}

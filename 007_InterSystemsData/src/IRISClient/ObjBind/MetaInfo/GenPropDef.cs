@@ -68,7 +68,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 				Description = "Projection of property " + Prop.Name;
 			} else {
 				int metaType = -1;
-				int justANumber = -1;
+				int colnElemType = -1;
 				int colnType = -1;
 				long ii = -1L;
 
@@ -103,7 +103,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 							Prop.ColnElemType = Meta_info_parser.GetStringValue(reader);
 							break;
 						case 25:
-							reader.GetNextNotNull (out justANumber);
+							reader.GetNextNotNull (out colnElemType);
 							break;
 						case 26:
 							// A null slot is stored as -1, and the same value goes into both ii
@@ -165,7 +165,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 				Prop.InitTypeInfo (
 					(SrvTypeId) metaType,
 					(meta_coln_type_id) colnType,
-					(SrvTypeId) justANumber);
+					(SrvTypeId) colnElemType);
 			}
 		}
 	}
