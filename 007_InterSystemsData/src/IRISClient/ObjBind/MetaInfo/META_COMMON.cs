@@ -313,7 +313,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
     /// </summary>
     internal DynMethodDef(MsgReader reader, BindingsConnection conn)
     {
-      int typeId;
+      int argCount;
       long readTypeId;
       int fieldsRemaining = 7;
       if (conn.BindSrvVersion >= 3.07m)
@@ -332,10 +332,9 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
         reader.GetNext(out clientMethodName);
         --fieldsRemaining;
       }
-      // Despite its name, this value is the number of argument records that follow.
-      reader.GetNextNotNull(out typeId);
-      Arguments = new List<DynArgDef>(typeId);
-      for (int i = 0; i < typeId; ++i)
+      reader.GetNextNotNull(out argCount);
+      Arguments = new List<DynArgDef>(argCount);
+      for (int i = 0; i < argCount; ++i)
         Arguments.Add(new DynArgDef(reader, conn));
       fieldsRemaining -= 7;
       for (; fieldsRemaining > 0; --fieldsRemaining)
