@@ -117,17 +117,17 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 							reader.GetNextNotNull (out GenGet);
 							break;
 						case 28:
-							reader.GetNextNotNull (out bool IsNonCacheableG);
+							reader.GetNextNotNull (out bool isCacheableGet);
 							// The server sends whether the getter can be cached, so the flag is
 							// negated here.
-							IsNonCacheableGet = !IsNonCacheableG;
+							IsNonCacheableGet = !isCacheableGet;
 							break;
 						case 29:
 							reader.GetNextNotNull (out GenSet);
 							break;
 						case 30:
-							reader.GetNextNotNull (out bool IsNonCacheableS);
-							IsNonCacheableSet = !IsNonCacheableS;
+							reader.GetNextNotNull (out bool isCacheableSet);
+							IsNonCacheableSet = !isCacheableSet;
 							break;
 						case 31:
 							Prop.ClientName = Meta_info_parser.GetStringValue(reader);
