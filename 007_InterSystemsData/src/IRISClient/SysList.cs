@@ -2147,9 +2147,9 @@ namespace InterSystems.Data.IRISClient
 				if(scale<=0)
 				{
 					if(sign) val=-val;
-					int sng = (int)(val);
+					int lo = (int)(val);
 					int hi = (int)(val>>32);
-					decimal result = new decimal(sng,hi,0,sign,(byte)-scale);
+					decimal result = new decimal(lo,hi,0,sign,(byte)-scale);
 					if (decimals > 0)
 					{
 						// Big decimal covers maximum e-324, decimal only covers e-28
