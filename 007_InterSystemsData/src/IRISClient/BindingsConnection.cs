@@ -1429,7 +1429,7 @@ namespace InterSystems.Data.IRISClient
         {
             foreach (string cName in propertyPaths.Keys)
             {
-                IEnumerable propNames = (IEnumerable)propertyPaths[cName];
+                IEnumerable propNames = propertyPaths[cName];
                 writer.PutNext(cName);
                 foreach (string pName in propNames)
                     writer.PutNext(pName);
@@ -2184,7 +2184,7 @@ namespace InterSystems.Data.IRISClient
                 while (tmp_reader.Read())
                 {
                     string clsName = (string)tmp_reader["ClassName"];
-                    object clntName = (object /* Work around .NET Core bug */)tmp_reader["ClientName"];
+                    object clntName = tmp_reader["ClientName"];
                     // Classes with no client name are left out. Their names are then built by the
                     // generator too.
                     if (clntName != DBNull.Value)

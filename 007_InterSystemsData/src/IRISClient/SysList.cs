@@ -777,14 +777,14 @@ namespace InterSystems.Data.IRISClient
 				double val = GetDouble();
 				if (isNull)
 					return null;
-				return (double)val;
+				return val;
 			}
 			else if (type == "System.Single") 
 			{
 				float val = GetFloat();
 				if (isNull)
 					return null;
-				return (float)val;
+				return val;
 			}
 			else if (type == "System.Boolean") 
 			{
@@ -2236,11 +2236,11 @@ namespace InterSystems.Data.IRISClient
 			{
 				if (cnInfo.protocolVersion > 38)
 				{
-					stuffDouble((double)doubleValue);
+					stuffDouble(doubleValue);
 				}
 				else
 				{
-					stuffAscii(Convert.ToString((double)doubleValue, NumberFormatInfo.InvariantInfo));
+					stuffAscii(Convert.ToString(doubleValue, NumberFormatInfo.InvariantInfo));
 				}
 				return this;
 			}

@@ -733,7 +733,7 @@ namespace InterSystems.Data.IRISTypes
     {
       // This assumes the caller has already checked that val is an ASCII digit; other characters
       // give values outside 0 to 9.
-      return (int)(val - '0');
+      return val - '0';
     }
 
 
