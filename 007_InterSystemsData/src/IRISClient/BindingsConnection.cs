@@ -1265,7 +1265,6 @@ namespace InterSystems.Data.IRISClient
 
         object NativeAPIInvoke(IRISObject obj, string mtdName, object[] preparedArgs, ClientTypeId returnTypeId)
         {
-            var nativeObj = obj.NativeObject;
             switch (returnTypeId)
             {
                 case ClientTypeId.tBinary:

@@ -1435,18 +1435,15 @@ namespace InterSystems.Data.IRISClient
 						if(m_len>=19)
 						{
 							ListUtil.readTimestampb(m_aData, m_pos, m_len, date, time);
-							Calendar selectedCulture=cal;
-							ret = new DateTime(date[0], date[1], date[2], time[0], time[1], time[2], time[3], selectedCulture).AddTicks(time[4]);
+							ret = new DateTime(date[0], date[1], date[2], time[0], time[1], time[2], time[3], cal).AddTicks(time[4]);
 						}else if(m_len>=10)
 						{
 							ListUtil.readDateb(m_aData, m_pos, m_len, date);
-							Calendar selectedCulture=cal;
-							ret = new DateTime(date[0], date[1], date[2], 0, 0, 0, 0, selectedCulture);
+							ret = new DateTime(date[0], date[1], date[2], 0, 0, 0, 0, cal);
 						}else if(m_len>=8)
 						{
 							m_pos = ListUtil.readTimeb(m_aData, m_pos, m_len, time);
-							Calendar selectedCulture=cal;
-							ret = new DateTime(1, 1, 1, time[0], time[1], time[2], time[3], selectedCulture);
+							ret = new DateTime(1, 1, 1, time[0], time[1], time[2], time[3], cal);
 						}
 						else{
 							throw new IRISException(new IRISError("Invalid Timestamp","22008",22008));
@@ -1507,8 +1504,7 @@ namespace InterSystems.Data.IRISClient
 						{
 							throw new IRISException(new IRISError("Invalid Date","22008",22008));
 						}
-						Calendar selectedCulture=cal;
-						ret=new DateTime(date[0], date[1], date[2], 0, 0, 0, 0, selectedCulture);
+						ret=new DateTime(date[0], date[1], date[2], 0, 0, 0, 0, cal);
 						break;
 					}
 					case(ITEM_UNICODE):

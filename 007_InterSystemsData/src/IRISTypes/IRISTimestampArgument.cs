@@ -130,8 +130,7 @@ namespace InterSystems.Data.IRISTypes
 				// The long is microseconds since 1970-01-01 offset by 2^60; for example 2^60 +
 				// 1500000 gives 1.5 seconds, so 00:00:01.5 on 1970-01-01.
 				double seconds = ((long)value - Math.Pow(2, 60)) / 1000000;
-				DateTime dateResult = BaseDate.AddSeconds(seconds);
-				myVal = dateResult;
+				myVal = BaseDate.AddSeconds(seconds);
 			}
 
 			return;

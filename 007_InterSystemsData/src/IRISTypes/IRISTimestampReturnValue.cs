@@ -40,8 +40,7 @@ namespace InterSystems.Data.IRISTypes
 				// Same encoding as the timestamp argument: microseconds since 1970-01-01 offset by
 				// 2^60. For example, 2^60 + 86400000000 gives 1970-01-02.
 				double seconds = (this.longVal - Math.Pow(2, 60)) / 1000000;
-				var dateResult = BaseDate.AddSeconds(seconds);
-				myVal = dateResult;
+				myVal = BaseDate.AddSeconds(seconds);
 			}
 			else
 				throw new ArgumentException("Trying to set IRISTimestampReturnValue with a non-DateTime value.");

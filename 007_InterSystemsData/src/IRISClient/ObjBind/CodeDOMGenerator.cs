@@ -1412,13 +1412,11 @@ namespace InterSystems.Data.IRISClient.ObjBind
       CodeExpression idArgGraph = new CodeArgumentReferenceExpression( "id" );
 
       // underlying method invocation
-      CodeExpression idClassArgGraph = idArgGraph;
-
       // Delegates to a static helper named after the method with an "Internal" suffix, passing the
       // server class name.
       CodeMethodInvokeExpression method =
         new CodeMethodInvokeExpression( clsTypeRefExprGraph, mtdName + "Internal",
-          connGraph, srvClassNameExprGraph, idClassArgGraph );
+          connGraph, srvClassNameExprGraph, idArgGraph );
 
       mtdGraph.Statements.Add( new CodeMethodReturnStatement( method ) );
     }
