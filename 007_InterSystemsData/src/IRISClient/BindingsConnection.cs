@@ -315,7 +315,7 @@ namespace InterSystems.Data.IRISClient
 
         private void Init()
         {
-            convBuf = new Vector(32768);
+            convBuf = new Vector(InterSystems.Data.IRISClient.ObjBind.IO.Consts.CONV_BUF_CAP);
             // Message Stream Element
             streamElem = new MsgStreamElem(new Byte[InterSystems.Data.IRISTypes.Consts.MAX_CACHE_STR_SIZE]);
             cmnRes = new MsgStreamElem(new Byte[InterSystems.Data.IRISTypes.Consts.MAX_CACHE_STR_SIZE]);
@@ -2124,10 +2124,10 @@ namespace InterSystems.Data.IRISClient
                 cmnSysListWriter = new SysListMsgWriter(null, convBuf, ServerEncoding, ServerUnicode, ServerCLEDouble);
                 cmnResReader = new SysListMsgReader(cmnRes, convBuf, ServerEncoding, ServerUnicode, ServerCLEDouble);
                 // Input is buffered in 32768-byte blocks and output in 32120-byte blocks.
-                input = new MsgInputStream(device.inputStream, 32768, this);
+                input = new MsgInputStream(device.inputStream, InterSystems.Data.IRISClient.ObjBind.IO.Consts.INPUT_BUF_CAP, this);
                 reader = new SysListMsgReader(input, convBuf, ServerEncoding, ServerUnicode, ServerCLEDouble);
                 // the less network packets sent, the better
-                output = new MsgOutputStream(device.outputStream, 32120, this);
+                output = new MsgOutputStream(device.outputStream, InterSystems.Data.IRISClient.ObjBind.IO.Consts.OUTPUT_BUF_CAP, this);
                 writer = new SysListMsgWriter(output, convBuf, ServerEncoding, ServerUnicode, ServerCLEDouble);
             }
             else // Only reset the binding server information

@@ -323,7 +323,7 @@ internal class MsgInputStream : System.IO.Stream
 
 		private void InitHeader()
 		{
-			header = new byte[14];
+			header = new byte[Consts.HEADER_SIZE];
 			chunkSize = 0;
 			lastChunk = true;
 		}
@@ -341,7 +341,7 @@ internal class MsgInputStream : System.IO.Stream
 		{
 			// Header layout: bytes 0-3 are the chunk length, bytes 8-11 hold a word whose top bit
 			// is set for a non-final chunk, and bytes 12-13 are the server error code.
-			istream.ReadEx(header, 0, 14);
+			istream.ReadEx(header, 0, Consts.HEADER_SIZE);
 			int size;
 			MsgReader.GetLE32(header, 0, out chunkSize);
 			if (chunkSize < 0)
@@ -357,7 +357,7 @@ internal class MsgInputStream : System.IO.Stream
 		{
 			int serverErr = ReadHeaderData();
 			// On this code the server wants input. After it is sent, the real header follows.
-			if (serverErr == 439)
+			if (serverErr == Consts.INPUT_REDIRECTION_MSG_ID)
 			{
 				conn.GetAndSendRedirectedInput();
 				serverErr = ReadHeaderData();

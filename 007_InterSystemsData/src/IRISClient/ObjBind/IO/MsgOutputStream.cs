@@ -132,9 +132,9 @@ internal class MsgOutputStream : System.IO.Stream
 		private void InitBuffer(int cap)
 		{
 			// The buffer must hold the header plus at least some data.
-			if (cap < 14)
+			if (cap < Consts.HEADER_SIZE)
 			{
-				throw new MsgIOException("MsgOutputStream must have buffer capacity > " + 14);
+				throw new MsgIOException("MsgOutputStream must have buffer capacity > " + Consts.HEADER_SIZE);
 			}
 
 			buf = new byte[cap];
@@ -144,7 +144,7 @@ internal class MsgOutputStream : System.IO.Stream
 		private void ResetBuffer()
 		{
 			// Data always starts after the reserved header bytes, so idx is 14 + size.
-			idx = 14;
+			idx = Consts.HEADER_SIZE;
 			size = 0;
 		}
 
@@ -156,7 +156,7 @@ internal class MsgOutputStream : System.IO.Stream
 
 		private int WriteBuf(byte[] buffer, int offset, int count)
 		{
-			int cnt = System.Math.Min(buf.Length - 14 - size, count);
+			int cnt = System.Math.Min(buf.Length - Consts.HEADER_SIZE - size, count);
 			Array.Copy(buffer, offset, buf, idx, cnt);
 			Advance(cnt);
 			return cnt;
@@ -164,7 +164,7 @@ internal class MsgOutputStream : System.IO.Stream
 
 		private bool WriteByteBuf(byte val)
 		{
-			if (size == buf.Length - 14)
+			if (size == buf.Length - Consts.HEADER_SIZE)
 				return false;
 
 			buf[idx] = val;
@@ -175,10 +175,10 @@ internal class MsgOutputStream : System.IO.Stream
 		private void Overflow(bool lastChunk)
 		{
 			WriteHeader(lastChunk);
-			ostream.stream.Write(buf, 0, 14 + size);
+			ostream.stream.Write(buf, 0, Consts.HEADER_SIZE + size);
 			if (ostream.conn.IsLoggingMessages())
 			{
-				ostream.conn.LogDataSent(buf, 0 , 14 + size);
+				ostream.conn.LogDataSent(buf, 0 , Consts.HEADER_SIZE + size);
 			}
 			ResetBuffer();
 		}
