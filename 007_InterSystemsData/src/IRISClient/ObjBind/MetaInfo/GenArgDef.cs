@@ -62,7 +62,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 				while (!Meta_info_parser.ColnAtEnd (reader)) {
 					int token = Meta_info_parser.getKeyword (reader);
 					switch (token) {
-						case -1:
+						case Meta_info_parser.k_start_coln:
 							Meta_info_parser.skip_rest_coln (reader, true);
 							break;
 						case 51:

@@ -65,7 +65,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 				while (!Meta_info_parser.ColnAtEnd (reader)) {
 					int token = Meta_info_parser.getKeyword (reader);
 					switch (token) {
-						case -1:
+						case Meta_info_parser.k_start_coln:
 							// Only nested collection 4, the argument list, is read; any other
 							// nested collection is skipped whole.
 							switch (Meta_info_parser.getKeyword (reader)) {

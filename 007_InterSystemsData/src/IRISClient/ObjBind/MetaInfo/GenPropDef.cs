@@ -87,7 +87,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 					switch (token) {
 						// A -1 keyword opens a nested collection, which a property never uses, so
 						// the whole of it is skipped.
-						case -1:
+						case Meta_info_parser.k_start_coln:
 							Meta_info_parser.skip_rest_coln (reader, true);
 							break;
 						case 21:

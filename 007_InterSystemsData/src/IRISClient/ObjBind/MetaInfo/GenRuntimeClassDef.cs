@@ -36,7 +36,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 			while (!Meta_info_parser.ColnAtEnd (reader)) {
 				int token = Meta_info_parser.getKeyword (reader);
 				switch (token) {
-					case -1:
+					case Meta_info_parser.k_start_coln:
 						Meta_info_parser.skip_rest_coln (reader, true);
 						break;
 					case 26:
@@ -112,7 +112,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 			while (!Meta_info_parser.ColnAtEnd (reader)) {
 				int token = Meta_info_parser.getKeyword (reader);
 				switch (token) {
-					case -1:
+					case Meta_info_parser.k_start_coln:
 						Meta_info_parser.skip_rest_coln (reader, true);
 						break;
 					case 99:
@@ -139,7 +139,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 			while (!Meta_info_parser.ColnAtEnd (reader)) {
 				int token = Meta_info_parser.getKeyword (reader);
 				switch (token) {
-					case -1:
+					case Meta_info_parser.k_start_coln:
 						int kw = Meta_info_parser.getKeyword (reader);
 						switch (kw) {
 							// properties

@@ -132,7 +132,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
         // Skip unrecognized tokens.
         switch (keyword)
         {
-          case -1:
+          case Meta_info_parser.k_start_coln:
             Meta_info_parser.skip_rest_coln(reader, true);
             break;
           case 21:
@@ -238,7 +238,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
         int keyword = Meta_info_parser.getKeyword(reader);
         switch (keyword)
         {
-          case -1:
+          case Meta_info_parser.k_start_coln:
             Meta_info_parser.skip_rest_coln(reader, true);
             break;
           case 51:
@@ -367,7 +367,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
             break;
           // A -1 keyword opens a nested collection. Collection 4 holds the arguments, and any
           // other collection is skipped whole.
-          case -1:
+          case Meta_info_parser.k_start_coln:
             keyword = Meta_info_parser.getKeyword(reader);
             if (keyword == 4)
             {
@@ -425,7 +425,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
         int keyword = Meta_info_parser.getKeyword(reader);
         switch (keyword)
         {
-          case -1:
+          case Meta_info_parser.k_start_coln:
             Meta_info_parser.skip_rest_coln(reader, true);
             break;
           case 62:
@@ -516,7 +516,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
       while (!Meta_info_parser.ColnAtEnd(reader))
       {
         int keyword = Meta_info_parser.getKeyword(reader);
-        if (keyword == -1)
+        if (keyword == Meta_info_parser.k_start_coln)
         {
           keyword = Meta_info_parser.getKeyword(reader);
           switch (keyword)
