@@ -140,7 +140,7 @@ public class IRISArrayOfObjects: IRISArrayImpl, IIRISCollection, ICollection, ID
     if(allOpen) return;
 
     #if !NETSTANDARD2_1
-      if(conn.BindSrvVersion < 4.05m)
+      if(conn.BindSrvVersion < InterSystems.Data.IRISClient.BindingsConnection.colnMsgBranch)
       {
         conn.MsgGetArrayOfObjectsElements(this);
         string nextKey = null;
@@ -164,7 +164,7 @@ public class IRISArrayOfObjects: IRISArrayImpl, IIRISCollection, ICollection, ID
   /// <summary>Ask class server to export a partial of the object, and initialise proxies recursively.</summary>
   public void OpenAllObjects(System.Collections.Generic.Dictionary<string,IEnumerable> propertyPaths)
   {
-    if(conn.BindSrvVersion < 4.07m)
+    if(conn.BindSrvVersion < InterSystems.Data.IRISClient.BindingsConnection.propertyPathsColnBranch)
       throw new System.NotSupportedException();
     
     #if !NETSTANDARD2_1

@@ -29,7 +29,7 @@ namespace InterSystems.Data.IRISTypes
 			{
 				// Older servers leave the slots to the client, which reads each empty one. Newer
 				// servers fill the slots during the connection's call.
-				if (conn.BindSrvVersion < 4.05m)
+				if (conn.BindSrvVersion < BindingsConnection.colnMsgBranch)
 				{
 					conn.MsgGetListOfObjectsElements(this);
 					// Only empty slots are filled, so elements already loaded keep their proxy and
@@ -63,7 +63,7 @@ namespace InterSystems.Data.IRISTypes
 		public void OpenAllObjects(Dictionary<string,IEnumerable> propertyPaths)
 		{
 			// Opening along property paths needs server version 4.07 or later.
-			if (conn.BindSrvVersion < 4.07m)
+			if (conn.BindSrvVersion < BindingsConnection.propertyPathsColnBranch)
 				throw new NotSupportedException();
 			List<IIRISObject> objs;
 			conn.MsgOpenAllObjects(this, propertyPaths, out objs);

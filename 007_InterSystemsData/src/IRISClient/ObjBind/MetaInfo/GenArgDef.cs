@@ -32,7 +32,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 
 		internal GenArgDef (BindingsConnection conn, IRISListReader reader)
 		{
-			if (conn.BindSrvVersion < 3.11m) {
+			if (conn.BindSrvVersion < BindingsConnection.metaInfoBranch4) {
 				int ListLength;
 
 				reader.GetNextNotNull (out ListLength);

@@ -32,7 +32,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 
 		internal GenClassDef (BindingsConnection conn, IRISListReader reader)
 		{
-			if (conn.BindSrvVersion < 3.11m) {
+			if (conn.BindSrvVersion < BindingsConnection.metaInfoBranch4) {
 				int ListLength, count;
 				reader.GetNextNotNull (out ListLength);
 				reader.GetNextNotNull (out ClassName);

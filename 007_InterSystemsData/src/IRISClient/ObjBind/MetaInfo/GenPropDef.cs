@@ -48,7 +48,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 		{
 			// Servers below binding version 3.11 send a fixed-order list; its first element gives
 			// the field count, so fields past the known ones can be skipped.
-			if (conn.BindSrvVersion < 3.11m) {
+			if (conn.BindSrvVersion < BindingsConnection.metaInfoBranch4) {
 				int ListLength;
 				reader.GetNextNotNull (out ListLength);
 				Prop = new GenElemDef (reader);

@@ -82,7 +82,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
     {
       long readTypeId;
       int fieldsRemaining = 8;
-      if (conn.BindSrvVersion >= 3.07m)
+      if (conn.BindSrvVersion >= BindingsConnection.DynObjMetaInfoBranch)
       {
         reader.GetNextNotNull(out fieldsRemaining);
       }
@@ -210,7 +210,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
     {
       long readTypeId;
       int fieldsRemaining = 7;
-      if (conn.BindSrvVersion >= 3.07m)
+      if (conn.BindSrvVersion >= BindingsConnection.DynObjMetaInfoBranch)
       {
         reader.GetNextNotNull(out fieldsRemaining);
       }
@@ -316,7 +316,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
       int argCount;
       long readTypeId;
       int fieldsRemaining = 7;
-      if (conn.BindSrvVersion >= 3.07m)
+      if (conn.BindSrvVersion >= BindingsConnection.DynObjMetaInfoBranch)
       {
         reader.GetNextNotNull(out fieldsRemaining);
       }
@@ -327,7 +327,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
       reader.GetNextNotNull(out IsRetValLiteral);
       reader.GetNext(out IsSrvOnly);
       reader.GetNextNotNull(out methodName);
-      if (conn.BindSrvVersion >= 3.12m)
+      if (conn.BindSrvVersion >= BindingsConnection.DynObjMetaInfoBranch3)
       {
         reader.GetNext(out clientMethodName);
         --fieldsRemaining;
@@ -403,7 +403,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
     internal DynQueryDef(MsgReader reader, BindingsConnection conn)
     {
       int fieldsRemaining = 3;
-      if (conn.BindSrvVersion >= 3.07m)
+      if (conn.BindSrvVersion >= BindingsConnection.DynObjMetaInfoBranch)
       {
         reader.GetNextNotNull(out fieldsRemaining);
       }
@@ -472,7 +472,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
         Properties.Add(p.ClientPropertyName, p);
       }
 
-      if (conn.BindSrvVersion >= 3.09m) {
+      if (conn.BindSrvVersion >= BindingsConnection.DynObjMetaInfoBranch2) {
         //New Gateway might send warnings via WriteServerError method of serializer so
         //it would be received here as if it is a new field in the class metadata. To overcome
         //this issue the client have to parse it (which in turn means that this client is not
@@ -489,7 +489,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
 
       // Consumes any server warning written between the method and query sections, for the same
       // reason as after the properties.
-      if (conn.BindSrvVersion >= 3.09m) {
+      if (conn.BindSrvVersion >= BindingsConnection.DynObjMetaInfoBranch2) {
         conn.GetErrorAndStatus();
       }
 

@@ -255,7 +255,7 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
     {
       // Older servers send a count followed by fixed positional values; newer ones send a keyword
       // and value stream ending at a collection end.
-      if (conn.BindSrvVersion < 3.11M)
+      if (conn.BindSrvVersion < BindingsConnection.metaInfoBranch4)
       {
         int num_vals_left;
         reader.GetNextNotNull(out num_vals_left);
