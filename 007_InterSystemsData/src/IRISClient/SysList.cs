@@ -509,7 +509,7 @@ namespace InterSystems.Data.IRISClient
 			}
 			catch (IOException)
 			{
-				b=Encoding.GetEncoding("ASCI").GetBytes(s);
+				b=Encoding.GetEncoding("ASCII").GetBytes(s);
 			}
 
 			// Here the cap applies to encoded bytes, not characters, so a multibyte character may
