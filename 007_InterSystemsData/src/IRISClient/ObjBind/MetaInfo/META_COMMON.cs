@@ -148,10 +148,10 @@ namespace InterSystems.Data.IRISClient.ObjBind.MetaInfo
             ColnElemClassName = Meta_info_parser.GetStringValue(reader);
             break;
           case 26:
-            long info; bool isNullableDummy;
-            reader.GetNext(out info, out isNullableDummy);
+            long info; bool isNull;
+            reader.GetNext(out info, out isNull);
             // A null value is stored as -1 in both ii and modFlag.
-            if (isNullableDummy) info = -1L;
+            if (isNull) info = -1L;
             ii = (int)info;
             jj = 0;
             modFlag = (int)info;
