@@ -724,7 +724,7 @@ namespace InterSystems.Data.IRISClient
 			{
 				try
 				{
-					outputStream.Write(header.hBuffer, 0, 14);
+					outputStream.Write(header.hBuffer, 0, MsgHeader.HEADER_SIZE);
 				}
 				catch (System.Exception)
 				{

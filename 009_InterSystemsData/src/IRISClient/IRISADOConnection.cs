@@ -3764,7 +3764,7 @@ namespace InterSystems.Data.IRISClient
         {
             // XEP buffers carry a 14-byte header in front of the payload. The bytes written are
             // length + 14.
-            writeXEP(data, length + 14, true);
+            writeXEP(data, length + MsgHeader.HEADER_SIZE, true);
             if (ConnectionParams.logFile != null)
                 ConnectionParams.logFile.dump(data, 0, length, 1, null);
             return inConnMessage.readHeaderXEP(false);
@@ -3772,15 +3772,15 @@ namespace InterSystems.Data.IRISClient
 
         internal byte[] xepCallReturn(byte[] data, int length)
         {
-            writeXEP(data, length + 14, true);
+            writeXEP(data, length + MsgHeader.HEADER_SIZE, true);
             if (ConnectionParams.logFile != null)
-                ConnectionParams.logFile.dump(data, 0, length + 14, 1, null);
+                ConnectionParams.logFile.dump(data, 0, length + MsgHeader.HEADER_SIZE, 1, null);
             return inConnMessage.readBytesXEP();
         }
 
         internal void xepCall(byte[] data, int length)
         {
-            writeXEP(data, length + 14, true);
+            writeXEP(data, length + MsgHeader.HEADER_SIZE, true);
             if (ConnectionParams.logFile != null) {
                 ConnectionParams.logFile.dump(data, 0, length, 1, null);
             }
@@ -3792,7 +3792,7 @@ namespace InterSystems.Data.IRISClient
         /// </summary>
         internal void xepWriteHeaderAndSend(byte [] header, byte[] buffer, int bufferLength)
         {
-            writeXEP(header, 14, false);
+            writeXEP(header, MsgHeader.HEADER_SIZE, false);
             writeXEP(buffer, bufferLength, true);
             if (ConnectionParams.logFile != null)
                 ConnectionParams.logFile.dump(buffer, 0, bufferLength, 1, header);
@@ -3800,7 +3800,7 @@ namespace InterSystems.Data.IRISClient
 
         internal List<byte[]> xepCallReturnListByteArrays (byte[] data, int length)
         {
-            writeXEP(data, length + 14, true);
+            writeXEP(data, length + MsgHeader.HEADER_SIZE, true);
             if (ConnectionParams.logFile != null)
                 ConnectionParams.logFile.dump(data, 0, length, 1, null);
             return inConnMessage.readListofByteArraysXEP2();

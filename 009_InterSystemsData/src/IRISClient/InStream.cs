@@ -115,7 +115,7 @@ namespace InterSystems.Data.IRISClient
 
 		Boolean checkHeader(MsgHeader header, int msgCount, int stmt_id, int type)
 		{
-			readBuffer(header.hBuffer, 0, 14);
+			readBuffer(header.hBuffer, 0, MsgHeader.HEADER_SIZE);
 			if (header.Count == msgCount && stmt_id == header.StatementID)
 				return false;
 			else if (isHeaderInitiatedFromIRIS(header, type))
@@ -153,7 +153,7 @@ namespace InterSystems.Data.IRISClient
 			{
 				int oldReadTimeout = connection.device.inputStream.ReadTimeout;
 				connection.device.inputStream.ReadTimeout = 5000;
-				readBuffer(header.hBuffer, 0, 14);
+				readBuffer(header.hBuffer, 0, MsgHeader.HEADER_SIZE);
 				connection.device.inputStream.ReadTimeout = oldReadTimeout;
 			}
 			catch (System.Exception)
@@ -434,7 +434,7 @@ namespace InterSystems.Data.IRISClient
 
 		internal int readHeaderXEP(Boolean read_data)
 		{
-			readBuffer(wire.Header.hBuffer, 0, 14);
+			readBuffer(wire.Header.hBuffer, 0, MsgHeader.HEADER_SIZE);
 
 			int len = wire.Header.MessageLength;
 			int msgId = wire.Header.Error;
