@@ -285,7 +285,7 @@ namespace InterSystems.Data.IRISClient
 							cstream.consumed += len;
 					}
 					//Error 403 -- the caller forfeits the right to do GetData.
-					if (header.Error == 403 && (connection.ConnectionParams.option & 1) != 0)
+					if (header.Error == 403 && (connection.ConnectionParams.option & IRISADOConnection.OPTION_403) != 0)
 					{
 						throw new IRISException(new IRISError("Null stream 403 error! ", "S1000", header.Error), connection);
 					}
