@@ -1311,15 +1311,15 @@ namespace InterSystems.Data.IRISClient
             }
             // 504 allows both 100 and 404, not a bitwise OR of the two values. It is a distinct
             // code chosen for the combination.
-            if ((error == 100) && ((allowError == 100) || (allowError == 504))) // 504 = 100 | 404
+            if ((error == 100) && ((allowError == ALLOW_ERROR_100) || (allowError == ALLOW_ERRORS_100_AND_404)))
             {
                 return (100);
             }
-            if ((error == 403) && (allowError == 403))
+            if ((error == 403) && (allowError == ALLOW_ERROR_403))
             {
                 return (403);
             }
-            if ((error == 404) && ((allowError == 404) || (allowError == 504))) // 504 = 100 | 404
+            if ((error == 404) && ((allowError == ALLOW_ERROR_404) || (allowError == ALLOW_ERRORS_100_AND_404)))
             {
                 return (404);
             }
@@ -1386,12 +1386,12 @@ namespace InterSystems.Data.IRISClient
                     // The first header is the execute reply. The second is read through the
                     // reader's stream for the first data batch. A 100 on either means no further
                     // rows, so no fetch will be issued.
-                    if (cmd.inCmdMessage.readHeader(cmd, 0, 100, false) == 100)
+                    if (cmd.inCmdMessage.readHeader(cmd, 0, ALLOW_ERROR_100, false) == 100)
                     {
                         cmd.fetchDone = true;
                     }
                     InterSystems.Data.IRISClient.List.IRISBufferRO inBuffer = cmd.inCmdMessage.wire;
-                    if (reader.inMsg.readHeader(cmd, 2, 100, false) == 100)
+                    if (reader.inMsg.readHeader(cmd, 2, ALLOW_ERROR_100, false) == 100)
                     {
                         cmd.fetchDone = true;
                     }
