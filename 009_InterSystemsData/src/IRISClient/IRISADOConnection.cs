@@ -1391,7 +1391,7 @@ namespace InterSystems.Data.IRISClient
                         cmd.fetchDone = true;
                     }
                     InterSystems.Data.IRISClient.List.IRISBufferRO inBuffer = cmd.inCmdMessage.wire;
-                    if (reader.inMsg.readHeader(cmd, 2, ALLOW_ERROR_100, false) == 100)
+                    if (reader.inMsg.readHeader(cmd, InStream.FETCH_DATA, ALLOW_ERROR_100, false) == 100)
                     {
                         cmd.fetchDone = true;
                     }

@@ -612,7 +612,7 @@ public sealed class IRISCommand : DbCommand, ICloneable
 					outCmdMessage.send(_connection.messageCount.Count);
 					// readHeader can return 404 (cursor gone, run again directly) or 100 (no
 					// rows).
-					handleError504(inCmdMessage.readHeader(this, 2, 504, false));
+					handleError504(inCmdMessage.readHeader(this, InStream.FETCH_DATA, 504, false));
 					updateCnt = -1;
 					return true;
 				}
@@ -668,7 +668,7 @@ public sealed class IRISCommand : DbCommand, ICloneable
 				outCmdMessage.send(_connection.messageCount.Count);
 				m_preParsed = false;
 				_isPrepared = true;
-				if(inCmdMessage.readHeader(this, 2, 100, false) == 100) {
+				if(inCmdMessage.readHeader(this, InStream.FETCH_DATA, 100, false) == 100) {
 					fetchDone = true;
 				}
 				GetOutputParameters(inCmdMessage.wire);
@@ -728,7 +728,7 @@ public sealed class IRISCommand : DbCommand, ICloneable
 				// Forward-only cursors receive their first fetch together with the query, so that
 				// reply is read now.
 				if(resultSetType == 1003) {
-					readHeaderError = inCmdMessage.readHeader(this, 2, 100, false);
+					readHeaderError = inCmdMessage.readHeader(this, InStream.FETCH_DATA, 100, false);
 				}
 				if(_connection.isFastSelectOption()) {
 					checkStatementFeature(metaData);
@@ -869,7 +869,7 @@ public sealed class IRISCommand : DbCommand, ICloneable
 					return false;
 				}
 				if(resultSetType == 1003) {
-					handleError100(inCmdMessage.readHeader(this, 2, 100, false));
+					handleError100(inCmdMessage.readHeader(this, InStream.FETCH_DATA, 100, false));
 				}
 				GetOutputParameters(metaData);
 				_connection.addCachedPrepare(this, false);
@@ -897,7 +897,7 @@ public sealed class IRISCommand : DbCommand, ICloneable
 				outCmdMessage.wire.Set(queryTimeout);
 				outCmdMessage.wire.Set(maxRows);
 				outCmdMessage.send(_connection.messageCount.Count);
-				int readHeaderError = inCmdMessage.readHeader(this, 2, 100, false);
+				int readHeaderError = inCmdMessage.readHeader(this, InStream.FETCH_DATA, 100, false);
 				int paramCount = inCmdMessage.wire.GetInt();
 				if(paramCount > 0) {
 					for(int i = 0; i < paramCount; i++) {
@@ -949,7 +949,7 @@ public sealed class IRISCommand : DbCommand, ICloneable
 				outCmdMessage.send(_connection.messageCount.Count);
 				m_preParsed = false;
 				_isPrepared = true;
-				if(inCmdMessage.readHeader(this, 2, 100, false) == 100) {
+				if(inCmdMessage.readHeader(this, InStream.FETCH_DATA, 100, false) == 100) {
 					fetchDone = true;
 				}
 				GetOutputParameters(inCmdMessage.wire);
@@ -2687,7 +2687,7 @@ public sealed class IRISCommand : DbCommand, ICloneable
 				}
 				returnParameterBuffer = inCmdMessage.wire;
 				inCmdMessage.wire = null;
-				handleError100(inCmdMessage.readHeader(this, 2, 100 /*fetchcnt*/, false));
+				handleError100(inCmdMessage.readHeader(this, InStream.FETCH_DATA, 100 /*fetchcnt*/, false));
 				
 				GetOutputParameters(returnParameterBuffer);
 			}

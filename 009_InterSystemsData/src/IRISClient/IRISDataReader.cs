@@ -60,7 +60,7 @@ namespace InterSystems.Data.IRISClient
                         // A fetch left pending by an earlier result set must be consumed before
                         // this one starts, or its reply would be taken as this reader's data.
                         if ((command.outstandingReads > 0)) {
-                            inMsg.readHeader(command, 3, -1, false);
+                            inMsg.readHeader(command, InStream.OOB_FETCH, -1, false);
                         }
                         if ((inMsg.messages.Count > 0)) {
                             inMsg.messages.Clear();
@@ -158,7 +158,7 @@ namespace InterSystems.Data.IRISClient
                             }
                         }
                         else {
-                            ReturnCode = inMsg.readHeader(command, 2, 504, false);
+                            ReturnCode = inMsg.readHeader(command, InStream.FETCH_DATA, 504, false);
                         }
                         if (ReturnCode == 0) {
 				// newBuffer is set on both the success path and the non-404 failure path, so the
@@ -184,7 +184,7 @@ namespace InterSystems.Data.IRISClient
                 internal bool readOOBFetch()
                 {
                     bool ret = false;
-                    int status = inMsg.readHeader(command, 3, 504, false);
+                    int status = inMsg.readHeader(command, InStream.OOB_FETCH, 504, false);
                     if ( status == 0 ) {
                         ret = true;
                     }
@@ -219,7 +219,7 @@ namespace InterSystems.Data.IRISClient
                                     // A 100 status marks the end of data, so the prepared
                                     // statement is released from its executing state while replies
                                     // are still being drained.
-                                    if (inMsg.readHeader(command, 3, -1, false) == 100) {
+                                    if (inMsg.readHeader(command, InStream.OOB_FETCH, -1, false) == 100) {
 					command.Connection.cachedPrepares.markAsNotBeingExecuted(command.serverCursorNumber, command);
 				    }
                                     inMsg.messages.Clear();
@@ -289,7 +289,7 @@ namespace InterSystems.Data.IRISClient
 				return;
                         if (command != null) {
                             while ((command.outstandingReads > 0)) {
-                                inMsg.readHeader(command, 3, -1, false);
+                                inMsg.readHeader(command, InStream.OOB_FETCH, -1, false);
                             }
                             command.CloseFromDataReader();
                             if (IsBehavior(CommandBehavior.CloseConnection)) {

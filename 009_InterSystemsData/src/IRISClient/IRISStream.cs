@@ -155,7 +155,7 @@ namespace InterSystems.Data.IRISClient
 
                 // A 403 reply means the stream changed on the server and can no longer be read;
                 // the stream is then marked null for good.
-                if (inStreamMessage.readHeaderStream(stmt, 1, 403) == 403)
+                if (inStreamMessage.readHeaderStream(stmt, InStream.BYTE_STREAM, 403) == 403)
                 {
                     // IF THIS RETURN CODE IS RECEIVED THE STREAM HAS BECOME NON-REFRESHABLE
                     // A CHANGE HAS OCCURED ON THE SERVER WHICH HAS INVALIDATED THE STREAM
