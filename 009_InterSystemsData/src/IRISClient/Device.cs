@@ -123,7 +123,7 @@ namespace InterSystems.Data.IRISClient
 					return 2;
 				case System.Data.IsolationLevel.ReadUncommitted:
 					return 1;
-				case (System.Data.IsolationLevel)0x20:
+				case TRANSACTION_READ_VERIFIED:
 					return 0x20;
 			}
 			// Should throw an exception
@@ -146,7 +146,7 @@ namespace InterSystems.Data.IRISClient
 					this.isolationLevel = System.Data.IsolationLevel.ReadUncommitted;
 					return;
 				case 0x20:
-					this.isolationLevel = (System.Data.IsolationLevel)0x20;
+					this.isolationLevel = TRANSACTION_READ_VERIFIED;
 					return;
 			}
 			throw new IRISException(new IRISError("Unsupported isolation level " + level.ToString(),
@@ -161,7 +161,7 @@ namespace InterSystems.Data.IRISClient
 					return 2;
 				case System.Data.IsolationLevel.ReadUncommitted:
 					return 1;
-				case (System.Data.IsolationLevel)0x20:
+				case TRANSACTION_READ_VERIFIED:
 					return 0x20;
 			}
 			throw new IRISException(new IRISError("Unsupported isolation level " + 

@@ -587,9 +587,9 @@ namespace InterSystems.Data.IRISClient
 								{
 									base[index.ToString()] = (System.Data.IsolationLevel)i;
 								}
-								else if (i == 32) // ReadVerified
+								else if (i == (int)IRISADOConnection.TRANSACTION_READ_VERIFIED)
 								{
-									base[index.ToString()] = (System.Data.IsolationLevel)32;
+									base[index.ToString()] = IRISADOConnection.TRANSACTION_READ_VERIFIED;
 								}
 								else
 								{
@@ -612,7 +612,7 @@ namespace InterSystems.Data.IRISClient
 							case "READVERIFIED":
 								// The cast value 32 is stored by its ToString result, the same
 								// text the getter compares against.
-								base[index.ToString()] = ((System.Data.IsolationLevel)32).ToString();
+								base[index.ToString()] = IRISADOConnection.TRANSACTION_READ_VERIFIED.ToString();
 								return;
 							default:
 								throw new System.ArgumentException("Invalid value for IsolationLevel!");
@@ -776,7 +776,7 @@ namespace InterSystems.Data.IRISClient
 				case "32":
 					// Returns the name for 32 as the enum's ToString gives it, the same text the
 					// indexer stores.
-					return ((System.Data.IsolationLevel)32).ToString();
+					return IRISADOConnection.TRANSACTION_READ_VERIFIED.ToString();
 				default:
 					throw new System.ArgumentException("Invalid value for IsolationLevel!");
 				}
