@@ -94,7 +94,7 @@ namespace InterSystems.Data.IRISClient
 		internal Feature featureOption = Feature.OptionDefaultOptions;
 		
 		internal LogFileStream.LogFileType logfileType = LogFileStream.LogFileType.Normal;
-		internal int metadataformat = 2;
+		internal int metadataformat = METADATA_ODBC2;
 		internal int maxPoolSize = 100;
 		internal bool pooling = true;
     internal bool ping = true;

@@ -44,7 +44,7 @@ namespace InterSystems.Data.IRISClient
 
 			// Format 1 reads the native description and any other value reads the ODBC one. Both
 			// are manifest resources of this assembly.
-			if(schemaFormat == 1)
+			if(schemaFormat == IRISADOConnection.METADATA_MSSQL)
 				xmlStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("InterSystems.Data.IRISClient.IRISMetaData.xml");
 			else
 				xmlStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("InterSystems.Data.IRISClient.ODBCMetaData.xml");
@@ -567,10 +567,10 @@ namespace InterSystems.Data.IRISClient
 				
 				switch(connection.ConnectionParams.metadataformat)
 				{
-					case 3:
+					case IRISADOConnection.METADATA_ODBC3:
 						reader = connection.executeCatalogQuery(IRISADOConnection.ODBC_COLUMNS_35, schemaRestriction, tableRestriction, catalogRestriction, null);
 						break;
-					case 2:
+					case IRISADOConnection.METADATA_ODBC2:
 						reader = connection.executeCatalogQuery(IRISADOConnection.ODBC_COLUMNS, schemaRestriction, tableRestriction, catalogRestriction, null);
 						break;
 					// This branch lists every row of INFORMATION_SCHEMA.COLUMNS, and the
@@ -684,7 +684,7 @@ namespace InterSystems.Data.IRISClient
 					}
 				}
 
-				if (connection.ConnectionParams.metadataformat == 2)
+				if (connection.ConnectionParams.metadataformat == IRISADOConnection.METADATA_ODBC2)
 					reader = connection.executeCatalogQuery(IRISADOConnection.ODBC_TYPEINFO, typeRestriction, null, null, null);
 				else
 					reader = connection.executeCatalogQuery(IRISADOConnection.ODBC_TYPEINFO_35, typeRestriction, null, null, null);
@@ -729,21 +729,21 @@ namespace InterSystems.Data.IRISClient
 				{
 					// Format 2 uses the older ODBC catalogue queries; any other format uses the
 					// 3.5 variants.
-					if (connection.ConnectionParams.metadataformat == 2)
+					if (connection.ConnectionParams.metadataformat == IRISADOConnection.METADATA_ODBC2)
 						reader = connection.executeCatalogQuery(IRISADOConnection.ODBC_EXPORTEDKEYS, primarySchemaRestriction, primaryCatalogRestriction, null, null);
 					else
 						reader = connection.executeCatalogQuery(IRISADOConnection.ODBC_EXPORTEDKEYS_35, primarySchemaRestriction, primaryCatalogRestriction, null, null);
 				}
 				else if (primarySchemaRestriction == null)
 				{
-					if (connection.ConnectionParams.metadataformat == 2)
+					if (connection.ConnectionParams.metadataformat == IRISADOConnection.METADATA_ODBC2)
 						reader = connection.executeCatalogQuery(IRISADOConnection.ODBC_IMPORTEDKEYS, foreignSchemaRestriction, foreignCatalogRestriction, null, null);
 					else
 						reader = connection.executeCatalogQuery(IRISADOConnection.ODBC_IMPORTEDKEYS_35, foreignSchemaRestriction, foreignCatalogRestriction, null, null);
 				}
 				else
 				{
-					if (connection.ConnectionParams.metadataformat == 2)
+					if (connection.ConnectionParams.metadataformat == IRISADOConnection.METADATA_ODBC2)
 						reader = connection.executeCatalogQuery(IRISADOConnection.ODBC_CROSSREFERENCE, primarySchemaRestriction, foreignSchemaRestriction, primaryCatalogRestriction, foreignCatalogRestriction);
 					else
 						reader = connection.executeCatalogQuery(IRISADOConnection.ODBC_CROSSREFERENCE_35, primarySchemaRestriction, foreignSchemaRestriction, primaryCatalogRestriction, foreignCatalogRestriction);
@@ -903,7 +903,7 @@ namespace InterSystems.Data.IRISClient
 				if (schemaRestriction == null) schemaRestriction = "%";
 				if (nameRestriction == null) nameRestriction = "%";
 
-				if (connection.ConnectionParams.metadataformat == 2)
+				if (connection.ConnectionParams.metadataformat == IRISADOConnection.METADATA_ODBC2)
 					reader = connection.executeCatalogQuery(IRISADOConnection.ODBC_PROCEDURECOL, schemaRestriction, nameRestriction, catalogRestriction, null);
 				else
 					reader = connection.executeCatalogQuery(IRISADOConnection.ODBC_PROCEDURECOL_35, schemaRestriction, nameRestriction, catalogRestriction, null);
