@@ -438,12 +438,12 @@ public sealed class IRISCommand : DbCommand, ICloneable
 	}
 
 	private bool prepDialect() {
-		if(_connection.ConnectionParams.sqlDialect == 0) {
+		if(_connection.ConnectionParams.sqlDialect == IRISADOConnection.SQL_DIALECT_DEFAULT) {
 			return false;
 		}
 		// Dialect 1 text containing '?' is rewritten by the T-SQL preparser. Other dialect text is
 		// sent unchanged.
-		if(_connection.ConnectionParams.sqlDialect == 1 && _cmdText.Contains("?")) {
+		if(_connection.ConnectionParams.sqlDialect == IRISADOConnection.SQL_DIALECT_MSSQL && _cmdText.Contains("?")) {
 			PreParser.PreParser preparser = new PreParser.PreParser(
 				_connection.ConnectionInfo.delimitedIds == 1,
 				_connection.ConnectionParams.sqlDialect
@@ -3201,7 +3201,7 @@ public sealed class IRISCommand : DbCommand, ICloneable
 				multipleCmd = null;
 				// Splitting on ';' applies only to the default dialect. Text with procedure,
 				// trigger or query definitions is kept whole, because their bodies contain ';'.
-				if(Connection == null || Connection.ConnectionParams.sqlDialect == 0) {
+				if(Connection == null || Connection.ConnectionParams.sqlDialect == IRISADOConnection.SQL_DIALECT_DEFAULT) {
 					if(value != null && value.Contains(";")) {
 						string upperText = value.ToUpper();
 						foreach(string keyword in keywordsUsingSC) {

@@ -80,7 +80,7 @@ namespace InterSystems.Data.IRISClient
                         // Callable statements and non-default SQL dialects use the stored
                         // procedure or multiple result set fetch. A plain query uses either a
                         // cursor fetch or a "more data" request on a server result set object.
-                        if (command.isCallableStatement() || command.Connection.ConnectionParams.sqlDialect != 0) {
+                        if (command.isCallableStatement() || command.Connection.ConnectionParams.sqlDialect != IRISADOConnection.SQL_DIALECT_DEFAULT) {
                             if (command.multipleResultSets) {
                                 command.outCmdMessage.wire.writeHeader(command.serverCursorNumber, IRISADOConnection.MULTIPLE_RESULT_SETS_FETCH_DATA);
                             }

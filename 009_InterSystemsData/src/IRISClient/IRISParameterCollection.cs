@@ -579,7 +579,7 @@ namespace InterSystems.Data.IRISClient
 			}
 			// With a non-zero SQL dialect, names get an "@" prefix. The duplicate check below
 			// therefore uses the prefixed name.
-			if((parent.Connection != null) && ((parent.Connection.ConnectionParams.sqlDialect != 0) && (!value.ParameterName.StartsWith("@"))))
+			if((parent.Connection != null) && ((parent.Connection.ConnectionParams.sqlDialect != IRISADOConnection.SQL_DIALECT_DEFAULT) && (!value.ParameterName.StartsWith("@"))))
 			{
 				value.ParameterName = "@" + value.ParameterName;
 			}
