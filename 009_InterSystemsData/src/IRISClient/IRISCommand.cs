@@ -1829,7 +1829,7 @@ public sealed class IRISCommand : DbCommand, ICloneable
 			hasReturnValue = cachedsql.hasReturnValue;
 			statementType = cachedsql.statementType;
 			if(statementType == STMT_TYPE.CALL_HAS_RETURN_VALUE) {
-				hasReturnValue = 2;
+				hasReturnValue = HAS_RETURN_VALUE;
 				_isStoredProcedure = true;
 			} else if(statementType == STMT_TYPE.CALL) {
 				_isStoredProcedure = true;
@@ -1865,7 +1865,7 @@ public sealed class IRISCommand : DbCommand, ICloneable
 						ServerParameters.Count == cachedsql.parameters.Count) {
 						++i;
 					} else {
-						hasReturnValue = 2;
+						hasReturnValue = HAS_RETURN_VALUE;
 						if(statementType == STMT_TYPE.CALL) {
 							statementType = STMT_TYPE.CALL_HAS_RETURN_VALUE;
 						}
@@ -1924,20 +1924,20 @@ public sealed class IRISCommand : DbCommand, ICloneable
 				hasNamedParameters = preparser.hasNamedParameters;
 				additionalParameterInfo = preparser.ParamInfo;
 				if(statementType == STMT_TYPE.CALL_HAS_RETURN_VALUE) {
-					hasReturnValue = 2;
+					hasReturnValue = HAS_RETURN_VALUE;
 					_isStoredProcedure	= true;
 				} else {
 					if(statementType == STMT_TYPE.CALL) {
 						_isStoredProcedure	= true;
 					}
-					hasReturnValue = 0;
+					hasReturnValue = NO_RETURN_VALUE;
 				}
 				break;
 			case	CommandType.TableDirect:
 				// Convert to "SELECT * from <tablename>"
 				sqlText	= @"SELECT * from " + _cmdText;
 				statementType = STMT_TYPE.QUERY;
-				hasReturnValue = 0;
+				hasReturnValue = NO_RETURN_VALUE;
 				update = false;
 				break;
 			case	CommandType.StoredProcedure:
@@ -1946,10 +1946,10 @@ public sealed class IRISCommand : DbCommand, ICloneable
 				_isStoredProcedure	= true;
 				if(ServerParameters.Count != 0 && ((IRISParameter)ServerParameters[0]).Mode == PARAM_MODE.RETURN_VALUE) {
 					statementType = STMT_TYPE.CALL_HAS_RETURN_VALUE;
-					hasReturnValue	= 2;
+					hasReturnValue	= HAS_RETURN_VALUE;
 				} else {
 					statementType = STMT_TYPE.CALL;
-					hasReturnValue	= 0;
+					hasReturnValue	= NO_RETURN_VALUE;
 				}
 				break;
 			}
