@@ -1120,7 +1120,7 @@ public sealed class IRISCommand : DbCommand, ICloneable
 
 	private bool isUpdateStatement() {
 		// Statement type 0 counts as an update, along with both kinds of call update.
-		return ((int)statementType == 0
+		return (statementType == STMT_TYPE.UPDATE
 			|| (statementType == STMT_TYPE.DIRECT_CALL_UPDATE)
 			|| (statementType == STMT_TYPE.PREPARED_CALL_UPDATE));
 	}
