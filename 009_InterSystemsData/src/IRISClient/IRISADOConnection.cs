@@ -2431,7 +2431,7 @@ namespace InterSystems.Data.IRISClient
                         // Setting a principal name raises securityLevel to 1. A later SSL key in
                         // the same string can still overwrite it with 10 or 0, depending on the
                         // order of the keys.
-                        ConnectionParams.securityLevel = 1;
+                        ConnectionParams.securityLevel = IRISConnection.SecurityLevel.CON_SECURITY_Kerberos;
                         continue;
                     case "SSL":
                         key = val.ToUpper();
