@@ -375,7 +375,7 @@ namespace InterSystems.Data.IRISClient
 			ThrowIfClosedOrNotRead();
 			int cbBytesRead = 0;
 			byte[] aInt1 = null;
-			if (2147483647L < dataIndex) {
+			if (int.MaxValue < dataIndex) {
 				throw ADP.InvalidSourceBufferIndex(0, dataIndex);
 			}
 			if (0 > bufferIndex) {
@@ -495,7 +495,7 @@ namespace InterSystems.Data.IRISClient
 			ThrowIfClosedOrNotRead();
 			int cchCharsRead = 0;
 			string Value = null;
-			if (2147483647L < dataIndex) {
+			if (int.MaxValue < dataIndex) {
 				throw ADP.InvalidSourceBufferIndex(0, dataIndex);
 			}
 			if (0 > bufferIndex) {
