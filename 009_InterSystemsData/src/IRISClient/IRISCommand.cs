@@ -1694,9 +1694,9 @@ public sealed class IRISCommand : DbCommand, ICloneable
 			// determine the serverCursorNumber that needs to be handed over the next execution.
 			this.serverCursorNumber = statement.serverCursorNumber;
 			// MUST clone the columns and params
-			this.columns = Column.cloneColumns((ArrayList)statement.columns);
+			this.columns = Column.cloneColumns(statement.columns);
 			if(statement.parameters != null && statement.parameters.Count > 0 && ServerParameters.Count == 0) {
-				this.ServerParameters = IRISParameter.cloneParameters((ArrayList)statement.parameters);
+				this.ServerParameters = IRISParameter.cloneParameters(statement.parameters);
 				statementType = statement.statementType;
 				hasReturnValue = statement.hasReturnValue;
 		        // Mark parser IRISParameters
@@ -2091,13 +2091,13 @@ public sealed class IRISCommand : DbCommand, ICloneable
 		object obj;
 		switch(CollectionType) {
 		case 1:
-			obj = ((Array)par).GetValue((int)parSet);
+			obj = ((Array)par).GetValue(parSet);
 			break;
 		case 2:
-			obj = ((ArrayList)par)[(int)parSet];
+			obj = ((ArrayList)par)[parSet];
 			break;
 		case 3:
-			obj = ((System.Data.DataTable)par).Rows[(int)parSet].ItemArray.GetValue((int)parNum);
+			obj = ((System.Data.DataTable)par).Rows[parSet].ItemArray.GetValue(parNum);
 			break;
 		default:
 			throw(new IRISException(new IRISError("Unsupported collection type "))); 
@@ -2816,7 +2816,7 @@ public sealed class IRISCommand : DbCommand, ICloneable
 	/// <param name="disposing">Whether managed memory is also to be freed.</param>
 	protected override void Dispose(bool disposing) {
 		DisconnectFromDataReaderAndConnection();
-		transaction = (IRISTransaction)null;
+		transaction = null;
 		_parameterCollection = null;
 		_isPrepared  = false;
 		base.Dispose(disposing);

@@ -579,7 +579,7 @@ namespace InterSystems.Data.IRISClient
 					{
 						string query = "select * from INFORMATION_SCHEMA.COLUMNS";
 						IRISCommand command = new IRISCommand(query, connection);
-						reader = ((InterSystems.Data.IRISClient.IRISDataReader)command.ExecuteReader(CommandBehavior.Default));
+						reader = command.ExecuteReader(CommandBehavior.Default);
 						break;
 					}
 				}
