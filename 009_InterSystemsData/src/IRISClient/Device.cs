@@ -392,8 +392,7 @@ namespace InterSystems.Data.IRISClient
 					rwl.EnterReadLock();
 					try
 					{
-						object o = base[key];
-						return o;
+						return base[key];
 					}
 					finally
 					{
@@ -448,8 +447,7 @@ namespace InterSystems.Data.IRISClient
 				try
 				{
 					object key = sqlToId[sqlText];
-					CachedPrepare rv = (CachedPrepare)base[key];
-					return rv;
+					return (CachedPrepare)base[key];
 				}
 				catch(Exception){
 					return null;

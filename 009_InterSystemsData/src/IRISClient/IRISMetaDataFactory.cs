@@ -1002,8 +1002,7 @@ namespace InterSystems.Data.IRISClient
 			requestedCollectionRow = FindMetaDataCollectionRow(collectionName);
 			if (requestedCollectionRow == null)
 			{
-				string exMsg = "Get Schema for " + collectionName + " not supported";
-				throw new NotSupportedException(exMsg);
+				throw new NotSupportedException("Get Schema for " + collectionName + " not supported");
 			}
 			realCollectionName = requestedCollectionRow[collectionNameColumn, DataRowVersion.Current] as string;
 
@@ -1029,8 +1028,7 @@ namespace InterSystems.Data.IRISClient
 					// MetaDataCollections hides the two columns that only drive this dispatch.
 					if (realCollectionName == DbMetaDataCollectionNames.MetaDataCollections)
 					{
-						string[] hiddenColumns1 = { "PopulationMechanism", "PopulationString" };
-						hiddenColumns = hiddenColumns1;
+						hiddenColumns = new string[] { "PopulationMechanism", "PopulationString" };
 					}
 					else
 					{
@@ -1257,8 +1255,7 @@ namespace InterSystems.Data.IRISClient
 				// A collection marked PrepareCollection in the description but not listed here is
 				// reported as unsupported.
 				default:
-					string exMsg = "Get Schema for " + collectionName + " not supported";
-					throw new NotSupportedException(exMsg);
+					throw new NotSupportedException("Get Schema for " + collectionName + " not supported");
 			}
 		}
 	}

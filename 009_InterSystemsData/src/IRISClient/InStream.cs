@@ -221,8 +221,7 @@ namespace InterSystems.Data.IRISClient
 		internal int readHeaderStream(IRISCommand stmt, int type, int allowError)
 		{
 			connection.checkOutStandingFetches();
-			int res = readHeader(stmt, type, allowError, false);
-			return res;
+			return readHeader(stmt, type, allowError, false);
 		}
 
 		internal int readHeader(IRISCommand stmt, int messageCount, int stmt_id, int type, int allowError, bool requestData, bool bBatchProcessing = false)
@@ -445,8 +444,7 @@ namespace InterSystems.Data.IRISClient
 					logFile.dump(wire, 0);
 				if (len > 0)
 				{
-					string s = this.wire.GetString();
-					throw new Exception(s);
+					throw new Exception(this.wire.GetString());
 				}
 				else
 					throw new Exception("XEPError occured: " + msgId);
