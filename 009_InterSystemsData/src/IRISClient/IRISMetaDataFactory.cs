@@ -169,7 +169,7 @@ namespace InterSystems.Data.IRISClient
 
 		private DataColumn[] FilterColumns(DataTable sourceTable, string[] hiddenColumnNames, DataColumnCollection destinationColumns)
 		{
-			DataColumn[] hiddenColumns = null;
+			DataColumn[] keptColumns = null;
 			Int32 filteredColumnCount = 0;
 			foreach(DataColumn columnSeek in sourceTable.Columns)
 			{
@@ -182,10 +182,10 @@ namespace InterSystems.Data.IRISClient
 			if (filteredColumnCount == 0)
 				throw new ArgumentException("No columns");
 
-			// Despite its name, this array holds the source columns being kept. They are in the
+			// This array holds the source columns being kept. They are in the
 			// same order as they are added to destinationColumns. The first pass counts them and
 			// this pass fills them.
-			hiddenColumns = new DataColumn[filteredColumnCount];
+			keptColumns = new DataColumn[filteredColumnCount];
 
 			int i = 0;
 			foreach(DataColumn columnSeek in sourceTable.Columns)
@@ -194,11 +194,11 @@ namespace InterSystems.Data.IRISClient
 				{
 					DataColumn newColumn = new DataColumn(columnSeek.ColumnName, columnSeek.DataType);
 					destinationColumns.Add(newColumn);
-					hiddenColumns[i] = columnSeek;
+					keptColumns[i] = columnSeek;
 					i++;
 				}
 			}
-			return hiddenColumns;
+			return keptColumns;
 		}
 
 		/// <summary>
