@@ -374,7 +374,7 @@ namespace InterSystems.Data.IRISClient
 		{
 			ThrowIfClosedOrNotRead();
 			int cbBytesRead = 0;
-			byte[] aInt1 = null;
+			byte[] bytes = null;
 			if (int.MaxValue < dataIndex) {
 				throw ADP.InvalidSourceBufferIndex(0, dataIndex);
 			}
@@ -390,20 +390,20 @@ namespace InterSystems.Data.IRISClient
 			}
 			if (length == 0)
 				return cbBytesRead;
-			if (aInt1 == null) {
+			if (bytes == null) {
 				if (0 == (CommandBehavior.SequentialAccess & commandBehavior))
-					aInt1 = GetBytesInternal(i, IRISStream.maxStreamSize);
+					bytes = GetBytesInternal(i, IRISStream.maxStreamSize);
 				else {
-					aInt1 = GetBytesInternal(i, (int)dataIndex + length);
+					bytes = GetBytesInternal(i, (int)dataIndex + length);
 				}
 			}
-			if (aInt1 != null) {
+			if (bytes != null) {
 				// A dataIndex past the end gives a negative count, which returns 0 instead of
 				// copying.
-				cbBytesRead = Math.Min(aInt1.Length - (int)dataIndex, length);
+				cbBytesRead = Math.Min(bytes.Length - (int)dataIndex, length);
 				if (0 >= cbBytesRead)
 					return 0;
-				IRISListUtil.copyByteArray(aInt1, (int)dataIndex, buffer, bufferIndex, cbBytesRead);
+				IRISListUtil.copyByteArray(bytes, (int)dataIndex, buffer, bufferIndex, cbBytesRead);
 				return cbBytesRead;
 			}
 			return cbBytesRead;
