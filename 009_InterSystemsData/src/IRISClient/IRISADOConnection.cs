@@ -1645,12 +1645,12 @@ namespace InterSystems.Data.IRISClient
                 // after "Version " on spaces and dots. For example, "Version 2024.1.0.123 xyz"
                 // gives major 2024, minor 1, release 0, build 123. There must be at least four
                 // fields, or indexing throws.
-                String[] version1 = conInfo.serverTextVersion.Substring((conInfo.serverTextVersion.IndexOf("Version ") + 8)).Split(new char[] { ' ', '.' });
-                Int32.TryParse(version1[0], out conInfo.serverMajorVersion);
-                Int32.TryParse(version1[1], out conInfo.serverMinorVersion);
-                Int32.TryParse(version1[2], out conInfo.serverReleaseVersion);
-                Int32.TryParse(version1[3], out conInfo.serverBuildVersion);
-                conInfo.serverVersion = version1[0] + "." + version1[1] + "." + version1[2] + "." + version1[3];
+                String[] versionParts = conInfo.serverTextVersion.Substring((conInfo.serverTextVersion.IndexOf("Version ") + 8)).Split(new char[] { ' ', '.' });
+                Int32.TryParse(versionParts[0], out conInfo.serverMajorVersion);
+                Int32.TryParse(versionParts[1], out conInfo.serverMinorVersion);
+                Int32.TryParse(versionParts[2], out conInfo.serverReleaseVersion);
+                Int32.TryParse(versionParts[3], out conInfo.serverBuildVersion);
+                conInfo.serverVersion = versionParts[0] + "." + versionParts[1] + "." + versionParts[2] + "." + versionParts[3];
             }
         }
 
