@@ -1187,17 +1187,15 @@ namespace InterSystems.Data.IRISClient
             }
             catch (System.Exception)
             {
+                return null;
+            }
+            finally
+            {
                 if (device != null)
                 {
                     device.Close(true);
                     device = null;
                 }
-                return null;
-            }
-            if (device != null)
-            {
-                device.Close(true);
-                device = null;
             }
             return namespaces;
         }
