@@ -30,16 +30,15 @@ namespace InterSystems.Data.CacheClient
         /// </summary>
         internal CacheInputStream(CacheADOConnection conn, byte[] h, int type)
         {
-            // The stream type passed on is the opposite of the requested one: ASCII requests build
-            // a BINARY stream with sqlType -4, anything else builds an ASCII stream with sqlType
-            // -1.
+            // ASCII requests build an ASCII stream with sqlType -1, anything else builds a BINARY
+            // stream with sqlType -4.
             if (type == Stream.ASCII_INPUT_STREAM)
             {
-                stream = new RealStream(conn, null, h, 0, Stream.BINARY_INPUT_STREAM, -4, 0);
+                stream = new RealStream(conn, null, h, 0, Stream.ASCII_INPUT_STREAM, -1, 0);
             }
             else
             {
-                stream = new RealStream(conn, null, h, 0, Stream.ASCII_INPUT_STREAM, -1, 0);
+                stream = new RealStream(conn, null, h, 0, Stream.BINARY_INPUT_STREAM, -4, 0);
             }
             ((RealStream)stream).getSizeOpen();
         }
