@@ -317,10 +317,9 @@ namespace InterSystems.Data.CacheClient
 					myPool.RemoveIdleConnections();
 					myPool.RemoveInuseConnections();
 				}
+				// Cleared under the same lock, so no pool is added in between and then dropped.
+				pools.Clear();
 			}
-			// Clear runs after the lock is released, so a pool created in between by another
-			// thread is dropped from the table.
-			pools.Clear();
 		}
 
 		/*

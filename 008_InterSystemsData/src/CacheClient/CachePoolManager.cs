@@ -217,10 +217,10 @@ namespace InterSystems.Data.CacheClient {
           cp.RemoveIdleConnections();
           cp.RemoveInuseConnections();
         }
+        // Runs under the same lock; pools are dropped entirely, so later requests build new ones
+        // from their own settings.
+        pools.Clear();
       }
-      // Runs after the lock is released; pools are dropped entirely, so later requests build new
-      // ones from their own settings.
-      pools.Clear();
     }
     
     /// <include file="Doc/Classes_Connections_CachePoolManager.xml" path="class/methremoveallidle"/>

@@ -304,13 +304,13 @@ namespace InterSystems.Data.IRISClient
                 {
                     pool = pools[enumerator.Key] as IRISPool;
                     // Idle connections go before in-use ones; after the loop the whole table is
-                    // cleared outside the lock, so later requests create fresh pools.
+                    // cleared under the same lock, so later requests create fresh pools.
                     pool.RemoveIdleConnections();
                     pool.RemoveInuseConnections();
                 }
+                // clear the collection (removes the pools)
+                pools.Clear();
             }
-            // clear the collection (removes the pools)
-            pools.Clear();
         }
 
         /// <summary>
