@@ -1883,8 +1883,7 @@ namespace InterSystems.Data.IRISClient.Gateway
 				oref = orefRegistryLookup(obj);
 				if (oref != null) 
 				{
-					orefs[j] = oref;
-					j++;
+					orefs[i] = oref;
 				} 
 				else 
 				{
@@ -1914,6 +1913,9 @@ namespace InterSystems.Data.IRISClient.Gateway
 					orefRegistry[oref] = newObjects[i];
 				}
 				orefToClassMap[oref] = dotNetType;
+				// New objects fill the positions that no registered oref took, in array order.
+				while (orefs[j] != null)
+					j++;
 				orefs[j] = oref;
 				j++;
 			}
