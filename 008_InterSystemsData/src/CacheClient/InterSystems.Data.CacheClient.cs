@@ -720,8 +720,8 @@ namespace InterSystems.Data.CacheClient
                 {
                     CachedPrepare prepare = (CachedPrepare) this.cachedPrepares[enumerator.Current];
                     // Entries owned by an executing command are never evicted. Both exit
-                    // conditions are checked only on unowned entries, so a table where every entry
-                    // is owned would loop forever.
+                    // conditions are checked on every entry, so a table where every entry is owned
+                    // still ends the loop.
                     if (prepare.ownedBy == null)
                     {
                         if (prepare.refCount == refCount)
@@ -731,10 +731,10 @@ namespace InterSystems.Data.CacheClient
                             // holds the table key used for the local remove.
                             toRemove[count++, 1] = (int) enumerator.Current;
                         }
-                        if ((count == 100) || (refCount > 10))
-                        {
-                            break;
-                        }
+                    }
+                    if ((count == 100) || (refCount > 10))
+                    {
+                        break;
                     }
                     if (!enumerator.MoveNext())
                     {
