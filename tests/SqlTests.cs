@@ -294,6 +294,26 @@ namespace InterSystems.Tests
             b.Close();
             a.Close();
             Assert.Equal(1, IRISPoolManager.IdleCount(a));
+
+            // a connection waiting for the full pool gets the one closed while another waits to create one
+            string slowWait = f.ConnectionString("SQLPOOL3") + ";MaxPoolSize=1;PoolWaitTimeout=4000";
+            var held = new IRISConnection(slowWait);
+            held.Open();
+            var waiter = new IRISConnection(slowWait);
+            var creator = new IRISConnection(slowWait);
+            var waitForOne = new System.Threading.Thread(() => Record.Exception(() => waiter.Open()));
+            var createOne = new System.Threading.Thread(() => Record.Exception(() => creator.Open()));
+            waitForOne.Start();
+            System.Threading.Thread.Sleep(500);
+            createOne.Start();
+            System.Threading.Thread.Sleep(500);
+            var closing = System.Diagnostics.Stopwatch.StartNew();
+            held.Close();
+            Assert.True(closing.ElapsedMilliseconds < 2000, closing.ElapsedMilliseconds + " ms");
+            waitForOne.Join();
+            createOne.Join();
+            Assert.Equal(ConnectionState.Open, waiter.State);
+            waiter.Close();
         }
     }
 }

@@ -96,14 +96,14 @@ namespace InterSystems.Data.IRISClient
 			{
 				throw new InvalidOperationException(String.Format("Pool Wait Timeout of {0} is invalid, timeout must be non-negative", conn.ConnectionParams.poolWaitTimeout));
 			}
+			Device dev;
+			// Blocks up to poolWaitTimeout milliseconds for another thread to release a device.
+			// The wait holds no lock, so a releasing thread is not held up behind a pending writer.
+			if (!idlePool.TryTake(out dev, conn.ConnectionParams.poolWaitTimeout))
+				return false;
 			rwl.EnterReadLock();
 			try
 			{
-				Device dev;
-				// Blocks up to poolWaitTimeout milliseconds for another thread to release a
-				// device.
-				if (!idlePool.TryTake(out dev, conn.ConnectionParams.poolWaitTimeout))
-					return false;
 				conn.device = dev;
 				return SetUpDevice(conn);
 			}
