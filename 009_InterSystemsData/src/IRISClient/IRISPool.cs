@@ -449,8 +449,9 @@ namespace InterSystems.Data.IRISClient
 				{
 					try
 					{
-						((Device)inUsePool[0]).Close(true);
+						Device dev = (Device)inUsePool[0];
 						inUsePool.RemoveAt(0);
+						dev.Close(true);
 					}
 					catch (Exception) { }
 				}
