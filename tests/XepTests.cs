@@ -198,6 +198,7 @@ namespace InterSystems.Tests
             EventPersister p = PersisterFactory.CreatePersister();
             p.Connect("127.0.0.1", f.Port, "XEPFULL", "_SYSTEM", "SYS");
             p.ImportSchemaFull("User.XepTestSquare");
+            Assert.Throws<XEPException>(() => p.ImportSchemaFull("User.XepTestPlace"));   // no id in full mode
             var corners = new[] { new User.XepTestCorner { x = 1, y = 2 }, new User.XepTestCorner { x = 3, y = 4 } };
             p.GetEvent("User.XepTestShape").Store(new User.XepTestShape { name = "tri", sides = 3, corners = corners });
             p.GetEvent("User.XepTestSquare").Store(new User.XepTestSquare { name = "sq", sides = 4, side = 2.5 });

@@ -383,7 +383,7 @@ namespace InterSystems.XEP.Internal
 			}
 			Boolean haveIdKey = false;
 			// GetCustomAttributes returns an empty array rather than null, so this branch always
-			// runs and returns before the full-mode id check below.
+			// runs before the full-mode id check below.
 			if (indices != null)
 			{
 				foreach (Index index in indices)
@@ -446,7 +446,6 @@ namespace InterSystems.XEP.Internal
 						break;
 					}
 				}
-				return;
 			}
 			if (idField==null && !flatMode && !inheritedIndexIdkeyAnnotation  && !(type.GetCustomAttributes(typeof(Embedded), false).Length != 0) && !haveIdKey)
 			{
