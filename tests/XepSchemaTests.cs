@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Text;
+using InterSystems.Data.IRISClient.List;
 using InterSystems.XEP.Attributes;
 using InterSystems.XEP.Internal;
 using InterSystems.XEP.Metadata;
@@ -82,6 +85,25 @@ namespace InterSystems.Tests
 
             // an empty value that ends its object closes it, so the next key is the outer object's
             Assert.Equal("true", Parser.Parse("{\"fields\":[{\"name\":\"f\",\"default\":\"\"}],\"final\":\"true\"}").GetInfo("final"));
+
+            // a two-dimensional char array is one level of strings
+            var grid = TypeMap.getAVROFieldMetaData(typeof(XepSchemaTests).GetField(nameof(charGrid), BindingFlags.NonPublic | BindingFlags.Static), typeof(char[,]), null, embedded);
+            Assert.Equal(1, grid.collectionType.arrayDim);
+            Assert.Equal("string", grid.collectionType.valueType.AVROType);
+        }
+
+        private static char[,] charGrid;
+
+        [Fact]
+        public void ADurationReadsBackAsTheTextWritten()
+        {
+            var duration = new LogicalSchema(LogicalSchema.LOGICAL_TYPE_DURATION, new PrimitiveSchema(AbstractSchema.SchemaType.FIXED));
+            var b = new IRISListBuilder(Encoding.Unicode);
+            duration.Write(TimeSpan.FromMinutes(90), b, null);
+            b.Set("next");
+            var r = new IRISListReader(b);
+            Assert.Equal("01:30:00", duration.Read(r, null));
+            Assert.Equal("next", r.GetString());
         }
     }
 }

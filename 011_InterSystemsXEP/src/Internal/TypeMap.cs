@@ -64,9 +64,9 @@ namespace InterSystems.XEP.Internal
 				FOIFieldMetadata meta;
 				meta = new FOIFieldMetadata("array");
 				FOIFieldMetadata collMeta = getAVROFieldMetaData(field, arrayType, interfaceResolver, embeddedTypes);
-				// The rank passed is the array's own rank, not the reduced dimensions, so
-				// dimensions is not used after this point.
-				meta.collectionType = new FOIFieldMetadata.CollectionType(dotNetType.GetArrayRank(), null, collMeta);
+				// The rank passed is the reduced dimensions, as the inner char or byte level is
+				// stored as one string or bytes item.
+				meta.collectionType = new FOIFieldMetadata.CollectionType(dimensions, null, collMeta);
 				return meta;
 			}
 

@@ -57,9 +57,10 @@ namespace InterSystems.XEP.Metadata
                     case LOGICAL_TYPE_TIME_MICROS:
                         value = vList.GetTime();
                         break;
-                    // Duration has no dedicated reader and is read through the underlying schema,
-                    // although Write stores it as text.
+                    // Duration is read back as the text that Write stores.
                     case LOGICAL_TYPE_DURATION:
+                        value = vList.GetString();
+                        break;
                     default:
                         value = underlyingType.Read(vList, persister);
                         break;
