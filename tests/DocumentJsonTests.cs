@@ -26,5 +26,13 @@ namespace InterSystems.Tests
             Assert.Equal(json, JsonSerializer.Serialize(back));
             Assert.Equal("a", JsonSerializer.Deserialize<JSONArray>("[\"a\",2]").GetString(0));
         }
+
+        [Fact]
+        public void XMLStringReadsBackAnArray()
+        {
+            var obj = new JSONObject().Put("name", "Ann").Put("tags", new JSONArray().Add("a").Add("b").Add("c"));
+            string xml = obj.ToXMLString();
+            Assert.Equal(JsonSerializer.Serialize(obj), JsonSerializer.Serialize((JSONObject)InterSystems.Document.Document.FromXMLString(xml)));
+        }
     }
 }

@@ -160,16 +160,23 @@ public abstract class Document
     }
     
     /// <summary>
-    /// Child elements become dictionary keys, so repeated names throw on Add, which means repeated
-    /// elements written from an array cannot be read back. An empty element gives null and other
-    /// leaves give their text, so all leaf values come back as strings.
+    /// Child elements become dictionary keys; repeated names, as an array is written, are gathered
+    /// into a list in their order. An empty element gives null and other leaves give their text,
+    /// so all leaf values come back as strings.
     /// </summary>
     private static object? FromXElement(XElement xelement){
         var dictionary = new Dictionary<string, object?>();
         if (xelement.HasElements)
         {
             foreach (var element in xelement.Elements()){
-                dictionary.Add(element.Name.LocalName, FromXElement(element));}
+                var name = element.Name.LocalName;
+                var value = FromXElement(element);
+                if (!dictionary.TryGetValue(name, out var existing))
+                    dictionary.Add(name, value);
+                else if (existing is List<object> repeated)
+                    repeated.Add(value!);
+                else
+                    dictionary[name] = new List<object> { existing!, value! };}
             return dictionary;
         }
         else if (xelement.IsEmpty)
