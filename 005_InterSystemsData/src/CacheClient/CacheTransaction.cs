@@ -161,12 +161,13 @@ namespace InterSystems.Data.CacheClient
 			}
 			catch(Exception rollbackException) {
 				// Only an exact CacheException is reported, as unsupported savepoints; any other
-				// exception type is dropped here.
+				// exception type is rethrown.
 				if(rollbackException.GetType().Equals(typeof(CacheException)))
 				{
 					throw new CacheException(new CacheError("This version of Cache does not support " + 
 						"Savepoints","00001"), connection,rollbackException);
 				}
+				throw;
 			}
 		}  
 
@@ -216,6 +217,7 @@ namespace InterSystems.Data.CacheClient
 					throw new CacheException(new CacheError("This version of Cache does not support " + 
 						"Savepoints","00001"), connection);
 				}
+				throw;
 			}
 		}  // end Savepoints() method  
 
