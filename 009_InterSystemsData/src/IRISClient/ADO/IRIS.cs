@@ -828,8 +828,8 @@ namespace InterSystems.Data.IRISClient.ADO {
     }
 
     /// <summary>
-    /// Sends without reading a reply. Only ArgumentException is rethrown; all other failures are
-    /// dropped.
+    /// Sends without reading a reply. An ArgumentException is rethrown as a plain Exception; all
+    /// other failures are rethrown as they are.
     /// </summary>
     public void xepSSND(byte[] value, string globalName, int indexOpt) {
       checkIfClosed();
@@ -846,6 +846,7 @@ namespace InterSystems.Data.IRISClient.ADO {
         if (exc is ArgumentException) {
           throw new Exception(exc.Message);
         }
+        throw;
       }
     }
 
@@ -899,6 +900,7 @@ namespace InterSystems.Data.IRISClient.ADO {
         if (exc is ArgumentException) {
           throw new Exception(exc.Message);
         }
+        throw;
       }
     }
 
