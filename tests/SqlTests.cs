@@ -57,6 +57,13 @@ namespace InterSystems.Tests
             Assert.Equal(job, again.IRISJobID);
             Assert.Equal(0, IRISPoolManager.IdleCount(again));
             again.Close();
+            // reopened from the pool, a connection keeps the isolation level its string names
+            var committed = new IRISConnection(cs + ";Transaction Isolation Level=ReadCommitted");
+            committed.Open();
+            committed.Close();
+            committed.Open();
+            Assert.Equal(IsolationLevel.ReadCommitted, committed.IsolationLevel);
+            committed.Close();
 
             DbProviderFactory factory = IRISFactory.Instance;
             using (DbConnection c = factory.CreateConnection())

@@ -1292,8 +1292,8 @@ namespace InterSystems.Data.CacheClient
 					messageCount.count = 0;
 					nextServerCursorNumber = 0;
 
-					/*Reset the connection default on the server*/
-					connectionParameters.isolationLevel = IsolationLevel.ReadUncommitted; //openConnection
+					/*Reset the connection default on the server; the configured isolation level
+					  is kept, so that Open can set it again*/
 					autoCommit = true; //transactionOff
 					clearCache(false);
 

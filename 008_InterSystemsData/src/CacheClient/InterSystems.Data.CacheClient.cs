@@ -1657,7 +1657,8 @@ namespace InterSystems.Data.CacheClient
 
         /// <summary>
         /// Returns the session to its initial state, with message count and cursor numbers
-        /// restarted. The isolation level returns to ReadUncommitted and autocommit to true. The
+        /// restarted. The server's isolation level returns to ReadUncommitted, while the configured
+        /// level is kept for Open to set again, and autocommit returns to true. The
         /// local prepared-statement cache is cleared without notice, because RESET_CONNECTION drops
         /// it on the server.
         /// </summary>
@@ -1669,7 +1670,6 @@ namespace InterSystems.Data.CacheClient
                 {
                     this.messageCount.count = 0;
                     this.nextServerCursorNumber = 0;
-                    this.ConnectionParams.isolationLevel = IsolationLevel.ReadUncommitted;
                     this.autoCommit = true;
                     this.clearCache(false);
                     if (sendMessage)

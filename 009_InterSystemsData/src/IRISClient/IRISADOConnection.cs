@@ -1060,13 +1060,13 @@ namespace InterSystems.Data.IRISClient
             {
                 lock (this.messageCount)
                 {
-                    // The counter, the cursor numbers, the isolation level, autocommit and the
-                    // prepare cache all go back to their initial state. A pooled connection then
-                    // starts clean for its next user. The local cache is cleared without messaging
-                    // because RESET_CONNECTION resets the server side as well.
+                    // The counter, the cursor numbers, autocommit and the prepare cache all go
+                    // back to their initial state. A pooled connection then starts clean for its
+                    // next user. The local cache is cleared without messaging because
+                    // RESET_CONNECTION resets the server side as well. The configured isolation
+                    // level is kept, so that Open can set it again.
                     this.messageCount.count = 0;
                     this.nextServerCursorNumber = 0;
-                    ConnectionParams.isolationLevel = IsolationLevel.ReadUncommitted;
                     autoCommit = true;
                     clearCache(false);
                     if (sendMessage)
