@@ -118,11 +118,13 @@ namespace InterSystems.Tests
         public void OverloadedMethodsGoInTheirTypedForm()
         {
             string[] lines = Host("new System.Text.StringBuilder", "call Append ✓b", "call Append 12", "call ToString",
-                "static System.Math Max 3 7", "static System.Math Max 260.5 15.25", "static System.String Concat ab cd");
+                "static System.Math Max 3 7", "static System.Math Max 260.5 15.25", "static System.String Concat ab cd", "static System.Array CreateInstance %GlobalBinaryStream 2");
             Assert.Contains("call Append 12 -> 1@System.Text.StringBuilder", lines);
             Assert.Contains("call ToString -> ✓b12", lines);
             Assert.Contains("static System.Math Max 3 7 -> 7", lines);
             Assert.Contains("static System.Math Max 260.5 15.25 -> 260.5", lines);
+            // a server stream type name given for a Type argument is its .NET array type
+            Assert.Contains(lines, l => l.StartsWith("static System.Array CreateInstance %GlobalBinaryStream 2 -> ") && l.EndsWith("@System.Array"));
             Assert.Contains("static System.String Concat ab cd -> abcd", lines);
         }
 

@@ -1373,11 +1373,11 @@ namespace InterSystems.Data.IRISClient.Gateway
 		{
 			if (className.Equals("%GlobalBinaryStream"))
 			{
-				return System.Type.GetType("[B");
+				return typeof(byte[]);
 			}
 			if (className.Equals("%GlobalCharacterStream"))
 			{
-				return System.Type.GetType("[C");
+				return typeof(char[]);
 			}
 			Type t = System.Type.GetType(className);
 			if (t != null) 
