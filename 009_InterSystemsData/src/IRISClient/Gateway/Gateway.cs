@@ -2301,7 +2301,8 @@ namespace InterSystems.Data.IRISClient.Gateway
 				}
 				else
 				{
-					int cnt = text.Length/16000;
+					// One chunk for each 16000 characters, the last one possibly shorter.
+					int cnt = (text.Length - 1)/16000;
 					connection.outConnMessage.wire.Set(cnt+1);
 					while(text.Length>16000)
 					{
