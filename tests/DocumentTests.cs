@@ -239,7 +239,8 @@ namespace InterSystems.Tests
                 List<InterSystems.Document.Document> rows = q.Execute().GetAll();
                 Assert.Equal(new[] { "{\"city\":\"Oslo\",\"n\":3}", "{\"city\":\"Rome\",\"n\":1}" }, rows.ConvertAll(d => d.ToJSONString()));
             }
-            using (Query q = c.CreateShorthandQuery("SELECT * FROM dt_select WHERE city = 'Rome'"))
+            // a shorthand query held as a Query, as OrderBy gives it back, runs as shorthand
+            using (Query q = c.CreateShorthandQuery("city = 'Rome'").OrderBy("age"))
                 Assert.Equal("p20", q.Execute().First().GetID());
             c.Drop();
             ds.Close();

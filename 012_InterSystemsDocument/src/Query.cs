@@ -34,7 +34,7 @@ namespace InterSystems.Document
         /// The argument order is fixed: text, timeout, limit, parameter count, then each value. For
         /// two parameters at positions 1 and 2 the list has six entries.
         /// </summary>
-        public Cursor Execute()
+        public virtual Cursor Execute()
         {
             checkIfClosed();
             IRISList args = new IRISList();
@@ -155,10 +155,10 @@ namespace InterSystems.Document
         }
 
         /// <summary>
-        /// Hides rather than overrides the base Execute, so a call through a Query reference runs
-        /// the general query path.
+        /// Overrides the base Execute, so a call through a Query reference, such as the one
+        /// OrderBy and GroupBy give back, runs the shorthand query too.
         /// </summary>
-        public new Cursor Execute()
+        public override Cursor Execute()
         {
             checkIfClosed();
             IRISList args = new IRISList();
