@@ -21,7 +21,7 @@ namespace InterSystems.Tests
             var b = new IRISListBuilder(Encoding.Unicode);
             b.SetNull();
             b.Set(0); b.Set(-1); b.Set(int.MaxValue); b.Set(int.MinValue);
-            b.Set(1L << 40); b.Set(-(1L << 40));
+            b.Set(1L << 40); b.Set(-(1L << 40)); b.Set(ulong.MaxValue);
             b.Set(""); b.Set("ascii"); b.Set("\u00e9\u4e2d wide");
             b.Set(0.25); b.Set(-1.5e300); b.Set(1.5f);
             b.Set(bytes);
@@ -39,7 +39,7 @@ namespace InterSystems.Tests
             Assert.True(r.isNull());
             r.next();
             Assert.Equal(0, r.GetInt()); Assert.Equal(-1, r.GetInt()); Assert.Equal(int.MaxValue, r.GetInt()); Assert.Equal(int.MinValue, r.GetInt());
-            Assert.Equal(1L << 40, r.GetLong()); Assert.Equal(-(1L << 40), r.GetLong());
+            Assert.Equal(1L << 40, r.GetLong()); Assert.Equal(-(1L << 40), r.GetLong()); Assert.Equal(ulong.MaxValue.ToString(), r.GetString());
             Assert.Equal("", r.GetString()); Assert.Equal("ascii", r.GetString()); Assert.Equal("\u00e9\u4e2d wide", r.GetString());
             Assert.Equal(0.25, r.GetDouble()); Assert.Equal(-1.5e300, r.GetDouble()); Assert.Equal(1.5f, r.GetFloat());
             Assert.Equal(bytes, r.GetByteArray());

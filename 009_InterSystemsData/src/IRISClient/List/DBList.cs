@@ -374,9 +374,9 @@ namespace InterSystems.Data.IRISClient.List
 					return (grabUnicodeString(it.buffer, it.dataOffset, it.dataLength));
 				case ITEM_POSINT:				// 4
 					// Routes to the long path when the item has fewer than eight bytes, or exactly
-					// eight with a nonzero top byte. Every other length goes through the decimal
-					// path.
-					if (it.dataLength < 8 || (it.dataLength == 8 && it.buffer[it.dataOffset+7] > 0 ))
+					// eight with the top bit clear. Every other item, such as an unsigned value
+					// above long.MaxValue, goes through the decimal path.
+					if (it.dataLength < 8 || (it.dataLength == 8 && it.buffer[it.dataOffset+7] < 0x80 ))
 						return (ListUtil.lngstr(grabPosLong(it.buffer, it.dataOffset, it.dataLength)));
  					return (grabBigInteger (it.buffer, it.dataOffset, it.dataLength, false).ToString());
                 case ITEM_NEGINT:               // 5
@@ -2356,8 +2356,9 @@ namespace InterSystems.Data.IRISClient.List
 
 		internal static int stuffPosLong(byte[] buffer, int offset, long longValue)
 		{
-			// Uses the same rule as stuffPosInt, extended to eight bytes.
-			int len = longValue > 4294967295 ? (longValue > 281474976710655 ? (longValue > 72057594037927935 ? 8 : 7) : (longValue > 1099511627775 ? 6 : 5)) : (longValue > 65535 ? (longValue > 16777215 ? 4 : 3) : (longValue > 255 ? 2 : (longValue > 0 ? 1 : 0)));
+			// Uses the same rule as stuffPosInt, extended to eight bytes. A negative value here is an
+			// unsigned one above long.MaxValue (SetULong), which takes all eight bytes.
+			int len = longValue < 0 ? 8 : longValue > 4294967295 ? (longValue > 281474976710655 ? (longValue > 72057594037927935 ? 8 : 7) : (longValue > 1099511627775 ? 6 : 5)) : (longValue > 65535 ? (longValue > 16777215 ? 4 : 3) : (longValue > 255 ? 2 : (longValue > 0 ? 1 : 0)));
 			offset = DBList.addListLengthAndType (buffer, offset, len, ITEM_POSINT);
 			switch (len)
 			{
