@@ -58,6 +58,10 @@ namespace InterSystems.Tests
             Assert.True(ar.isEnd());
             Assert.Equal("after", r.GetString());
             Assert.True(r.isEnd());
+            // a double that is not a float is shown, and the items after it
+            var shown = new IRISListBuilder(Encoding.Unicode, true);
+            shown.Set(0.1); shown.Set(5);
+            Assert.Equal("$lb(0.1,5)", shown.ToString());
         }
 
         [Fact]

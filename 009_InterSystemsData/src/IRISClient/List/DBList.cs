@@ -2654,6 +2654,7 @@ namespace InterSystems.Data.IRISClient.List
                             break;
 
                         case ITEM_DOUBLE:
+                        case ITEM_COMPACT_DOUBLE:
                             sb += GetDouble(it).ToString();
                             iOffset = it.nextOffset;
                             break;
